@@ -1,0 +1,13 @@
+namespace Dralerex.EmbeddedMap;
+
+/// <summary>Minimal, self-owned shape-family discriminator.</summary>
+public enum DralerexFeatureType
+{
+    /// <summary>
+    /// Members take implicit values from zero; reordering them changes their numbers.
+    /// </summary>
+    Point,
+    Line,
+    Polygon,
+    MultiPoint,
+}

@@ -1,0 +1,11 @@
+namespace Emds.Core.Domain
+{
+    /// <summary>Discriminator for the kind of data a workspace layer carries.</summary>
+    public enum LayerDataKind
+    {
+        /// <summary>Vector layer — features over a DuckDB Spatial geometry column.</summary>
+        Vector,
+        /// <summary>Raster layer — values over a 2-D grid (GeoTIFF/GRIB/ERA5/...).</summary>
+        Raster
+    }
+}

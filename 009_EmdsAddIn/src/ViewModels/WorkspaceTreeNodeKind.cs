@@ -1,0 +1,15 @@
+namespace Emds.AddIn.ViewModels
+{
+    /// <summary>
+    /// Workspace is 0, so it is the default kind for an unset node.
+    /// </summary>
+    public enum WorkspaceTreeNodeKind
+    {
+        Workspace,
+        Study,
+        Analysis,
+        Task,
+        Result,
+        Run
+    }
+}

@@ -1,0 +1,13 @@
+using ArcGIS.Desktop.Framework;
+using Emds.AddIn.Diagnostics;
+using Emds.AddIn.Dialogs;
+using Emds.AddIn.Presentation;
+using Emds.AddIn.Properties;
+using Emds.AddIn.Services.AskEmds;
+using Emds.AddIn.ViewModels;
+using Emds.AddIn.Views;
+using Emds.Core.Domain;
+using Emds.Data;
+using Emds.Workflow;
+using System.Runtime.Versioning;
+using System.Text.Json;
