@@ -1,6 +1,6 @@
-using Dralerex.Workflow.Steps;
+using Emds.Workflow.Steps;
 
-namespace Dralerex.Workflow.Execution;
+namespace Emds.Workflow.Execution;
 
 /// <summary>
 /// Executes a single TASK leaf step.

@@ -1,6 +1,6 @@
 using System.Globalization;
 
-namespace Dralerex.Workflow.Execution;
+namespace Emds.Workflow.Execution;
 
 /// <summary>
 /// Comparison operator evaluator.

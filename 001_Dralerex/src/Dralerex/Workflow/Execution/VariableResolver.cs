@@ -1,6 +1,8 @@
+using System.Collections;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 
-namespace Dralerex.Workflow.Execution;
+namespace Emds.Workflow.Execution;
 
 /// <summary>
 /// Resolves <c>{{ variable }}</c> template expressions against a dictionary
@@ -48,4 +50,65 @@ public static class VariableResolver
     /// </summary>
     public static string? ResolveString(string? value, IReadOnlyDictionary<string, object?> variables)
         => Resolve(value, variables) as string ?? string.Empty;
+
+    /// <summary>
+    /// Resolves placeholders inside strings, string lists, dictionaries and <see cref="JsonElement"/>
+    /// values, keeping each value's shape: a JsonElement stays a JsonElement, a string dictionary a
+    /// string dictionary, a string list a string list. Other values are returned unchanged.
+    /// </summary>
+    public static object? ResolveDeep(object? value, IReadOnlyDictionary<string, object?> variables)
+    {
+        switch (value)
+        {
+            case null:
+                return null;
+            case string:
+                return Resolve(value, variables);
+            case JsonElement element:
+                if (!Pattern.IsMatch(element.GetRawText())) return element;
+                var buffer = new System.IO.MemoryStream();
+                using (var writer = new Utf8JsonWriter(buffer))
+                    WriteResolved(writer, element, variables);
+                using (var doc = JsonDocument.Parse(buffer.ToArray()))
+                    return doc.RootElement.Clone();
+            case IReadOnlyDictionary<string, string> strings:
+                return strings.ToDictionary(p => p.Key, p => ResolveString(p.Value, variables) ?? string.Empty);
+            case IDictionary<string, object?> objects:
+                return objects.ToDictionary(p => p.Key, p => ResolveDeep(p.Value, variables));
+            case IEnumerable<string> list:
+                return list.Select(item => ResolveString(item, variables) ?? string.Empty).ToList();
+            case IList items:
+                return items.Cast<object?>().Select(item => ResolveDeep(item, variables)).ToList();
+            default:
+                return value;
+        }
+    }
+
+    private static void WriteResolved(Utf8JsonWriter writer, JsonElement element, IReadOnlyDictionary<string, object?> variables)
+    {
+        switch (element.ValueKind)
+        {
+            case JsonValueKind.String:
+                writer.WriteStringValue(ResolveString(element.GetString(), variables));
+                break;
+            case JsonValueKind.Object:
+                writer.WriteStartObject();
+                foreach (var property in element.EnumerateObject())
+                {
+                    writer.WritePropertyName(property.Name);
+                    WriteResolved(writer, property.Value, variables);
+                }
+                writer.WriteEndObject();
+                break;
+            case JsonValueKind.Array:
+                writer.WriteStartArray();
+                foreach (var item in element.EnumerateArray())
+                    WriteResolved(writer, item, variables);
+                writer.WriteEndArray();
+                break;
+            default:
+                element.WriteTo(writer);
+                break;
+        }
+    }
 }

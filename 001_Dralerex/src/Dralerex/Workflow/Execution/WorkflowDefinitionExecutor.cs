@@ -2,9 +2,9 @@ using System.Data;
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
-using Dralerex.Workflow.Steps;
+using Emds.Workflow.Steps;
 
-namespace Dralerex.Workflow.Execution;
+namespace Emds.Workflow.Execution;
 
 /// <summary>Executes a workflow definition: walks steps, evaluates variables, and delegates task steps to a runner.</summary>
 public sealed class WorkflowDefinitionExecutor
@@ -629,8 +629,8 @@ public sealed class WorkflowDefinitionExecutor
         // These two variables are set before the snapshot, so the context carries them. The
         // snapshot is a case-insensitive copy, and changes made later by the children do not
         // appear in it.
-        result.Variables["__dralerex_iteration_loop_step_id"] = loop.Id;
-        result.Variables["__dralerex_iteration_index"] = iterationIndex;
+        result.Variables[WorkflowIterationVariables.LoopStepId] = loop.Id;
+        result.Variables[WorkflowIterationVariables.IterationIndex] = iterationIndex;
         var context = new WorkflowIterationContext(
             loop.Id,
             loop.Name,

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Dralerex.Workflow.Definition;
-using Dralerex.Workflow.Validation;
 
-namespace Dralerex.Workflow.Execution;
+namespace Emds.Workflow.Execution;
 
 public sealed record StepEvent(
     string StepId,

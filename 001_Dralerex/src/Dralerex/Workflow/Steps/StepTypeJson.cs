@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace Dralerex.Workflow.Steps;
+namespace Emds.Workflow.Steps;
 
 /// <summary>
 /// Converts <see cref="StepType"/> values to and from their snake_case wire strings.

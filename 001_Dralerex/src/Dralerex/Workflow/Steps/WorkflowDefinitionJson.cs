@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace Dralerex.Workflow.Steps;
+namespace Emds.Workflow.Steps;
 
 /// <summary>
 /// Factory + JSON (de)serialization for <see cref="WorkflowDefinitionPayload"/>.

@@ -31,10 +31,3 @@ public interface IWorkflowIterationObserver
     Task OnIterationCancelledAsync(WorkflowIterationContext context, CancellationToken ct);
 }
 
-public interface IWorkflowTaskRunner
-{
-    Task<object?> RunTaskAsync(
-        Steps.WorkflowDefinitionStep step,
-        IReadOnlyDictionary<string, object?> variables,
-        CancellationToken ct);
-}
