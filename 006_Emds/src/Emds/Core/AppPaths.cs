@@ -55,6 +55,11 @@ public static class AppPaths
     public static string ProjectsFolder =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), ProjectsFolderName);
 
+    /// <summary>
+    /// Per-session staging databases, one file per session, under the projects folder.
+    /// </summary>
+    public static string SessionsFolder => Path.Combine(ProjectsFolder, "sessions");
+
     public static string MasterDatabasePath => Path.Combine(ProjectsFolder, MasterDatabaseFileName);
 
     public static string MasterDatabaseConnectionString => $"Data Source={MasterDatabasePath}";

@@ -1,6 +1,6 @@
-namespace Dralerex.Core.Insight;
+namespace Emds.Core.Insight;
 
 /// <summary>
 /// One answer entry.
 /// </summary>
-public sealed record DralerexHelpEntry(string Id, string Title, string Text);
+public sealed record EmdsHelpEntry(string Id, string Title, string Text);

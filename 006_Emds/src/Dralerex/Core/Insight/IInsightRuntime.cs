@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Dralerex.Core.Insight;
+namespace Emds.Core.Insight;
 
 /// <summary>
 /// Entry point the Insight jobs use for the local-text-generation engine.

@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
-namespace Dralerex.Core.Insight;
+namespace Emds.Core.Insight;
 
 /// <summary>
 /// Evidence-pack builders: bound, validated, versioned payloads describing a

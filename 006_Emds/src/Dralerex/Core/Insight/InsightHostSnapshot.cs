@@ -1,4 +1,4 @@
-namespace Dralerex.Core.Insight;
+namespace Emds.Core.Insight;
 
 /// <summary>Captured host resources.</summary>
 public sealed record InsightHostSnapshot(

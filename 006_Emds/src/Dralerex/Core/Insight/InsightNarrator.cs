@@ -2,7 +2,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 
-namespace Dralerex.Core.Insight;
+namespace Emds.Core.Insight;
 
 public static class InsightNarrator
 {

@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
-namespace Dralerex.Core.Insight
+namespace Emds.Core.Insight
 {
     /// <summary>
     /// Human-facing install path for a model pack: copy a verified, hash-checked pack

@@ -1,4 +1,4 @@
-namespace Dralerex.Core.Insight;
+namespace Emds.Core.Insight;
 
 /// <summary>
 /// Inputs to the Insight (local-AI) runtime initializer. Opt-in: nothing here

@@ -1,4 +1,4 @@
-namespace Dralerex.Core.Mapping;
+namespace Emds.Core.Mapping;
 /// <summary>
 /// Finds likely unit-scale errors by SHAPE, never by name: if essentially no
 /// values fall inside the now-effective curve, the curve does not describe the

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace Dralerex.Core.Portability;
+namespace Emds.Core.Portability;
 
 public sealed class PortableLayer
 {

@@ -1,4 +1,4 @@
-namespace Dralerex.Core.Provenance;
+namespace Emds.Core.Provenance;
 
 /// <summary>
 /// Equality compares each IReadOnlyList member by reference, not item by item, so records holding
@@ -45,3 +45,12 @@ public sealed record CatalogStepRun(
     string RunId,
     string TaskId,
     string ResultId);
+
+/// <summary>
+/// A study and the layer names it made (its overlay) and uses (its reference layer).
+/// </summary>
+public sealed record CatalogStudy(
+    string Id,
+    string Name,
+    IReadOnlyList<string> Made,
+    IReadOnlyList<string> Uses);

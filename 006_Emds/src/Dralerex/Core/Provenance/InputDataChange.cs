@@ -1,4 +1,4 @@
-namespace Dralerex.Core.Provenance;
+namespace Emds.Core.Provenance;
 
 /// <summary>
 /// What changed in an analysis's primary input between two runs, reasoned from the two runs'

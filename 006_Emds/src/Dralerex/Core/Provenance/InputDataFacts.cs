@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Xml;
 
-namespace Dralerex.Core.Provenance;
+namespace Emds.Core.Provenance;
 
 /// <summary>
 /// The schema shape of a data source: its row count, and its field names with types once

@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 
-namespace Dralerex.Core.Provenance;
+namespace Emds.Core.Provenance;
 
 /// <summary>
 /// Digests are lower-case hex SHA-256, the same form as the fields fingerprint.

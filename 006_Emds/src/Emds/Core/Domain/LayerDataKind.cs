@@ -6,6 +6,10 @@ namespace Emds.Core.Domain
         /// <summary>Vector layer — features over a DuckDB Spatial geometry column.</summary>
         Vector,
         /// <summary>Raster layer — values over a 2-D grid (GeoTIFF/GRIB/ERA5/...).</summary>
-        Raster
+        Raster,
+        /// <summary>Table without geometry.</summary>
+        StandaloneTable,
+        /// <summary>Not yet known; the study wizard decides from the source.</summary>
+        Unknown
     }
 }

@@ -10,6 +10,10 @@ public class WorkflowArtifact
     /// New artifacts start at contract version 1.
     /// </summary>
     public int ContractVersion { get; set; } = 1;
+    /// <summary>Version of the artifact's schema/locator layout; allocation writes 1.</summary>
+    public int SchemaVersion { get; set; } = 1;
+    /// <summary>How LocatorJson addresses the stored data; see WorkflowArtifactStorageSchemes.</summary>
+    public string StorageScheme { get; set; } = WorkflowArtifactStorageSchemes.ProviderLocator;
     public Guid WorkspaceId { get; set; }
     public Guid? StudyId { get; set; }
     public Guid? AnalysisId { get; set; }

@@ -85,3 +85,15 @@ public static class WorkflowArtifactProviders
     /// </summary>
     public static bool IsKnown(string? value) => Normalize(value) is ArcGisFileGeodatabase or QgisGeopackage;
 }
+
+public static class WorkflowArtifactStorageSchemes
+{
+    /// <summary>The artifact lives in a provider's store (see WorkflowArtifactProviders) at LocatorJson.</summary>
+    public const string ProviderLocator = "provider_locator";
+
+    /// <summary>
+    /// Trims and lowercases; null or blank becomes the provider-locator scheme.
+    /// </summary>
+    public static string Normalize(string? value)
+        => string.IsNullOrWhiteSpace(value) ? ProviderLocator : value.Trim().ToLowerInvariant();
+}

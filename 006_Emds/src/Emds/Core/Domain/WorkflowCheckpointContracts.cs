@@ -50,6 +50,9 @@ public static class WorkflowCheckpointContracts
         return JsonSerializer.Serialize(ids);
     }
 
+    /// <summary>The name the checkpoint repository uses for CanonicalArtifactIdsJson.</summary>
+    public static string SerializeArtifactIds(IEnumerable<Guid> artifactIds) => CanonicalArtifactIdsJson(artifactIds);
+
     public static IReadOnlyList<Guid> ParseArtifactIds(string json)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(json);

@@ -12,5 +12,9 @@ namespace Emds.Core.Domain
         public const string Continue = "continue";
         /// <summary>Siblings cancelled but their output tables kept.</summary>
         public const string StopPartial = "stop_partial";
+
+        /// <summary>Trims and lowercases; null or blank reads as the stored default, stop_partial.</summary>
+        public static string Normalize(string? value)
+            => string.IsNullOrWhiteSpace(value) ? StopPartial : value.Trim().ToLowerInvariant();
     }
 }

@@ -267,7 +267,7 @@ public static class InsightMemoryPolicy
                 // GpuFitTarget adds any amount by which runtime-reported free VRAM exceeds the
                 // observed value; a smaller runtime figure adds nothing.
                 return new InsightLaunchPlan(tier, candidate.Profile, candidate.Path, purpose, context, candidate.Batch,
-                    ThreadCount(snapshot.PhysicalCores), estimate, reserveBytes, required, device, vramClass, ngl, reserve, reason) {
+                    ThreadCount(snapshot.PhysicalCores), estimate, reserveBytes, required, vramClass, device, ngl, reserve, reason) {
                     GpuFitTarget = reserve + (gpu?.Free is { } observed
                         ? Math.Max(0, (gpu.RuntimeFree ?? observed) - observed) : 0),
                     PartialOffload = partialOffload,

@@ -23,6 +23,9 @@ public enum InsightStatusState
     /// <summary>Pack verification at startup.</summary>
     CheckingModel,
 
+    /// <summary>The add-in's name for <see cref="CheckingModel"/>.</summary>
+    Checking = CheckingModel,
+
     /// <summary>Connected to another local server; its load state is unknown here.</summary>
     OwnServer,
 

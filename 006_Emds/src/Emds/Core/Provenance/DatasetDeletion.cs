@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using Emds.Core.Data;
 using Emds.Core.Domain;
 
 namespace Emds.Core.Provenance;

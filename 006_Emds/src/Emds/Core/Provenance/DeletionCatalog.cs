@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Emds.Core.Data;
 
 namespace Emds.Core.Provenance;
 

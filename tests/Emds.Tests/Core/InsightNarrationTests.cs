@@ -1,0 +1,81 @@
+using System.Data;
+using System.Text.Json;
+using Emds.Core.Insight;
+
+namespace Emds.Tests.Core;
+
+public class InsightNarrationTests
+{
+    private static Dictionary<string, object?> RunPack()
+    {
+        var table = new DataTable();
+        table.Columns.Add("OBJECTID", typeof(int));
+        table.Columns.Add("nw_Fire_Risk", typeof(double));
+        foreach (var (id, value) in new[] { (1, 0.5), (2, -0.7), (3, 0.1) }) table.Rows.Add(id, value);
+        return InsightEvidencePack.BuildRunPack(table, rowKeyField: "OBJECTID");
+    }
+
+    internal static string ServerPath()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "Emds.slnx"))) dir = Path.GetDirectoryName(dir)!;
+        return Path.Combine(dir, "artifacts", "engines", "llama-server", "llama-server.exe");
+    }
+
+    [Fact]
+    public void NarratesRunThroughLocalServerAndVerifiesIt()
+    {
+        var model = Path.Combine(Path.GetTempPath(), $"emds-{Guid.NewGuid():N}.gguf");
+        File.WriteAllBytes(model, "GGUF\u0003\0\0\0"u8.ToArray());
+        using var runtime = new InsightLlamaServerRuntime(new InsightRuntimeSettings(Enabled: true, ServerPath: ServerPath(), ModelPath: model));
+        try
+        {
+            var result = InsightNarrator.NarrateRun(RunPack(), runtime: runtime);
+
+            Assert.Equal("narrated", result.Status);
+            using var narration = JsonDocument.Parse(result.NarrationJson!);
+            Assert.Contains(narration.RootElement.GetProperty("key_numbers").EnumerateArray(),
+                n => n.GetProperty("name").GetString() == "row_count" && n.GetProperty("value").GetDouble() == 3);
+            Assert.Equal(InsightRuntimePhase.Loaded, runtime.Phase);
+            Assert.Equal("none", runtime.CurrentPlan!.Device);
+            runtime.Shutdown();
+            Assert.Equal(InsightRuntimePhase.Stopped, runtime.Phase);
+        }
+        finally { File.Delete(model); }
+    }
+
+    [Fact]
+    public void WithoutRuntimeReturnsTheDeterministicBrief()
+    {
+        var pack = RunPack();
+        var result = InsightNarrator.NarrateRun(pack);
+        Assert.Equal("deterministic", result.Status);
+        Assert.Equal(InsightBriefs.BuildRunBriefingHtml(pack, null), result.Html);
+        Assert.Equal("deterministic", InsightNarrator.NarrateRun(pack, runtime: new InsightLlamaServerRuntime(new())).Status);
+    }
+
+    [Theory]
+    [InlineData("""{"summary":"Rows: 3.","key_numbers":[{"name":"row_count","value":3}],"caveats":[]}""", "stop", null)]
+    [InlineData("""{"summary":"Rows: 42.","key_numbers":[],"caveats":[]}""", "stop", "numerals")]
+    [InlineData("""{"summary":"","key_numbers":[{"name":"rainfall","value":3}],"caveats":[]}""", "stop", "citations")]
+    [InlineData("""{"summary":"Rows: 3.","key_numbers":[],"caveats":[]}""", "length", "finish_reason")]
+    [InlineData("""{"summary":"x","caveats":[]}""", "stop", "schema")]
+    public void VerifierRejectsWhatThePackDoesNotHold(string narration, string finish, string? check)
+    {
+        using var pack = JsonDocument.Parse(InsightCanonicalJson.Serialize(RunPack()));
+        var verdict = InsightVerifier.VerifyNarration(narration, pack.RootElement, finish);
+        Assert.Equal(check is null, verdict.Accepted);
+        if (check is not null) Assert.Contains(verdict.Rejections, r => r.Check == check);
+    }
+
+    [Theory]
+    [InlineData("http://127.0.0.1:8080", true)]
+    [InlineData("http://localhost:9000/v1", true)]
+    [InlineData("http://example.org:8080", false)]
+    [InlineData("ftp://127.0.0.1/", false)]
+    public void EndpointOverrideMustBeLoopback(string url, bool allowed)
+    {
+        var error = Record.Exception(() => InsightLlamaServerRuntime.ValidateEndpointOverride(url));
+        Assert.Equal(allowed, error is null);
+    }
+}
