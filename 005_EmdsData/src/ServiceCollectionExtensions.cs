@@ -1,4 +1,3 @@
-using Emds.Core.Services;
 using Emds.Data.Repositories;
 using Emds.Data.Services;
 using Microsoft.EntityFrameworkCore;

@@ -1,39 +1,6 @@
 namespace Emds.Migration;
 
 /// <summary>
-/// Legacy entity shapes as plain record types. They are what the migration engine reads
-/// from the legacy data store.
-/// </summary>
-public sealed record LegacyProject(
-    string Id,
-    string? ProjectName,
-    string? Comments,
-    string? CreatorHost,
-    bool? CreatedByServer,
-    DateTime? CreationDateTime,
-    DateTime? ModificationDate,
-    string? AutoUpdate,
-    string? MapDocumentName,
-    string? BaseLayerNames);
-
-/// <summary>
-/// Spatial reference rows belong to a project through ProjectId; ToStudy parses that value, so a
-/// null or malformed ProjectId throws instead of yielding a study.
-/// </summary>
-public sealed record LegacySpatialReference(
-    string Id,
-    string? SpatialReferenceName,
-    string? ProjectId,
-    string? Comments,
-    string? CreatorHost,
-    bool? CreatedByServer,
-    DateTime? CreationDateTime,
-    DateTime? ModificationDate,
-    string? AutoUpdate,
-    string? OverlayLayerName,
-    string? RasterOverlayFileName);
-
-/// <summary>
 /// Provenance rows carry both SpatialReferenceId and ProjectId, and each is parsed as a Guid when
 /// mapped, so a null in either throws.
 /// </summary>

@@ -2,25 +2,6 @@ using Emds.Core.Domain;
 
 namespace Emds.Data.Repositories;
 
-/// <summary>
-/// Contract for persisting workspaces; the other repositories scope their lists by workspace id, so
-/// a workspace is the root of stored data.
-/// </summary>
-public interface IWorkspaceRepository
-{
-    /// <summary>
-    /// Returns null when no workspace has the given id, so callers must handle the null.
-    /// </summary>
-    Task<Workspace?> GetAsync(Guid id, CancellationToken ct = default);
-    Task<IReadOnlyList<Workspace>> ListAsync(CancellationToken ct = default);
-    /// <summary>
-    /// Returns the stored workspace, which callers should use in place of the argument.
-    /// </summary>
-    Task<Workspace> CreateAsync(Workspace workspace, CancellationToken ct = default);
-    Task UpdateAsync(Workspace workspace, CancellationToken ct = default);
-    Task DeleteAsync(Guid id, CancellationToken ct = default);
-}
-
 public interface IStudyRepository
 {
     Task<Study?> GetAsync(Guid id, CancellationToken ct = default);
@@ -83,20 +64,6 @@ public interface IMetadataRepository
     /// </summary>
     Task<IReadOnlyList<MetadataActivity>> ListActivitiesAsync(Guid workflowDefinitionId, CancellationToken ct = default);
     Task SaveActivityAsync(MetadataActivity activity, CancellationToken ct = default);
-}
-
-public interface IWorkflowRepository
-{
-    Task<WorkflowDefinition?> GetAsync(Guid id, CancellationToken ct = default);
-    /// <summary>
-    /// A name lookup is scoped to one workspace, so the same name may exist in different
-    /// workspaces.
-    /// </summary>
-    Task<WorkflowDefinition?> GetByNameAsync(Guid workspaceId, string name, CancellationToken ct = default);
-    Task<IReadOnlyList<WorkflowDefinition>> ListByWorkspaceAsync(Guid workspaceId, CancellationToken ct = default);
-    Task<WorkflowDefinition> CreateAsync(WorkflowDefinition definition, CancellationToken ct = default);
-    Task UpdateAsync(WorkflowDefinition definition, CancellationToken ct = default);
-    Task DeleteAsync(Guid id, CancellationToken ct = default);
 }
 
 public interface ISpatialRepository

@@ -1,4 +1,3 @@
-using Emds.Core.Abstractions;
 using Emds.Core.Domain;
 using Microsoft.EntityFrameworkCore;
 

@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Data.Sqlite;
 
-namespace Dralerex.Data;
+namespace Emds.Data;
 
 /// <summary>
 /// Applies and validates the exact workflow checkpoint catalog contract.
@@ -15,13 +15,13 @@ public static class WorkflowCheckpointSchemaMigrationRunner
     /// an existing row invisible.
     /// </summary>
     public const string MigrationId = "20260714_01_workflow_iteration_checkpoints_v1";
-    public const string ContractName = "dralerex.workflow.checkpoints";
+    public const string ContractName = "emds.workflow.checkpoints";
     public const int ContractVersion = 1;
     /// <summary>
     /// Must match the embedded resource's manifest name, or the class fails to initialize.
     /// </summary>
     public const string ResourceName =
-        "Dralerex.Data.Migrations.20260714_01_workflow_iteration_checkpoints_v1.sql";
+        "Emds.Data.Migrations.20260714_01_workflow_iteration_checkpoints_v1.sql";
 
     private const string TableName = "workflow_iteration_checkpoints";
     private const string ResumeSourceTableName = "workflow_run_resume_sources";
@@ -304,7 +304,7 @@ public static class WorkflowCheckpointSchemaMigrationRunner
             await using (var insert = connection.CreateCommand())
             {
                 insert.CommandText =
-                    "INSERT INTO dralerex_schema_migrations\n" +
+                    "INSERT INTO emds_schema_migrations\n" +
                     "    (migration_id, contract_name, contract_version, applied_at,\n" +
                     "     applied_by_product, applied_by_version, ddl_sha256)\n" +
                     "VALUES ($id, $name, $version, $at, $product, $productVersion, $sha);";
@@ -362,7 +362,7 @@ public static class WorkflowCheckpointSchemaMigrationRunner
     {
         await using var command = connection.CreateCommand();
         command.CommandText =
-            "SELECT 1 FROM dralerex_schema_migrations\n" +
+            "SELECT 1 FROM emds_schema_migrations\n" +
             "WHERE contract_name=$name AND contract_version>$version LIMIT 1;";
         command.Parameters.AddWithValue("$name", ContractName);
         command.Parameters.AddWithValue("$version", ContractVersion);
@@ -374,7 +374,7 @@ public static class WorkflowCheckpointSchemaMigrationRunner
     {
         await using var command = connection.CreateCommand();
         command.CommandText =
-            "SELECT ddl_sha256 FROM dralerex_schema_migrations WHERE migration_id=$id;";
+            "SELECT ddl_sha256 FROM emds_schema_migrations WHERE migration_id=$id;";
         command.Parameters.AddWithValue("$id", MigrationId);
         return await command.ExecuteScalarAsync(ct).ConfigureAwait(false) as string;
     }

@@ -1,18 +1,15 @@
-using Dralerex.Core.Domain;
-using Dralerex.Core.Ports;
-using Dralerex.Core.Types;
-using Dralerex.Data.Db;
+using Emds.Core.Domain;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
 
-namespace Dralerex.Data.Repositories;
+namespace Emds.Data.Repositories;
 
 public sealed class WorkflowCheckpointRepository : IWorkflowCheckpointRepository
 {
-    private readonly DralerexDbContext _ctx;
+    private readonly EmdsDbContext _ctx;
 
-    public WorkflowCheckpointRepository(DralerexDbContext ctx)
+    public WorkflowCheckpointRepository(EmdsDbContext ctx)
     {
         _ctx = ctx;
     }
@@ -162,7 +159,7 @@ public sealed class WorkflowCheckpointRepository : IWorkflowCheckpointRepository
                 .SetProperty(c => c.RequiredOutputArtifactIdsJson, canonicalIds)
                 .SetProperty(c => c.NextInputArtifactId, nextInputArtifactId)
                 .SetProperty(c => c.ArtifactSetSha256, setChecksum)
-                .SetProperty(c => c.ChecksumAlgorithm, "sha256-dralerex-artifact-set-v1")
+                .SetProperty(c => c.ChecksumAlgorithm, WorkflowCheckpointContracts.CanonicalArtifactSetChecksum)
                 .SetProperty(c => c.CommittedAt, committedAt)
                 .SetProperty(c => c.ErrorCode, (string?)null)
                 .SetProperty(c => c.ErrorMessage, (string?)null),
@@ -377,7 +374,7 @@ public sealed class WorkflowCheckpointRepository : IWorkflowCheckpointRepository
         // The checksum is recomputed from the current artifact rows. Any change in the data it
         // covers since commit blocks the resume, as does a different algorithm label.
         var setChecksum = WorkflowCheckpointContracts.ComputeArtifactSetSha256(artifacts);
-        if (!string.Equals(checkpoint.ChecksumAlgorithm, "sha256-dralerex-artifact-set-v1", StringComparison.Ordinal) ||
+        if (!string.Equals(checkpoint.ChecksumAlgorithm, WorkflowCheckpointContracts.CanonicalArtifactSetChecksum, StringComparison.Ordinal) ||
             !string.Equals(checkpoint.ArtifactSetSha256, setChecksum, StringComparison.Ordinal))
             return WorkflowCheckpointResumeEligibility.Blocked(
                 "artifact_set_checksum_mismatch",
@@ -727,7 +724,7 @@ public sealed class WorkflowCheckpointRepository : IWorkflowCheckpointRepository
                     "Workflow checkpoints require SQLite.");
             migration = WorkflowCheckpointSchemaMigrationRunner.Run(
                 connection,
-                "dralerex_arcgis_pro",
+                "emds_arcgis_pro",
                 "2026.11.0");
             _ctx.CheckpointSchemaMigrationResult = migration;
         }

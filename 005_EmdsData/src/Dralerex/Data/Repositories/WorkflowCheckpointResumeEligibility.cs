@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System;
-using Dralerex.Core.Domain;
+using Emds.Core.Domain;
 
-namespace Dralerex.Data.Repositories;
+namespace Emds.Data.Repositories;
 
 /// <summary>
 /// IterationVariablesJson defaults to null, so callers may leave it out.

@@ -1,11 +1,11 @@
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
 using System.Text.Json;
-using Dralerex.Core.Domain;
+using Emds.Core.Domain;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
-namespace Dralerex.Data.Repositories;
+namespace Emds.Data.Repositories;
 
 /// <summary>
 /// Represents the persisted provenance of one result and the run, step, and model snapshot that produced it.
@@ -25,16 +25,6 @@ public sealed record ResultProvenance(
     /// <summary>Gets the immutable workflow definition revision used by the producing run when lineage is available.</summary>
     public WorkflowDefinitionRevision WorkflowDefinitionRevision => WorkflowRun?.WorkflowDefinitionRevision;
 }
-
-/// <summary>
-/// Represents stdout and stderr captured from an executed agent script.
-/// </summary>
-/// <param name="Success">Whether the script exited successfully.</param>
-/// <param name="StdOut">Captured standard output.</param>
-/// <param name="StdErr">Captured standard error.</param>
-/// <param name="ExitCode">Exit code produced by the script interpreter.</param>
-/// <param name="ResultTableName">Name of the normalized result table that the result points to.</param>
-public sealed record ScriptResult(bool Success, string StdOut, string StdErr, int ExitCode, string ResultTableName);
 
 /// <summary>
 /// Contains locator, identity, size, checksum, metadata, and lineage data emitted by a producing workflow step.
