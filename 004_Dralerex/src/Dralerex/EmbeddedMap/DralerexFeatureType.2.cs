@@ -1,9 +1,9 @@
-namespace Dralerex.EmbeddedMap;
+namespace Emds.EmbeddedMap;
 
 /// <summary>
 /// Kinds of geographic features the map view draws, MultiPoint distinct from Point.
 /// </summary>
-public enum DralerexFeatureType
+public enum EmdsFeatureType
 {
     Point,
     Line,

@@ -1,7 +1,7 @@
-namespace Dralerex.EmbeddedMap;
+namespace Emds.EmbeddedMap;
 
 /// <summary>Minimal, self-owned shape-family discriminator.</summary>
-public enum DralerexFeatureType
+public enum EmdsFeatureType
 {
     /// <summary>
     /// Members take implicit values from zero; reordering them changes their numbers.

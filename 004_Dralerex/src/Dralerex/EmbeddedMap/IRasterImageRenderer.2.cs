@@ -1,4 +1,4 @@
-namespace Dralerex.EmbeddedMap;
+namespace Emds.EmbeddedMap;
 
 public interface IRasterImageRenderer
 {

@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Dralerex.EmbeddedMap;
+namespace Emds.EmbeddedMap;
 
 /// <summary>
 /// Abstraction over a raster renderer.

@@ -1,4 +1,4 @@
-namespace Dralerex.EmbeddedMap;
+namespace Emds.EmbeddedMap;
 
 /// <summary>
 /// Finished picture as PNG bytes with its bounds, pixel size and coordinate system.

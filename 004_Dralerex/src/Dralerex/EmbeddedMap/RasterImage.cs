@@ -1,4 +1,4 @@
-namespace Dralerex.EmbeddedMap;
+namespace Emds.EmbeddedMap;
 
 /// <summary>
 /// Min/Max bounds are WGS84 coordinates only when BoundsAreWgs84 is true.

@@ -1,4 +1,4 @@
-namespace Dralerex.EmbeddedMap;
+namespace Emds.EmbeddedMap;
 
 /// <summary>
 /// A local raster source.
