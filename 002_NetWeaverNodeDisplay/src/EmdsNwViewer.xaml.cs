@@ -97,7 +97,7 @@ namespace NetWeaverNodeDisplay
             _viewer.StartNodeName = first;
             _viewer.NodeViewerName = first;
             // Only this first display asks for a full reset; later redisplays pass false.
-            _viewer.DisplayItems(first, fullReset: true);
+            _viewer.DisplayItems(first, isInit: true);
             RebuildBreadcrumb();
         }
 
@@ -120,7 +120,7 @@ namespace NetWeaverNodeDisplay
             // InitViewer.
             _viewer.NwEngine = NwEngine;
             _viewer.data = data;
-            _viewer.DisplayItems(_path[_path.Count - 1], fullReset: false);
+            _viewer.DisplayItems(_path[_path.Count - 1], isInit: false);
             PopulateDetailByName(_path[_path.Count - 1]);
         }
 
@@ -206,7 +206,7 @@ namespace NetWeaverNodeDisplay
             if (_viewer == null || _path.Count == 0) return;
             // The row is set before DisplayItems so the redisplay uses current data.
             _viewer.data = data;
-            _viewer.DisplayItems(_path[_path.Count - 1], fullReset: false);
+            _viewer.DisplayItems(_path[_path.Count - 1], isInit: false);
             RebuildBreadcrumb();
             PopulateDetailByName(_path[_path.Count - 1]);
         }

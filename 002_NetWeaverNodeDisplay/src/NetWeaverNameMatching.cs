@@ -10,4 +10,10 @@ public static partial class NetWeaverNameMatching
     /// </summary>
     public static bool KeysMatch(string? left, string? right)
         => string.Equals(NormalizeNodeKey(left), NormalizeNodeKey(right), StringComparison.Ordinal);
+
+    /// <summary>
+    /// The key a node name is matched by: lower-cased, spaces as underscores; null gives an empty key.
+    /// </summary>
+    public static string NormalizeNodeKey(string? name)
+        => (name ?? string.Empty).ToLowerInvariant().Replace(' ', '_');
 }

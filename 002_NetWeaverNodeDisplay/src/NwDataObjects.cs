@@ -29,5 +29,31 @@ namespace NetWeaverNodeDisplay
         public string DatabaseMappedName { get; set; }
 
         public string CellDocumentIcon { get; set; }
+
+        public string CurrentValue { get; set; }
+    }
+
+    /// <summary>
+    /// One row of the goal and calculation lists: name, value text, colour swatch and tooltip.
+    /// </summary>
+    public class NodeListItem
+    {
+        public string Name { get; set; }
+
+        public string ValueText { get; set; }
+
+        public System.Windows.Media.Brush Swatch { get; set; }
+
+        public string ToolTipText { get; set; }
+    }
+
+    /// <summary>
+    /// One node of the knowledge-base outline tree, with its child nodes.
+    /// </summary>
+    public class KbOutlineNode : NodeListItem
+    {
+        public bool IsExpanded { get; set; }
+
+        public System.Collections.Generic.List<KbOutlineNode> Children { get; } = [];
     }
 }

@@ -338,11 +338,15 @@ namespace executeZALLEVEXPortfolio
                             }
                             if (WithPortfolioBenefits)
                             {
+                                // Mode benefit reads the ranked value second, as in the CostOnly branch.
+                                datatable.Columns["Benefits"].SetOrdinal(1);
                                 ExportDataToProlog(datatable, 1000);
                                 ProcessData(Convert.ToSingle(budget1, CultureInfo.InvariantCulture), 0, 0, "benefit", IsPortfolioUp ? "up" : "down");
                             }
                             if (WithCostBenefitRatio)
                             {
+                                // Mode costbenefit reads the cost second, as in the BenefitsOnly branch.
+                                datatable.Columns["Cost"].SetOrdinal(1);
                                 ExportDataToProlog(datatable, 1000);
                                 ProcessData(Convert.ToSingle(budget1, CultureInfo.InvariantCulture), 0, 0, "costbenefit", IsPortfolioUp ? "up" : "down");
                             }

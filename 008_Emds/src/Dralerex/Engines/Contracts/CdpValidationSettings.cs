@@ -1,6 +1,6 @@
 using System;
 
-namespace Dralerex.Engines.Contracts;
+namespace Emds.Engines.Contracts;
 
 /// <summary>Shared CDP validation policies.</summary>
 public sealed record CdpValidationSettings(

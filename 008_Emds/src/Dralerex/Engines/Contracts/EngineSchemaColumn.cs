@@ -1,6 +1,6 @@
 using System;
 
-namespace Dralerex.Engines.Contracts;
+namespace Emds.Engines.Contracts;
 
 /// <summary>
 /// ToDataTable reads only PhysicalName and DataType from this record.

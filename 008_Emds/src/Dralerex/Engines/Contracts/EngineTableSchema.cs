@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
-namespace Dralerex.Engines.Contracts;
+namespace Emds.Engines.Contracts;
 
 /// <summary>Resolved engine-input schema for one table snapshot.</summary>
 public sealed record EngineTableSchema

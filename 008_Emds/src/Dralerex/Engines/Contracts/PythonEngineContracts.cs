@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace Dralerex.Engines.Contracts;
+namespace Emds.Engines.Contracts;
 
 /// <summary>
 /// The snake_case JSON names are the contract the Python task reads. Renaming a C# property leaves

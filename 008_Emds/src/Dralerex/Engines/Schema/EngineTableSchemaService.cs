@@ -7,9 +7,9 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Dralerex.Engines.Contracts;
+using Emds.Engines.Contracts;
 
-namespace Dralerex.Engines.Schema;
+namespace Emds.Engines.Schema;
 
 public sealed class EngineTableSchemaService : IEngineTableSchemaService
 {

@@ -280,15 +280,15 @@ public sealed class ZallevexPortfolioEngineAdapter(string engineDirectory, IProc
         // The engine doesn't emit overall cost/benefit-by-budget figures,
         // so those are reported as zero.
         return new PortfolioReport(
-            TotalCost: totalCost,
+            TotalSpent: totalCost,
             TotalBudget: budget,
-            UnderBudget: under,
-            OverallCostByBudget: 0,
-            OverallBenefitByBudget: 0,
-            OverallCostBenefitByBudget: 0,
-            ItemsInPortfolio: inPortfolio.Count,
-            CostBenefitRatio: totalCost > 0 ? totalBenefit / totalCost : 0,
-            TotalItems: rows.Count,
-            AdapterElapsedMs: elapsedMs);
+            BudgetLeft: under,
+            LeftSiloA: 0,
+            LeftSiloB: 0,
+            LeftSiloC: 0,
+            SelectedCount: inPortfolio.Count,
+            Efficacy: totalCost > 0 ? totalBenefit / totalCost : 0,
+            RowsConsidered: rows.Count,
+            ProcessingTimeMs: elapsedMs);
     }
 }

@@ -25,8 +25,11 @@ public enum EngineTableSchemaConfidence
 {
     Unknown = 0,
     MinimumExpected = 1,
-    Parameterized = 2,
-    Exact = 3,
+    Predicted = 2,
+    Parameterized = 3,
+    ConfiguredOnly = 4,
+    DerivedFromConfiguration = 5,
+    Exact = 6,
 }
 
 /// <summary>

@@ -3,18 +3,6 @@ using System.Data;
 
 namespace Emds.Engines.Contracts;
 
-public sealed record NetWeaverRunResult(DataTable Output, IReadOnlyDictionary<string, string> Metadata);
-
-/// <summary>
-/// TopicTree holds the root nodes; Topics is a flat list.
-/// </summary>
-public sealed record NetWeaverModelMetadata(
-    IReadOnlyList<NetWeaverInputVariable> InputVariables,
-    IReadOnlyList<NetWeaverTopic> Topics,
-    IReadOnlyList<NetWeaverTopicNode> TopicTree);
-
-public sealed record NetWeaverInputVariable(string Name);
-
 public sealed record NetWeaverTopic(string Name);
 
 /// <summary>

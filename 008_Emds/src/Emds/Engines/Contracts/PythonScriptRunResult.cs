@@ -44,7 +44,7 @@ public sealed record PythonScriptRunResult(
         => e.ValueKind switch
         {
             JsonValueKind.String => e.GetString(),
-            JsonValueKind.Number => e.TryGetInt64(out var i) ? i : e.GetDouble(),
+            JsonValueKind.Number => e.TryGetInt64(out var i) ? i : (object)e.GetDouble(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
             JsonValueKind.Null => null,

@@ -1,4 +1,4 @@
-namespace Dralerex.Engines.Models.Portfolio;
+namespace Emds.Engines.Models.Portfolio;
 
 public sealed record FundingPercent(
     string Code,

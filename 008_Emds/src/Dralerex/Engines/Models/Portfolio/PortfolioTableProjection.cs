@@ -4,7 +4,7 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 
-namespace Dralerex.Engines.Models.Portfolio;
+namespace Emds.Engines.Models.Portfolio;
 
 /// <summary>Materializes user data fields into canonical portfolio inputs and joins results back by unique row.</summary>
 public static class PortfolioTableProjection

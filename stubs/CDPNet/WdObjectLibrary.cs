@@ -1,0 +1,310 @@
+// Stand-in for the CDPNet/WDObjNet decision library (a weighted criteria hierarchy that scores
+// alternatives). It reads a model in this text format:
+//   # comment
+//   hierarchy <name>
+//   note <text>
+//   level <LevelID>;<name>
+//   block <HBlockID>;<LevelID>;<parent HBlockID, 0 for the goal>;<weight>;<name>[;<scale type>;<scale details>[;<description>]]
+// One block has parent 0 (the goal). Weights are relative among siblings. A block without
+// children is a lowest criterion and needs a scale: Numeric "[min - max]" (rated min=0 .. max=1)
+// or Verbal "best|...|worst" (first item 1, last item 0). The rows of the table handed to
+// ExecuteAgainstDataTable are the alternatives; PriorityScores is the weighted sum of their ratings,
+// empty when a mapped criterion has no (or an unknown) value.
+using System.Data;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using WDObjNet;
+
+namespace CDPNet;
+
+public class WdError
+{
+    public int ErrorNumber { get; init; }
+    public string ErrorDescription { get; init; }
+}
+
+public class WdObjectLibrary
+{
+    private readonly List<Block> _blocks = new();
+    private readonly List<(int Id, string Name)> _levels = new();
+    private List<EMDSParameter_CDP> _parameters = new();
+    private readonly List<(string Name, double?[] Scores)> _alternatives = new();
+
+    public WdObjectLibrary(string modelPath)
+    {
+        try
+        {
+            Load(modelPath);
+            IsModelLoaded = true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or InvalidDataException)
+        {
+            Error = new WdError { ErrorNumber = 1, ErrorDescription = ex.Message };
+        }
+    }
+
+    public bool IsModelLoaded { get; }
+    public WdError Error { get; private set; }
+    public string HierarchyName { get; private set; }
+    public string HierarchyNote { get; private set; }
+
+    public string GetWdObjVersion() => "WDObj stand-in 1.0";
+
+    public DataTable RetrieveLevels() => Table(new[] { "LevelID", "Name" }, _levels.Select(l => new object[] { l.Id, l.Name }));
+
+    /// <summary>Every criterion of <paramref name="level"/> (-1 for all levels); the goal only when <paramref name="includeGoal"/>.</summary>
+    public DataTable RetrieveAllCriteria(int level, bool includeGoal)
+        => Table(new[] { "HBlockID", "Level", "Name" }, _blocks
+            .Where(b => (level == -1 || b.Level == level) && (includeGoal || b.Parent is not null))
+            .Select(b => new object[] { b.Id, b.Level, b.Name }));
+
+    public DataTable RetrieveLowestCriteria()
+        => Table(new[] { "HBlockID", "Name", "Description", "PrimaryScaleType", "ScaleDetails" }, Leaves
+            .Select(b => new object[] { b.Id, b.Name, b.Description, b.ScaleType, b.ScaleDetails }));
+
+    /// <summary>The weight of each criterion within its parent, normalized among siblings.</summary>
+    public DataTable RetrieveWeights()
+        => Table(new[] { "CriterionID", "SubCriterionID", "PriorityValue" }, _blocks
+            .Where(b => b.Parent is not null)
+            .Select(b => new object[] { b.Parent!.Id, b.Id, b.LocalWeight }));
+
+    /// <summary>The alternatives of the last execution, best first.</summary>
+    public DataTable RetrieveAlternatives()
+        => Table(new[] { "Rank", "AltHBName", "PriorityScores" }, Ranked()
+            .Select((a, i) => new object[] { i + 1, a.Name, a.Scores[Goal.Index] }));
+
+    /// <summary>
+    /// Per alternative, what each criterion of <paramref name="sourceLevel"/> under
+    /// <paramref name="targetBlock"/> adds to the target's score.
+    /// </summary>
+    public DataTable RetrieveContributions(ref int targetBlock, ref int sourceLevel)
+    {
+        var target = Find(targetBlock);
+        var level = sourceLevel;
+        var sources = _blocks.Where(b => b.Level == level && target is not null && b.IsUnder(target)).ToList();
+        if (!CheckExecuted() || !Check(target is not null, 2, $"Unknown criterion {targetBlock}.")
+            || !Check(sources.Count > 0, 3, $"Level {sourceLevel} has no criteria under '{target!.Name}'."))
+            return new DataTable();
+        var table = new DataTable("Contributions");
+        table.Columns.Add("AltHBName", typeof(string));
+        foreach (var source in sources) table.Columns.Add(source.Name, typeof(double));
+        foreach (var (name, scores) in _alternatives)
+            table.Rows.Add(new object[] { name }.Concat(sources.Select(s =>
+                scores[s.Index] is { } score ? (object)(s.WeightWithin(target) * score) : DBNull.Value)).ToArray());
+        return table;
+    }
+
+    /// <summary>
+    /// For the alternative of rank <paramref name="focusRank"/> (-1 for the best), its score when the
+    /// weight of each lowest criterion is set to 0 and to 1, the other weights keeping their ratios.
+    /// </summary>
+    public DataTable RetrieveSensitivity(int focusRank)
+    {
+        var ranked = Ranked().ToList();
+        var rank = focusRank == -1 ? 1 : focusRank;
+        if (!CheckExecuted() || !Check(rank >= 1 && rank <= ranked.Count, 4, $"No rated alternative has rank {focusRank}."))
+            return new DataTable();
+        var scores = ranked[rank - 1].Scores;
+        var total = scores[Goal.Index]!.Value;
+        return Table(new[] { "HBlockID", "Name", "Weight", "ScoreAtWeightZero", "ScoreAtWeightOne" }, Leaves.Select(leaf =>
+        {
+            var w = leaf.WeightWithin(Goal);
+            var own = scores[leaf.Index]!.Value;
+            var atZero = w < 1 ? (total - w * own) / (1 - w) : 0;
+            return new object[] { leaf.Id, leaf.Name, w, atZero, own };
+        }));
+    }
+
+    /// <summary>How much each lowest criterion weighs against <paramref name="referenceBlock"/>.</summary>
+    public DataTable RetrieveTradeOffs(ref int referenceBlock)
+    {
+        var reference = Find(referenceBlock);
+        if (!Check(reference is not null, 2, $"Unknown criterion {referenceBlock}.")) return new DataTable();
+        var referenceWeight = reference!.WeightWithin(Goal);
+        return Table(new[] { "HBlockID", "Name", "TradeOff" }, Leaves.Select(leaf => new object[]
+        {
+            leaf.Id, leaf.Name, referenceWeight > 0 ? leaf.WeightWithin(Goal) / referenceWeight : 0,
+        }));
+    }
+
+    /// <summary>Every critical parameter must name a lowest criterion of the model.</summary>
+    public bool UpdateEmdsParameters(List<EMDSParameter_CDP> parameters)
+    {
+        var unknown = parameters.FirstOrDefault(p => p.ParemType == cdpparamtypes.PT_CRITICAL && Find(p.HBlockId) is not { IsLeaf: true });
+        if (!Check(unknown is null, 5, $"Parameter '{unknown?.ColumnName}' names no lowest criterion.")) return false;
+        _parameters = parameters;
+        return true;
+    }
+
+    /// <summary>
+    /// Scores every row. The output holds the input columns (with the PTENG_ADD2DTMTD option) or
+    /// the output parameters' columns, and PriorityScores.
+    /// </summary>
+    public DataTable ExecuteAgainstDataTable(DataTable input)
+    {
+        Error = null;
+        var critical = _parameters.Where(p => p.ParemType == cdpparamtypes.PT_CRITICAL).ToList();
+        if (!Check(critical.Count > 0, 6, "No criterion is mapped to a column.")) return null;
+        var copyAll = _parameters.Any(p => p.EngineOption == cdppt_engoptions.PTENG_ADD2DTMTD && p.Flag);
+        var kept = copyAll
+            ? input.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList()
+            : _parameters.Where(p => p.IsOutput && input.Columns.Contains(p.ColumnName)).Select(p => p.ColumnName).Distinct().ToList();
+        var label = _parameters.FirstOrDefault(p => p.IsDisplayField)?.ColumnName ?? _parameters.FirstOrDefault(p => p.IsPrimaryKey)?.ColumnName;
+
+        var output = new DataTable("cdp_output");
+        foreach (var name in kept) output.Columns.Add(name, input.Columns[name]!.DataType);
+        output.Columns.Add("PriorityScores", typeof(double));
+        _alternatives.Clear();
+        for (var r = 0; r < input.Rows.Count; r++)
+        {
+            var row = input.Rows[r];
+            var scores = new double?[_blocks.Count];
+            foreach (var p in critical)
+            {
+                var leaf = Find(p.HBlockId)!;
+                scores[leaf.Index] = input.Columns.Contains(p.ColumnName) ? leaf.Rate(row[p.ColumnName]) : null;
+            }
+            Goal.Score(scores);
+            _alternatives.Add((label is not null && input.Columns.Contains(label) ? Convert.ToString(row[label], CultureInfo.InvariantCulture) : (r + 1).ToString(CultureInfo.InvariantCulture), scores));
+            output.Rows.Add(kept.Select(k => row[k]).Append(scores[Goal.Index] is { } s ? s : DBNull.Value).ToArray());
+        }
+        return output;
+    }
+
+    private IEnumerable<Block> Leaves => _blocks.Where(b => b.IsLeaf).OrderBy(b => b.Id);
+
+    private Block Goal => _blocks.Single(b => b.Parent is null);
+
+    private Block Find(int id) => _blocks.FirstOrDefault(b => b.Id == id);
+
+    private IEnumerable<(string Name, double?[] Scores)> Ranked()
+        => _alternatives.Where(a => a.Scores[Goal.Index] is not null).OrderByDescending(a => a.Scores[Goal.Index]);
+
+    private bool CheckExecuted() => Check(_alternatives.Count > 0, 7, "The model has not been executed against data.");
+
+    private bool Check(bool condition, int number, string description)
+    {
+        Error = condition ? null : new WdError { ErrorNumber = number, ErrorDescription = description };
+        return condition;
+    }
+
+    private static DataTable Table(string[] columns, IEnumerable<object[]> rows)
+    {
+        var table = new DataTable();
+        var first = rows.ToList();
+        for (var i = 0; i < columns.Length; i++)
+            table.Columns.Add(columns[i], first.Count > 0 && first[0][i] is not DBNull and not null ? first[0][i].GetType() : typeof(object));
+        foreach (var row in first) table.Rows.Add(row);
+        return table;
+    }
+
+    private void Load(string path)
+    {
+        var parents = new Dictionary<Block, int>();
+        foreach (var raw in File.ReadLines(path))
+        {
+            var line = raw.Trim();
+            if (line.Length == 0 || line.StartsWith('#')) continue;
+            var space = line.IndexOf(' ');
+            var keyword = space < 0 ? line : line[..space];
+            var rest = space < 0 ? string.Empty : line[(space + 1)..].Trim();
+            var fields = rest.Split(';');
+            switch (keyword)
+            {
+                case "hierarchy": HierarchyName = rest; break;
+                case "note": HierarchyNote = rest; break;
+                case "level": _levels.Add((int.Parse(fields[0], CultureInfo.InvariantCulture), fields[1])); break;
+                case "block" when fields.Length >= 5:
+                    var block = new Block
+                    {
+                        Index = _blocks.Count,
+                        Id = int.Parse(fields[0], CultureInfo.InvariantCulture),
+                        Level = int.Parse(fields[1], CultureInfo.InvariantCulture),
+                        Weight = double.Parse(fields[3], CultureInfo.InvariantCulture),
+                        Name = fields[4],
+                        ScaleType = fields.Length > 6 ? fields[5] : string.Empty,
+                        ScaleDetails = fields.Length > 6 ? fields[6] : string.Empty,
+                        Description = fields.Length > 7 ? fields[7] : string.Empty,
+                    };
+                    parents[block] = int.Parse(fields[2], CultureInfo.InvariantCulture);
+                    _blocks.Add(block);
+                    break;
+                default: throw new InvalidDataException($"CDP model line not understood: '{line}'.");
+            }
+        }
+        foreach (var (block, parentId) in parents)
+        {
+            block.Parent = parentId == 0 ? null : Find(parentId) ?? throw new InvalidDataException($"Block {block.Id} names the unknown parent {parentId}.");
+            block.Parent?.Children.Add(block);
+        }
+        if (_blocks.Count(b => b.Parent is null) != 1) throw new InvalidDataException("A CDP model needs exactly one goal block (parent 0).");
+        foreach (var leaf in _blocks.Where(b => b.IsLeaf)) leaf.ParseScale();
+    }
+
+    private sealed class Block
+    {
+        public int Index, Id, Level;
+        public double Weight;
+        public string Name, ScaleType, ScaleDetails, Description;
+        public Block Parent;
+        public readonly List<Block> Children = new();
+        private double _min, _max;
+        private string[] _items;
+
+        public bool IsLeaf => Children.Count == 0;
+
+        public double LocalWeight
+        {
+            get
+            {
+                var sum = Parent?.Children.Sum(c => c.Weight) ?? Weight;
+                return sum > 0 ? Weight / sum : 0;
+            }
+        }
+
+        /// <summary>The product of local weights from here up to <paramref name="ancestor"/>.</summary>
+        public double WeightWithin(Block ancestor) => this == ancestor || Parent is null ? 1 : LocalWeight * Parent.WeightWithin(ancestor);
+
+        public bool IsUnder(Block ancestor) => Parent is not null && (Parent == ancestor || Parent.IsUnder(ancestor));
+
+        /// <summary>Fills the scores of the blocks above the rated leaves; null when a leaf below is unrated.</summary>
+        public double? Score(double?[] scores)
+        {
+            if (IsLeaf) return scores[Index];
+            double total = 0;
+            foreach (var child in Children)
+            {
+                if (child.Score(scores) is not { } value) return scores[Index] = null;
+                total += child.LocalWeight * value;
+            }
+            return scores[Index] = total;
+        }
+
+        public double? Rate(object value)
+        {
+            if (value is DBNull || value is string s && string.IsNullOrWhiteSpace(s)) return null;
+            if (_items is not null)
+            {
+                var index = Array.IndexOf(_items, Convert.ToString(value, CultureInfo.InvariantCulture));
+                return index < 0 ? null : _items.Length == 1 ? 1 : (_items.Length - 1 - index) / (double)(_items.Length - 1);
+            }
+            if (!double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
+                return null;
+            return _max != _min ? Math.Clamp((number - _min) / (_max - _min), 0, 1) : 0;
+        }
+
+        public void ParseScale()
+        {
+            if (ScaleType.Contains("Verbal", StringComparison.OrdinalIgnoreCase))
+            {
+                _items = ScaleDetails.Split('|', StringSplitOptions.RemoveEmptyEntries);
+                return;
+            }
+            var bounds = Regex.Match(ScaleDetails, @"^\s*\[\s*(\S+?)\s*-\s*(\S+)\s*\]\s*$");
+            if (!ScaleType.Contains("Numeric", StringComparison.OrdinalIgnoreCase) || !bounds.Success)
+                throw new InvalidDataException($"Lowest criterion '{Name}' needs a Numeric [min - max] or Verbal a|b scale.");
+            _min = double.Parse(bounds.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture);
+            _max = double.Parse(bounds.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture);
+        }
+    }
+}
