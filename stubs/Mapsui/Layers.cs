@@ -45,7 +45,6 @@ public class LayerCollection : IEnumerable<ILayer>
 {
     private readonly List<ILayer> _layers = new();
 
-    public int Count => _layers.Count;
     public void Add(params ILayer[] layers) => _layers.AddRange(layers);
     public void Insert(int index, params ILayer[] layers) => _layers.InsertRange(index, layers);
     public void Clear() => _layers.Clear();

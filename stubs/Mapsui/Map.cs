@@ -14,7 +14,6 @@ public class Map
     public ConcurrentQueue<IWidget> Widgets { get; } = new([new LoggingWidget(), new PerformanceWidget()]);
 }
 
-public enum MBoxFit { Fit, Fill }
 
 public class Viewport
 {
@@ -39,13 +38,13 @@ public class Navigator
         Viewport.Height = height;
     }
 
-    public void ZoomToBox(MRect box, MBoxFit boxFit = MBoxFit.Fit, long duration = -1)
+    public void ZoomToBox(MRect box, long duration = -1)
     {
         Viewport.CenterX = (box.MinX + box.MaxX) / 2;
         Viewport.CenterY = (box.MinY + box.MaxY) / 2;
         double w = Math.Max(Viewport.Width, 1), h = Math.Max(Viewport.Height, 1);
         double rx = box.Width / w, ry = box.Height / h;
-        double res = boxFit == MBoxFit.Fit ? Math.Max(rx, ry) : Math.Min(rx, ry);
+        double res = Math.Max(rx, ry);
         if (res > 0) { Viewport.Resolution = res; }
     }
 

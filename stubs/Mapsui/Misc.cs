@@ -13,7 +13,7 @@ namespace Mapsui.Projections
 
 namespace Mapsui.Rendering
 {
-    public enum RenderFormat { Png, WebP, Skp }
+    public enum RenderFormat { Png }
 
     /// <summary>A map renderer; the stand-in has none.</summary>
     public interface IRenderer { }
@@ -21,7 +21,7 @@ namespace Mapsui.Rendering
 
 namespace Mapsui.Widgets
 {
-    public enum ActiveMode { Yes, No, OnlyInDebugMode }
+    public enum ActiveMode { OnlyInDebugMode }
 
     public interface IWidget
     {

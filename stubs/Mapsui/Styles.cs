@@ -25,7 +25,7 @@ public class VectorStyle : Style
     public Pen? Line { get; set; }
 }
 
-public enum SymbolType { Ellipse, Rectangle, Triangle }
+public enum SymbolType { Ellipse }
 
 public class SymbolStyle : VectorStyle
 {

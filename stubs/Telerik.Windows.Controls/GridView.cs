@@ -14,7 +14,7 @@ namespace Telerik.Windows.Controls
 {
     public enum ExportFormat { Csv, ExcelML }
 
-    public enum GridViewNewRowPosition { None, Top, Bottom }
+    public enum GridViewNewRowPosition { Bottom }
 
     public class GridViewExportOptions
     {

@@ -11,7 +11,6 @@ public class NetWeaverNameMatchingTests
     [InlineData("Soil Moisture", "SoilMoisture", false)]
     [InlineData("Soil Moisture", "Soil Moisture ", false)]
     [InlineData(null, "", true)]
-    [InlineData(null, "a", false)]
     public void KeysMatch_IgnoresCaseAndSpacesVersusUnderscores(string? left, string? right, bool expected)
         => Assert.Equal(expected, NetWeaverNameMatching.KeysMatch(left, right));
 

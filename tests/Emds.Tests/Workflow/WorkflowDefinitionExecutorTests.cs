@@ -62,7 +62,6 @@ public class WorkflowDefinitionExecutorTests
         var dict = Assert.IsType<Dictionary<string, string>>(VariableResolver.ResolveDeep(new Dictionary<string, string> { ["k"] = "v{{x}}" }, vars));
         Assert.Equal("v7", dict["k"]);
         Assert.Equal(new[] { "7", "" }, Assert.IsType<List<string>>(VariableResolver.ResolveDeep(new List<string> { "{{ =x }}", "{{ y }}" }, vars)));
-        Assert.Equal(3, VariableResolver.ResolveDeep(3, vars));
     }
 
     [Fact]

@@ -1,9 +1,9 @@
-namespace Emds.EmbeddedMap;
+namespace Dralerex.EmbeddedMap;
 
 /// <summary>
 /// Kinds of geographic features the map view draws, MultiPoint distinct from Point.
 /// </summary>
-public enum EmdsFeatureType
+public enum DralerexFeatureType
 {
     Point,
     Line,

@@ -1,4 +1,4 @@
-namespace Emds.EmbeddedMap;
+namespace Dralerex.EmbeddedMap;
 
 public interface IRasterImageRenderer
 {

@@ -1,4 +1,4 @@
-namespace Emds.EmbeddedMap;
+namespace Dralerex.EmbeddedMap;
 
 /// <summary>
 /// Finished picture as PNG bytes with its bounds, pixel size and coordinate system.

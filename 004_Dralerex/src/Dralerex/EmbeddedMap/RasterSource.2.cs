@@ -1,4 +1,4 @@
-namespace Emds.EmbeddedMap;
+namespace Dralerex.EmbeddedMap;
 
 /// <summary>
 /// A raster file to load; DatasetName defaults to null, so a path alone suffices.

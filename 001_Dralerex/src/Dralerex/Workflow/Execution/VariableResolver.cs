@@ -66,15 +66,19 @@ public static class VariableResolver
                 return Resolve(value, variables);
             case JsonElement element:
                 if (!Pattern.IsMatch(element.GetRawText())) return element;
-                var buffer = new System.IO.MemoryStream();
-                using (var writer = new Utf8JsonWriter(buffer))
-                    WriteResolved(writer, element, variables);
-                using (var doc = JsonDocument.Parse(buffer.ToArray()))
+                using (var buffer = new System.IO.MemoryStream())
+                {
+                    using (var writer = new Utf8JsonWriter(buffer))
+                        WriteResolved(writer, element, variables);
+                    using var doc = JsonDocument.Parse(buffer.ToArray());
                     return doc.RootElement.Clone();
+                }
             case IReadOnlyDictionary<string, string> strings:
-                return strings.ToDictionary(p => p.Key, p => ResolveString(p.Value, variables) ?? string.Empty);
+                return strings.ToDictionary(p => p.Key, p => ResolveString(p.Value, variables) ?? string.Empty,
+                    (strings as Dictionary<string, string>)?.Comparer);
             case IDictionary<string, object?> objects:
-                return objects.ToDictionary(p => p.Key, p => ResolveDeep(p.Value, variables));
+                return objects.ToDictionary(p => p.Key, p => ResolveDeep(p.Value, variables),
+                    (objects as Dictionary<string, object?>)?.Comparer);
             case IEnumerable<string> list:
                 return list.Select(item => ResolveString(item, variables) ?? string.Empty).ToList();
             case IList items:
