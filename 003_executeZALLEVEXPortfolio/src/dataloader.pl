@@ -13,7 +13,7 @@
 % "Id,Cost,Benefit,Code,InPortfolioSort,PortfolioSort;" with InPortfolioSort 1 for a taken item
 % (else 0) and PortfolioSort the place in the ranking.
 % data_report(Total, Left, LeftA, LeftB, LeftC, Count, Efficacy) gives the cost taken, the budget
-% left in all and per budget, the count of items taken and the benefit they bring.
+% left in all and per budget, the count of items taken and their benefit per unit of cost.
 
 :- dynamic funding_percent/4, data/6, item/6, report/7.
 
@@ -45,23 +45,25 @@ rank_key(benefit, _, Benefit, Key) :- Key is float(Benefit).
 rank_key(costbenefit, Cost, Benefit, Key) :-
     ( Cost =:= 0 -> Key = zero_cost ; Key is Benefit / Cost ).
 
-take([], _, LeftA, LeftB, LeftC, Total, Count, Efficacy) :-
+% Efficacy is the benefit taken per unit of cost taken, as the portfolio adapter reports it.
+take([], _, LeftA, LeftB, LeftC, Total, Count, Benefit) :-
     Left is LeftA + LeftB + LeftC,
+    ( Total =:= 0 -> Efficacy = 0 ; Efficacy is Benefit / Total ),
     assertz(report(Total, Left, LeftA, LeftB, LeftC, Count, Efficacy)).
-take([_-item(Id, Cost, Benefit, Code)|Rest], Sort, A, B, C, Total, Count, Efficacy) :-
+take([_-item(Id, Cost, Benefit, Code)|Rest], Sort, A, B, C, Total, Count, Taken) :-
     (   funding_percent(Code, PA, PB, PC),
         ShareA is Cost * PA / 100, ShareA =< A,
         ShareB is Cost * PB / 100, ShareB =< B,
         ShareC is Cost * PC / 100, ShareC =< C
     ->  In = 1,
         A1 is A - ShareA, B1 is B - ShareB, C1 is C - ShareC,
-        Total1 is Total + Cost, Count1 is Count + 1, Efficacy1 is Efficacy + Benefit
+        Total1 is Total + Cost, Count1 is Count + 1, Taken1 is Taken + Benefit
     ;   In = 0,
-        A1 = A, B1 = B, C1 = C, Total1 = Total, Count1 = Count, Efficacy1 = Efficacy
+        A1 = A, B1 = B, C1 = C, Total1 = Total, Count1 = Count, Taken1 = Taken
     ),
     assertz(item(Id, Cost, Benefit, Code, In, Sort)),
     Sort1 is Sort + 1,
-    take(Rest, Sort1, A1, B1, C1, Total1, Count1, Efficacy1).
+    take(Rest, Sort1, A1, B1, C1, Total1, Count1, Taken1).
 
 get_data_items(N) :-
     findall(item(Id, Cost, Benefit, Code, In, Sort), item(Id, Cost, Benefit, Code, In, Sort), Items),

@@ -95,8 +95,10 @@ public class WdObjectLibrary
     }
 
     /// <summary>
-    /// For the alternative of rank <paramref name="focusRank"/> (-1 for the best), its score when the
-    /// weight of each lowest criterion is set to 0 and to 1, the other weights keeping their ratios.
+    /// For the alternative of rank <paramref name="focusRank"/> (-1 for the best), one row per weight
+    /// (a criterion within its parent): the weight, the alternative's priority under that criterion,
+    /// and the nearest weight at which another rated alternative ties it (the usurper), with that
+    /// change in percent of the weight range; the usurper is blank when no weight in [0, 1] ties.
     /// </summary>
     public DataTable RetrieveSensitivity(int focusRank)
     {
@@ -104,14 +106,32 @@ public class WdObjectLibrary
         var rank = focusRank == -1 ? 1 : focusRank;
         if (!CheckExecuted() || !Check(rank >= 1 && rank <= ranked.Count, 4, $"No rated alternative has rank {focusRank}."))
             return new DataTable();
-        var scores = ranked[rank - 1].Scores;
-        var total = scores[Goal.Index]!.Value;
-        return Table(new[] { "HBlockID", "Name", "Weight", "ScoreAtWeightZero", "ScoreAtWeightOne" }, Leaves.Select(leaf =>
+        var focus = ranked[rank - 1];
+        return Table(new[] { "WeightID", "Criterion", "CriterionHBlockID", "SubCriterion", "SubCriterionHBlockID", "WeightValue",
+            "PriorityValue", "Criticality%", "UsurperName", "UsurperOID", "CrossOverWeight" }, _blocks.Where(b => b.Parent is not null).Select(b =>
         {
-            var w = leaf.WeightWithin(Goal);
-            var own = scores[leaf.Index]!.Value;
-            var atZero = w < 1 ? (total - w * own) / (1 - w) : 0;
-            return new object[] { leaf.Id, leaf.Name, w, atZero, own };
+            var w = b.LocalWeight;
+            // The goal score is linear in this weight: moving it by d, the siblings keeping their
+            // ratios, moves the parent by d * (child - rest) and the goal by that times the parent's weight.
+            double GoalScore(double?[] scores) => scores[Goal.Index]!.Value;
+            double Slope(double?[] scores)
+            {
+                var child = scores[b.Index] ?? 0;
+                var rest = w < 1 ? ((scores[b.Parent!.Index] ?? 0) - w * child) / (1 - w) : 0;
+                return b.Parent!.WeightWithin(Goal) * (child - rest);
+            }
+            var tie = ranked.Select((a, i) => (Rank: i + 1, a.Name, D: (GoalScore(a.Scores) - GoalScore(focus.Scores)) / (Slope(focus.Scores) - Slope(a.Scores))))
+                .Where(t => t.Rank != rank && double.IsFinite(t.D) && w + t.D >= 0 && w + t.D <= 1)
+                .OrderBy(t => Math.Abs(t.D)).FirstOrDefault();
+            var found = tie.Name is not null;
+            return new object[]
+            {
+                $"{b.Parent!.Id}-{b.Id}", b.Parent.Name, b.Parent.Id, b.Name, b.Id, w.ToString("0.####", CultureInfo.InvariantCulture),
+                (object?)focus.Scores[b.Index] ?? DBNull.Value,
+                found ? Math.Abs(tie.D) * 100 : DBNull.Value, found ? tie.Name : string.Empty,
+                found ? tie.Rank.ToString(CultureInfo.InvariantCulture) : DBNull.Value,
+                found ? (w + tie.D).ToString("0.####", CultureInfo.InvariantCulture) : DBNull.Value,
+            };
         }));
     }
 

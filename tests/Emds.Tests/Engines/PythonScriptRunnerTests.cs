@@ -76,7 +76,7 @@ public sealed class PythonScriptRunnerTests : IDisposable
     {
         var variables = new Dictionary<string, object?> { [failure] = 30, ["values"] = Array.Empty<int>(), ["ratio"] = 1 };
 
-        var error = await Assert.ThrowsAsync<PythonScriptRunException>(() => RunV1(variables, 1, failure == "missing" ? "none.py" : "v1.py"));
+        var error = await Assert.ThrowsAsync<PythonScriptRunException>(() => RunV1(variables, failure == "sleep" ? 1 : 60, failure == "missing" ? "none.py" : "v1.py"));
 
         Assert.Contains(message, error.Message);
     }

@@ -38,11 +38,15 @@ public class PortfolioProgramTests
         File.WriteAllText(Path.Combine(dir, "p.txt"), parameters);
         var start = new ProcessStartInfo(Path.Combine(EnginesRoot(), "Portfolio", "executeZALLEVEXPortfolio.exe"),
             ["ProcessSimplePortfolio", Path.Combine(dir, "in.xml"), Path.Combine(dir, "p.txt"), "--out", Path.Combine(dir, "r.json")]) { RedirectStandardError = true };
-        using var p = Process.Start(start)!;
-        var error = p.StandardError.ReadToEnd();
-        Assert.True(p.WaitForExit(60000));
-        var json = Path.Combine(dir, "r.json");
-        return (p.ExitCode, error, File.Exists(json) ? File.ReadAllText(json) : null);
+        try
+        {
+            using var p = Process.Start(start)!;
+            var error = p.StandardError.ReadToEndAsync();
+            Assert.True(p.WaitForExit(60000));
+            var json = Path.Combine(dir, "r.json");
+            return (p.ExitCode, error.Result, File.Exists(json) ? File.ReadAllText(json) : null);
+        }
+        finally { Directory.Delete(dir, true); }
     }
 
     [Theory]
@@ -56,7 +60,7 @@ public class PortfolioProgramTests
         var (exit, error, json) = Run(Params(flag, up));
         Assert.True(exit == 0, error);
         var envelope = JsonSerializer.Deserialize<Dictionary<string, string>>(json!)!;
-        Assert.Equal("Total: 60---Left: 10.0---LeftA: 10.0---LeftB: 0.0---LeftC: 0.0---Count: 3---Efficacy: " + (flag >= 16 ? 17 : 95), envelope["Report"]);
+        Assert.Equal("Total: 60---Left: 10.0---LeftA: 10.0---LeftB: 0.0---LeftC: 0.0---Count: 3---Efficacy: " + (flag >= 16 ? 17 : 95) / 60.0, envelope["Report"]);
         Assert.Equal("Portfolio for task Plan", envelope["LayerName"]);
         var results = new DataTable();
         results.ReadXml(new StringReader(envelope["Results"]));

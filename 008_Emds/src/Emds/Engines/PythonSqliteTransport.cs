@@ -136,7 +136,12 @@ internal static class PythonSqliteTransport
             if (new FileInfo(path).Length > limits.MaxTransportBytes)
                 throw new PythonTaskV2Exception("PYV2_TRANSPORT_TOO_LARGE", $"Output '{binding}' exceeds {limits.MaxTransportBytes} bytes.", binding);
             CheckSchema(output.Schema, limits, binding, "PYV2_OUTPUT_SCHEMA_INVALID");
-            var table = ReadTable(path, transport.Table ?? string.Empty, output.Schema, declaration, limits, diagnostics);
+            DataTable table;
+            try { table = ReadTable(path, transport.Table ?? string.Empty, output.Schema, declaration, limits, diagnostics); }
+            catch (SqliteException ex)
+            {
+                throw new PythonTaskV2Exception("PYV2_OUTPUT_UNREADABLE", $"Output '{binding}' could not be read: {ex.Message}", binding);
+            }
             results[binding] = new PythonTaskV2TableOutput(binding, output.Schema, table, path, transport.Table!);
         }
 
@@ -335,7 +340,7 @@ internal static class PythonSqliteTransport
             "datetime_utc" => ToUtc(value),
             "guid" => Guid.Parse((string)value),
             "binary" => (byte[])value,
-            _ => (string)value,
+            _ => System.Convert.ToString(value, invariant)!,
         };
     }
 
