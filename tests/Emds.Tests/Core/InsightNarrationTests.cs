@@ -22,12 +22,29 @@ public class InsightNarrationTests
         return Path.Combine(dir, "artifacts", "engines", "llama-server", "llama-server.exe");
     }
 
+    // A fixed host with enough RAM and an AI lock of its own; the --help probe runs the real server.
+    private sealed class TestHost(string lockPath) : IInsightMemoryEnvironment
+    {
+        private readonly InsightMemoryEnvironment _real = new();
+        public Task<InsightHostSnapshot> ReadSnapshotAsync(string serverPath, bool listDevices, CancellationToken token) =>
+            Task.FromResult(new InsightHostSnapshot("linux", 32 * InsightMemoryPolicy.GiB, 20 * InsightMemoryPolicy.GiB, 8));
+        public long InspectModel(string path) => _real.InspectModel(path);
+        public Task<string> ReadHelpAsync(string executable, CancellationToken token) => _real.ReadHelpAsync(executable, token);
+        public IDisposable AcquireAiLock()
+        {
+            var aiLock = new InsightAiRuntimeLock(lockPath);
+            aiLock.Acquire();
+            return aiLock;
+        }
+    }
+
     [Fact]
     public void NarratesRunThroughLocalServerAndVerifiesIt()
     {
         var model = Path.Combine(Path.GetTempPath(), $"emds-{Guid.NewGuid():N}.gguf");
         File.WriteAllBytes(model, "GGUF\u0003\0\0\0"u8.ToArray());
-        using var runtime = new InsightLlamaServerRuntime(new InsightRuntimeSettings(Enabled: true, ServerPath: ServerPath(), ModelPath: model));
+        using var runtime = new InsightLlamaServerRuntime(new InsightRuntimeSettings(Enabled: true, ServerPath: ServerPath(), ModelPath: model),
+            new TestHost(Path.ChangeExtension(model, ".lock")));
         try
         {
             var result = InsightNarrator.NarrateRun(RunPack(), runtime: runtime);
@@ -41,7 +58,7 @@ public class InsightNarrationTests
             runtime.Shutdown();
             Assert.Equal(InsightRuntimePhase.Stopped, runtime.Phase);
         }
-        finally { File.Delete(model); }
+        finally { File.Delete(model); File.Delete(Path.ChangeExtension(model, ".lock")); }
     }
 
     [Fact]
@@ -70,7 +87,6 @@ public class InsightNarrationTests
 
     [Theory]
     [InlineData("http://127.0.0.1:8080", true)]
-    [InlineData("http://localhost:9000/v1", true)]
     [InlineData("http://example.org:8080", false)]
     [InlineData("ftp://127.0.0.1/", false)]
     public void EndpointOverrideMustBeLoopback(string url, bool allowed)

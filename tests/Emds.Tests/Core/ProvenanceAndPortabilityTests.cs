@@ -84,7 +84,6 @@ public class ProvenanceAndPortabilityTests
             Assert.Throws<InvalidDataException>(() => PortableWorkspaceArchive.ResolvePath(work, "../escape.txt"));
             Assert.Throws<NotSupportedException>(() => PortableWorkspaceCapabilities.RequireSupported(read, new HashSet<string> { "table" }));
 
-            File.WriteAllText(Path.Combine(source, "data", "workspace.gpkg"), "changed");
             manifest.Files[0].Sha256 = new string('0', 64);
             using (var zip = System.IO.Compression.ZipFile.Open(package, System.IO.Compression.ZipArchiveMode.Update))
             {

@@ -41,6 +41,8 @@ public sealed class EmdsSchemaTests : IDisposable
                 var table = entity.GetTableName()!;
                 var columns = Rows($"SELECT name FROM pragma_table_info('{table}')");
                 Assert.All(entity.GetProperties(), p => Assert.Contains(p.GetColumnName(StoreObjectIdentifier.Table(table)), columns));
+                var indexes = Rows($"SELECT name FROM pragma_index_list('{table}')");
+                Assert.All(entity.GetIndexes(), i => Assert.Contains(i.GetDatabaseName(), indexes));
             }
         }
         Assert.Equal(
