@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using static Emds.Data.ActivityEventsSchemaMigrationRunner;
 
 namespace Emds.Data;
 
@@ -170,21 +171,6 @@ public static class SharedSchemaMigrationRunner
     private static SharedSchemaMigrationResult Result(SharedSchemaCapability capability, string message,
         Exception? exception = null) =>
         new(capability, JsonNamingPolicy.SnakeCaseLower.ConvertName(capability.ToString()), message, null, exception);
-
-    private static void Execute(SqliteConnection connection, string sql)
-    {
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-    }
-
-    private static object? Scalar(SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
-    {
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value);
-        return command.ExecuteScalar();
-    }
 
     private static byte[] LoadCanonicalDdlBytes()
     {
