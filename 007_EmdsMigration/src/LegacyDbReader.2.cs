@@ -103,14 +103,14 @@ public sealed class LegacyDbReader : IDisposable
 
     public IEnumerable<LegacyTaskDetail> ReadTaskDetails()
     {
+        var table = TableExists("TaskDetails") ? "TaskDetails" : "TaskDetail";
         using var cmd = _conn.CreateCommand();
-        // Only the plural table name is queried here; a database holding just a singular variant
-        // fails at enumeration.
-        cmd.CommandText = """
+        // The plural table name is preferred; a database holding just the singular variant is read from it.
+        cmd.CommandText = $"""
             SELECT Id, ProvenanceId, ParentTaskID, TaskDetailName, EngineType,
                    ModelFilename, InputTables, ResultsTables,
                    CreationDateTime, ModificationDate
-            FROM TaskDetails
+            FROM {table}
             """;
         using var reader = cmd.ExecuteReader();
         while (reader.Read())

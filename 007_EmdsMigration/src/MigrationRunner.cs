@@ -125,7 +125,7 @@ public sealed class MigrationRunner
                 .ToDictionary(x => x.AnalysisId, x => (x.StudyId, x.WorkspaceId));
 
             // ----- Tasks (TaskDetails → EmdsTask) -----
-            if (src.TableExists("TaskDetails"))
+            if (src.TableExists("TaskDetails") || src.TableExists("TaskDetail"))
             {
                 foreach (var ltd in src.ReadTaskDetails())
                 {

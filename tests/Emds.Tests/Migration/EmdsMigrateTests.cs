@@ -17,29 +17,29 @@ public sealed class EmdsMigrateTests : IDisposable
     }
 
     /// <summary>A legacy emdsInfo.Sqlite: one project, and beneath it a kept row and an orphan at each level.</summary>
-    private string BuildLegacy()
+    private string BuildLegacy(string plural = "s")
     {
         var path = Path.Combine(_dir, "emdsInfo.Sqlite");
         using var c = new SqliteConnection($"Data Source={path};Pooling=false");
         c.Open();
         using var cmd = c.CreateCommand();
-        cmd.CommandText = """
-            CREATE TABLE Projects (Id TEXT NOT NULL, ProjectId TEXT, ProjectName TEXT NOT NULL, Comments TEXT, EnvFolder TEXT,
+        cmd.CommandText = $"""
+            CREATE TABLE Project{plural} (Id TEXT NOT NULL, ProjectId TEXT, ProjectName TEXT NOT NULL, Comments TEXT, EnvFolder TEXT,
               ProjectFolder TEXT, ProjectFile TEXT, MapDocumentName TEXT, DatabaseConnection TEXT, SqliteFolder TEXT, SqliteFileName TEXT,
               CreationDateTime TEXT, ModificationDate TEXT, BaseLayerNames TEXT, MinimumX REAL, MaximumX REAL, MinimumY REAL, MaximumY REAL,
               RasterDictionary TEXT, CellSize REAL, SaveInMemory INTEGER, EmdsXmlFilename TEXT);
-            CREATE TABLE SpatialReferences (Id TEXT NOT NULL, ProjectId TEXT NOT NULL, SpatialReferenceName TEXT NOT NULL, Comments TEXT,
+            CREATE TABLE SpatialReference{plural} (Id TEXT NOT NULL, ProjectId TEXT NOT NULL, SpatialReferenceName TEXT NOT NULL, Comments TEXT,
               OverlayLayerName TEXT, RasterOverlayFileName TEXT, CreationDateTime TEXT, ModificationDate TEXT);
-            CREATE TABLE Provenances (Id TEXT NOT NULL, SpatialReferenceId TEXT NOT NULL, ProjectId TEXT NOT NULL, ProvenanceName TEXT NOT NULL,
+            CREATE TABLE Provenance{plural} (Id TEXT NOT NULL, SpatialReferenceId TEXT NOT NULL, ProjectId TEXT NOT NULL, ProvenanceName TEXT NOT NULL,
               Comments TEXT, CreationDateTime TEXT, ModificationDate TEXT);
-            CREATE TABLE TaskDetails (Id TEXT NOT NULL, ProvenanceId TEXT NOT NULL, ParentTaskID TEXT, TaskDetailName TEXT NOT NULL,
+            CREATE TABLE TaskDetail{plural} (Id TEXT NOT NULL, ProvenanceId TEXT NOT NULL, ParentTaskID TEXT, TaskDetailName TEXT NOT NULL,
               EngineType TEXT, ModelFilename TEXT, InputTables TEXT, ResultsTables TEXT, CreationDateTime TEXT, ModificationDate TEXT);
-            INSERT INTO Projects (Id, ProjectName, Comments, MapDocumentName, BaseLayerNames, CreationDateTime)
+            INSERT INTO Project{plural} (Id, ProjectName, Comments, MapDocumentName, BaseLayerNames, CreationDateTime)
               VALUES ($p, 'Forest plan', 'legacy', 'forest.aprx', 'roads;streams; ;soils', '2021-03-04 10:11:12');
-            INSERT INTO SpatialReferences (Id, ProjectId, SpatialReferenceName, OverlayLayerName) VALUES ($s, $p, 'Watersheds', 'ws_overlay'),
+            INSERT INTO SpatialReference{plural} (Id, ProjectId, SpatialReferenceName, OverlayLayerName) VALUES ($s, $p, 'Watersheds', 'ws_overlay'),
               ($x1, $x0, 'Orphan study', NULL);
-            INSERT INTO Provenances (Id, SpatialReferenceId, ProjectId, ProvenanceName) VALUES ($a, $s, $p, 'Baseline'), ($x2, $x0, $p, 'Orphan analysis');
-            INSERT INTO TaskDetails (Id, ProvenanceId, ParentTaskID, TaskDetailName, EngineType, InputTables) VALUES
+            INSERT INTO Provenance{plural} (Id, SpatialReferenceId, ProjectId, ProvenanceName) VALUES ($a, $s, $p, 'Baseline'), ($x2, $x0, $p, 'Orphan analysis');
+            INSERT INTO TaskDetail{plural} (Id, ProvenanceId, ParentTaskID, TaskDetailName, EngineType, InputTables) VALUES
               ($t1, $a, NULL, 'Evaluate', 'NETWEAVER', 'stands|roads'), ($t2, $a, $t1, 'Prioritize', NULL, NULL), ($x3, $x0, NULL, 'Orphan task', 'CDP', NULL);
             """;
         // Legacy ids are text in D or N form; the project uses the upper-case N form.
@@ -60,12 +60,14 @@ public sealed class EmdsMigrateTests : IDisposable
         finally { Console.SetOut(stdout); Console.SetError(stderr); }
     }
 
-    [Fact]
-    public void Migrate_WritesTheHierarchyAndSkipsOrphansWithWarnings()
+    [Theory]
+    [InlineData("s")]
+    [InlineData("")]
+    public void Migrate_WritesTheHierarchyAndSkipsOrphansWithWarnings(string plural)
     {
         var target = Path.Combine(_dir, "new.sqlite");
 
-        var (code, output) = Run(BuildLegacy(), target);
+        var (code, output) = Run(BuildLegacy(plural), target);
 
         Assert.Equal(0, code);
         Assert.Contains("Migration SUCCEEDED", output);
