@@ -1,4 +1,4 @@
-namespace Dralerex.AddIn.Presentation;
+namespace Emds.AddIn.Presentation;
 
     /// <summary>
     /// One question with its answer and source, tied to a topic by TopicId.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Dralerex.AddIn.Presentation;
+namespace Emds.AddIn.Presentation;
 
 internal static class MainPaneFlowGate
 {

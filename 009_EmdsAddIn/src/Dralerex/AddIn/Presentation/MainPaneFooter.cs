@@ -1,4 +1,4 @@
-namespace Dralerex.AddIn.Presentation;
+namespace Emds.AddIn.Presentation;
 
 /// <summary>
 /// Both actions are nullable, so a footer may carry one, both or neither.

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Dralerex.AddIn.ViewModels;
+using Emds.AddIn.ViewModels;
 
-namespace Dralerex.AddIn.Presentation;
+namespace Emds.AddIn.Presentation;
 
 /// <summary>
 /// Pane-level state for the hybrid shell: the existing operational

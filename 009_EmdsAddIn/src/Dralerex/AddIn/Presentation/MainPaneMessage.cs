@@ -1,4 +1,4 @@
-namespace Dralerex.AddIn.Presentation;
+namespace Emds.AddIn.Presentation;
 
 internal sealed record MainPaneMessage(MainPaneMessageKind Kind, string Text)
 {

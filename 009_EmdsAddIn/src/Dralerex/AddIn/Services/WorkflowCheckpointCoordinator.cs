@@ -1,9 +1,9 @@
 using System.Text.Json;
-using Dralerex.AddIn.Services.Provenance;
-using Dralerex.Core.Domain;
-using Dralerex.Data;
-using Dralerex.Workflow.Execution;
-namespace Dralerex.AddIn.Services;
+using Emds.AddIn.Services.Provenance;
+using Emds.Core.Domain;
+using Emds.Data;
+using Emds.Workflow.Execution;
+namespace Emds.AddIn.Services;
 public sealed record WorkflowCheckpointCoordinatorOptions(
     WorkflowRunContext Run, string WorkflowDefinitionRevisionSha256,
     string RunKind, Guid? ScenarioId, string LoopStepId,
@@ -12,14 +12,14 @@ public sealed record WorkflowCheckpointCoordinatorOptions(
     int AttemptNumber = 1);
 public sealed class WorkflowCheckpointCoordinator : IWorkflowIterationObserver
 {
-    private readonly Func<DralerexDbContext> _dbFactory; private readonly WorkflowCheckpointCoordinatorOptions _options;
+    private readonly Func<EmdsDbContext> _dbFactory; private readonly WorkflowCheckpointCoordinatorOptions _options;
     private readonly Func<DateTime> _utcNow; private readonly Func<string> _currentUser;
     /// <summary>
     /// Maps each iteration index to its prepared checkpoint id, from prepare until commit or
     /// mark-failed.
     /// </summary>
     private readonly Dictionary<int, Guid> _active = new();
-    public WorkflowCheckpointCoordinator(Func<DralerexDbContext> dbFactory, WorkflowCheckpointCoordinatorOptions options,
+    public WorkflowCheckpointCoordinator(Func<EmdsDbContext> dbFactory, WorkflowCheckpointCoordinatorOptions options,
         Func<DateTime>? utcNow = null, Func<string>? currentUser = null)
     {
         _dbFactory = dbFactory ?? throw new ArgumentNullException(nameof(dbFactory));
@@ -36,7 +36,7 @@ public sealed class WorkflowCheckpointCoordinator : IWorkflowIterationObserver
         if (!Observes(context.LoopStepId)) return;
         var variables = CanonicalScalarVariables(context.Variables);
         await using var db = _dbFactory();
-        var checkpoint = await new Dralerex.Data.Repositories.WorkflowCheckpointRepository(db).PrepareAsync(new WorkflowIterationCheckpoint
+        var checkpoint = await new Emds.Data.Repositories.WorkflowCheckpointRepository(db).PrepareAsync(new WorkflowIterationCheckpoint
         {
             WorkspaceId = _options.Run.WorkspaceId, WorkflowDefinitionId = _options.Run.WorkflowDefinitionId,
             WorkflowDefinitionRevisionId = _options.Run.WorkflowDefinitionRevisionId ?? throw new InvalidOperationException("Checkpointed runs require an immutable workflow revision."),
@@ -58,7 +58,7 @@ public sealed class WorkflowCheckpointCoordinator : IWorkflowIterationObserver
         if (!_active.TryGetValue(context.IterationIndex, out var checkpointId))
             throw new InvalidOperationException("No preparing checkpoint exists for the completed iteration.");
         await using var db = _dbFactory();
-        var artifacts = await new Dralerex.Data.Repositories.WorkflowArtifactRepository(db)
+        var artifacts = await new Emds.Data.Repositories.WorkflowArtifactRepository(db)
             .ListByRunAndIterationAsync(_options.Run.RunId, context.IterationIndex, ct).ConfigureAwait(false);
         var requiredNames = new HashSet<string>(_options.RequiredOutputBindings, StringComparer.OrdinalIgnoreCase);
         // A required name is satisfied by an artifact's binding name or its role, ignoring case.
@@ -74,7 +74,7 @@ public sealed class WorkflowCheckpointCoordinator : IWorkflowIterationObserver
         // come from ready. Two matches make SingleOrDefault throw its own exception.
         var nextInput = ready.SingleOrDefault(a => string.Equals(a.BindingName, "next_input", StringComparison.OrdinalIgnoreCase) || string.Equals(a.Role, "next_input", StringComparison.OrdinalIgnoreCase))
             ?? throw new InvalidOperationException("The iteration did not produce exactly one next_input artifact.");
-        await new Dralerex.Data.Repositories.WorkflowCheckpointRepository(db).CommitAsync(checkpointId, ready.Select(a => a.Id).ToArray(), nextInput.Id, _utcNow(), ct).ConfigureAwait(false);
+        await new Emds.Data.Repositories.WorkflowCheckpointRepository(db).CommitAsync(checkpointId, ready.Select(a => a.Id).ToArray(), nextInput.Id, _utcNow(), ct).ConfigureAwait(false);
         // The entry is removed only after a successful commit. If any earlier check throws, it
         // stays, so a later failure or cancel callback can still mark the checkpoint failed.
         _active.Remove(context.IterationIndex);
@@ -87,7 +87,7 @@ public sealed class WorkflowCheckpointCoordinator : IWorkflowIterationObserver
         // already committed, does nothing.
         if (!Observes(context.LoopStepId) || !_active.TryGetValue(context.IterationIndex, out var checkpointId)) return;
         await using var db = _dbFactory();
-        await new Dralerex.Data.Repositories.WorkflowCheckpointRepository(db).MarkFailedAsync(checkpointId, code, message, _utcNow(), ct).ConfigureAwait(false);
+        await new Emds.Data.Repositories.WorkflowCheckpointRepository(db).MarkFailedAsync(checkpointId, code, message, _utcNow(), ct).ConfigureAwait(false);
         _active.Remove(context.IterationIndex);
     }
     internal static string CanonicalScalarVariables(IReadOnlyDictionary<string, object?> variables)

@@ -1,9 +1,9 @@
 using System.Data;
 using System.Security.Cryptography;
-using Dralerex.Core.Domain;
-using Dralerex.Data.Repositories;
+using Emds.Core.Domain;
+using Emds.Data.Repositories;
 
-namespace Dralerex.AddIn.Services;
+namespace Emds.AddIn.Services;
 
 /// <summary>
 /// Caller-approved inputs for resuming a committed checkpoint.  Runtime

@@ -1,9 +1,9 @@
 using System.Data;
 using System.IO;
 using System.Xml;
-using Dralerex.Engines.Contracts;
+using Emds.Engines.Contracts;
 
-namespace Dralerex.AddIn.Services.Provenance;
+namespace Emds.AddIn.Services.Provenance;
 
 /// <summary>Builds a <c>cdp</c> per-model summary from parsed <c>.cdp</c> (delegates to <see cref="CDPNet.WdObjectLibrary"/>).</summary>
 public sealed class CdpModelSummaryBuilder : IModelSummaryBuilder

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 
-namespace Dralerex.AddIn.Services.Provenance;
+namespace Emds.AddIn.Services.Provenance;
 
 /// <summary>
 /// Builds the canonical per-model summary JSON

@@ -1,4 +1,4 @@
-namespace Dralerex.AddIn.Services.Provenance;
+namespace Emds.AddIn.Services.Provenance;
 
 /// <summary>
 /// Owns a temporary model snapshot copy that is deleted on dispose.

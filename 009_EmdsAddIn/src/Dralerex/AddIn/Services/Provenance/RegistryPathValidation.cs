@@ -1,4 +1,4 @@
-namespace Dralerex.AddIn.Services.Provenance;
+namespace Emds.AddIn.Services.Provenance;
 
 /// <summary>
 /// Outcome of validating a shared registry folder path.
