@@ -2,7 +2,7 @@ using System.Linq;
 using Emds.AddIn.Services;
 using Emds.AddIn.ViewModels;
 using Emds.Workflow.Steps;
-using StudyPreparationState = global::Emds.AddIn.ViewModels.StudyPreparationState;
+using StudyPreparationState = global::Emds.AddIn.Presentation.StudyPreparationState;
 
 namespace Emds.AddIn.Presentation;
 

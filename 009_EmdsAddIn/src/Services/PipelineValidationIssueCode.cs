@@ -4,7 +4,7 @@ namespace Emds.AddIn.Services;
 /// Unknown is the zero value. If codes are stored or compared as integers, append new ones at the
 /// end, because inserting one shifts every later value.
 /// </summary>
-internal enum PipelineValidationIssueCode
+public enum PipelineValidationIssueCode
 {
     Unknown,
     PipelineNameRequired,

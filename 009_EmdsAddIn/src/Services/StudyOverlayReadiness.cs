@@ -22,21 +22,6 @@ using Emds.Core.Domain;
 /// The ladder is probe-before-certificate deliberately: a recorded 'failed' can describe a predecessor whose
 /// dataset is intact.
 /// </summary>
-public enum StudyOverlayState
-{
-    /// <summary>The overlay dataset exists and can serve its results.</summary>
-    Ready,
-
-    /// <summary>No overlay dataset, and the study's certificate records a failed or cancelled generation.</summary>
-    Failed,
-
-    /// <summary>No overlay dataset and no recorded failure — a pre-certificate study, or one mid-generation.</summary>
-    Missing,
-
-    /// <summary>Nothing reachable to compare against. Do not report, clear, or regenerate.</summary>
-    Unknown,
-}
-
 internal static class StudyOverlayReadiness
 {
     public const string Succeeded = "succeeded";

@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
-using Emds.Core.Insight.InsightComparisonPack;
+using static Emds.Core.Insight.InsightComparisonPack;
 
 namespace Emds.AddIn.Services.Provenance;
 

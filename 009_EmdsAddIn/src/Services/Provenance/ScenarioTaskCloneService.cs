@@ -2,7 +2,6 @@ using Emds.Core;
 using Emds.Core.Domain;
 using Emds.Data;
 using Emds.Data.Repositories;
-using Emds.Migration.Workflow;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
