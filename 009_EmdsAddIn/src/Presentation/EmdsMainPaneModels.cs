@@ -21,7 +21,10 @@ public enum MainPaneSetupState
     Unknown,
     NeedsSetup,
     Blocked,
-    Ready
+    Ready,
+    None,
+    NoSetup,
+    Unpaired
 }
 
 public enum ContextKind
@@ -73,7 +76,9 @@ public enum ContextualActionId
     MoreActions,
     ArchiveItem,
     ConfigureTaskWithWizard,
-    DescribeToEmds
+    DescribeToEmds,
+    OpenRunResult,
+    OpenLatestResult
 }
 
 public enum StudyPreparationState

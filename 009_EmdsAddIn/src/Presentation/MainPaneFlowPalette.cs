@@ -306,4 +306,8 @@ internal static class MainPaneHelpCatalog
 }
 
 internal sealed record MainPaneCreateOption(ContextualActionId ActionId, string Label, bool IsEnabled, string Reason);
-internal sealed record MainPaneCreateMenu(MainPaneCreateOption Primary, IReadOnlyList<MainPaneCreateOption> Options);
+internal sealed record MainPaneCreateMenu(MainPaneCreateOption Primary, IReadOnlyList<MainPaneCreateOption> Options)
+{
+    /// <summary>The hidden menu: no primary option and no options.</summary>
+    public static MainPaneCreateMenu None { get; } = new(null!, Array.Empty<MainPaneCreateOption>());
+}

@@ -28,8 +28,8 @@ internal sealed record MainPaneRoadAhead(
 
 internal sealed record MainPaneStripItem(string Label, string Engine)
 {
-    public string ChipToken => MainPaneFlowPalette.ChipTokens(Engine).Chip;
-    public string ChipBorderToken => MainPaneFlowPalette.ChipTokens(Engine).Border;
+    public string ChipToken => MainPaneFlowPalette.ChipTokens(Engine).Brush;
+    public string ChipBorderToken => MainPaneFlowPalette.ChipTokens(Engine).BorderBrush;
 }
 
 /// <summary>
@@ -70,8 +70,8 @@ internal sealed record MainPaneFlowCard(
     /// <summary>
     /// Background and glyph come from the same status kind, so they always match.
     /// </summary>
-    public string StatusToken => MainPaneFlowPalette.StatusTokens(StatusKind).Bg;
-    public string GlyphToken => MainPaneFlowPalette.StatusTokens(StatusKind).Line;
+    public string StatusToken => MainPaneFlowPalette.StatusTokens(StatusKind).Brush;
+    public string GlyphToken => MainPaneFlowPalette.StatusTokens(StatusKind).BorderBrush;
     /// <summary>
     /// False when the node has no latest results.
     /// </summary>

@@ -133,24 +133,20 @@ internal static class MainPaneHybridBuilder
                 !selectedLevel ? text(selectKey) :
                 !open ? text("MainPaneNewReasonOpenWorkspace") :
                 !extra ? text(extraKey) : string.Empty;
-            return new MainPaneCreateOption
-            {
-                ActionId = id,
-                LabelText = text(labelKey),
-                Enabled = reason.Length == 0,
-                UnavailableReason = reason
-            };
+            return new MainPaneCreateOption(
+                ActionId: id,
+                Label: text(labelKey),
+                IsEnabled: reason.Length == 0,
+                Reason: reason);
         };
 
         var options = new[]
         {
-            new MainPaneCreateOption
-            {
-                ActionId = ContextualActionId.CreateWorkspace,
-                LabelText = text("MainPaneNewWorkspace"),
-                Enabled = !isBusy,
-                UnavailableReason = isBusy ? text("MainPaneNewReasonBusy") : string.Empty
-            },
+            new MainPaneCreateOption(
+                ActionId: ContextualActionId.CreateWorkspace,
+                Label: text("MainPaneNewWorkspace"),
+                IsEnabled: !isBusy,
+                Reason: isBusy ? text("MainPaneNewReasonBusy") : string.Empty),
             option(ContextualActionId.AddStudyArea, "MainPaneNewStudyArea", hasWorkspace, "MainPaneNewReasonSelectWorkspace"),
             option(ContextualActionId.CreateAnalysis, "MainPaneNewAnalysis", study != null, "MainPaneNewReasonSelectStudy", studyReady, "MainPaneNewReasonStudyNotReady"),
             option(ContextualActionId.AddTask, "MainPaneNewTask", analysis != null, "MainPaneNewReasonSelectAnalysis"),
@@ -160,13 +156,11 @@ internal static class MainPaneHybridBuilder
         // means it is available, unless the pane is busy.
         if (describeUnavailableReason is not null)
         {
-            options = options.Append(new MainPaneCreateOption
-            {
-                ActionId = ContextualActionId.DescribeToEmds,
-                LabelText = text("AdaptiveActionDescribeToEmds"),
-                Enabled = !isBusy && describeUnavailableReason.Length == 0,
-                UnavailableReason = isBusy ? text("MainPaneNewReasonBusy") : describeUnavailableReason
-            }).ToArray();
+            options = options.Append(new MainPaneCreateOption(
+                ActionId: ContextualActionId.DescribeToEmds,
+                Label: text("AdaptiveActionDescribeToEmds"),
+                IsEnabled: !isBusy && describeUnavailableReason.Length == 0,
+                Reason: isBusy ? text("MainPaneNewReasonBusy") : describeUnavailableReason)).ToArray();
         }
         // Result, Run and Task selections all fall to AddChildTask. Every id here is in options,
         // so First always finds a match.
@@ -219,9 +213,9 @@ internal static class MainPaneHybridBuilder
         }.Select((step, index) => new MainPaneRoadAheadStep(
             text("MainPaneRoad" + step.Item1 + "Title"),
             text(step.Item2),
-            index < current ? MainPaneRoadAheadState.Complete :
+            index < current ? MainPaneRoadAheadState.Done :
             index == current ? MainPaneRoadAheadState.Current :
-            MainPaneRoadAheadState.Upcoming)).ToArray();
+            MainPaneRoadAheadState.Later)).ToArray();
         return new MainPaneRoadAhead(steps, createMenu?.Primary);
     }
 
@@ -427,7 +421,7 @@ internal static class MainPaneHybridBuilder
         // "d" gives the short date pattern of the current culture, in local time.
         var when = last.LastActivityUtc?.ToLocalTime().ToString(
             "d", System.Globalization.CultureInfo.CurrentCulture);
-        return (FlowStatusKind.Success, when == null
+        return (FlowStatusKind.Ready, when == null
             ? text("MainPaneRunCompleted")
             : string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 text("MainPaneFlowRanFormat"), when));
@@ -574,7 +568,7 @@ internal static class MainPaneHybridBuilder
             // the status text.
             var detail = item.StatusDetail.Split(System.Environment.NewLine, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
             return new MainPaneMessage(item.SetupState == MainPaneSetupState.Blocked
-                ? MainPaneMessageKind.Blocked : MainPaneMessageKind.Warning,
+                ? MainPaneMessageKind.Error : MainPaneMessageKind.Warning,
                 string.IsNullOrWhiteSpace(detail) ? item.StatusText : detail.Trim());
         }
         return MainPaneMessage.None;
@@ -605,7 +599,7 @@ internal static class MainPaneHybridBuilder
                     primary.TargetKey,
                     text(descriptor.LabelResourceKey),
                     text(descriptor.DescriptionResourceKey),
-                    IsPrimary: false),
+                    IsEnabled: false),
                 pane.Actions.FirstOrDefault(action => action.Id == ContextualActionId.ConfigureTaskWithWizard)
                     ?? open,
                 setup.ScopeText);

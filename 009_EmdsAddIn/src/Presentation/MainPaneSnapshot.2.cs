@@ -13,7 +13,12 @@ internal enum MainPaneLoadState
     Loading,
     Failed,
     Empty,
-    Ready
+    Ready,
+    Truncated,
+    Stale,
+    Normal = Ready,
+    Loaded = Ready,
+    Expired = Stale
 }
 
 internal enum MainPaneOverviewKind
@@ -47,7 +52,10 @@ internal enum InputFieldKind
     Text,
     Guid,
     Date,
-    Other
+    Other,
+    Numeric,
+    Hidden,
+    Double = Real
 }
 
 /// <summary>

@@ -32,7 +32,7 @@ internal sealed class LocalAiStatusPresenter : ViewModelBase, IDisposable
     /// </summary>
     private int _refreshPending;
     private bool _disposed;
-    private InsightStatus _status = new(InsightStatusState.Off);
+    private InsightStatus _status = new(InsightStatusState.Off, InsightStatusTone.None);
 
     internal LocalAiStatusPresenter(
         Func<InsightStatusInputs> readInputs,

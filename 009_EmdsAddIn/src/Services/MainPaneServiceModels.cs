@@ -6,7 +6,7 @@ namespace Emds.AddIn.Services
     /// <summary>
     /// Current is the zero value, so an unset experience is Current.
     /// </summary>
-    public enum MainPaneExperience { Current, AdaptiveContextualExplorer, WorkspaceNavigator, AnalysisDesk }
+    public enum MainPaneExperience { Current, AdaptiveContextualExplorer, WorkspaceNavigator, AnalysisDesk, ClassicDock }
 
     internal enum InlineSetupSaveResult { Saved, TaskNotFound, NoStep, OpenInBuilder }
 

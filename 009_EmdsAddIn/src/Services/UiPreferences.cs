@@ -434,7 +434,7 @@ public sealed class UiPreferences : ViewModelBase
         // TierSnapshot is passed as a method group, so the hardware probe runs only when
         // WithLocalDefaults invokes it.
         return InsightLocalModels.WithLocalDefaults(saved, TierSnapshot, BundledInsightServerPath,
-            modelsDirectory: ModelsDirectory);
+            directory: ModelsDirectory);
     }
 
     /// <summary>

@@ -10,6 +10,11 @@ namespace Emds.AddIn.ViewModels
         Analysis,
         Task,
         Result,
-        Run
+        Run,
+        Pipeline,
+        Workflow,
+        Report,
+        Geodatabase,
+        Folder
     }
 }

@@ -141,5 +141,5 @@ The workflow is an unexecuted DRAFT. Never claim that it was saved, run or produ
             Array.Empty<WorkflowDraftIssue>());
 
     private static WorkflowDraftValidation Rejected(string resourceKey) =>
-        new(null, [new WorkflowDraftIssue(resourceKey)]);
+        new(null, [new WorkflowDraftIssue(resourceKey, null, Array.Empty<object?>())]);
 }
