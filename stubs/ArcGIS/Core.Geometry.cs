@@ -1,0 +1,248 @@
+// Stand-in for ArcGIS Pro (the host program, which can't be had here): ArcGIS.Core.Geometry as plain
+// coordinate holders. There is no geometry or projection engine: GeometryEngine.Project only re-tags a
+// geometry with the target spatial reference (coordinates unchanged), and ExportToWKT writes the held
+// coordinates as OGC WKT.
+using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace ArcGIS.Core.Geometry
+{
+    public enum GeometryType { Unknown, Point, Multipoint, Polyline, Polygon, Envelope }
+
+    [Flags]
+    public enum WktExportFlags { WktExportDefaults = 0 }
+
+    /// <summary>A spatial reference held by its WKID and/or WKT; two are equal when their WKIDs (or, without WKIDs, their WKTs) match.</summary>
+    public sealed partial class SpatialReference : IEquatable<SpatialReference>
+    {
+        internal SpatialReference(int wkid, string wkt)
+        {
+            Wkid = wkid;
+            Wkt = wkt ?? "";
+        }
+
+        public int Wkid { get; }
+        public string Wkt { get; }
+        public string Name => Regex.Match(Wkt, "^[A-Z]+\\[\"([^\"]*)\"") is { Success: true } m ? m.Groups[1].Value : Wkid > 0 ? "EPSG:" + Wkid : "";
+
+        public bool Equals(SpatialReference other) =>
+            other is not null && (Wkid > 0 || other.Wkid > 0 ? Wkid == other.Wkid : string.Equals(Wkt, other.Wkt, StringComparison.Ordinal));
+
+        public override bool Equals(object obj) => obj is SpatialReference other && Equals(other);
+        public override int GetHashCode() => Wkid > 0 ? Wkid : Wkt.GetHashCode(StringComparison.Ordinal);
+        public override string ToString() => Name;
+
+        [GeneratedRegex("AUTHORITY\\[\"EPSG\",\\s*\"?(\\d+)\"?\\]\\]\\s*$")]
+        private static partial Regex OuterAuthority();
+
+        internal static int WkidOf(string wkt) =>
+            wkt is not null && OuterAuthority().Match(wkt) is { Success: true } m ? int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
+    }
+
+    public static class SpatialReferenceBuilder
+    {
+        internal const string Wgs84Wkt = "GEOGCS[\"GCS_WGS_1984\",DATUM[\"D_WGS_1984\",SPHEROID[\"WGS_1984\",6378137.0,298.257223563]],PRIMEM[\"Greenwich\",0.0],UNIT[\"Degree\",0.0174532925199433],AUTHORITY[\"EPSG\",4326]]";
+        internal const string WebMercatorWkt = "PROJCS[\"WGS_1984_Web_Mercator_Auxiliary_Sphere\",GEOGCS[\"GCS_WGS_1984\",DATUM[\"D_WGS_1984\",SPHEROID[\"WGS_1984\",6378137.0,298.257223563]],PRIMEM[\"Greenwich\",0.0],UNIT[\"Degree\",0.0174532925199433]],PROJECTION[\"Mercator_Auxiliary_Sphere\"],PARAMETER[\"False_Easting\",0.0],PARAMETER[\"False_Northing\",0.0],PARAMETER[\"Central_Meridian\",0.0],PARAMETER[\"Standard_Parallel_1\",0.0],PARAMETER[\"Auxiliary_Sphere_Type\",0.0],UNIT[\"Meter\",1.0],AUTHORITY[\"EPSG\",3857]]";
+
+        /// <summary>4326 and 3857 (and its alias 102100) carry a WKT; any other WKID is held with an empty WKT.</summary>
+        public static SpatialReference CreateSpatialReference(int wkid) => wkid switch
+        {
+            4326 => new SpatialReference(4326, Wgs84Wkt),
+            3857 or 102100 => new SpatialReference(3857, WebMercatorWkt),
+            _ => new SpatialReference(wkid, ""),
+        };
+
+        /// <summary>Holds the WKT; the WKID is read from its outermost AUTHORITY["EPSG",n], if any.</summary>
+        public static SpatialReference CreateSpatialReference(string wkt)
+        {
+            if (string.IsNullOrWhiteSpace(wkt)) throw new ArgumentException("A WKT is required.", nameof(wkt));
+            return new SpatialReference(SpatialReference.WkidOf(wkt), wkt);
+        }
+    }
+
+    public static class SpatialReferences
+    {
+        public static SpatialReference WGS84 { get; } = SpatialReferenceBuilder.CreateSpatialReference(4326);
+        public static SpatialReference WebMercator { get; } = SpatialReferenceBuilder.CreateSpatialReference(3857);
+    }
+
+    public abstract class Geometry
+    {
+        private protected Geometry(SpatialReference spatialReference) => SpatialReference = spatialReference;
+
+        public SpatialReference SpatialReference { get; }
+        public abstract GeometryType GeometryType { get; }
+        public abstract bool IsEmpty { get; }
+
+        /// <summary>The smallest envelope holding all coordinates (null when empty).</summary>
+        public abstract Envelope Extent { get; }
+
+        internal abstract Geometry Retag(SpatialReference spatialReference);
+        internal abstract void WriteWkt(StringBuilder sb);
+
+        public override string ToString() => GeometryEngine.Instance.ExportToWKT(WktExportFlags.WktExportDefaults, this);
+
+        internal static string Num(double v) => v.ToString("R", CultureInfo.InvariantCulture);
+
+        internal static Envelope ExtentOf(IEnumerable<MapPoint> points, SpatialReference sr)
+        {
+            var list = points as IReadOnlyCollection<MapPoint> ?? points.ToList();
+            return list.Count == 0 ? null : new Envelope(list.Min(p => p.X), list.Min(p => p.Y), list.Max(p => p.X), list.Max(p => p.Y), sr);
+        }
+    }
+
+    public sealed class MapPoint : Geometry
+    {
+        internal MapPoint(double x, double y, SpatialReference sr) : base(sr) { X = x; Y = y; }
+
+        public double X { get; }
+        public double Y { get; }
+        public override GeometryType GeometryType => GeometryType.Point;
+        public override bool IsEmpty => double.IsNaN(X) || double.IsNaN(Y);
+        public override Envelope Extent => IsEmpty ? null : new Envelope(X, Y, X, Y, SpatialReference);
+        internal override Geometry Retag(SpatialReference sr) => new MapPoint(X, Y, sr);
+        internal override void WriteWkt(StringBuilder sb) => sb.Append(IsEmpty ? "POINT EMPTY" : $"POINT ({Num(X)} {Num(Y)})");
+    }
+
+    /// <summary>Points (Multipoint), paths (Polyline) or rings (Polygon), each a list of vertices.</summary>
+    public abstract class Multipart : Geometry
+    {
+        private protected Multipart(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference sr) : base(sr) =>
+            Parts = parts.Select(p => (IReadOnlyList<MapPoint>)p.ToList()).Where(p => p.Count > 0).ToList();
+
+        public IReadOnlyList<IReadOnlyList<MapPoint>> Parts { get; }
+        public int PartCount => Parts.Count;
+        public IReadOnlyList<MapPoint> Points => Parts.SelectMany(p => p).ToList();
+        public override bool IsEmpty => Parts.Count == 0;
+        public override Envelope Extent => Geometry.ExtentOf(Points, SpatialReference);
+
+        private protected static string Coords(IEnumerable<MapPoint> points) => string.Join(", ", points.Select(p => $"{Num(p.X)} {Num(p.Y)}"));
+    }
+
+    public sealed class Multipoint : Multipart
+    {
+        internal Multipoint(IEnumerable<MapPoint> points, SpatialReference sr) : base(points.Select(p => new[] { p }), sr) { }
+        public override GeometryType GeometryType => GeometryType.Multipoint;
+        internal override Geometry Retag(SpatialReference sr) => new Multipoint(Points, sr);
+        internal override void WriteWkt(StringBuilder sb) =>
+            sb.Append(IsEmpty ? "MULTIPOINT EMPTY" : "MULTIPOINT (" + string.Join(", ", Points.Select(p => $"({Num(p.X)} {Num(p.Y)})")) + ")");
+    }
+
+    public sealed class Polyline : Multipart
+    {
+        internal Polyline(IEnumerable<IEnumerable<MapPoint>> paths, SpatialReference sr) : base(paths, sr) { }
+        public override GeometryType GeometryType => GeometryType.Polyline;
+        internal override Geometry Retag(SpatialReference sr) => new Polyline(Parts, sr);
+        internal override void WriteWkt(StringBuilder sb) => sb.Append(
+            IsEmpty ? "LINESTRING EMPTY"
+            : Parts.Count == 1 ? $"LINESTRING ({Coords(Parts[0])})"
+            : "MULTILINESTRING (" + string.Join(", ", Parts.Select(p => $"({Coords(p)})")) + ")");
+    }
+
+    /// <summary>Each ring is written closed; all rings are written as one polygon (no ring orientation analysis).</summary>
+    public sealed class Polygon : Multipart
+    {
+        internal Polygon(IEnumerable<IEnumerable<MapPoint>> rings, SpatialReference sr) : base(rings, sr) { }
+        public override GeometryType GeometryType => GeometryType.Polygon;
+        internal override Geometry Retag(SpatialReference sr) => new Polygon(Parts, sr);
+        internal override void WriteWkt(StringBuilder sb) => sb.Append(IsEmpty ? "POLYGON EMPTY"
+            : "POLYGON (" + string.Join(", ", Parts.Select(r => $"({Coords(Closed(r))})")) + ")");
+
+        internal static IEnumerable<MapPoint> Closed(IReadOnlyList<MapPoint> ring) =>
+            ring[0].X == ring[^1].X && ring[0].Y == ring[^1].Y ? ring : ring.Append(ring[0]);
+    }
+
+    public sealed class Envelope : Geometry
+    {
+        internal Envelope(double xMin, double yMin, double xMax, double yMax, SpatialReference sr) : base(sr)
+        {
+            XMin = Math.Min(xMin, xMax); XMax = Math.Max(xMin, xMax);
+            YMin = Math.Min(yMin, yMax); YMax = Math.Max(yMin, yMax);
+        }
+
+        public double XMin { get; }
+        public double YMin { get; }
+        public double XMax { get; }
+        public double YMax { get; }
+        public double Width => XMax - XMin;
+        public double Height => YMax - YMin;
+        public override GeometryType GeometryType => GeometryType.Envelope;
+        public override bool IsEmpty => double.IsNaN(XMin) || double.IsNaN(YMin);
+        public override Envelope Extent => this;
+        internal override Geometry Retag(SpatialReference sr) => new Envelope(XMin, YMin, XMax, YMax, sr);
+
+        public Envelope Union(Envelope other) => other is null ? this
+            : new Envelope(Math.Min(XMin, other.XMin), Math.Min(YMin, other.YMin), Math.Max(XMax, other.XMax), Math.Max(YMax, other.YMax), SpatialReference);
+
+        internal override void WriteWkt(StringBuilder sb) => sb.Append(IsEmpty ? "POLYGON EMPTY"
+            : $"POLYGON (({Num(XMin)} {Num(YMin)}, {Num(XMax)} {Num(YMin)}, {Num(XMax)} {Num(YMax)}, {Num(XMin)} {Num(YMax)}, {Num(XMin)} {Num(YMin)}))");
+    }
+
+    public static class EnvelopeBuilderEx
+    {
+        public static Envelope CreateEnvelope(double xMin, double yMin, double xMax, double yMax, SpatialReference spatialReference = null) =>
+            new(xMin, yMin, xMax, yMax, spatialReference);
+    }
+
+    // The builders below are the stand-in's seam for a host or test to make shapes for feature rows.
+    public static class MapPointBuilderEx
+    {
+        public static MapPoint CreateMapPoint(double x, double y, SpatialReference spatialReference = null) => new(x, y, spatialReference);
+    }
+
+    public static class MultipointBuilderEx
+    {
+        public static Multipoint CreateMultipoint(IEnumerable<MapPoint> points, SpatialReference spatialReference = null) => new(points, spatialReference);
+    }
+
+    public static class PolylineBuilderEx
+    {
+        public static Polyline CreatePolyline(IEnumerable<MapPoint> points, SpatialReference spatialReference = null) => new([points], spatialReference);
+        public static Polyline CreatePolyline(IEnumerable<IEnumerable<MapPoint>> paths, SpatialReference spatialReference = null) => new(paths, spatialReference);
+    }
+
+    public static class PolygonBuilderEx
+    {
+        public static Polygon CreatePolygon(IEnumerable<MapPoint> ring, SpatialReference spatialReference = null) => new([ring], spatialReference);
+        public static Polygon CreatePolygon(IEnumerable<IEnumerable<MapPoint>> rings, SpatialReference spatialReference = null) => new(rings, spatialReference);
+    }
+
+    /// <summary>A from/to pair of spatial references (no transformation maths behind it).</summary>
+    public sealed class ProjectionTransformation
+    {
+        private ProjectionTransformation(SpatialReference input, SpatialReference output) { InputSpatialReference = input; OutputSpatialReference = output; }
+
+        public SpatialReference InputSpatialReference { get; }
+        public SpatialReference OutputSpatialReference { get; }
+
+        public static ProjectionTransformation Create(SpatialReference inputSpatialReference, SpatialReference outputSpatialReference) =>
+            new(inputSpatialReference, outputSpatialReference);
+    }
+
+    public sealed class GeometryEngine
+    {
+        private GeometryEngine() { }
+
+        public static GeometryEngine Instance { get; } = new();
+
+        /// <summary>No projection engine: the geometry comes back unchanged when the references are equal, otherwise with the same coordinates tagged with the target reference.</summary>
+        public Geometry Project(Geometry geometry, SpatialReference outSpatialReference)
+        {
+            if (geometry is null) return null;
+            return outSpatialReference is null || Equals(geometry.SpatialReference, outSpatialReference) ? geometry : geometry.Retag(outSpatialReference);
+        }
+
+        /// <summary>As <see cref="Project"/>, to the transformation's output reference.</summary>
+        public Geometry ProjectEx(Geometry geometry, ProjectionTransformation projectionTransformation) =>
+            Project(geometry, projectionTransformation?.OutputSpatialReference);
+
+        public string ExportToWKT(WktExportFlags exportFlags, Geometry geometry)
+        {
+            ArgumentNullException.ThrowIfNull(geometry);
+            var sb = new StringBuilder();
+            geometry.WriteWkt(sb);
+            return sb.ToString();
+        }
+    }
+}
