@@ -2,7 +2,8 @@
 // ArcGIS.Core.Data.Raster over an in-memory "geodatabase" registry keyed by path. Nothing is read from
 // or written to a .gdb on disk. Tables and feature classes hold fields and rows (a feature's shape is a
 // plain Geometry kept in its "Shape" field); rasters hold a grid of numbers. The static
-// Geodatabase.CreateInMemory* methods are the stand-in's own seam for a host or test to put data in.
+// Geodatabase.CreateInMemory* methods are the stand-in's own seam for a host or test to put data in
+// (they also make the geodatabase's empty folder, as callers check that it exists).
 using System.Globalization;
 using ArcGIS.Core.Data.Raster;
 using ArcGIS.Core.Geometry;
@@ -22,12 +23,9 @@ namespace ArcGIS.Core.Data
 
         public string Name { get; }
         public FieldType FieldType { get; }
-        public override string ToString() => $"{Name} ({FieldType})";
     }
 
-    public abstract class Connector
-    {
-    }
+    public abstract class Connector { }
 
     public sealed class FileGeodatabaseConnectionPath : Connector
     {
@@ -48,17 +46,11 @@ namespace ArcGIS.Core.Data
         public string VersionOrSchema { get; }
     }
 
-    public class QueryFilter
-    {
-    }
+    public class QueryFilter { }
 
-    public sealed class Domain
-    {
-    }
+    public sealed class Domain { }
 
-    public sealed class Subtype
-    {
-    }
+    public sealed class Subtype { }
 
     public class GeodatabaseException : Exception
     {
@@ -136,11 +128,6 @@ namespace ArcGIS.Core.Data
 
         public TableDefinition GetDefinition() => Data.Kind == DatasetKind.FeatureClass ? new FeatureClassDefinition(Data) : new TableDefinition(Data);
 
-        public long GetCount()
-        {
-            lock (GdbStore.Gate) return Data.Rows.Count;
-        }
-
         /// <summary>All rows in object-id order as they stand now (the query filter is not applied; the callers pass null).</summary>
         public RowCursor Search(QueryFilter queryFilter = null, bool useRecyclingCursor = true)
         {
@@ -199,8 +186,6 @@ namespace ArcGIS.Core.Data
         internal RowData Data { get; }
 
         public long GetObjectID() => Data.Oid;
-        public Table GetTable() => Table;
-        public IReadOnlyList<Field> GetFields() => Table.Data.Fields.ToList();
 
         public object this[string fieldName]
         {
@@ -242,7 +227,6 @@ namespace ArcGIS.Core.Data
         internal Feature(Table table, RowData data) : base(table, data) { }
 
         public Geometry.Geometry GetShape() => this[DatasetData.ShapeField] as Geometry.Geometry;
-        public void SetShape(Geometry.Geometry shape) => this[DatasetData.ShapeField] = shape;
     }
 
     public sealed class RowCursor : CoreObjectsBase
@@ -268,7 +252,6 @@ namespace ArcGIS.Core.Data
         private readonly IReadOnlyList<long> _ids;
         internal Selection(IEnumerable<long> ids) => _ids = ids.ToList();
         public IReadOnlyList<long> GetObjectIDs() => _ids;
-        public long GetCount() => _ids.Count;
     }
 
     /// <summary>Opens the in-memory store registered for a path (see the CreateInMemory* seam).</summary>
@@ -325,12 +308,13 @@ namespace ArcGIS.Core.Data
 
         public IReadOnlyList<Domain> GetDomains() => [];
 
-        // ---- The stand-in's seam: put data into the in-memory registry (nothing is written to disk). ----
+        // ---- The stand-in's seam: put data into the in-memory registry. The geodatabase's folder is made on disk
+        //      (empty) so that callers' Directory.Exists checks pass; no data is written there. ----
 
         /// <summary>Registers (or replaces) a table with an OBJECTID field plus the given fields. Add rows with CreateRowBuffer/CreateRow.</summary>
         public static Table CreateInMemoryTable(string geodatabasePath, string tableName, params Field[] fields)
         {
-            var store = GdbStore.Open(GdbStore.PathOf(geodatabasePath));
+            var store = GdbStore.Open(GdbStore.PathOf(geodatabasePath), makeFolder: true);
             return new Table(store, store.Add(new DatasetData(tableName, DatasetKind.Table, fields)));
         }
 
@@ -338,7 +322,7 @@ namespace ArcGIS.Core.Data
         public static FeatureClass CreateInMemoryFeatureClass(string geodatabasePath, string featureClassName, GeometryType shapeType,
             SpatialReference spatialReference, params Field[] fields)
         {
-            var store = GdbStore.Open(GdbStore.PathOf(geodatabasePath));
+            var store = GdbStore.Open(GdbStore.PathOf(geodatabasePath), makeFolder: true);
             var data = new DatasetData(featureClassName, DatasetKind.FeatureClass, fields) { ShapeType = shapeType, SpatialReference = spatialReference };
             return new FeatureClass(store, store.Add(data));
         }
@@ -346,12 +330,12 @@ namespace ArcGIS.Core.Data
         /// <summary>Registers (or replaces) a one-band raster; pixels are indexed [row, column], row 0 at the extent's top.</summary>
         public static RasterDataset CreateInMemoryRaster(string geodatabasePath, string rasterName, double[,] pixels, Envelope extent)
         {
-            var store = GdbStore.Open(GdbStore.PathOf(geodatabasePath));
+            var store = GdbStore.Open(GdbStore.PathOf(geodatabasePath), makeFolder: true);
             var data = new DatasetData(rasterName, DatasetKind.Raster, []) { Pixels = (double[,])pixels.Clone(), Extent = extent, SpatialReference = extent?.SpatialReference };
             return new RasterDataset(store, store.Add(data));
         }
 
-        /// <summary>Forgets every in-memory geodatabase.</summary>
+        /// <summary>Forgets every in-memory geodatabase (folders on disk stay).</summary>
         public static void ClearInMemory()
         {
             lock (GdbStore.Gate) GdbStore.All.Clear();
@@ -470,8 +454,9 @@ namespace ArcGIS.Core.Data
             lock (Gate) return All.GetValueOrDefault(path);
         }
 
-        public static GdbStore Open(string path)
+        public static GdbStore Open(string path, bool makeFolder = false)
         {
+            if (makeFolder) Directory.CreateDirectory(path);
             lock (Gate)
             {
                 if (!All.TryGetValue(path, out var store)) All[path] = store = new GdbStore(path);
@@ -507,8 +492,6 @@ namespace ArcGIS.Core.Data.Raster
     {
         internal RasterDataset(GdbStore store, DatasetData data) : base(store, data) { }
 
-        public RasterDatasetDefinition GetDefinition() => new(Data.Name);
-
         public Raster CreateFullRaster() => new(this);
     }
 
@@ -535,7 +518,6 @@ namespace ArcGIS.Core.Data.Raster
         public void SetWidth(int width) => _width = width > 0 ? width : throw new ArgumentOutOfRangeException(nameof(width));
         public void SetHeight(int height) => _height = height > 0 ? height : throw new ArgumentOutOfRangeException(nameof(height));
         public void SetExtent(Envelope extent) => _extent = extent;
-        public int GetBandCount() => 1;
 
         public PixelBlock CreatePixelBlock(int width, int height) => new(width, height);
 
@@ -574,10 +556,6 @@ namespace ArcGIS.Core.Data.Raster
         internal int Width { get; }
         internal int Height { get; }
         internal double[,] Values { get; }
-
-        public int GetWidth() => Width;
-        public int GetHeight() => Height;
-        public int GetPlaneCount() => 1;
 
         /// <summary>The one band as double[row, column], so enumerating it goes row by row from the top.</summary>
         public Array GetPixelData(int plane, bool copy)

@@ -24,14 +24,13 @@ namespace ArcGIS.Core.Geometry
 
         public int Wkid { get; }
         public string Wkt { get; }
-        public string Name => Regex.Match(Wkt, "^[A-Z]+\\[\"([^\"]*)\"") is { Success: true } m ? m.Groups[1].Value : Wkid > 0 ? "EPSG:" + Wkid : "";
 
         public bool Equals(SpatialReference other) =>
             other is not null && (Wkid > 0 || other.Wkid > 0 ? Wkid == other.Wkid : string.Equals(Wkt, other.Wkt, StringComparison.Ordinal));
 
         public override bool Equals(object obj) => obj is SpatialReference other && Equals(other);
         public override int GetHashCode() => Wkid > 0 ? Wkid : Wkt.GetHashCode(StringComparison.Ordinal);
-        public override string ToString() => Name;
+        public override string ToString() => Wkid > 0 ? "EPSG:" + Wkid : Wkt;
 
         [GeneratedRegex("AUTHORITY\\[\"EPSG\",\\s*\"?(\\d+)\"?\\]\\]\\s*$")]
         private static partial Regex OuterAuthority();
@@ -105,7 +104,7 @@ namespace ArcGIS.Core.Geometry
         internal override void WriteWkt(StringBuilder sb) => sb.Append(IsEmpty ? "POINT EMPTY" : $"POINT ({Num(X)} {Num(Y)})");
     }
 
-    /// <summary>Points (Multipoint), paths (Polyline) or rings (Polygon), each a list of vertices.</summary>
+    /// <summary>Paths (Polyline) or rings (Polygon), each a list of vertices.</summary>
     public abstract class Multipart : Geometry
     {
         private protected Multipart(IEnumerable<IEnumerable<MapPoint>> parts, SpatialReference sr) : base(sr) =>
@@ -118,15 +117,6 @@ namespace ArcGIS.Core.Geometry
         public override Envelope Extent => Geometry.ExtentOf(Points, SpatialReference);
 
         private protected static string Coords(IEnumerable<MapPoint> points) => string.Join(", ", points.Select(p => $"{Num(p.X)} {Num(p.Y)}"));
-    }
-
-    public sealed class Multipoint : Multipart
-    {
-        internal Multipoint(IEnumerable<MapPoint> points, SpatialReference sr) : base(points.Select(p => new[] { p }), sr) { }
-        public override GeometryType GeometryType => GeometryType.Multipoint;
-        internal override Geometry Retag(SpatialReference sr) => new Multipoint(Points, sr);
-        internal override void WriteWkt(StringBuilder sb) =>
-            sb.Append(IsEmpty ? "MULTIPOINT EMPTY" : "MULTIPOINT (" + string.Join(", ", Points.Select(p => $"({Num(p.X)} {Num(p.Y)})")) + ")");
     }
 
     public sealed class Polyline : Multipart
@@ -189,11 +179,6 @@ namespace ArcGIS.Core.Geometry
     public static class MapPointBuilderEx
     {
         public static MapPoint CreateMapPoint(double x, double y, SpatialReference spatialReference = null) => new(x, y, spatialReference);
-    }
-
-    public static class MultipointBuilderEx
-    {
-        public static Multipoint CreateMultipoint(IEnumerable<MapPoint> points, SpatialReference spatialReference = null) => new(points, spatialReference);
     }
 
     public static class PolylineBuilderEx

@@ -28,9 +28,7 @@ namespace ArcGIS.Core.Events
     }
 
     /// <summary>Base of the event types; the static Subscribe/Unsubscribe live on <see cref="StandInEvent{TSelf, TPayload}"/>.</summary>
-    public abstract class CompositePresentationEvent<TPayload>
-    {
-    }
+    public abstract class CompositePresentationEvent<TPayload> { }
 
     /// <summary>
     /// The stand-in's own event hub: one subscriber list per event type. Publish calls the handlers
@@ -78,9 +76,7 @@ namespace ArcGIS.Core.CIM
     public enum WorkspaceFactory { FileGDB, SDE, Shapefile, Raster }
     public enum esriDatasetType { esriDTFeatureClass, esriDTTable, esriDTRasterDataset }
 
-    public abstract class CIMObject
-    {
-    }
+    public abstract class CIMObject { }
 
     public abstract class CIMDefinition : CIMObject
     {
@@ -119,13 +115,9 @@ namespace ArcGIS.Core.CIM
         public CIMDataConnection DataConnection { get; set; }
     }
 
-    public class CIMMosaicLayer : CIMBaseLayer
-    {
-    }
+    public class CIMMosaicLayer : CIMBaseLayer { }
 
-    public class CIMImageServiceLayer : CIMBaseLayer
-    {
-    }
+    public class CIMImageServiceLayer : CIMBaseLayer { }
 
     public class CIMStandaloneTable : CIMDefinition
     {
@@ -139,9 +131,7 @@ namespace ArcGIS.Core.CIM
         public object[] DefinitionFilterChoices { get; set; }
     }
 
-    public abstract class CIMDataConnection : CIMObject
-    {
-    }
+    public abstract class CIMDataConnection : CIMObject { }
 
     public class CIMStandardDataConnection : CIMDataConnection
     {
@@ -155,14 +145,10 @@ namespace ArcGIS.Core.CIM
     /// <summary>The content of a layer file, held as objects (no .lyrx reading or writing).</summary>
     public class CIMLayerDocument : CIMObject
     {
-        public string Name { get; set; }
-        public string[] Layers { get; set; }
         public CIMDefinition[] LayerDefinitions { get; set; }
     }
 
-    public abstract class CIMRenderer : CIMObject
-    {
-    }
+    public abstract class CIMRenderer : CIMObject { }
 
     public class CIMSimpleRenderer : CIMRenderer
     {
@@ -217,34 +203,22 @@ namespace ArcGIS.Core.CIM
         public CIMSymbol Symbol { get; set; }
     }
 
-    public abstract class CIMSymbol : CIMObject
-    {
-    }
+    public abstract class CIMSymbol : CIMObject { }
 
     public abstract class CIMMultiLayerSymbol : CIMSymbol
     {
         public CIMSymbolLayer[] SymbolLayers { get; set; }
     }
 
-    public class CIMPolygonSymbol : CIMMultiLayerSymbol
-    {
-    }
+    public class CIMPolygonSymbol : CIMMultiLayerSymbol { }
 
-    public class CIMLineSymbol : CIMMultiLayerSymbol
-    {
-    }
+    public class CIMLineSymbol : CIMMultiLayerSymbol { }
 
-    public class CIMPointSymbol : CIMMultiLayerSymbol
-    {
-    }
+    public class CIMPointSymbol : CIMMultiLayerSymbol { }
 
-    public abstract class CIMSymbolLayer : CIMObject
-    {
-    }
+    public abstract class CIMSymbolLayer : CIMObject { }
 
-    public abstract class CIMFill : CIMSymbolLayer
-    {
-    }
+    public abstract class CIMFill : CIMSymbolLayer { }
 
     public class CIMSolidFill : CIMFill
     {
@@ -285,7 +259,5 @@ namespace ArcGIS.Core.CIM
     }
 
     /// <summary>Values are R, G, B (0-255) and alpha (0-100).</summary>
-    public class CIMRGBColor : CIMColor
-    {
-    }
+    public class CIMRGBColor : CIMColor { }
 }

@@ -170,13 +170,9 @@ namespace ArcGIS.Desktop.Core.Events
         public Project Project { get; } = project;
     }
 
-    public sealed class ProjectOpenedEvent : StandInEvent<ProjectOpenedEvent, ProjectEventArgs>
-    {
-    }
+    public sealed class ProjectOpenedEvent : StandInEvent<ProjectOpenedEvent, ProjectEventArgs> { }
 
-    public sealed class ProjectClosedEvent : StandInEvent<ProjectClosedEvent, ProjectEventArgs>
-    {
-    }
+    public sealed class ProjectClosedEvent : StandInEvent<ProjectClosedEvent, ProjectEventArgs> { }
 }
 
 namespace ArcGIS.Desktop.Core.Geoprocessing

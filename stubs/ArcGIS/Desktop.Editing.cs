@@ -21,7 +21,6 @@ namespace ArcGIS.Desktop.Editing
         public bool SelectNewFeatures { get; set; }
         public string ErrorMessage { get; private set; } = "";
         public bool IsDone { get; private set; }
-        public bool IsEmpty => _callbacks.Count == 0;
 
         public void Callback(Action<IEditContext> action, params Dataset[] datasets)
         {
@@ -58,8 +57,6 @@ namespace ArcGIS.Desktop.Editing
             if (Project.Current is { } project) project.HasEdits = true;
             return true;
         }
-
-        public Task<bool> ExecuteAsync() => Task.FromResult(Execute());
 
         private sealed class Context : IEditContext
         {

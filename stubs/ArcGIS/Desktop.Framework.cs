@@ -129,10 +129,6 @@ namespace ArcGIS.Desktop.Framework.Contracts
     {
         private bool _enabled = true;
 
-        public string ID { get; set; }
-        public string Caption { get; set; }
-        public string Tooltip { get; set; }
-
         public bool Enabled
         {
             get => _enabled;
@@ -153,9 +149,7 @@ namespace ArcGIS.Desktop.Framework.Contracts
         public void Update() => OnUpdate();
     }
 
-    public abstract class Button : PlugIn
-    {
-    }
+    public abstract class Button : PlugIn { }
 
     /// <summary>A dock pane's view model. Activate shows it (OnShow(true)); Hide hides it (OnShow(false)).</summary>
     public abstract class DockPane : PropertyChangedBase
@@ -163,7 +157,6 @@ namespace ArcGIS.Desktop.Framework.Contracts
         private bool _isVisible;
 
         public string ID { get; internal set; }
-        public string Caption { get; set; }
         public bool IsVisible => _isVisible;
 
         public void Activate(bool focus = false)

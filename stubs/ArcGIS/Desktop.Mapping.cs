@@ -21,8 +21,6 @@ namespace ArcGIS.Desktop.Mapping
 
     public sealed class TimeRange
     {
-        public DateTime? Start { get; set; }
-        public DateTime? End { get; set; }
     }
 
     public interface ILayerContainer
@@ -30,18 +28,14 @@ namespace ArcGIS.Desktop.Mapping
         IReadOnlyList<Layer> Layers { get; }
     }
 
-    public interface ILayerContainerEdit : ILayerContainer
-    {
-    }
+    public interface ILayerContainerEdit : ILayerContainer { }
 
     public interface IStandaloneTableContainer
     {
         IReadOnlyList<StandaloneTable> StandaloneTables { get; }
     }
 
-    public interface IStandaloneTableContainerEdit : IStandaloneTableContainer
-    {
-    }
+    public interface IStandaloneTableContainerEdit : IStandaloneTableContainer { }
 
     /// <summary>What a map and a group layer hold.</summary>
     internal sealed class Members
@@ -128,7 +122,6 @@ namespace ArcGIS.Desktop.Mapping
         public ILayerContainer Parent => Container as ILayerContainer;
         public bool IsVisible => ((CIMBaseLayer)Definition).Visibility;
         public double Transparency => _transparency;
-        public bool IsExpanded => (Definition as CIMGroupLayer)?.Expanded ?? false;
 
         public void SetVisibility(bool visible)
         {
@@ -184,8 +177,6 @@ namespace ArcGIS.Desktop.Mapping
 
         public Selection GetSelection() => new(_selection);
 
-        public void ClearSelection() => SetSelection([]);
-
         /// <summary>The stand-in's seam: what a user's selection in the map does (raises MapSelectionChangedEvent).</summary>
         public void SetSelection(IEnumerable<long> objectIds)
         {
@@ -234,10 +225,6 @@ namespace ArcGIS.Desktop.Mapping
     {
         internal StandaloneTable(CIMStandaloneTable definition) : base(definition) { }
 
-        public IStandaloneTableContainer Parent => Container as IStandaloneTableContainer;
-
-        /// <summary>The table the data connection points at, or null when it cannot be found.</summary>
-        public Table GetTable() => ResolveData() is ({ } store, { } data and not { Kind: DatasetKind.Raster }) ? new Table(store, data) : null;
     }
 
     public sealed class Map : ILayerContainerEdit, IStandaloneTableContainerEdit
@@ -264,14 +251,8 @@ namespace ArcGIS.Desktop.Mapping
         /// <summary>All layers, each group layer followed by its content, top to bottom.</summary>
         public IReadOnlyList<Layer> GetLayersAsFlattenedList() { lock (Members.Gate) return Members.Flatten(Content.Layers).ToList(); }
 
-        public IReadOnlyList<StandaloneTable> GetStandaloneTablesAsFlattenedList() =>
-            StandaloneTables.Concat(GetLayersAsFlattenedList().OfType<GroupLayer>().SelectMany(g => g.StandaloneTables)).ToList();
-
         public Layer FindLayer(string layerURI, bool recursive = true) =>
             (recursive ? GetLayersAsFlattenedList() : Layers).FirstOrDefault(l => l.URI == layerURI);
-
-        public IReadOnlyList<Layer> FindLayers(string name, bool recursive = true) =>
-            (recursive ? GetLayersAsFlattenedList() : Layers).Where(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase)).ToList();
 
         /// <summary>Removes the layer from wherever it sits in this map (raises LayersRemovedEvent).</summary>
         public void RemoveLayer(Layer layer)
@@ -281,13 +262,6 @@ namespace ArcGIS.Desktop.Mapping
             lock (Members.Gate) members.Layers.Remove(layer);
             layer.Container = null;
             LayersRemovedEvent.Publish(new LayerEventsArgs([layer]));
-        }
-
-        public void RemoveStandaloneTable(StandaloneTable table)
-        {
-            if (table?.Map != this) return;
-            lock (Members.Gate) Members.Of(table.Container).Tables.Remove(table);
-            table.Container = null;
         }
 
         /// <summary>Moves the layer within its container (raises LayersMovedEvent).</summary>
