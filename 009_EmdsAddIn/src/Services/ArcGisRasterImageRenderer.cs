@@ -169,13 +169,13 @@ public sealed class ArcGisRasterImageRenderer : IRasterImageRenderer
 
         return new RasterImage(
             PngBytes: stream.ToArray(),
-            West: west,
-            South: south,
-            East: east,
-            North: north,
-            IsWgs84: true,
-            PixelWidth: evalWidth,
-            PixelHeight: evalHeight,
-            WktSpatialReference: nativeSr?.Wkt ?? string.Empty);
+            MinX: west,
+            MinY: south,
+            MaxX: east,
+            MaxY: north,
+            BoundsAreWgs84: true,
+            Width: evalWidth,
+            Height: evalHeight,
+            Crs: nativeSr?.Wkt ?? string.Empty);
     }
 }
