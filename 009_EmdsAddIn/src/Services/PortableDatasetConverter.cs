@@ -124,7 +124,7 @@ public sealed class PortableDatasetConverter
     {
         string? assemblyDirectory = Path.GetDirectoryName(typeof(PortableDatasetConverter).Assembly.Location);
         string? found = GdalOverlaySupport.CandidateExecutables(assemblyDirectory!)
-            .Select(p => Path.Combine(Path.GetDirectoryName(p)!, name))
+            .Select(p => Path.Combine(Path.GetDirectoryName(p)!, GdalOverlaySupport.ToolFileName(name)))
             .FirstOrDefault(File.Exists);
         return found ?? throw new FileNotFoundException(
             $"An installed GDAL runtime providing {name} is required for workspace portability.");
@@ -175,7 +175,7 @@ public sealed class PortableDatasetConverter
             // Feature-count equality alone permits false successes when columns have the same
             // identifier with incompatible domains, e.g. text stored where a restored tool now
             // requires a numeric value. Compare field identity and host-canonical type too.
-            string inspector = Path.Combine(Path.GetDirectoryName(executable)!, "ogrinfo.exe");
+            string inspector = Path.Combine(Path.GetDirectoryName(executable)!, GdalOverlaySupport.ToolFileName("ogrinfo.exe"));
             string sourceInfo = await RunAsync(inspector, new[] { "-so", "-json", source, sourceLayer }, ct);
             using JsonDocument sourceSchema = JsonDocument.Parse(sourceInfo);
             using JsonDocument destinationInfo = JsonDocument.Parse(
