@@ -13,7 +13,7 @@ public sealed record PipelineValidationIssue(string Message, string? StepId = nu
 {
     public PipelineValidationIssueCode Code { get; init; }
 
-    public string ResourceKey => "PipelineValidation" + Code;
+    public string ResourceKey => "MainPaneIssue" + Code;
 }
 
 /// <summary>Checks a pipeline (workflow definition) before it is saved or run.</summary>
