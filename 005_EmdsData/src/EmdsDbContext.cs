@@ -68,6 +68,8 @@ public class EmdsDbContext : DbContext
     public DbSet<LayerSymbology> LayerSymbologies => Set<LayerSymbology>();
     public DbSet<AppSetting> AppSettings => Set<AppSetting>();
     public DbSet<Report> Reports => Set<Report>();
+    public DbSet<RunLink> RunLinks => Set<RunLink>();
+    public DbSet<WorkflowStep> WorkflowSteps => Set<WorkflowStep>();
 
     public DbSet<MetadataCdp> MetadataCdps => Set<MetadataCdp>();
     public DbSet<MetadataNw> MetadataNws => Set<MetadataNw>();
@@ -123,6 +125,20 @@ public class EmdsDbContext : DbContext
         modelBuilder.Entity<LayerSymbology>().ToTable("layer_symbology").HasKey(l => l.Id);
         modelBuilder.Entity<AppSetting>().ToTable("app_settings").HasKey(a => a.Id);
         modelBuilder.Entity<Report>().ToTable("reports").HasKey(r => r.Id);
+        modelBuilder.Entity<RunLink>().ToTable("run_links").HasKey(l => l.RunLinkId);
+        modelBuilder.Entity<RunLink>().HasIndex(l => l.RunId);
+        // Steps are deleted with their definition; the task link is cleared when the task goes.
+        modelBuilder.Entity<WorkflowStep>().ToTable("workflow_steps").HasKey(s => s.Id);
+        modelBuilder.Entity<WorkflowStep>()
+            .HasOne<WorkflowDefinition>()
+            .WithMany()
+            .HasForeignKey(s => s.WorkflowDefinitionId)
+            .OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<WorkflowStep>()
+            .HasOne<EmdsTask>()
+            .WithMany()
+            .HasForeignKey(s => s.LinkedTaskId)
+            .OnDelete(DeleteBehavior.SetNull);
 
         modelBuilder.Entity<MetadataCdp>().ToTable("metadata_cdp").HasKey(m => m.Id);
         modelBuilder.Entity<MetadataNw>().ToTable("metadata_nw").HasKey(m => m.Id);

@@ -87,10 +87,10 @@ internal static class ResultPersistenceProvenance
         await recorder.CompleteStepAsync(
             step,
             status: "completed",
-            outputSummary: request.EngineOutput,
+            output: request.EngineOutput,
             resultId: resultId,
             engineVersion: TryGetEngineVersion(request),
-            cancellationToken: ct).ConfigureAwait(true);
+            ct: ct).ConfigureAwait(true);
 
         await recorder.LinkResultAsync(
             resultId,

@@ -171,7 +171,7 @@ public sealed class AnalysisScenarioDuplicationService
         await new ProvenanceRepository(ctx).EnsureWorkflowRevisionAsync(
             scenarioWorkflow.WorkflowDefinitionId,
             scenarioWorkflow.Payload,
-            comment: "duplicate analysis as scenario",
+            changeSummary: "duplicate analysis as scenario",
             ct).ConfigureAwait(false);
 
         // Mirror the scenario tasks into the pipeline/step shadow tables.

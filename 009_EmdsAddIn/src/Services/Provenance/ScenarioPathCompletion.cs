@@ -9,18 +9,20 @@ namespace Emds.AddIn.Services.Provenance;
 /// All binding a scenario fork needs before its first step runs.
 /// </summary>
 public sealed record ScenarioPathExecutionPlan(
-    Guid WorkflowDefinitionId,
-    Guid WorkflowDefinitionRevisionId,
-    Guid ScenarioRootTaskId,
     Guid WorkspaceId,
     Guid StudyId,
     Guid AnalysisId,
-    Guid ScenarioId,
+    Guid ScenarioRootTaskId,
+    Guid CloneRootTaskId,
+    Guid WorkflowDefinitionId,
+    Guid WorkflowDefinitionRevisionId,
+    WorkflowDefinitionPayload Payload,
+    IReadOnlyList<Guid> PathTaskIds,
+    string FailureMode,
     Guid? ParentRunId,
     string ScenarioName,
-    WorkflowDefinitionPayload Payload,
-    IReadOnlyList<ImpactedStepSummary> ImpactedSteps,
-    string FailureMode,
+    Guid ScenarioId,
+    DateTime? TimestampUtc = null,
     int? PreviewLimit = null)
 {
     /// <summary>

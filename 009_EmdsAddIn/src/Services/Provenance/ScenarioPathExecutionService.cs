@@ -276,7 +276,8 @@ public sealed class ScenarioPathExecutionService
         var fingerprint = WorkflowExecutionFingerprintBuilder.Build(
             plan.Payload, plan.WorkspaceId,
             plan.WorkflowDefinitionId, plan.WorkflowDefinitionRevisionId, definitionHash,
-            RunKind: "scenario", ModeName: plan.FailureMode, ScenarioId: plan.ScenarioId);
+            runKind: "scenario", failureMode: plan.FailureMode, scenarioId: plan.ScenarioId,
+            runtimeInputs: plan.Payload.Inputs!);
         var taskRunner = new CompositeTaskRunner(
             engineRunner,
             contextFactory,
@@ -286,7 +287,7 @@ public sealed class ScenarioPathExecutionService
             plan.WorkspaceId,
             plan.FailureMode,
             runContext,
-            artifactPersistenceOptions: artifactPersistence,
+            artifactPersistence: artifactPersistence,
             scenarioId: plan.ScenarioId);
 
         // A checkpoint observer needs exactly one checkpoint loop and artifact persistence.

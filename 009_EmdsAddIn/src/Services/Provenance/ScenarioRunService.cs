@@ -31,7 +31,7 @@ public sealed class ScenarioRunService
     {
         var impactedSteps = FindImpactedSteps(payload, startingStepId);
         return new ScenarioDraft(
-            ScenarioDraftId: Guid.NewGuid(),
+            Id: Guid.NewGuid(),
             ParentWorkflowRunId: parentWorkflowRunId,
             WorkflowDefinitionId: workflowDefinitionId,
             WorkflowDefinitionRevisionId: workflowDefinitionRevisionId,
@@ -39,7 +39,7 @@ public sealed class ScenarioRunService
             ParentWorkflowStepRunId: parentWorkflowStepRunId,
             Name: string.IsNullOrWhiteSpace(name) ? BuildDraftName(payload) : name,
             Status: "draft",
-            CanRun: CanCreateRootDownstreamPayload(payload, startingStepId),
+            CanRunSelectedAndDownstream: CanCreateRootDownstreamPayload(payload, startingStepId),
             ImpactedSteps: impactedSteps);
     }
 
@@ -98,9 +98,9 @@ public sealed class ScenarioRunService
         return flattened
             .Skip(startIndex)
             .Select((entry, offset) => new ImpactedStepSummary(
-                StepId: entry.Step.Id,
+                WorkflowStepId: entry.Step.Id,
                 StepIndex: startIndex + offset,
-                StepName: string.IsNullOrWhiteSpace(entry.Step.Name) ? entry.Step.StepType : entry.Step.Name,
+                Name: string.IsNullOrWhiteSpace(entry.Step.Name) ? entry.Step.StepType : entry.Step.Name,
                 EngineType: ResolveEngineType(entry.Step),
                 IsStartingStep: offset == 0))
             .ToList();

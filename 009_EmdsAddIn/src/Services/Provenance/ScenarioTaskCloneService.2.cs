@@ -48,7 +48,7 @@ public sealed class ScenarioTaskCloneService
         var now = DateTime.UtcNow;
         // The root clone keeps the source's parent, so it sits beside the source, and takes the
         // requested name instead of the source's.
-        var trackedRoot = CloneTask(source, request.Name, source.ParentTaskId, request, now);
+        var trackedRoot = CloneTask(source, request.NewTaskName, source.ParentTaskId, request, now);
         ctx.Tasks.Add(trackedRoot);
         // Maps every cloned source TaskId to its new id. It drives the LinkedRunId and
         // SequenceGroupId rewiring, the selection of cloned tasks, the hidden list and the
@@ -183,8 +183,8 @@ public sealed class ScenarioTaskCloneService
                         promoted.WorkingDirectory, fallbackBackup.WorkingDirectory, StringComparison.OrdinalIgnoreCase))
                 {
                     fallbackBackup.WorkingDirectory = promoted.WorkingDirectory;
-                    if (!string.IsNullOrWhiteSpace(promoted.ModelSnapshotId) &&
-                        string.IsNullOrWhiteSpace(fallbackBackup.ModelSnapshotId))
+                    if (promoted.ModelSnapshotId.HasValue &&
+                        !fallbackBackup.ModelSnapshotId.HasValue)
                         fallbackBackup.ModelSnapshotId = promoted.ModelSnapshotId;
                     fallbackBackup.UpdatedAt = DateTime.UtcNow;
                     backupResult = ScenarioBackupPromotion.Result.Promoted(fallbackBackup.WorkingDirectory);

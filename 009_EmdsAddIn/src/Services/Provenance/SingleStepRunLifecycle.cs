@@ -93,7 +93,7 @@ internal static class SingleStepRunLifecycle
                     context.WorkflowRunId,
                     status: status,
                     endTime: now(),
-                    error: error)
+                    notes: error)
                 .ConfigureAwait(true);
         }
         catch (Exception)

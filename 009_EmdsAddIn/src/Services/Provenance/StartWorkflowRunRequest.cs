@@ -11,7 +11,7 @@ public sealed record StartWorkflowRunRequest(
     Guid? WorkflowDefinitionRevisionId,
     string RunKind = "baseline",
     Guid? ScenarioId = null,
-    Guid? ParentRunId = null,
+    Guid? PriorWorkflowRunId = null,
     string? Label = null,
     string? Notes = null,
     string? GisVersion = null,

@@ -41,7 +41,7 @@ public sealed class WorkflowRunRecorder : IWorkflowRunRecorder
             WorkflowDefinitionRevisionId = request.WorkflowDefinitionRevisionId,
             RunKind = string.IsNullOrWhiteSpace(request.RunKind) ? "baseline" : request.RunKind,
             ScenarioId = request.ScenarioId,
-            ParentRunId = request.ParentRunId,
+            ParentRunId = request.PriorWorkflowRunId,
             Label = request.Label,
             Notes = request.Notes,
             Status = "running",

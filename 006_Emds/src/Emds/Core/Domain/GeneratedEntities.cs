@@ -116,6 +116,14 @@ public class EmdsTask
 
     public Guid? WorkflowDefinitionId { get; set; }
 
+    /// <summary>The workflow run (orchestrator task) this task belongs to, when it is one of its hidden children.</summary>
+    public Guid? LinkedRunId { get; set; }
+
+    /// <summary>Root task of the sequence this task runs in.</summary>
+    public Guid? SequenceGroupId { get; set; }
+
+    public string? WorkingDirectory { get; set; }
+
     public Analysis Analysis { get; set; } = null!;
 
     public List<EmdsTask> ChildTasks { get; set; } = new List<EmdsTask>();
