@@ -1,5 +1,7 @@
-// Stand-in for Telerik UI for WPF: RadWindow, a WPF Window whose Header is its title and whose Closed event
-// carries WindowClosedEventArgs.
+// Stand-in for Telerik UI for WPF: RadWindow, a WPF Window whose Header is its title, whose Closed event
+// carries WindowClosedEventArgs and whose SizeToContent takes Telerik's True/False as well as WPF's names.
+using System.ComponentModel;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Markup;
 
@@ -23,6 +25,23 @@ public class RadWindow : Window
         }
     }
 
+    /// <summary>Registered on RadWindow so that XAML sets it here (with the converter below) and not on
+    /// Window's own property.</summary>
+    public static new readonly DependencyProperty SizeToContentProperty = DependencyProperty.Register(
+        nameof(SizeToContent), typeof(SizeToContent), typeof(RadWindow),
+        new PropertyMetadata(SizeToContent.Manual, (d, e) => ((Window)d).SizeToContent = (SizeToContent)e.NewValue));
+
+    [TypeConverter(typeof(SizeToContentConverter))]
+    public new SizeToContent SizeToContent
+    {
+        get => base.SizeToContent;
+        set
+        {
+            SetValue(SizeToContentProperty, value);
+            base.SizeToContent = value;
+        }
+    }
+
     public new event EventHandler<WindowClosedEventArgs>? Closed;
 
     protected override void OnClosed(EventArgs e)
@@ -30,4 +49,13 @@ public class RadWindow : Window
         base.OnClosed(e);
         Closed?.Invoke(this, new WindowClosedEventArgs());
     }
+}
+
+/// <summary>Reads "True" as WidthAndHeight and "False" as Manual, other text as a SizeToContent name.</summary>
+public class SizeToContentConverter() : EnumConverter(typeof(SizeToContent))
+{
+    public override object? ConvertFrom(ITypeDescriptorContext? context, CultureInfo? culture, object value) =>
+        value is string text && bool.TryParse(text.Trim(), out var on)
+            ? (on ? SizeToContent.WidthAndHeight : SizeToContent.Manual)
+            : base.ConvertFrom(context, culture, value);
 }

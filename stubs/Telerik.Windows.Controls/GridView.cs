@@ -42,6 +42,7 @@ namespace Telerik.Windows.Controls
             {
                 _dataMemberBinding = value;
                 if (string.IsNullOrEmpty(UniqueName)) UniqueName = value?.Path?.Path ?? string.Empty;
+                if (string.IsNullOrEmpty(SortMemberPath)) SortMemberPath = value?.Path?.Path; // sortable like a bound column
             }
         }
 
