@@ -6,7 +6,7 @@ public sealed class WorkspaceCopyPlannerTests
 {
     private static WorkspaceLayerSource Layer(string uri, string name, int order, long features,
         WorkspaceDataStore store = WorkspaceDataStore.FileGeodatabase, bool broken = false) =>
-        WorkspaceLayerSource.Classify(new WorkspaceLayerFacts(uri, name, [], order, WorkspaceLayerClass.Feature, store,
+        WorkspaceLayerSourceClassifier.Classify(new WorkspaceLayerFacts(uri, name, [], order, WorkspaceLayerClass.Feature, store,
             IsBroken: broken, DatasetName: name, FeatureCount: features));
 
     [Fact]

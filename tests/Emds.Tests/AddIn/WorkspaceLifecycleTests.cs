@@ -45,7 +45,7 @@ public sealed class WorkspaceLifecycleTests : IDisposable
         var result = new Result
         {
             ResultId = Guid.NewGuid(), TaskId = task.TaskId, AnalysisId = soil.AnalysisId, StudyId = study.StudyId,
-            WorkspaceId = workspace.WorkspaceId, Name = "Evaluate result", OutputTable = "evaluate_result",
+            WorkspaceId = workspace.WorkspaceId, LayerName = "evaluate_result", TableName = "evaluate_result",
         };
         _db.Results.Add(result);
         await _db.SaveChangesAsync();
