@@ -20,6 +20,28 @@ public partial class ProvenanceWindow : RadWindow
     private readonly ProvenanceSummary _summary;
 
     /// <summary>
+    /// Shows the summary line, the detail rows and the registry badge of one run. Restore needs
+    /// the task and its workflow definition, so it is offered only when both are recorded.
+    /// </summary>
+    public ProvenanceWindow(ProvenanceSummary summary)
+    {
+        ArgumentNullException.ThrowIfNull(summary);
+        InitializeComponent();
+        _summary = summary;
+        if (!string.IsNullOrWhiteSpace(summary.DisplayName))
+        {
+            Header = Properties.Resources.Format("ProvenanceWindowHeaderFormat", summary.DisplayName);
+        }
+
+        SummaryText.Text = BuildSummary(summary);
+        DetailsGrid.ItemsSource = BuildRows(summary);
+        RegistryBadge.Visibility = string.IsNullOrWhiteSpace(summary.ModelRegistryId)
+            ? Visibility.Collapsed
+            : Visibility.Visible;
+        RestoreButton.IsEnabled = summary.TaskId is not null && summary.WorkflowDefinitionId is not null;
+    }
+
+    /// <summary>
     /// Group, Field and Value are bound by name from the grid columns.
     /// </summary>
     private sealed record DetailRow(string Group, string Field, string Value);
@@ -32,16 +54,16 @@ public partial class ProvenanceWindow : RadWindow
     private static string BuildSummary(ProvenanceSummary summary)
     {
         var runKind = string.IsNullOrWhiteSpace(summary.RunKind)
-            ? Resources.ResourceString("ProvenanceDefaultRunKind")
+            ? Properties.Resources.ResourceString("ProvenanceDefaultRunKind")
             : summary.RunKind;
         var modelName = string.IsNullOrWhiteSpace(summary.ModelDisplayName)
-            ? Resources.ResourceString("ProvenanceModelNotRecorded")
+            ? Properties.Resources.ResourceString("ProvenanceModelNotRecorded")
             : summary.ModelDisplayName;
         var engineType = string.IsNullOrWhiteSpace(summary.EngineType)
-            ? Resources.ResourceString("ProvenanceEngineNotRecorded")
+            ? Properties.Resources.ResourceString("ProvenanceEngineNotRecorded")
             : summary.EngineType;
 
-        return Resources.Format("ProvenanceSummaryFormat", summary.DisplayName, runKind, engineType, modelName);
+        return Properties.Resources.Format("ProvenanceSummaryFormat", summary.DisplayName, runKind, engineType, modelName);
     }
 
     /// <summary>
@@ -49,7 +71,7 @@ public partial class ProvenanceWindow : RadWindow
     /// </summary>
     private static IReadOnlyList<DetailRow> BuildRows(ProvenanceSummary s) =>
     [
-        Row(Resources.ResourceString("MockVariablesWindowContentRun"), Resources.ResourceString("ProvenanceFieldRunId"), s.WorkflowRunId),
+        Row(Properties.Resources.ResourceString("MockVariablesWindowContentRun"), Properties.Resources.ResourceString("ProvenanceFieldRunId"), s.WorkflowRunId),
         Row("Run", "Run kind",                         s.RunKind),
         Row("Run", "Parent run id",                    s.ParentRunId),
         Row("Run", "Status",                           s.RunStatus),
@@ -77,7 +99,7 @@ public partial class ProvenanceWindow : RadWindow
     /// use ToString's current-culture form.
     /// </summary>
     private static DetailRow Row(string group, string field, object? value) =>
-        new(group, field, value?.ToString() ?? Resources.ResourceString("NotRecorded"));
+        new(group, field, value?.ToString() ?? Properties.Resources.ResourceString("NotRecorded"));
 
     /// <summary>
     /// Nothing is restored unless the analyst confirms. Because this handler is async void, every
@@ -87,8 +109,8 @@ public partial class ProvenanceWindow : RadWindow
     private async void OnRestoreTaskClick(object sender, RoutedEventArgs e)
     {
         var result = MessageBox.Show(
-            Resources.ResourceString("ConfirmRestoreTaskMessage"),
-            Resources.ResourceString("ConfirmRestoreCaption"), MessageBoxButton.YesNo, MessageBoxImage.Question);
+            Properties.Resources.ResourceString("ConfirmRestoreTaskMessage"),
+            Properties.Resources.ResourceString("ConfirmRestoreCaption"), MessageBoxButton.YesNo, MessageBoxImage.Question);
         if (result != MessageBoxResult.Yes)
         {
             return;
@@ -100,16 +122,16 @@ public partial class ProvenanceWindow : RadWindow
             await restoreService.RestoreTaskAsync(_summary);
 
             MessageBox.Show(
-                Resources.ResourceString("TaskRestoredSuccessMessage"),
-                Resources.ResourceString("RestoreSuccessCaption"), MessageBoxButton.OK, MessageBoxImage.Information);
+                Properties.Resources.ResourceString("TaskRestoredSuccessMessage"),
+                Properties.Resources.ResourceString("RestoreSuccessCaption"), MessageBoxButton.OK, MessageBoxImage.Information);
             // The window closes only after a successful restore.
             Close();
         }
         catch (Exception ex)
         {
             MessageBox.Show(
-                Resources.Format("FailedToRestoreTaskFormat", ex.Message),
-                Resources.ResourceString("RestoreErrorCaption"), MessageBoxButton.OK, MessageBoxImage.Error);
+                Properties.Resources.Format("FailedToRestoreTaskFormat", ex.Message),
+                Properties.Resources.ResourceString("RestoreErrorCaption"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Emds.AddIn.Presentation;
 using Emds.AddIn.Services;
-using Resources = Emds.AddIn.Properties.Resources;
 
 namespace Emds.AddIn.Views.Hotlinks;
 
@@ -17,7 +16,7 @@ public partial class CalculatedFieldWindow : Window
     {
         _source = source; _save = save; InitializeComponent();
         FieldType.ItemsSource = Enum.GetValues<CalculatedFieldType>()
-            .Select(type => new { Value = type, Label = Resources.ResourceString("CdpCalc" + type) }).ToList();
+            .Select(type => new { Value = type, Label = Emds.AddIn.Properties.Resources.ResourceString("CdpCalc" + type) }).ToList();
         FieldType.SelectedIndex = 0;
         SourceFields.ItemsSource = source.Columns.Cast<DataColumn>().Where(c => c.ColumnName != "WKT").ToList();
         SourceFields.SelectedIndex = 0;
@@ -63,7 +62,7 @@ public partial class CalculatedFieldWindow : Window
             // message counts all of them, e.g. 8 shown of 1200.
             foreach (DataRow row in result.Rows.Cast<DataRow>().Take(8)) blank.ImportRow(row);
             Preview.ItemsSource = blank.DefaultView;
-            Validation.Text = Resources.Format("CdpCalcValidFormat", result.Rows.Count);
+            Validation.Text = Emds.AddIn.Properties.Resources.Format("CdpCalcValidFormat", result.Rows.Count);
             SaveButton.IsEnabled = true;
         }
         catch (Exception ex) { Validation.Text = ex.Message; }
@@ -74,7 +73,7 @@ public partial class CalculatedFieldWindow : Window
         if (_saving) return;
         _saving = true;
         IsEnabled = false;
-        Validation.Text = Resources.ResourceString("CdpCalcSaving");
+        Validation.Text = Emds.AddIn.Properties.Resources.ResourceString("CdpCalcSaving");
         try
         {
             await _save(Spec());
