@@ -153,6 +153,7 @@ public partial class PipelineBuilderView : UserControl
         // view model.
         GraphView.Steps = Vm?.Payload.Steps;
         GraphView.SelectedStep = Vm?.SelectedStep;
+        RootCardList.Steps = Vm?.Payload.Steps;
     }
 
     private void OnGraphStepClicked(object sender, Workflow.Steps.WorkflowDefinitionStep e)
