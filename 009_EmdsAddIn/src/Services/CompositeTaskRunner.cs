@@ -1161,7 +1161,7 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
         return Guid.TryParse(raw, out var g) ? g : null;
     }
 
-    private static string? SerializeStepConfig(
+    internal static string? SerializeStepConfig(
         WorkflowDefinitionStep step,
         bool excludeLargeRunInputs)
     {
@@ -1223,7 +1223,7 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
         }
     }
 
-    private static string? SerializeStepConfigValue(WorkflowDefinitionStep step, string key)
+    internal static string? SerializeStepConfigValue(WorkflowDefinitionStep step, string key)
     {
         if (!step.Config.TryGetValue(key, out var raw) || raw is null) {
             return null;
@@ -1231,7 +1231,7 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
         return JsonSerializer.Serialize(raw);
     }
 
-    private static string? SerializeInputRefs(WorkflowDefinitionStep step)
+    internal static string? SerializeInputRefs(WorkflowDefinitionStep step)
     {
         string[] keys = {
             "input_table_name", "input_source", "selected_topics", "primary_key", "display_field"

@@ -13,7 +13,7 @@ namespace Emds.AddIn.Services
 {
     public static partial class WizardLauncher
     {
-        public static async Task RunAsync(Guid taskId, Guid? preferredParentRunId = null)
+        public static async Task OpenTaskScenarioSandboxAsync(Guid taskId, Guid? preferredParentRunId = null)
         {
             if (!await CurrentProjectWorkspaceGuard.RequireTaskWorkspaceAsync(taskId)) return;
 

@@ -11,10 +11,10 @@ namespace Emds.AddIn.Services;
 
 public static partial class WizardLauncher
 {
-    private static async Task<bool> ApproveAndOpenDraftEditorAsync(
+    internal static async Task<bool> OpenWorkflowDraftForTaskAsync(
         Guid taskId,
-        WorkflowAssistantContext currentContext,
         WorkflowDraftValidation validation,
+        WorkflowAssistantContext currentContext,
         Func<Task<WorkflowAssistantContext>> recheckContext,
         CancellationToken ct)
     {
@@ -70,7 +70,7 @@ public static partial class WizardLauncher
         }
 
         var builder = ShowPipelineBuilderButton.GetOpenBuilderFor(definitionId)
-                      ?? await LoadPipelineForTaskAsync(taskId, null, ct, autoSync: true);
+                      ?? await LoadPipelineForTaskAsync(taskId, null, ct);
         if (builder is null)
         {
             return false;
@@ -101,8 +101,8 @@ public static partial class WizardLauncher
 
     public static async Task<ScenarioPathRunResult?> RunTaskScenarioSandboxAsync(
         ScenarioSandboxExecutionRequest request,
-        Action<string>? progress,
-        CancellationToken ct)
+        Action<string>? progress = null,
+        CancellationToken ct = default)
     {
         if (request.IsTest)
         {

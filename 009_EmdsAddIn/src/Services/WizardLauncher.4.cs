@@ -1,25 +1,12 @@
-using Emds.AddIn.Services.Exports;
 using Emds.AddIn.Services.Provenance;
 using Emds.AddIn.Services.WorkflowAssistant;
-using Emds.AddIn.ViewModels.Analysis;
-using Emds.AddIn.ViewModels.Breach;
-using Emds.AddIn.ViewModels.Debris;
-using Emds.AddIn.ViewModels.ActivityImpacts;
-using Emds.AddIn.ViewModels.Erosion;
-using Emds.AddIn.ViewModels.HydraulicInput;
-using Emds.AddIn.ViewModels.InputPreprocess;
-using Emds.AddIn.ViewModels.Sediment;
-using Emds.AddIn.ViewModels.StudyMaps;
 using Emds.AddIn.ViewModels.Wizards;
+using Emds.AddIn.Views;
 using Emds.AddIn.Wizards;
 using Emds.Core.Domain;
 using Emds.Data;
 using Emds.Data.Repositories;
 using Emds.Data.Services;
-using Emds.Data.Services.Exports;
-using Emds.Data.Views;
-using Emds.Workflow.Launchers;
-using Emds.Workflow.Services;
 using System.Text.Json;
 
 using MBtn = System.Windows.MessageBoxButton;
@@ -53,7 +40,7 @@ namespace Emds.AddIn.Services
                 .ConfigureAwait(true);
         }
 
-        public static async Task<Guid?> LaunchCreateStudyAreaAsync(Guid workspaceId)
+        public static async Task<Guid?> ShowCreateStudyAreaAsync(Guid workspaceId)
         {
                 // The pause is held for the whole method, dialogs and overlay build included, and
                 // is released on every return path, the early null returns among them.
@@ -227,14 +214,14 @@ namespace Emds.AddIn.Services
                                 {
                                     await projectCreator.AddRasterLayerToActiveMapAsync(
                                         workspaceFgdbPath, report.OverlayFeatureClass, vm.EffectiveOutputLayerName,
-                                        layerPlacement: placement,
+                                        placement: placement,
                                         layerStamps: studyStamps);
                                 }
                                 else
                                 {
                                     await projectCreator.AddLayerToActiveMapAsync(
                                         workspaceFgdbPath, report.OverlayFeatureClass, vm.EffectiveOutputLayerName,
-                                        layerPlacement: placement,
+                                        placement: placement,
                                         layerStamps: studyStamps);
                                 }
                                 // Add the study's spatial marker layers with
@@ -257,14 +244,14 @@ namespace Emds.AddIn.Services
                                             await projectCreator.AddRasterLayerToActiveMapAsync(
                                                 workspaceFgdbPath, marker.LayerName,
                                                 Emds.AddIn.Properties.Resources.Format("SpatialMarkerLayerSuffixFormat", marker.LayerName),
-                                                layerPlacement: placement);
+                                                placement: placement);
                                         }
                                         else
                                         {
                                             await projectCreator.AddLayerToActiveMapAsync(
                                                 workspaceFgdbPath, marker.LayerName,
                                                 Emds.AddIn.Properties.Resources.Format("SpatialMarkerLayerSuffixFormat", marker.LayerName),
-                                                layerPlacement: placement);
+                                                placement: placement);
                                         }
                                     }
                                     catch (System.Exception exMarker)

@@ -1,16 +1,11 @@
 using ArcGIS.Desktop.Core;
 using ArcGIS.Desktop.Core.Geoprocessing;
 using ArcGIS.Desktop.Framework.Dialogs;
-using Emds.AddIn.Data;
 using Emds.AddIn.Properties;
 using Emds.AddIn.Services.Provenance;
-using Emds.AddIn.Services.Results;
-using Emds.AddIn.Utilities;
 using Emds.AddIn.ViewModels;
 using Emds.AddIn.ViewModels.Wizards;
 using Emds.AddIn.Views;
-using Emds.AddIn.Views.Windows;
-using Emds.AddIn.Views.Wizards;
 using Emds.AddIn.Wizards;
 using Emds.Core.Domain;
 using Emds.Data;
@@ -218,7 +213,7 @@ public static partial class WizardLauncher
         CancellationToken ct = default)
     {
         // If the sandbox run throws, nothing is published.
-        var sandbox = await RunTaskScenarioSandboxAsync(request, progress, ct).ConfigureAwait(true);
+        var sandbox = await ScenarioSandboxExecutionService.RunAsync(request, progress, ct).ConfigureAwait(true);
         return await ScenarioSandboxTestPublisher
             .PublishSuccessAsync(request, sandbox, staging, progress, ct)
             .ConfigureAwait(true);
@@ -280,20 +275,6 @@ public static partial class WizardLauncher
         };
         dialog.ShowDialog();
     }
-
-    /// <summary>
-    /// Header/footer "Run Scenario" entry point. Builds a transient pipeline (the task's own
-    /// step, optionally with a variant step cloned off it) and runs it under a brand-new
-    /// <c>workflow_runs</c> row with <c>run_kind = 'scenario'</c>. The similarity-analysis
-    /// pipeline on disk is never touched and the main results view is not modified — the
-    /// caller can compare the baseline vs the scenario output via the difference comparison
-    /// dialog once the run completes.
-    /// </summary>
-    public static Task<ScenarioPathRunResult> RunTaskScenarioSandboxAsync(
-        ScenarioSandboxExecutionRequest request,
-        Action<string>? progress = null,
-        CancellationToken ct = default) =>
-        ScenarioSandboxExecutionService.RunAsync(request, progress, ct);
 
     /// <summary>Opens the baseline analysis pipeline (or a scenario variant).</summary>
     public static async Task OpenPipelineBuilderForTaskAsync(Guid taskId, ScenarioEscalation escalation = null)
@@ -468,7 +449,7 @@ public static partial class WizardLauncher
 
         var revisionService = new WorkflowRevisionService(new ProvenanceRepository(ctx));
         var rev = await revisionService.EnsureRevisionAsync(
-            wfDef, changeNote: "single-step workflow", ct: ct).ConfigureAwait(true);
+            wfDef, changeSummary: "single-step workflow", ct: ct).ConfigureAwait(true);
 
         // Shadow sync failures are swallowed. The definition and revision already persisted stand,
         // and the result is still returned.
@@ -661,28 +642,24 @@ public static partial class WizardLauncher
             AnalysisId: task.AnalysisId,
             WorkflowDefinitionId: workflow.WorkflowDefinitionId,
             WorkflowDefinitionRevisionId: workflow.WorkflowDefinitionRevisionId,
-            OutputRole: "baseline",
-            QaContextId: null,
-            ParentWorkflowRunId: null,
-            RunName: task.Name,
-            ExecutedByJson: null,
-            EnvironmentJson: null), ct).ConfigureAwait(true);
+            RunKind: "baseline",
+            PriorWorkflowRunId: null,
+            Label: task.Name), ct).ConfigureAwait(true);
 
         // The step may be null. In that case StepKey is null, the order is 0 and the name falls
         // back to the task name. Config is serialized with paths redacted.
         var stepRun = await recorder.StartStepAsync(
             run,
             new StartWorkflowStepRunRequest(
-                StepKey: step?.Id,
-                SourceTaskId: task.TaskId,
-                StepOrder: StepIndexOf(payload, step),
-                StepName: step?.Name ?? task.Name,
-                EngineKind: engineKind,
+                WorkflowStepId: step?.Id,
+                TaskId: task.TaskId,
+                StepIndex: StepIndexOf(payload, step),
+                Name: step?.Name ?? task.Name,
+                EngineType: engineKind,
                 ModelSnapshotId: snapshot?.Id,
-                ConfigJson: SerializeStepConfig(step, redactPaths: true),
-                FieldMappingJson: SerializeStepConfigValue(step, "field_mappings"),
-                InputRefsJson: SerializeInputRefs(step),
-                AttemptNumber: null,
+                ParametersJson: step is null ? null : CompositeTaskRunner.SerializeStepConfig(step, excludeLargeRunInputs: true),
+                FieldMappingsJson: step is null ? null : CompositeTaskRunner.SerializeStepConfigValue(step, "field_mappings"),
+                InputRefsJson: step is null ? null : CompositeTaskRunner.SerializeInputRefs(step),
                 InputSummaryJson: inputSummaryJson), ct).ConfigureAwait(true);
 
         return new ProvenanceContext(
