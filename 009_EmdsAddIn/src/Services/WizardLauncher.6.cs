@@ -297,12 +297,15 @@ public static partial class WizardLauncher
     /// over the step's config and returns what it chose, or null when cancelled. Engines without
     /// a wizard get the engine/model picker.
     /// </summary>
-    public static async Task<WizardConfigureOnlyResult?> ConfigureStepWithWizardAsync(
+    public static Task<WizardConfigureOnlyResult?> ConfigureStepWithWizardAsync(
+        WorkflowDefinitionStep step, WorkflowContext context, WorkflowDefinitionPayload payload) =>
+        Task.FromResult(ConfigureStepWithWizard(step, context, payload));
+
+    private static WizardConfigureOnlyResult? ConfigureStepWithWizard(
         WorkflowDefinitionStep step, WorkflowContext context, WorkflowDefinitionPayload payload)
     {
         ArgumentNullException.ThrowIfNull(step);
         ArgumentNullException.ThrowIfNull(context);
-        await Task.Yield();
         var engine = GetStepConfigString(step, "engine_type").Trim().ToUpperInvariant();
         var modelPath = GetStepConfigString(step, "model_path");
         var taskName = string.IsNullOrWhiteSpace(step.Name) ? payload?.Name ?? engine : step.Name;
