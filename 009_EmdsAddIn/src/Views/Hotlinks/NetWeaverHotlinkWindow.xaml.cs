@@ -108,8 +108,8 @@ public partial class NetWeaverHotlinkWindow : RadWindow
                 ResultId: _vm.Result.ResultId,
                 TaskId: _vm.Result.TaskId == Guid.Empty ? null : _vm.Result.TaskId,
                 TableName: _vm.Result.TableName ?? string.Empty,
-                DataFilePath: null, Profile: null, LinkTopics: false,
-                TopicNames: _vm.Topics.SelectMany(t => new[]
+                DatasetPath: null, LayerName: null, IsRaster: false,
+                LegacyNames: _vm.Topics.SelectMany(t => new[]
                 {
                     ResultLayerNaming.TopicLayerName(taskName, t.TopicName),
                     ResultLayerNaming.LegacyTopicLayerName(taskName, t.TopicName)
@@ -571,7 +571,7 @@ public partial class NetWeaverHotlinkWindow : RadWindow
         // The primary key is passed only when the table really has that column; otherwise the pack
         // gets none.
         if (string.IsNullOrWhiteSpace(primaryKey) || !table.Columns.Contains(primaryKey)) primaryKey = null;
-        return InsightEvidencePack.BuildRunPack(table, context, BuildInsightHierarchy(), primaryKeyField: primaryKey);
+        return InsightEvidencePack.BuildRunPack(table, context, BuildInsightHierarchy(), rowKeyField: primaryKey);
     }
 
     /// <summary>
@@ -596,7 +596,7 @@ public partial class NetWeaverHotlinkWindow : RadWindow
         if (hierarchy.Count == 0)
         {
             foreach (NetWeaverHotlinkTopicRow topic in _vm.Topics)
-                hierarchy.Add(new InsightHierarchyNode(topic.TopicName, null, root: true));
+                hierarchy.Add(new InsightHierarchyNode(topic.TopicName, null, IsRoot: true));
         }
         return hierarchy;
 
@@ -671,9 +671,9 @@ public partial class NetWeaverHotlinkWindow : RadWindow
             var pack = InsightSelectionPack.Build(
                 _vm.ResultTable, oids,
                 topicColumns: _vm.Metadata.TopicColumns,
-                hierarchyEdges: _vm.TopicEdges(),
-                primaryKeyField: "OBJECTID",
-                displayField: _vm.Metadata.DisplayField);
+                topicTree: _vm.TopicEdges(),
+                objectIdField: "OBJECTID",
+                nameField: _vm.Metadata.DisplayField);
             ShowInsightPreview(
                 InsightSelectionPack.BuildBriefingHtml(pack),
                 $"{_vm.TaskName}_selection_comparison.html",
@@ -769,10 +769,10 @@ public partial class NetWeaverHotlinkWindow : RadWindow
         catch (Exception) { /* the pack degrades to the hierarchy alone */ }
 
         return InsightEvidencePack.BuildModelPack(
-            modelPath: modelPath,
+            modelFile: modelPath,
             modelSummary: summary,
-            hierarchyEdges: hierarchy,
-            variableLinks: links);
+            topicTree: hierarchy,
+            dataLinks: links);
     }
 
     /// <summary>

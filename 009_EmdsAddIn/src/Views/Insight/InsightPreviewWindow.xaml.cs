@@ -5,7 +5,6 @@ using ArcGIS.Desktop.Framework.Dialogs;
 using Microsoft.Win32;
 using Telerik.Windows.Controls;
 using MessageBox = ArcGIS.Desktop.Framework.Dialogs.MessageBox;
-using Resources = Emds.AddIn.Properties.Resources;
 
 namespace Emds.AddIn.Views.Insight;
 
@@ -69,8 +68,8 @@ public partial class InsightPreviewWindow : RadWindow
         {
             if (_closed) return;
             ExplainButton.IsEnabled = true;
-            MessageBox.Show(Resources.Format("ExportFailedFormat", ex.Message),
-                Resources.ResourceString("NetWeaverHotlinkInsightTitle"));
+            MessageBox.Show(Properties.Resources.Format("ExportFailedFormat", ex.Message),
+                Properties.Resources.ResourceString("NetWeaverHotlinkInsightTitle"));
         }
         finally
         {
@@ -93,8 +92,8 @@ public partial class InsightPreviewWindow : RadWindow
         }
         catch (Exception ex)
         {
-            MessageBox.Show(Resources.Format("ExportFailedFormat", ex.Message),
-                Resources.ResourceString("NetWeaverHotlinkInsightTitle"));
+            MessageBox.Show(Properties.Resources.Format("ExportFailedFormat", ex.Message),
+                Properties.Resources.ResourceString("NetWeaverHotlinkInsightTitle"));
         }
     }
 
@@ -113,13 +112,13 @@ public partial class InsightPreviewWindow : RadWindow
 
             // Encoding.UTF8 writes a byte order mark before the HTML.
             File.WriteAllText(dialog.FileName, _html, Encoding.UTF8);
-            MessageBox.Show(Resources.Format("ExportSavedFormat", dialog.FileName),
-                Resources.ResourceString("NetWeaverHotlinkInsightTitle"));
+            MessageBox.Show(Properties.Resources.Format("ExportSavedFormat", dialog.FileName),
+                Properties.Resources.ResourceString("NetWeaverHotlinkInsightTitle"));
         }
         catch (Exception ex)
         {
-            MessageBox.Show(Resources.Format("ExportFailedFormat", ex.Message),
-                Resources.ResourceString("NetWeaverHotlinkInsightTitle"));
+            MessageBox.Show(Properties.Resources.Format("ExportFailedFormat", ex.Message),
+                Properties.Resources.ResourceString("NetWeaverHotlinkInsightTitle"));
         }
     }
 
