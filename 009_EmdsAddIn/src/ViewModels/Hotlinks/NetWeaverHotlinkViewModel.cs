@@ -89,6 +89,8 @@ public sealed class NetWeaverHotlinkViewModel : HotlinkViewModelBase
         var built = new Dictionary<string, NetWeaverHotlinkTopicRow>(StringComparer.OrdinalIgnoreCase);
         var tree = roots.Select(root => Build(root, 0)).Where(row => row is not null).Select(row => row!).ToList();
         if (tree.Count == 0) return;
+        // Output topics the model's tree does not reach stay tickable as extra roots.
+        tree.AddRange(Topics.Where(t => !built.ContainsKey(t.TopicName)));
 
         TopicTree.Clear();
         foreach (var row in tree) TopicTree.Add(row);
