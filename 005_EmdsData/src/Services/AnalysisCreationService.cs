@@ -75,12 +75,15 @@ public sealed class AnalysisCreationService : IAnalysisCreationService
             Description = string.IsNullOrWhiteSpace(request.Description)
                 ? null
                 : request.Description.Trim(),
-            Metadata = string.IsNullOrWhiteSpace(request.DescriptionHtml)
+            // Notes, when given, are the plain-text side of the pair (with the HTML, or empty HTML).
+            Metadata = string.IsNullOrWhiteSpace(request.DescriptionHtml) && string.IsNullOrWhiteSpace(request.Notes)
                 ? request.Metadata
                 : CommentFormats.WithDescription(
                     request.Metadata,
-                    request.Description?.Trim() ?? string.Empty,
-                    request.DescriptionHtml)
+                    string.IsNullOrWhiteSpace(request.Notes)
+                        ? request.Description?.Trim() ?? string.Empty
+                        : request.Notes.Trim(),
+                    request.DescriptionHtml ?? string.Empty)
         };
 
         return await _analyses.CreateAsync(analysis, ct);

@@ -3,14 +3,16 @@ namespace Emds.Data.Services
 {
     /// <summary>
     /// The service trims Name, stores a blank Description as null and ignores a blank
-    /// DescriptionHtml.
+    /// DescriptionHtml. Notes are the user's plain-text notes, kept in Metadata (comments) like the
+    /// description pair; blank Notes leave the description's plain text there.
     /// </summary>
     public sealed record AnalysisCreationRequest(
         Guid StudyId,
         string Name,
         string? Description = null,
         string? Metadata = null,
-        string? DescriptionHtml = null);
+        string? DescriptionHtml = null,
+        string? Notes = null);
 
     /// <summary>
     /// Analyses can be created in the resulting study only once its OutputLayerName is not blank.
