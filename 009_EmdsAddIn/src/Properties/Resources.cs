@@ -29,4 +29,8 @@ public static class Resources
     public static string ScenarioBuilderTaskPathRunNotes => ResourceString(nameof(ScenarioBuilderTaskPathRunNotes));
     public static string ScenarioBuilderWorkflowPathDescription => ResourceString(nameof(ScenarioBuilderWorkflowPathDescription));
     public static string PipelineBuilderPromotedScenarioNotes => ResourceString(nameof(PipelineBuilderPromotedScenarioNotes));
+    public static string LoadingWorkspaces => ResourceString(nameof(LoadingWorkspaces));
+    public static string NoWorkspaces => ResourceString(nameof(NoWorkspaces));
+    public static string WorkspaceSingular => ResourceString(nameof(WorkspaceSingular));
+    public static string WorkspacePlural => ResourceString(nameof(WorkspacePlural));
 }

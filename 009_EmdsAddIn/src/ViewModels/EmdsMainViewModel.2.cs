@@ -206,6 +206,149 @@ namespace Emds.AddIn.ViewModels
                 NotifyPropertyChanged(nameof(CanRunExistingPipeline));
         }
 
+        /// <summary>
+        /// A study area can be added while the selected workspace is the one open in ArcGIS Pro
+        /// and the pane is neither loading nor running an action.
+        /// </summary>
+        public bool CanCreateStudy =>
+            !IsLoading && !HasLoadError && !IsMainPaneActionBusy
+            && IsContextualActionEnabled(ContextualActionId.AddStudyArea);
+
+        /// <summary>
+        /// A task needs a selected study area of the open workspace whose overlay is not known to
+        /// be missing or failed; the analysis may still be created by the task flow.
+        /// </summary>
+        public bool CanCreateTask =>
+            !IsLoading && !HasLoadError && !IsMainPaneActionBusy
+            && IsContextualActionEnabled(ContextualActionId.AddTask)
+            && SelectedStudyNode() is { IsArchived: false } study
+            && StudyPreparationPolicy.For(study) is not (StudyPreparationState.NeedsOverlay or StudyPreparationState.OverlayFailed);
+
+        /// <summary>A complex (workflow) task is drafted inside a selected analysis.</summary>
+        public bool CanCreateComplexTask => CanCreateTask && SelectedAnalysisId.HasValue;
+
+        /// <summary>
+        /// The selected workflow task of the open workspace can run when its pipeline evaluated
+        /// as ready at the last load.
+        /// </summary>
+        public bool CanRunExistingPipeline =>
+            !IsLoading && !HasLoadError && !IsMainPaneActionBusy
+            && IsContextualActionEnabled(ContextualActionId.RunPipeline)
+            && SelectedNode is { IsWorkflowTask: true, IsArchived: false } task
+            && _mainPaneTasks.TryGetValue(task.Id, out var snapshot)
+            && snapshot.SetupState == MainPaneSetupState.Ready;
+
+        private WorkspaceTreeNode? SelectedStudyNode() =>
+            SelectedStudyId is Guid studyId
+                ? MainPaneNavigationPolicy.Path(Workspaces, MainPaneNavigationPolicy.KeyFor(Workspaces, SelectedNode))
+                    .LastOrDefault(node => node.Kind == WorkspaceTreeNodeKind.Study && node.Id == studyId)
+                : null;
+
+        /// <summary>
+        /// The facts the contextual presentation is resolved from: the kind of the selection and
+        /// the state the loaded tree and task snapshots record for it.
+        /// </summary>
+        private ContextFacts BuildContextFacts()
+        {
+            var node = SelectedNode;
+            var facts = new ContextFacts
+            {
+                Kind = ContextKindOf(node),
+                HasAnyWorkspace = HasWorkspaces,
+                HasActiveWorkspace = HasActiveWorkspace,
+                // With no selection there is no workspace to browse, so the default (true) stays.
+                SelectedWorkspaceIsActive = node is null || IsSelectedWorkspaceActive,
+            };
+            if (node is null)
+                return facts;
+
+            MainPaneTaskSnapshot? snapshot = null;
+            if (node.Kind == WorkspaceTreeNodeKind.Task)
+                _mainPaneTasks.TryGetValue(node.Id, out snapshot);
+
+            switch (facts.Kind)
+            {
+                case ContextKind.StudyArea:
+                    return facts with { StudyState = StudyPreparationPolicy.For(node) };
+                case ContextKind.Analysis:
+                    return facts with { AnalysisHasTasks = EnumerateAnalysisTasksSafe(node.Children).Any() };
+                case ContextKind.Task:
+                    return facts with
+                    {
+                        TaskState = snapshot?.SetupState == MainPaneSetupState.Ready
+                            ? TaskReadinessState.Ready
+                            : TaskReadinessState.Incomplete,
+                        TaskHasHotlinkResults = node.LatestResults.Any(result => result.IsResultWithHotlink),
+                        SupportsTaskWizard = SupportsTaskWizard(node.EngineType),
+                    };
+                case ContextKind.Pipeline:
+                    return facts with
+                    {
+                        PipelineState = snapshot is null || snapshot.Workflow is null || snapshot.Workflow.Steps.Count == 0
+                            ? PipelineReadinessState.Empty
+                            : snapshot.SetupState switch
+                            {
+                                MainPaneSetupState.Ready => PipelineReadinessState.Ready,
+                                MainPaneSetupState.Blocked => PipelineReadinessState.Invalid,
+                                _ => PipelineReadinessState.Incomplete,
+                            },
+                    };
+                case ContextKind.Run:
+                    return facts with
+                    {
+                        RunState = RunStateOf(node.RunStatus),
+                        RunHasResults = node.Children.Any(child => child.Kind == WorkspaceTreeNodeKind.Result),
+                        IsMultiIterationRun = node.TotalIterationCount > 1,
+                        ResumeEligibility = node.ResumeEligibility,
+                        LastCommittedIterationIndex = node.LastCommittedIterationIndex,
+                        NextIterationIndex = node.NextIterationIndex,
+                        TotalIterationCount = node.TotalIterationCount,
+                        ResumeBlockedReason = node.ResumeBlockedReason ?? string.Empty,
+                    };
+                case ContextKind.Result:
+                    var owner = MainPaneNavigationPolicy.Path(Workspaces, MainPaneNavigationPolicy.KeyFor(Workspaces, node))
+                        .LastOrDefault(item => item.Kind == WorkspaceTreeNodeKind.Task);
+                    return facts with
+                    {
+                        SupportsHotlinkViewer = node.IsResultWithHotlink,
+                        // Another result of the same task, from any of its runs, can be compared.
+                        HasComparableResults = owner is not null && owner.Children
+                            .SelectMany(child => child.Kind == WorkspaceTreeNodeKind.Result ? new[] { child } : child.Children.ToArray())
+                            .Count(child => child.Kind == WorkspaceTreeNodeKind.Result) > 1,
+                    };
+                default:
+                    return facts;
+            }
+        }
+
+        private static ContextKind ContextKindOf(WorkspaceTreeNode? node) => node?.Kind switch
+        {
+            null => ContextKind.None,
+            WorkspaceTreeNodeKind.Workspace => ContextKind.Workspace,
+            WorkspaceTreeNodeKind.Study => ContextKind.StudyArea,
+            WorkspaceTreeNodeKind.Analysis => ContextKind.Analysis,
+            WorkspaceTreeNodeKind.Task => node.IsWorkflowTask ? ContextKind.Pipeline : ContextKind.Task,
+            WorkspaceTreeNodeKind.Pipeline or WorkspaceTreeNodeKind.Workflow => ContextKind.Pipeline,
+            WorkspaceTreeNodeKind.Run => ContextKind.Run,
+            WorkspaceTreeNodeKind.Result => ContextKind.Result,
+            _ => ContextKind.None,
+        };
+
+        /// <summary>The engines whose tasks have a configuration wizard (CDP, NetWeaver, Zallevex).</summary>
+        private static bool SupportsTaskWizard(string? engineType) =>
+            (engineType ?? string.Empty).Trim().ToUpperInvariant() is "CDP" or "NETWEAVER" or "ZALLEVEX";
+
+        /// <summary>Run status text as the run recorder writes it; anything else is Unknown.</summary>
+        private static RunExecutionState RunStateOf(string? status) =>
+            (status ?? string.Empty).Trim().ToLowerInvariant() switch
+            {
+                "queued" or "running" or "preparing" => RunExecutionState.Running,
+                "completed" or "succeeded" => RunExecutionState.Completed,
+                "failed" => RunExecutionState.Failed,
+                "cancelled" or "canceled" => RunExecutionState.Cancelled,
+                _ => RunExecutionState.Unknown,
+            };
+
         public Guid? SelectedStudyId
         {
             get => _selectedStudyId;
@@ -452,7 +595,7 @@ namespace Emds.AddIn.ViewModels
                     return null;
                 }
 
-                System.Text.Json.JsonElement? step = FindStep(steps, loopStepId);
+                System.Text.Json.JsonElement? step = FindDocumentNodeById(steps, loopStepId);
                 if (step is null ||
                     !step.Value.TryGetProperty("config", out var config))
                 {

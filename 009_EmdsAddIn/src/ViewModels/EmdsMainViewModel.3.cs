@@ -216,7 +216,7 @@ internal partial class EmdsMainViewModel : ArcGIS.Desktop.Framework.Contracts.Do
         // read until the next reset. Callers get Loading in the meantime.
         if (_inputFieldReads.Add(taskId))
         {
-            _ = ReadInputFieldsAsync(taskId, _inputFieldsGeneration);
+            _ = LoadInputFieldsAsync(taskId, _inputFieldsGeneration);
         }
         return InputFieldsLookup.Loading;
     }

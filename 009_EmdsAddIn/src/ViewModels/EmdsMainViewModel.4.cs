@@ -10,7 +10,6 @@ using ArcGIS.Desktop.Framework.Contracts;
 using Emds.AddIn.Services;
 using Emds.AddIn.Services.WorkflowAssistant;
 using Emds.AddIn.Views;
-using Emds.Core.Contracts;
 using Emds.Core.Domain;
 
 namespace Emds.AddIn.ViewModels
@@ -374,7 +373,7 @@ namespace Emds.AddIn.ViewModels
                     var intents = Presentation.MapVisibilityPlanner.PlanToggle(_mapSnapshot, node.PaneMapState.LayerUris, show);
                     // The state is set ahead of the map call so the checkbox responds at once; the
                     // refresh below replaces it with what the map reports.
-                    node.PaneMapState = node.PaneMapState with { Status = show ? Presentation.PaneMapStatus.Visible : Presentation.PaneMapStatus.Hidden };
+                    node.PaneMapState = node.PaneMapState with { Status = show ? Presentation.PaneMapStatus.Shown : Presentation.PaneMapStatus.Hidden };
                     await _mapSync.ApplyAsync(intents).ConfigureAwait(true);
                 }
                 await _mapSync.RefreshNowAsync().ConfigureAwait(true);
@@ -459,7 +458,7 @@ namespace Emds.AddIn.ViewModels
             if (latest is null) return null;
             // HashSet.Add is false on repeat calls, so each task starts one background read per
             // generation.
-            if (_recordsReads.Add(taskId)) _ = ReadRecordsAsync(taskId, _recordsGeneration);
+            if (_recordsReads.Add(taskId)) _ = LoadRecordsQuestionAsync(taskId, _recordsGeneration);
             // The placeholder is not cached, so it is rebuilt on each call until the background
             // read stores an answer.
             return Question(latest.LastActivityUtc, Properties.Resources.ResourceString("MainPaneSettingsComputing"));

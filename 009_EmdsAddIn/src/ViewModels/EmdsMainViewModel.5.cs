@@ -46,7 +46,7 @@ internal partial class EmdsMainViewModel : DockPane
     }
 
     /// <summary>True when the property <paramref name="name"/> of <paramref name="config"/> is a JSON number convertible to an <c>int</c>.</summary>
-    internal static bool TryConfigInt(JsonElement config, string name, out int value)
+    internal static bool TryReadInteger(JsonElement config, string name, out int value)
     {
         value = 0;
         // TryGetInt32 fails for fractions and out-of-range values such as 3.5 or 3000000000. A
@@ -56,7 +56,7 @@ internal partial class EmdsMainViewModel : DockPane
 
     /// <summary>Returns the <see cref="JsonElement"/> stored at <paramref name="key"/>, or an undefined element
     /// when the key is absent. Values that are not already a <see cref="JsonElement"/> are serialised to one.</summary>
-    internal static JsonElement TryGetDefinitionValue(Dictionary<string, object?> obj, string key)
+    internal static JsonElement ReadConfigElement(Dictionary<string, object?> obj, string key)
     {
         if (!obj.TryGetValue(key, out var raw))
         {
@@ -69,18 +69,18 @@ internal partial class EmdsMainViewModel : DockPane
 
     /// <summary>Returns the string value at <paramref name="key"/> in <paramref name="obj"/>,
     /// or <c>string.Empty</c> when the key is absent or not a string.</summary>
-    internal static string TryGetDefinitionString(Dictionary<string, object?> obj, string key)
+    internal static string ReadConfigString(Dictionary<string, object?> obj, string key)
     {
-        var el = TryGetDefinitionValue(obj, key);
+        var el = ReadConfigElement(obj, key);
         return el.ValueKind == JsonValueKind.String ? (el.GetString() ?? string.Empty) : string.Empty;
     }
 
-    private async Task<WorkflowAssistantContext> BuildFreshWorkflowAssistantContextAsync()
+    private async Task<WorkflowAssistantContext> RecaptureWorkflowContextAsync()
     {
         await LoadAsync().ConfigureAwait(true);
         await EnsureOverlayFieldsAsync().ConfigureAwait(true);
         // After LoadAsync — Ask EMDS uses the same tree snapshot as the main pane.
-        return BuildWorkflowAssistantContext(includeModelInventory: true);
+        return BuildWorkflowAssistantContext(allowBusy: true);
     }
 
     /// <summary>The selected result's data plus the attribute table's live selection — the hotlink

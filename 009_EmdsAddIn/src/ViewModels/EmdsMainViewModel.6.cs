@@ -1,5 +1,4 @@
 using ArcGIS.Desktop.Framework.Contracts;
-using Emds.AddIn.Infrastructure;
 using Emds.AddIn.Presentation;
 using Emds.AddIn.Services;
 using Emds.AddIn.Services.Provenance;
@@ -15,7 +14,7 @@ namespace Emds.AddIn.ViewModels;
 
 internal partial class EmdsMainViewModel : DockPane
 {
-    private async Task LoadWorkspacesAsync(
+    internal async Task LoadAsync(
         CancellationToken ct = default,
         bool selectAssociationAfterLoad = false)
     {

@@ -142,6 +142,127 @@ internal partial class EmdsMainViewModel : DockPane
     }
 
     /// <summary>
+    /// Compares the task's current settings with those its latest completed run used, from the
+    /// database alone (it runs off the UI thread). Null when the task is gone or has no completed
+    /// run to compare with.
+    /// </summary>
+    private static async Task<SettingsChangeReport?> SettingsChangeReportAsync(Guid taskId)
+    {
+        await using EmdsDbContext db = new(EmdsDbContextFactory.CreateOptions(WizardLauncher.ConnectionString));
+        var task = await db.Tasks.AsNoTracking().FirstOrDefaultAsync(row => row.TaskId == taskId).ConfigureAwait(false);
+        if (task is null)
+        {
+            return null;
+        }
+
+        // The task's step runs, newest first, bounded so a long-lived task stays quick to read.
+        var stepRuns = await db.WorkflowStepRuns.AsNoTracking()
+            .Where(step => step.TaskId == taskId)
+            .OrderByDescending(step => step.StartTime)
+            .Take(TaskSettingsHistoryLoader.MaximumRevisions)
+            .Select(step => new { step.RunId, step.StartTime, step.ParametersJson })
+            .ToListAsync().ConfigureAwait(false);
+        List<Guid> runIds = stepRuns.Select(step => step.RunId).Distinct().ToList();
+        var runs = await db.WorkflowRuns.AsNoTracking()
+            .Where(run => runIds.Contains(run.Id))
+            .Select(run => new { run.Id, run.Status, run.RunKind, run.StartTime, run.EndTime })
+            .ToListAsync().ConfigureAwait(false);
+        // The baseline is the newest completed run the task owns; scenario runs count only for a
+        // scenario task, as in the tree.
+        bool scenarioTask = WorkspaceTreeNode.ReadScenarioBaselineTaskId(task.TaskId, task.Metadata ?? string.Empty) is not null;
+        var latest = runs
+            .Where(run => WorkspaceTreeNode.IsOwnCompletedRun(scenarioTask, run.RunKind, run.Status))
+            .OrderByDescending(run => run.EndTime ?? run.StartTime)
+            .FirstOrDefault();
+        if (latest is null)
+        {
+            return null;
+        }
+        DateTime sinceUtc = latest.EndTime ?? latest.StartTime;
+
+        // The current settings are the authored step configuration the main pane evaluates.
+        var analysis = await db.Analyses.AsNoTracking().Include(row => row.Tasks)
+            .FirstOrDefaultAsync(row => row.AnalysisId == task.AnalysisId).ConfigureAwait(false);
+        List<Guid> definitionIds = (analysis?.Tasks ?? [task])
+            .Select(row => row.WorkflowDefinitionId)
+            .Append(ShadowPipelineSyncService.ShadowDefinitionIdOf(analysis?.Metadata))
+            .OfType<Guid>().Distinct().ToList();
+        var definitions = await db.WorkflowDefinitions.AsNoTracking()
+            .Where(definition => definitionIds.Contains(definition.WorkflowDefinitionId))
+            .ToDictionaryAsync(definition => definition.WorkflowDefinitionId, definition => definition.Payload)
+            .ConfigureAwait(false);
+        IReadOnlyDictionary<string, object?> current = analysis is null
+            ? new Dictionary<string, object?>()
+            : MainPaneTaskReadinessEvaluator.EvaluateLoaded(new[] { analysis }, definitions, null)
+                .GetValueOrDefault(taskId)?.Snapshot.AuthoredStepConfig?
+                .ToDictionary(pair => pair.Key, pair => (object?)pair.Value)
+              ?? new Dictionary<string, object?>();
+
+        var observations = new List<SettingsObservation>();
+        foreach (var step in stepRuns)
+        {
+            // A run recorded with no parameters observed an empty vector; that is a real baseline.
+            observations.Add(new SettingsObservation(step.StartTime, ParseConfig(step.ParametersJson), FromRun: true));
+        }
+        if (task.WorkflowDefinitionId is Guid ownDefinitionId)
+        {
+            var revisions = await db.WorkflowDefinitionRevisions.AsNoTracking()
+                .Where(revision => revision.WorkflowDefinitionId == ownDefinitionId)
+                .OrderByDescending(revision => revision.RevisionNumber)
+                .Take(TaskSettingsHistoryLoader.MaximumRevisions)
+                .Select(revision => new { revision.CreatedAt, revision.Payload })
+                .ToListAsync().ConfigureAwait(false);
+            foreach (var revision in revisions)
+            {
+                if (RevisionTaskConfig(revision.Payload) is { } config)
+                    observations.Add(new SettingsObservation(revision.CreatedAt, config, FromRun: false));
+            }
+        }
+
+        var events = await db.ActivityEvents.AsNoTracking()
+            .Where(item => item.TaskId == taskId && item.CreatedAt > sinceUtc)
+            .OrderBy(item => item.CreatedAt)
+            .Take(TaskSettingsHistoryLoader.MaximumRevisions)
+            .Select(item => new { item.CreatedAt, item.Summary })
+            .ToListAsync().ConfigureAwait(false);
+
+        return TaskSettingsHistory.Compare(observations, current, sinceUtc,
+            events.Select(item => (item.CreatedAt, item.Summary)).ToList());
+
+        static IReadOnlyDictionary<string, object?> ParseConfig(string? json)
+        {
+            if (string.IsNullOrWhiteSpace(json))
+                return new Dictionary<string, object?>();
+            try
+            {
+                return System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object?>>(json)
+                       ?? new Dictionary<string, object?>();
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                return new Dictionary<string, object?>();
+            }
+        }
+
+        // The configuration of the first task step of a revision's payload; null when unreadable.
+        static IReadOnlyDictionary<string, object?>? RevisionTaskConfig(string payload)
+        {
+            try
+            {
+                var document = Emds.Workflow.Steps.WorkflowDefinitionJson.Deserialize(payload);
+                return document is null
+                    ? null
+                    : PipelineValidationService.Flatten(document.Steps)
+                        .FirstOrDefault(step => string.Equals(step.StepType, "task", StringComparison.OrdinalIgnoreCase))?.Config;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+    }
+
+    /// <summary>
     /// Builds the question about the task's recent settings changes and, unless a newer
     /// load has started, stores it and refreshes the pane when that task is selected.
     /// </summary>

@@ -23,8 +23,6 @@ using Emds.Core.Domain;
 using Emds.Data;
 using Emds.Engines;
 using Emds.Core.Insight;
-using Emds.AddIn.ViewModels.WorkflowAssistant;
-using Emds.AddIn.ViewModels.AskEmds;
 
 namespace Emds.AddIn.ViewModels
 {
@@ -127,12 +125,12 @@ namespace Emds.AddIn.ViewModels
                     ["when"] = item.Run.LastActivityUtc?.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)
                 })
                 .ToList();
-            var models = await ModelFactsAsync(tasks, ct).ConfigureAwait(true);
+            var models = await BuildModelFactsAsync(tasks, ct).ConfigureAwait(true);
             // Data facts fall back to the study area's input layer only when DataFactsAsync
             // returns null. ConfigureAwait(true) resumes on the captured context, so the later
             // reads of Workspaces and the project-file map happen on the same thread as before the
             // await.
-            var data = await DataFactsAsync(selected, task, ct).ConfigureAwait(true)
+            var data = await TryBuildHotlinkResultSummaryAsync(selected, task, ct).ConfigureAwait(true)
                        ?? await StudyInputFactsAsync(
                               path.LastOrDefault(node => node.Kind == WorkspaceTreeNodeKind.Study), ct).ConfigureAwait(true);
             return new AskEmdsFacts(project, models, data, runs, null);
@@ -241,7 +239,7 @@ namespace Emds.AddIn.ViewModels
         private string _inlineSetupStatus = string.Empty;
         private readonly Dictionary<Guid, MainPaneTaskSnapshot> _mainPaneTasks = new Dictionary<Guid, MainPaneTaskSnapshot>();
         private readonly Dictionary<Guid, string> _mainPaneDefinitionFingerprints = new Dictionary<Guid, string>();
-        private IReadOnlyList<(WorkspaceTreeNode, PaneMapTarget)> _mapTargets = Array.Empty<(WorkspaceTreeNode, PaneMapTarget)>();
+        private IReadOnlyList<(WorkspaceTreeNode Node, PaneMapTarget Target)> _mapTargets = Array.Empty<(WorkspaceTreeNode, PaneMapTarget)>();
         private readonly Dictionary<Guid, MainPaneAskQuestion> _recordsQuestions = new Dictionary<Guid, MainPaneAskQuestion>();
         private readonly HashSet<Guid> _recordsReads = new HashSet<Guid>();
         public EmdsMainViewModel()
@@ -342,6 +340,12 @@ namespace Emds.AddIn.ViewModels
 
         public bool IsSelectedWorkspaceActive
             => SelectedWorkspaceId.HasValue && SelectedWorkspaceId == ActiveWorkspaceId;
+
+        /// <summary>
+        /// True while the project open in ArcGIS Pro is the recorded project of exactly one
+        /// workspace (a connected association).
+        /// </summary>
+        public bool HasActiveWorkspace => ActiveWorkspaceId.HasValue;
 
         /// <summary>
         /// This is also true when no workspace is active, because ActiveWorkspaceId is then null.

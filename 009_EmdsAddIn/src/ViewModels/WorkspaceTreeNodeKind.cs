@@ -15,6 +15,7 @@ namespace Emds.AddIn.ViewModels
         Workflow,
         Report,
         Geodatabase,
-        Folder
+        Folder,
+        TaskInput
     }
 }
