@@ -329,11 +329,15 @@ namespace Emds.AddIn.ViewModels
             {
                 // One map sync service, created on first use; each rebuild
                 // refreshes its snapshot.
-                (_mapSync ??= new ArcGisMapSyncService(ApplyMapSnapshot, System.Windows.Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher))
-                    .RefreshNowAsync();
+                (_mapSync ??= CreateMapSync()).RefreshNowAsync();
             }
             catch (Exception) { } // an empty tree must not fail refresh
         }
+
+        // Kept out of RebuildMapTargets so that a host without WPF fails inside its guard above
+        // rather than when the method is compiled.
+        private ArcGisMapSyncService CreateMapSync() =>
+            new ArcGisMapSyncService(ApplyMapSnapshot, System.Windows.Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher);
 
         internal void ApplyMapSnapshot(IReadOnlyList<MapLayerSnapshot> snapshot)
         {
