@@ -10,7 +10,6 @@ using ArcGIS.Desktop.Framework.Contracts;
 using Emds.AddIn.Services;
 using Emds.AddIn.Services.WorkflowAssistant;
 using Emds.AddIn.Views;
-using Emds.Core.Contracts;
 using Emds.Core.Domain;
 
 namespace Emds.AddIn.ViewModels
@@ -330,11 +329,15 @@ namespace Emds.AddIn.ViewModels
             {
                 // One map sync service, created on first use; each rebuild
                 // refreshes its snapshot.
-                (_mapSync ??= new ArcGisMapSyncService(ApplyMapSnapshot, System.Windows.Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher))
-                    .RefreshNowAsync();
+                (_mapSync ??= CreateMapSync()).RefreshNowAsync();
             }
             catch (Exception) { } // an empty tree must not fail refresh
         }
+
+        // Kept out of RebuildMapTargets so that a host without WPF fails inside its guard above
+        // rather than when the method is compiled.
+        private ArcGisMapSyncService CreateMapSync() =>
+            new ArcGisMapSyncService(ApplyMapSnapshot, System.Windows.Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher);
 
         internal void ApplyMapSnapshot(IReadOnlyList<MapLayerSnapshot> snapshot)
         {
@@ -374,7 +377,7 @@ namespace Emds.AddIn.ViewModels
                     var intents = Presentation.MapVisibilityPlanner.PlanToggle(_mapSnapshot, node.PaneMapState.LayerUris, show);
                     // The state is set ahead of the map call so the checkbox responds at once; the
                     // refresh below replaces it with what the map reports.
-                    node.PaneMapState = node.PaneMapState with { Status = show ? Presentation.PaneMapStatus.Visible : Presentation.PaneMapStatus.Hidden };
+                    node.PaneMapState = node.PaneMapState with { Status = show ? Presentation.PaneMapStatus.Shown : Presentation.PaneMapStatus.Hidden };
                     await _mapSync.ApplyAsync(intents).ConfigureAwait(true);
                 }
                 await _mapSync.RefreshNowAsync().ConfigureAwait(true);
@@ -459,7 +462,7 @@ namespace Emds.AddIn.ViewModels
             if (latest is null) return null;
             // HashSet.Add is false on repeat calls, so each task starts one background read per
             // generation.
-            if (_recordsReads.Add(taskId)) _ = ReadRecordsAsync(taskId, _recordsGeneration);
+            if (_recordsReads.Add(taskId)) _ = LoadRecordsQuestionAsync(taskId, _recordsGeneration);
             // The placeholder is not cached, so it is rebuilt on each call until the background
             // read stores an answer.
             return Question(latest.LastActivityUtc, Properties.Resources.ResourceString("MainPaneSettingsComputing"));
