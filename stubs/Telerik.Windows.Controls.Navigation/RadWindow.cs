@@ -15,6 +15,12 @@ public class RadWindow : Window
 {
     private object? _header;
 
+    /// <summary>Whether the window is shown.</summary>
+    public bool IsOpen => IsVisible;
+
+    /// <summary>Brings the window in front of the others.</summary>
+    public void BringToFront() => Activate();
+
     public object? Header
     {
         get => _header;

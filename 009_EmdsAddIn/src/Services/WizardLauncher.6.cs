@@ -35,6 +35,9 @@ public static partial class WizardLauncher
         new(() => new ServiceCollection().AddEmdsEngines(EnginesRoot).BuildServiceProvider());
 
     /// <summary>The CDP engine of <see cref="EnginesRoot"/>, shared by model summaries and snapshots.</summary>
+    private static TaskCreationService NewTaskCreationService(EmdsDbContext ctx) =>
+        new(new TaskRepository(ctx), new AnalysisRepository(ctx));
+
     internal static ICdpEngine SharedCdpEngine => Engines.Value.GetRequiredService<ICdpEngine>();
 
     /// <summary>The NetWeaver engine of <see cref="EnginesRoot"/>, shared by model summaries and snapshots.</summary>
@@ -111,14 +114,18 @@ public static partial class WizardLauncher
         {
             case "CDP":
             {
-                var vm = new CreateNewCdpViewModel(workspaceId, sid, aid, taskId) { ModelPath = modelPath };
+                using var ctx = NewContext();
+                var vm = new CreateNewCdpViewModel(SharedCdpEngine, NewTaskCreationService(ctx), new FieldMappingPresetSource(NewContext))
+                    { WorkspaceId = workspaceId, StudyId = sid, AnalysisId = aid, ParentTaskId = taskId, ModelPath = modelPath };
                 if (new CreateNewCdpWizard(vm).ShowDialog() != true)
                     return null;
                 break;
             }
             case "ZALLEVEX":
             {
-                var vm = new CreateNewZallevexViewModel(workspaceId, sid, aid, taskId) { ModelPath = modelPath };
+                using var ctx = NewContext();
+                var vm = new CreateNewZallevexViewModel(NewTaskCreationService(ctx), new FieldMappingPresetSource(NewContext))
+                    { WorkspaceId = workspaceId, StudyId = sid, AnalysisId = aid, ParentTaskId = taskId, ModelPath = modelPath };
                 if (new CreateNewZallevexWizard(vm).ShowDialog() != true)
                     return null;
                 break;
@@ -230,16 +237,20 @@ public static partial class WizardLauncher
         var payload = taskRunPlan?.Payload ?? ReadPayload(definition);
         if (workspaceId == Guid.Empty)
             workspaceId = definition.WorkspaceId;
-        return new PipelineBuilderViewModel(
-            workflowDefinitionId,
-            payload,
-            definition.FailureMode,
-            workspaceId,
-            studyId,
-            analysisId,
-            parentTaskId,
-            context,
-            scenarioStep);
+        // A scenario step is added to the payload before the builder takes it, in scenario mode.
+        if (scenarioStep != null)
+            payload.Steps.Add(scenarioStep);
+        return new PipelineBuilderViewModel(payload)
+        {
+            WorkflowDefinitionId = workflowDefinitionId,
+            FailureMode = definition.FailureMode,
+            WorkspaceId = workspaceId,
+            StudyId = studyId,
+            AnalysisId = analysisId,
+            ParentTaskId = parentTaskId,
+            Context = context,
+            IsScenarioMode = scenarioStep != null,
+        };
     }
 
     /// <summary>The builder shown for a draft may be reused only for the same definition outside scenario mode.</summary>
@@ -289,7 +300,7 @@ public static partial class WizardLauncher
         ArgumentNullException.ThrowIfNull(builder);
         var payload = WorkflowDraftApplication.PreparePayload(validation, currentContext,
             builder.WorkflowDefinitionId.ToString("D"));
-        builder.ReplacePayload(payload);
+        builder.ReplacePayload(payload, markDirty: true, draftOrigin: null);
     }
 
     /// <summary>
@@ -314,27 +325,29 @@ public static partial class WizardLauncher
         {
             case "CDP":
             {
-                var vm = new CreateNewCdpViewModel(context.WorkspaceId, context.StudyId, context.AnalysisId, context.ParentTaskId)
+                using var ctx = NewContext();
+                var vm = new CreateNewCdpViewModel(SharedCdpEngine, NewTaskCreationService(ctx), new FieldMappingPresetSource(NewContext))
                 {
+                    WorkspaceId = context.WorkspaceId, StudyId = context.StudyId, AnalysisId = context.AnalysisId, ParentTaskId = context.ParentTaskId,
                     ConfigureOnly = true,
                     ModelPath = string.IsNullOrWhiteSpace(modelPath) ? null : modelPath
                 };
-                vm.LoadStepConfig(step.Config);
                 if (new CreateNewCdpWizard(vm).ShowDialog() != true)
                     return null;
-                return new WizardConfigureOnlyResult("CDP", taskName, vm.ModelPath, vm.BuildTaskParameters());
+                return vm.BuildConfigureOnlyResult();
             }
             case "ZALLEVEX":
             {
-                var vm = new CreateNewZallevexViewModel(context.WorkspaceId, context.StudyId, context.AnalysisId, context.ParentTaskId)
+                using var ctx = NewContext();
+                var vm = new CreateNewZallevexViewModel(NewTaskCreationService(ctx), new FieldMappingPresetSource(NewContext))
                 {
+                    WorkspaceId = context.WorkspaceId, StudyId = context.StudyId, AnalysisId = context.AnalysisId, ParentTaskId = context.ParentTaskId,
                     ConfigureOnly = true,
                     ModelPath = string.IsNullOrWhiteSpace(modelPath) ? null : modelPath
                 };
-                vm.LoadStepConfig(step.Config);
                 if (new CreateNewZallevexWizard(vm).ShowDialog() != true)
                     return null;
-                return new WizardConfigureOnlyResult("ZALLEVEX", taskName, vm.ModelPath, vm.BuildTaskParameters());
+                return vm.BuildConfigureOnlyResult();
             }
             default:
             {

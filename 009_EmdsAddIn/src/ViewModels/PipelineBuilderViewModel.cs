@@ -559,7 +559,7 @@ public sealed class PipelineBuilderViewModel : ViewModelBase
 
         try
         {
-            var result = await PipelineDryRunService.RunAsync(Payload, variables, only?.Id, ct);
+            var result = (await PipelineDryRunService.RunAsync(Payload, variables, only, ct)).Execution;
             StatusMessage = result.Success
                 ? Resources.Format("PipelineBuilderDryRunFinishedFormat", result.Events.Count, result.Variables.Count)
                 : Resources.Format("PipelineBuilderDryRunFailedFormat", result.ErrorMessage);
