@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Emds.AddIn.Models;
 using Emds.AddIn.Services;
 using Emds.AddIn.Services.Provenance;
 using Emds.AddIn.ViewModels;
