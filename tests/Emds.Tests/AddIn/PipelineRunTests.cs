@@ -1,0 +1,138 @@
+using System.Data;
+using System.Text.Json;
+using ArcGIS.Core.Data;
+using ArcGIS.Core.Geometry;
+using ArcGIS.Desktop.Core;
+using ArcGIS.Desktop.Mapping;
+using Emds.AddIn.Services;
+using Emds.AddIn.Services.Provenance;
+using Emds.Core.Domain;
+using Emds.Data;
+using Emds.Data.Repositories;
+using Emds.Engines;
+using Emds.Engines.Adapters;
+using Emds.Workflow.Execution;
+using Emds.Workflow.Steps;
+using Microsoft.EntityFrameworkCore;
+
+namespace Emds.Tests.AddIn;
+
+/// <summary>Tests that use the ArcGIS stand-in's one project and active map run one at a time.</summary>
+[CollectionDefinition(Name)]
+public sealed class ArcGisHost { public const string Name = "ArcGIS host"; }
+
+/// <summary>A pipeline run as the add-in runs one: the executor, the composite runner, an engine of 008,
+/// the run recorder and the result persisted into the (stand-in) project geodatabase.</summary>
+[Collection(ArcGisHost.Name)]
+public sealed class PipelineRunTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("emds-run-").FullName;
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Geodatabase.ClearInMemory();
+        Directory.Delete(_folder, true);
+    }
+
+    [Fact]
+    public async Task CdpTaskOnAMapLayer_RunsAndIsRecordedWithItsResult()
+    {
+        var model = Path.Combine(_folder, "stands.cdpx");
+        File.WriteAllText(model, """
+            hierarchy Stand priority
+            level 1;Goal
+            level 2;Criteria
+            block 1;1;0;1;Priority
+            block 2;2;1;3;Slope;Numeric;[0 - 50]
+            block 3;2;1;1;Cover;Verbal;Dense|Medium|Sparse
+            """);
+        var gdb = Path.Combine(_folder, "data.gdb");
+        var stands = Geodatabase.CreateInMemoryFeatureClass(gdb, "stands", GeometryType.Point, SpatialReferences.WebMercator,
+            new Field("NAME", FieldType.String), new Field("SLOPE", FieldType.Double), new Field("COVER", FieldType.String));
+        foreach (var (name, slope, cover) in new[] { ("A", 10.0, "Dense"), ("B", 40.0, "Sparse") })
+        {
+            using var buffer = stands.CreateRowBuffer();
+            (buffer["NAME"], buffer["SLOPE"], buffer["COVER"]) = (name, slope, cover);
+            buffer["Shape"] = MapPointBuilderEx.CreateMapPoint(slope, slope, SpatialReferences.WebMercator);
+            stands.CreateRow(buffer).Dispose();
+        }
+        await Project.CreateAsync(new CreateProjectSettings { Name = "forest", LocationPath = _folder });
+        var map = MapFactory.Instance.CreateMap("Map");
+        LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(stands) { Name = "Stands" }, map);
+        MapView.Active = new MapView(map);
+
+        var connection = $"Data Source={Path.Combine(_folder, "emds.sqlite")}";
+        await (await EmdsDbContextFactory.CreateAndEnsureSchemaAsync(connection)).DisposeAsync();
+        EmdsDbContext Db() => EmdsDbContextFactory.Create(connection);
+        var workspace = new Workspace { Name = "Forest", ProjectFile = Path.Combine(_folder, "forest.aprx") };
+        var study = new Study { WorkspaceId = workspace.WorkspaceId, Name = "Watersheds" };
+        var analysis = new Analysis { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, Name = "Soil" };
+        var pipeline = new EmdsTask { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, AnalysisId = analysis.AnalysisId, Name = "Pipeline", EngineType = "PIPELINE" };
+        var definition = new WorkflowDefinition { WorkspaceId = workspace.WorkspaceId, Name = "Flow" };
+        await using (var db = Db()) { db.AddRange(workspace, study, analysis, pipeline, definition); await db.SaveChangesAsync(); }
+
+        var payloadJson = JsonSerializer.Serialize(new
+        {
+            name = "Flow",
+            steps = new[]
+            {
+                new
+                {
+                    id = "cdp", step_type = "task", name = "Priority",
+                    config = new Dictionary<string, object>
+                    {
+                        ["engine_type"] = "CDP", ["model_path"] = model, ["input_table_name"] = "Stands", ["store_result_as"] = "cdp",
+                        ["field_mappings"] = new { SLOPE = "Slope", COVER = "Cover" }, ["primary_key"] = "OBJECTID", ["output_column_prefix"] = "p1_",
+                    },
+                },
+            },
+        });
+        WorkflowRunContext run;
+        await using (var db = Db())
+        {
+            var revision = await new ProvenanceRepository(db).EnsureWorkflowRevisionAsync(definition.WorkflowDefinitionId, payloadJson, "first");
+            run = await new WorkflowRunRecorder(new ProvenanceRepository(db)).StartRunAsync(new StartWorkflowRunRequest(
+                workspace.WorkspaceId, study.StudyId, analysis.AnalysisId, definition.WorkflowDefinitionId, revision.Id));
+        }
+        var router = new EngineRoutingTaskRunner(new CdpEngineAdapter(), new NetWeaverEngineAdapter(),
+            new ZallevexEngineAdapter(_folder, new DefaultProcessRunner()), new ZallevexPortfolioEngineAdapter(_folder, new DefaultProcessRunner()), new SmileEngineAdapter());
+        // ArcGisResultPersistenceService writes through 002's TruthValueScheme, a WPF type that can't load here; the
+        // result row is written by a plain persistence service instead.
+        var persistence = new PipelineResultPersistenceOptions((db, _) => new ResultRowPersistence(db), gdb, "stands");
+        var runner = new CompositeTaskRunner(router, Db, pipeline.TaskId, analysis.AnalysisId, study.StudyId, workspace.WorkspaceId,
+            "stop_partial", run, persistence);
+
+        var result = await new WorkflowDefinitionExecutor(runner).ExecuteAsync(WorkflowDefinitionJson.Deserialize(payloadJson));
+        await using (var db = Db())
+            await new WorkflowRunRecorder(new ProvenanceRepository(db)).CompleteRunAsync(run, result.Success ? "completed" : "failed", result.ErrorMessage);
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.True(runner.PersistenceFailures.Count == 0, string.Join("; ", runner.PersistenceFailures));
+        var persisted = Assert.Single(runner.PersistedResults);
+        await using (var db = Db())
+        {
+            Assert.Equal("completed", (await db.WorkflowRuns.SingleAsync(r => r.Id == run.RunId)).Status);
+            var step = await db.WorkflowStepRuns.SingleAsync(s => s.RunId == run.RunId);
+            Assert.Equal(("completed", 2, (Guid?)persisted.ResultId), (step.Status, step.RowsProcessed, step.ResultId));
+            Assert.Equal(("Priority", (Guid?)step.TaskId), ((await db.Results.SingleAsync(r => r.ResultId == persisted.ResultId)).LayerName, (Guid?)persisted.TaskId));
+        }
+        var output = WorkflowTaskOutcome.ExtractOutputTable(result.Variables["cdp"])!;
+        Assert.Equal([0.4, 0.6], output.Rows.Cast<DataRow>().Select(row => Math.Round(Convert.ToDouble(row["p1_priority_scores"]), 6)));
+    }
+
+    private sealed class ResultRowPersistence(EmdsDbContext db) : IResultPersistenceService
+    {
+        public async Task<ResultPersistenceOutcome> PersistAsync(ResultPersistenceRequest request, CancellationToken ct = default)
+        {
+            var row = new Result
+            {
+                TaskId = request.TaskId, AnalysisId = request.AnalysisId, StudyId = request.StudyId,
+                WorkspaceId = request.WorkspaceId, LayerName = request.TaskName,
+            };
+            db.Results.Add(row);
+            await db.SaveChangesAsync(ct);
+            return new ResultPersistenceOutcome(row, request.FgdbPath, request.InputFeatureClassName, request.TaskName, request.PrimaryScoreField);
+        }
+    }
+}
