@@ -16,6 +16,8 @@ internal sealed class SchemaAnswer
     private readonly string _all;
     private int _nextNumber, _nextText;
     private (string Label, double Value)? _current;
+    private JsonNode? _root;
+    private int _depth;
 
     public SchemaAnswer(IReadOnlyList<string> contents)
     {
@@ -38,6 +40,10 @@ internal sealed class SchemaAnswer
 
     public JsonNode? Build(JsonNode schema, string property)
     {
+        _root ??= schema;
+        // "#/$defs/name" (or "#/definitions/name") points into the root schema.
+        if (schema["$ref"]?.ToString() is { } reference && reference.StartsWith("#/", StringComparison.Ordinal))
+            schema = reference[2..].Split('/').Aggregate(_root, (node, part) => node?[part]) ?? new JsonObject();
         if (schema["const"] is { } constant) return constant.DeepClone();
         if (schema["enum"] is JsonArray choices)
             return (choices.FirstOrDefault(c => c is not null && _all.Contains(c.ToString(), StringComparison.OrdinalIgnoreCase)) ?? choices[0])?.DeepClone();
@@ -65,8 +71,13 @@ internal sealed class SchemaAnswer
                 var items = schema["items"] ?? new JsonObject();
                 var wanted = NeedsNumber(items) ? Math.Min(3, _numbers.Count - _nextNumber)
                     : Kind(items) == "string" ? Math.Min(2, _texts.Count) : 1;
-                var count = Math.Clamp(wanted, schema["minItems"]?.GetValue<int>() ?? 0, schema["maxItems"]?.GetValue<int>() ?? 3);
-                return new JsonArray(Enumerable.Range(0, count).Select(_ => Build(items, property)).ToArray());
+                // A schema that refers to itself (steps holding steps) gets only its minimum below the top levels.
+                var count = _depth >= 2 ? schema["minItems"]?.GetValue<int>() ?? 0
+                    : Math.Clamp(wanted, schema["minItems"]?.GetValue<int>() ?? 0, schema["maxItems"]?.GetValue<int>() ?? 3);
+                _depth++;
+                var array = new JsonArray(Enumerable.Range(0, count).Select(_ => Build(items, property)).ToArray());
+                _depth--;
+                return array;
             case "number":
                 return JsonValue.Create((_current ?? NextNumber())?.Value ?? 0);
             case "integer":
