@@ -50,6 +50,7 @@ public sealed class UiPreferences : ViewModelBase
     private string? _lastAvailableUpdateDownloadUrl;
     private string? _lastAvailableUpdateReleaseNotesUrl;
     private string? _lastStartupPromptedUpdateVersion;
+    private string? _lastWhatsNewShownVersion;
 
     public static UiPreferences Instance => Shared.Value;
 
@@ -127,6 +128,7 @@ public sealed class UiPreferences : ViewModelBase
         _lastAvailableUpdateDownloadUrl = _doc.LastAvailableUpdateDownloadUrl;
         _lastAvailableUpdateReleaseNotesUrl = _doc.LastAvailableUpdateReleaseNotesUrl;
         _lastStartupPromptedUpdateVersion = _doc.LastStartupPromptedUpdateVersion;
+        _lastWhatsNewShownVersion = _doc.LastWhatsNewShownVersion;
         _copyPromptClicks = _doc.CopyPromptClicks;
     }
 
@@ -958,6 +960,25 @@ public sealed class UiPreferences : ViewModelBase
         }
     }
 
+    /// <summary>
+    /// The add-in version whose what's-new window was last shown at start-up (EmdsModule shows it
+    /// once per version). A file without this key shows it once.
+    /// </summary>
+    public string? LastWhatsNewShownVersion
+    {
+        get => _lastWhatsNewShownVersion;
+        set
+        {
+            if (!SetField(ref _lastWhatsNewShownVersion, value))
+            {
+                return;
+            }
+
+            _doc.LastWhatsNewShownVersion = value;
+            TrySave();
+        }
+    }
+
     public bool HasAvailableUpdateDownload => !string.IsNullOrWhiteSpace(LastAvailableUpdateDownloadUrl);
 
     public bool HasAvailableUpdateReleaseNotes => !string.IsNullOrWhiteSpace(LastAvailableUpdateReleaseNotesUrl);
@@ -1263,5 +1284,8 @@ public sealed class UiPreferences : ViewModelBase
 
         [JsonPropertyName("last_startup_prompted_update_version")]
         public string? LastStartupPromptedUpdateVersion { get; set; }
+
+        [JsonPropertyName("last_whats_new_shown_version")]
+        public string? LastWhatsNewShownVersion { get; set; }
     }
 }
