@@ -219,6 +219,40 @@ namespace Emds.AddIn.ViewModels
             return true;
         }
 
+        // The pane's one action dispatcher: the view's action, create and setup intents land
+        // here. False means the action is not wired yet (or has no target) and nothing was done.
+        internal async Task<bool> RunPaneActionAsync(Presentation.ContextualActionId action,
+            Presentation.MainPaneNodeKey? key, Presentation.InlineTaskSetupEdit? edit = null)
+        {
+            switch (action)
+            {
+                // The workspace is the root of the target's path, whatever level was clicked.
+                case Presentation.ContextualActionId.OpenWorkspace
+                        when Presentation.MainPaneNavigationPolicy.Path(Workspaces, key).FirstOrDefault() is { } workspace:
+                    await WorkspaceOpener.OpenWorkspaceAsync(workspace.Id).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.ReturnToActiveWorkspace when ActiveWorkspaceId is { } activeId:
+                    await WorkspaceOpener.OpenWorkspaceAsync(activeId).ConfigureAwait(true);
+                    return true;
+                // Setup is finished through the inline rows: each edit the user makes is saved.
+                case Presentation.ContextualActionId.FinishTaskSetup
+                        when edit is not null && key is { Kind: WorkspaceTreeNodeKind.Task }:
+                    await SaveInlineSetupAsync(key.Id, edit).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.MoreActions:
+                    MoreActionsRequested?.Invoke(this, EventArgs.Empty);
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        // Replaceable so the dispatcher can be driven without ArcGIS Pro.
+        internal IWorkspaceOpenService WorkspaceOpener { get; set; } = new ArcGisWorkspaceOpenService();
+
+        // The view opens its context menu of more actions.
+        internal event EventHandler MoreActionsRequested;
+
         // Tree/card-created actions reach the same command scope as commands.
         internal bool IsCreateActionEnabled(Presentation.ContextualActionId actionId)
         {

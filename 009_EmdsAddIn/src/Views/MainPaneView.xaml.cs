@@ -79,6 +79,69 @@ namespace Emds.AddIn.Views
         public MainPaneView()
         {
             InitializeComponent();
+            // Each intent goes to the view model that is the DataContext when it is raised; the
+            // ones whose windows later issues open (delete, rename, settings) stay unsubscribed.
+            NavigateRequested += (_, e) => ViewModel?.NavigateMainPane(e.TargetKey);
+            FindRequested += (_, e) => ViewModel?.FindNext(e.Text);
+            MapToggleRequested += (_, e) => _ = ViewModel?.ToggleMapVisibilityAsync(e.Node);
+            ActionRequested += (_, e) => _ = ViewModel?.RunPaneActionAsync(e.ActionId, e.TargetKey);
+            CreateRequested += (_, e) => _ = ViewModel?.RunPaneActionAsync(e.ActionId, Hybrid?.Pane.SelectedKey);
+            ContextMenuRequested += (_, _) => _ = ViewModel?.RunPaneActionAsync(ContextualActionId.MoreActions, Hybrid?.Pane.SelectedKey);
+            OpenBuilderRequested += (_, _) => _ = ViewModel?.RunPaneActionAsync(ContextualActionId.OpenPipelineBuilder, Hybrid?.Pane.SelectedKey);
+            CardHotlinkRequested += (_, e) => _ = ViewModel?.RunPaneActionAsync(ContextualActionId.OpenHotlinkViewer, e.TargetKey);
+            SetupEditRequested += (_, e) => _ = ViewModel?.RunPaneActionAsync(ContextualActionId.FinishTaskSetup, e.TaskKey, e.Edit);
+            // Ask's disclosure is the pane's help state both ways, so F1 (OnHelpRequested) opens it.
+            SetBinding(AskExpandedProperty, new System.Windows.Data.Binding(
+                nameof(ViewModels.EmdsMainViewModel.IsMainPaneHelpExpanded)) { Mode = System.Windows.Data.BindingMode.TwoWay });
+        }
+
+        /// <summary>
+        /// Pro sets the dock pane's view model as this view's DataContext; Root shows its Hybrid.
+        /// </summary>
+        private ViewModels.EmdsMainViewModel ViewModel => DataContext as ViewModels.EmdsMainViewModel;
+
+        private void OnViewModelChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (e.OldValue is ViewModels.EmdsMainViewModel old)
+            {
+                old.MoreActionsRequested -= OnMoreActionsRequested;
+            }
+            if (e.NewValue is ViewModels.EmdsMainViewModel vm)
+            {
+                vm.MoreActionsRequested += OnMoreActionsRequested;
+            }
+        }
+
+        /// <summary>
+        /// The context menu: the selection's more actions, then the map commands.
+        /// </summary>
+        private void OnMoreActionsRequested(object sender, EventArgs e)
+        {
+            if (ViewModel is not { } vm || Hybrid is not { } hybrid)
+            {
+                return;
+            }
+            var menu = new ContextMenu { PlacementTarget = this };
+            foreach (var action in hybrid.MoreActions)
+            {
+                // Tagged like the action buttons, so OnActionClick checks and raises it the same way.
+                var item = new MenuItem { Header = action.Label, IsEnabled = action.IsEnabled, Tag = action };
+                item.Click += OnActionClick;
+                menu.Items.Add(item);
+            }
+            menu.Items.Add(new Separator());
+            foreach (var (key, run) in new (string, Func<Task>)[]
+            {
+                ("MainPaneMenuFocusMap", vm.FocusMapOnSelectionAsync),
+                ("MainPaneMenuShowAllLayers", vm.ShowAllLayersAsync),
+                ("MainPaneMenuHideAllLayers", vm.HideAllLayersAsync),
+            })
+            {
+                var item = new MenuItem { Header = Properties.Resources.ResourceString(key) };
+                item.Click += (_, _) => _ = run();
+                menu.Items.Add(item);
+            }
+            menu.IsOpen = true;
         }
 
         internal event EventHandler<MainPaneNavigationEventArgs> NavigateRequested;
