@@ -27,6 +27,9 @@ internal static class TestEnvironment
         foreach (var (variable, folder) in new[] { ("XDG_DATA_HOME", "data"), ("XDG_CONFIG_HOME", "config"), ("XDG_CACHE_HOME", "cache") })
             Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(Root, folder)).FullName);
         Environment.SetEnvironmentVariable("LOCALAPPDATA", DataHome);
+        // MyDocuments (AppPaths' master database, StartupDiagnostics' log) is HOME/Documents on Linux, "" while missing.
+        Environment.SetEnvironmentVariable("HOME", Root);
+        Directory.CreateDirectory(Path.Combine(Root, "Documents"));
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
             try { Directory.Delete(Root, true); }
