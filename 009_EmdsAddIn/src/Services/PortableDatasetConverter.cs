@@ -176,30 +176,41 @@ public sealed class PortableDatasetConverter
             // identifier with incompatible domains, e.g. text stored where a restored tool now
             // requires a numeric value. Compare field identity and host-canonical type too.
             string inspector = Path.Combine(Path.GetDirectoryName(executable)!, GdalOverlaySupport.ToolFileName("ogrinfo.exe"));
-            string sourceInfo = await RunAsync(inspector, new[] { "-so", "-json", source, sourceLayer }, ct);
-            using JsonDocument sourceSchema = JsonDocument.Parse(sourceInfo);
-            using JsonDocument destinationInfo = JsonDocument.Parse(
-                await RunAsync(inspector, new[] { "-so", "-json", destination, destinationLayer }, ct));
             // Destination fields are indexed by name, case-insensitively, so a change in name case
             // alone is not a mismatch.
-            var sourceFields = destinationInfo.RootElement.GetProperty("layers")[0].GetProperty("fields")
-                .EnumerateArray().ToDictionary(f => f.GetProperty("name").GetString()!,
-                    StringComparer.OrdinalIgnoreCase);
-            foreach (JsonElement field in sourceSchema.RootElement.GetProperty("layers")[0]
-                         .GetProperty("fields").EnumerateArray())
+            var sourceFields = await FieldTypesAsync(inspector, destination, destinationLayer, ct);
+            foreach (var (name, type) in await FieldTypesAsync(inspector, source, sourceLayer, ct))
             {
-                string name = field.GetProperty("name").GetString()!;
                 // Fields present only in the destination are not examined. Only source fields must
                 // survive with the same type.
                 if (name.Equals("OBJECTID", StringComparison.OrdinalIgnoreCase) ||
                     name.Equals("Shape_Length", StringComparison.OrdinalIgnoreCase) ||
                     name.Equals("Shape_Area", StringComparison.OrdinalIgnoreCase)) continue;
-                if (!sourceFields.TryGetValue(name, out JsonElement target) ||
-                    field.GetProperty("type").GetString() != target.GetProperty("type").GetString())
+                if (!sourceFields.TryGetValue(name, out string? target) || type != target)
                     throw new InvalidDataException($"Dataset field '{name}' changed type during conversion.");
             }
         }
         finally { Directory.Delete(staging, recursive: true); }
+    }
+
+    /// <summary>
+    /// Field name to OGR type name of the layer, from ogrinfo's JSON; a GDAL before 3.7 refuses -json, and
+    /// then the same names and types are read from its text summary ("NAME: String (0.0)").
+    /// </summary>
+    private static async Task<Dictionary<string, string>> FieldTypesAsync(string inspector, string path, string layer, CancellationToken ct)
+    {
+        try
+        {
+            using JsonDocument info = JsonDocument.Parse(await RunAsync(inspector, new[] { "-so", "-json", path, layer }, ct));
+            return info.RootElement.GetProperty("layers")[0].GetProperty("fields").EnumerateArray().ToDictionary(
+                f => f.GetProperty("name").GetString()!, f => f.GetProperty("type").GetString()!, StringComparer.OrdinalIgnoreCase);
+        }
+        catch (InvalidOperationException ex) when (ex.Message.Contains("-json", StringComparison.Ordinal))
+        {
+            return System.Text.RegularExpressions.Regex.Matches(await RunAsync(inspector, new[] { "-so", path, layer }, ct),
+                    @"^(?<name>[^:\s]+): (?<type>\w+) \(", System.Text.RegularExpressions.RegexOptions.Multiline)
+                .ToDictionary(m => m.Groups["name"].Value, m => m.Groups["type"].Value, StringComparer.OrdinalIgnoreCase);
+        }
     }
 
     /// <summary>

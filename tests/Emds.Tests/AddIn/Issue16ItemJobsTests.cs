@@ -176,3 +176,47 @@ public sealed class Issue16SettingsAndLogsTests
         Assert.StartsWith(TestEnvironment.Root, StartupDiagnostics.LogPath);
     }
 }
+
+/// <summary>A workspace's vector dataset to a portable GeoPackage and back into a file geodatabase through GDAL,
+/// with the converter's feature and field checks (on the GDAL that is installed, 3.6 included).</summary>
+public sealed class Issue16PortableDatasetTests
+{
+    [Fact]
+    public async Task VectorDataset_IsExportedToThePackage_AndImportedBack_Unchanged()
+    {
+        var folder = Directory.CreateTempSubdirectory("emds-portable-").FullName;
+        try
+        {
+            var geojson = Path.Combine(folder, "stands.geojson");
+            await File.WriteAllTextAsync(geojson, """
+                {"type":"FeatureCollection","features":[
+                 {"type":"Feature","properties":{"NAME":"A","SLOPE":10.5,"AGE":40},"geometry":{"type":"Point","coordinates":[1,2]}},
+                 {"type":"Feature","properties":{"NAME":"B","SLOPE":3.0,"AGE":12},"geometry":{"type":"Point","coordinates":[3,4]}}]}
+                """);
+            async Task Gdal(params string[] args)
+            {
+                var start = new System.Diagnostics.ProcessStartInfo("ogr2ogr") { RedirectStandardError = true };
+                foreach (var arg in args) start.ArgumentList.Add(arg);
+                using var process = System.Diagnostics.Process.Start(start)!;
+                await process.WaitForExitAsync();
+                Assert.True(process.ExitCode == 0, await process.StandardError.ReadToEndAsync());
+            }
+            var gdb = Path.Combine(folder, "data.gdb");
+            await Gdal("-f", "OpenFileGDB", gdb, geojson, "-nln", "stands");
+            var restored = Path.Combine(folder, "restored.gdb");
+            await Gdal("-f", "OpenFileGDB", restored, geojson, "-nln", "seed");
+            var root = Path.Combine(folder, "package");
+            var dataset = new Emds.Core.Portability.PortableDataset { Id = Guid.NewGuid(), Name = "stands", TableName = "stands" };
+
+            var converter = new PortableDatasetConverter();
+            await converter.ExportAsync(gdb, [dataset], root, CancellationToken.None);
+            var mapping = await converter.ImportAsync(new Emds.Core.Portability.PortableWorkspaceManifest { Datasets = [dataset] },
+                root, restored, CancellationToken.None);
+
+            Assert.True(File.Exists(Path.Combine(root, "data", "workspace.gpkg")));
+            Assert.Equal(["emds_feature_key"], dataset.KeyFields);
+            Assert.Equal(Path.Combine(restored, "stands"), mapping[dataset.Id.ToString()]);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+}
