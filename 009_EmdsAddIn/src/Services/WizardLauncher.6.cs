@@ -81,10 +81,16 @@ public static partial class WizardLauncher
 
         HashSet<Guid> before;
         Study? study;
+        string? inputGeodatabase = null;
         using (var ctx = NewContext())
         {
             before = await CreatedTaskSelection.SnapshotTaskIdsAsync(ctx, workspaceId).ConfigureAwait(true);
             study = await new StudyRepository(ctx).GetAsync(sid).ConfigureAwait(true);
+            // The wizards read their input columns from the study's overlay, in the map or in the
+            // workspace's data.gdb beside its project file.
+            var projectFile = (await new WorkspaceRepository(ctx).GetAsync(workspaceId).ConfigureAwait(true))?.ProjectFile;
+            if (!string.IsNullOrWhiteSpace(projectFile) && Path.GetDirectoryName(projectFile) is { Length: > 0 } folder)
+                inputGeodatabase = Path.Combine(folder, "data.gdb");
         }
         if (study == null)
         {
@@ -116,18 +122,26 @@ public static partial class WizardLauncher
             {
                 using var ctx = NewContext();
                 var vm = new CreateNewCdpViewModel(SharedCdpEngine, NewTaskCreationService(ctx), new FieldMappingPresetSource(NewContext))
-                    { WorkspaceId = workspaceId, StudyId = sid, AnalysisId = aid, ParentTaskId = taskId, ModelPath = modelPath };
-                if (new CreateNewCdpWizard(vm).ShowDialog() != true)
+                {
+                    WorkspaceId = workspaceId, StudyId = sid, AnalysisId = aid, ParentTaskId = taskId, ModelPath = modelPath,
+                    InputTableName = StudyOverlayName.Resolve(study), InputGeodatabasePath = inputGeodatabase
+                };
+                if (new CreateNewCdpWizard(vm).ShowDialog() != true || vm.CreatedTask is not { } created)
                     return null;
+                await PersistCreatedTaskAsync(ctx, created, vm.BuildWorkflowPayload(created), vm.RegistryVersion, vm.RegistryPath).ConfigureAwait(true);
                 break;
             }
             case "ZALLEVEX":
             {
                 using var ctx = NewContext();
                 var vm = new CreateNewZallevexViewModel(NewTaskCreationService(ctx), new FieldMappingPresetSource(NewContext))
-                    { WorkspaceId = workspaceId, StudyId = sid, AnalysisId = aid, ParentTaskId = taskId, ModelPath = modelPath };
-                if (new CreateNewZallevexWizard(vm).ShowDialog() != true)
+                {
+                    WorkspaceId = workspaceId, StudyId = sid, AnalysisId = aid, ParentTaskId = taskId, ModelPath = modelPath,
+                    InputTableName = StudyOverlayName.Resolve(study), InputGeodatabasePath = inputGeodatabase
+                };
+                if (new CreateNewZallevexWizard(vm).ShowDialog() != true || vm.CreatedTask is not { } created)
                     return null;
+                await PersistCreatedTaskAsync(ctx, created, vm.BuildWorkflowPayload(created)).ConfigureAwait(true);
                 break;
             }
             default:
@@ -135,7 +149,7 @@ public static partial class WizardLauncher
                 // Engines without a wizard get their task row straight from the picker's choice.
                 using var ctx = NewContext();
                 var service = new TaskCreationService(new TaskRepository(ctx), new AnalysisRepository(ctx));
-                await service.CreateAsync(new TaskCreationRequest(
+                var created = await service.CreateAsync(new TaskCreationRequest(
                     WorkspaceId: workspaceId,
                     StudyId: sid,
                     AnalysisId: aid,
@@ -144,6 +158,7 @@ public static partial class WizardLauncher
                     EngineType: engine,
                     ModelPath: modelPath,
                     ParentTaskId: taskId)).ConfigureAwait(true);
+                await PersistCreatedTaskAsync(ctx, created, SingleStepPayload(created)).ConfigureAwait(true);
                 break;
             }
         }
@@ -470,6 +485,13 @@ public static partial class WizardLauncher
     /// </summary>
     internal static async Task<Guid> LazyBackfillWorkflowDefinitionAsync(EmdsDbContext ctx, EmdsTask task, CancellationToken ct = default)
     {
+        var persisted = await PersistSingleStepWorkflowAsync(ctx, task, SingleStepPayload(task), ct).ConfigureAwait(true);
+        return persisted.WorkflowDefinitionId;
+    }
+
+    /// <summary>The one-step workflow of a task made without a wizard: the task's engine, model and id.</summary>
+    internal static WorkflowDefinitionPayload SingleStepPayload(EmdsTask task)
+    {
         var step = new WorkflowDefinitionStep
         {
             Name = task.Name,
@@ -484,8 +506,18 @@ public static partial class WizardLauncher
             step.Config["model_path"] = task.ModelPath;
         var payload = new WorkflowDefinitionPayload { Name = task.Name };
         payload.Steps.Add(step);
-        var persisted = await PersistSingleStepWorkflowAsync(ctx, task, payload, ct).ConfigureAwait(true);
-        return persisted.WorkflowDefinitionId;
+        return payload;
+    }
+
+    /// <summary>
+    /// After the task row is written: its model snapshot (when a model file or published version is
+    /// given; the step gets its <c>model_snapshot_id</c>) and then its one-step workflow.
+    /// </summary>
+    internal static async Task<SingleStepWorkflowPersistence> PersistCreatedTaskAsync(EmdsDbContext ctx, EmdsTask task,
+        WorkflowDefinitionPayload payload, ModelRegistryVersion? registryVersion = null, string? registryPath = null, CancellationToken ct = default)
+    {
+        await CaptureModelSnapshotForTaskAsync(ctx, task, payload, task.EngineType, task.ModelPath, registryVersion, registryPath, ct).ConfigureAwait(true);
+        return await PersistSingleStepWorkflowAsync(ctx, task, payload, ct).ConfigureAwait(true);
     }
 
     /// <summary>Writes the overlay build's outcome into the study's metadata (see <see cref="StudyOverlayReadiness"/>).</summary>

@@ -27,6 +27,10 @@ internal static class TestEnvironment
         foreach (var (variable, folder) in new[] { ("XDG_DATA_HOME", "data"), ("XDG_CONFIG_HOME", "config"), ("XDG_CACHE_HOME", "cache") })
             Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(Root, folder)).FullName);
         Environment.SetEnvironmentVariable("LOCALAPPDATA", DataHome);
+        // My Documents (006 AppPaths' master database, EmdsProjects/emdsInfo.sqlite) follows the XDG
+        // documents folder that user-dirs.dirs names; without it .NET answers "" here.
+        File.WriteAllText(Path.Combine(Root, "config", "user-dirs.dirs"),
+            $"XDG_DOCUMENTS_DIR=\"{Directory.CreateDirectory(Path.Combine(Root, "documents")).FullName}\"\n");
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
             try { Directory.Delete(Root, true); }

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Emds.Engines.Contracts;
 using Emds.Engines.Models.Portfolio;
 using Emds.Workflow.Execution;
@@ -115,12 +116,34 @@ public sealed class EngineRoutingTaskRunner : IWorkflowTaskRunner
             throw new InvalidOperationException("Portfolio step missing 'portfolio_parameters' config.");
         }
 
-        var p = JsonSerializer.Deserialize<PortfolioParameters>(paramsJson)
-            ?? throw new InvalidOperationException("Portfolio parameters JSON could not be parsed.");
+        var p = ReadPortfolioParameters(paramsJson);
 
         var rows = ReadPortfolioRows(input);
 
         return await _portfolio.RunAsync(rows, p, ct);
+    }
+
+    /// <summary>
+    /// The parameters as the add-in stores them: its setup writes single properties
+    /// (<c>CostField</c>, <c>OverallBudget</c>) into a JSON object, so a missing <c>Direction</c>
+    /// takes Down (the portfolio's default) and a direction or strategy written as text is parsed
+    /// (<see cref="PortfolioStrategyExtensions.ParseDirection"/>, <see cref="PortfolioStrategyExtensions.ParseStrategy"/>)
+    /// into the numeric value <see cref="PortfolioParameters"/> reads.
+    /// </summary>
+    internal static PortfolioParameters ReadPortfolioParameters(string json)
+    {
+        if (JsonNode.Parse(json) is not JsonObject node)
+            throw new InvalidOperationException("Portfolio parameters JSON could not be parsed.");
+        node["Direction"] = node["Direction"] switch
+        {
+            null => (int)PortfolioDirection.Down,
+            JsonValue text when text.TryGetValue<string>(out var direction) => (int)PortfolioStrategyExtensions.ParseDirection(direction),
+            var value => value.DeepClone(),
+        };
+        if (node["Strategy"] is JsonValue named && named.TryGetValue<string>(out var strategy))
+            node["Strategy"] = (int)PortfolioStrategyExtensions.ParseStrategy(strategy);
+        return node.Deserialize<PortfolioParameters>()
+            ?? throw new InvalidOperationException("Portfolio parameters JSON could not be parsed.");
     }
 
     private async Task<object?> RunSmileAsync(
