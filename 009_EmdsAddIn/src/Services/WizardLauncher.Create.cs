@@ -57,8 +57,10 @@ public static partial class WizardLauncher
             throw new IOException(Resources.Format("CreateWorkspaceExistsFormat", folder));
 
         var projects = new ArcGisProjectFileCreator();
-        var projectFile = await projects.CreateProjectAsync(trimmed, folder, ct).ConfigureAwait(true)
+        // ArcGIS Pro makes the project's own folder (named as the project) inside the location.
+        var projectFile = await projects.CreateProjectAsync(trimmed, parentFolder, ct).ConfigureAwait(true)
             ?? throw new InvalidOperationException(Resources.Format("CreateWorkspaceProjectFailedFormat", folder));
+        folder = Path.GetDirectoryName(projectFile)!;
         var gdb = await Geoprocessing.ExecuteToolAsync("management.CreateFileGDB",
             Geoprocessing.MakeValueArray(folder, AppPaths.WorkspaceGeodatabaseName)).ConfigureAwait(true);
         if (gdb.IsFailed)
