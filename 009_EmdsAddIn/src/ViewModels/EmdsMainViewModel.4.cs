@@ -242,9 +242,62 @@ namespace Emds.AddIn.ViewModels
                 case Presentation.ContextualActionId.MoreActions:
                     MoreActionsRequested?.Invoke(this, EventArgs.Empty);
                     return true;
+            }
+            // The create, task and item actions work on the ids along the target's path.
+            var path = Presentation.MainPaneNavigationPolicy.Path(Workspaces, key);
+            Guid? IdOf(WorkspaceTreeNodeKind kind) => path.LastOrDefault(node => node.Kind == kind)?.Id;
+            switch (action)
+            {
+                case Presentation.ContextualActionId.CreateWorkspace:
+                    if (await WizardLauncher.ShowCreateWorkspaceAsync().ConfigureAwait(true) is { } workspaceId)
+                    {
+                        await LoadAsync().ConfigureAwait(true);
+                        SelectNode(WorkspaceTreeNodeKind.Workspace, workspaceId);
+                    }
+                    return true;
+                case Presentation.ContextualActionId.AddStudyArea or Presentation.ContextualActionId.DefineStudyBoundary
+                        or Presentation.ContextualActionId.ChooseStudyFeatures or Presentation.ContextualActionId.GenerateOverlay
+                        or Presentation.ContextualActionId.RetryOverlay when IdOf(WorkspaceTreeNodeKind.Workspace) is { } workspace:
+                    await WizardLauncher.ShowCreateStudyAreaAsync(workspace).ConfigureAwait(true);
+                    await LoadAsync().ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.CreateAnalysis when IdOf(WorkspaceTreeNodeKind.Study) is { } study:
+                    if (await WizardLauncher.ShowCreateAnalysisAsync(study).ConfigureAwait(true) is { } analysisId)
+                    {
+                        await LoadAsync().ConfigureAwait(true);
+                        SelectNode(WorkspaceTreeNodeKind.Analysis, analysisId);
+                    }
+                    return true;
+                case Presentation.ContextualActionId.ChooseAnalysisGoal or Presentation.ContextualActionId.AddTask
+                        or Presentation.ContextualActionId.AddChildTask when IdOf(WorkspaceTreeNodeKind.Workspace) is { } workspace:
+                    var parentTask = action == Presentation.ContextualActionId.AddChildTask
+                        ? IdOf(WorkspaceTreeNodeKind.Task) ?? key?.OwningTaskId : null;
+                    var created = await WizardLauncher.ShowTaskCreationFlowAsync(workspace, IdOf(WorkspaceTreeNodeKind.Study),
+                        IdOf(WorkspaceTreeNodeKind.Analysis), parentTask).ConfigureAwait(true);
+                    await LoadAsync().ConfigureAwait(true);
+                    if (created is not null)
+                        SelectCreatedTask(created);
+                    return true;
+                case Presentation.ContextualActionId.ConfigureTaskWithWizard when IdOf(WorkspaceTreeNodeKind.Task) is { } task:
+                    await WizardLauncher.OpenPipelineBuilderForTaskAsync(task).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.ArchiveItem when path.LastOrDefault() is { } item:
+                    if (await WizardLauncher.ToggleArchivedAsync(item.Kind, item.Id, item.IsArchived).ConfigureAwait(true))
+                        await LoadAsync().ConfigureAwait(true);
+                    return true;
                 default:
                     return false;
             }
+        }
+
+        // The pane's delete and rename requests on the selected item; the tree is reloaded after a change.
+        internal async Task DeleteOrRenameSelectedAsync(bool delete)
+        {
+            if (Presentation.MainPaneNavigationPolicy.Path(Workspaces, MainPane.SelectedKey).LastOrDefault() is not { } item)
+                return;
+            if (delete ? await WizardLauncher.DeleteItemAsync(item.Kind, item.Id).ConfigureAwait(true)
+                       : await WizardLauncher.RenameItemAsync(item.Kind, item.Id).ConfigureAwait(true))
+                await LoadAsync().ConfigureAwait(true);
         }
 
         // Replaceable so the dispatcher can be driven without ArcGIS Pro.

@@ -90,6 +90,9 @@ namespace Emds.AddIn.Views
             OpenBuilderRequested += (_, _) => _ = ViewModel?.RunPaneActionAsync(ContextualActionId.OpenPipelineBuilder, Hybrid?.Pane.SelectedKey);
             CardHotlinkRequested += (_, e) => _ = ViewModel?.RunPaneActionAsync(ContextualActionId.OpenHotlinkViewer, e.TargetKey);
             SetupEditRequested += (_, e) => _ = ViewModel?.RunPaneActionAsync(ContextualActionId.FinishTaskSetup, e.TaskKey, e.Edit);
+            DeleteRequested += (_, _) => _ = ViewModel?.DeleteOrRenameSelectedAsync(delete: true);
+            RenameRequested += (_, _) => _ = ViewModel?.DeleteOrRenameSelectedAsync(delete: false);
+            LocalAiSettingsRequested += (_, _) => Services.WizardLauncher.ShowSettings();
             // Ask's disclosure is the pane's help state both ways, so F1 (OnHelpRequested) opens it.
             SetBinding(AskExpandedProperty, new System.Windows.Data.Binding(
                 nameof(ViewModels.EmdsMainViewModel.IsMainPaneHelpExpanded)) { Mode = System.Windows.Data.BindingMode.TwoWay });
