@@ -42,8 +42,11 @@ public static class DifferenceComparisonPreselectionPlanner
             return Array.Empty<DifferenceComparisonPreselectedChoice>();
         }
 
-        var baselineFields = DifferenceComparisonService.GetNumericFields(baseline.Table);
-        var scenarioFields = DifferenceComparisonService.GetNumericFields(scenario.Table);
+        // The OBJECTID key matches the rows; it is never the compared value.
+        var baselineFields = DifferenceComparisonService.GetNumericFields(baseline.Table)
+            .Where(f => !string.Equals(f, DifferenceComparisonService.KeyField, StringComparison.OrdinalIgnoreCase)).ToList();
+        var scenarioFields = DifferenceComparisonService.GetNumericFields(scenario.Table)
+            .Where(f => !string.Equals(f, DifferenceComparisonService.KeyField, StringComparison.OrdinalIgnoreCase)).ToList();
         // Baseline field order decides which shared field wins; names match ignoring case.
         var common = baselineFields.FirstOrDefault(f =>
             scenarioFields.Contains(f, StringComparer.OrdinalIgnoreCase));

@@ -134,7 +134,9 @@ public sealed class ScenarioPathExecutionService
             payload.Description = BuildWorkflowDescription(sourceTask.TaskId, normalizedPreviewLimit);
 
             workflowDefinitionId = sourceWorkflowDefinitionId;
-            workflowDefinitionRevisionId = Guid.Empty;
+            // The scenario run is recorded against the source workflow's current revision.
+            workflowDefinitionRevisionId = (await new WorkflowRevisionService(new ProvenanceRepository(ctx))
+                .EnsureRevisionAsync(sourceWorkflow, "scenario source", ct).ConfigureAwait(false)).Id;
         }
         else
         {

@@ -26,10 +26,15 @@ public sealed class ScenarioTaskCloneService
         ScenarioTaskCloneRequest request,
         CancellationToken ct = default)
     {
+        // ParentRunId is the baseline run the scenario starts from; the analysis is the source task's own.
+        Guid analysisId;
+        await using (var lookup = dbFactory.CreateDbContext())
+            analysisId = await lookup.Tasks.Where(t => t.TaskId == request.SourceTaskId)
+                .Select(t => t.AnalysisId).FirstOrDefaultAsync(ct).ConfigureAwait(false);
         // A null result counts as not shared. The lock check runs before any task is loaded or
         // cloned.
         var shared = await ModelLinkWriter.EnsureSharedLinkStateAsync(
-            dbFactory, request.ParentRunId, ct).ConfigureAwait(false);
+            dbFactory, analysisId, ct).ConfigureAwait(false);
         if (shared?.IsShared == true)
             throw new InvalidOperationException(
                 "This analysis is already shared and locked. Use Re-open for editing before creating a scenario.");
@@ -38,12 +43,12 @@ public sealed class ScenarioTaskCloneService
         // This list is a snapshot taken before any clone exists, so later lookups against it never
         // pick up a clone as a source.
         var allTasks = await ctx.Tasks
-            .Where(t => t.AnalysisId == request.ParentRunId)
+            .Where(t => t.AnalysisId == analysisId)
             .OrderBy(t => t.CreatedAt)
             .ToListAsync(ct).ConfigureAwait(false);
         var source = allTasks.FirstOrDefault(t => t.TaskId == request.SourceTaskId)
                      ?? throw new InvalidOperationException(
-                         $"Task {request.SourceTaskId:D} was not found in analysis {request.ParentRunId:D}.");
+                         $"Task {request.SourceTaskId:D} was not found in analysis {analysisId:D}.");
 
         var now = DateTime.UtcNow;
         // The root clone keeps the source's parent, so it sits beside the source, and takes the
@@ -111,7 +116,7 @@ public sealed class ScenarioTaskCloneService
         // whose LinkedRunId names a cloned source is pointed at that clone, and the linked_run_id
         // attachment in its metadata is updated to match.
         foreach (var task in ctx.Tasks.Local.Where(t =>
-                     t.AnalysisId == request.ParentRunId &&
+                     t.AnalysisId == analysisId &&
                      t.LinkedRunId.HasValue &&
                      sourceToClone.ContainsKey(t.LinkedRunId.Value)))
         {
@@ -123,7 +128,7 @@ public sealed class ScenarioTaskCloneService
         // A sequence group is remapped only when its root is in the workflow scope and was cloned.
         // Other groups keep their id.
         foreach (var task in ctx.Tasks.Local.Where(t =>
-                     t.AnalysisId == request.ParentRunId &&
+                     t.AnalysisId == analysisId &&
                      t.SequenceGroupId.HasValue &&
                      workflowRunRootIds.Contains(t.SequenceGroupId.Value) &&
                      sourceToClone.ContainsKey(t.SequenceGroupId.Value)))
@@ -135,20 +140,20 @@ public sealed class ScenarioTaskCloneService
         // The root clone is the only task the model, field-mapping and input edits below are
         // applied to.
         var editTask = ctx.Tasks.Local.First(
-            t => t.TaskId == trackedRoot.TaskId && t.AnalysisId == request.ParentRunId);
+            t => t.TaskId == trackedRoot.TaskId && t.AnalysisId == analysisId);
 
         var relativeParameters = ModelLinkService.ComputeRelativeWorkingDirectory(
-            request.ParentRunId, trackedRoot.TaskId);
+            analysisId, trackedRoot.TaskId);
         ScenarioTaskModelEditWriter.ApplyToTaskMetadata(
             ctx,
             editTask,
-            request.ParentRunId,
+            analysisId,
             trackedRoot.TaskId,
             request.ModelEditPayload,
             relativeParameters);
 
         var accessoryTasks = ctx.Tasks.Local
-            .Where(t => t.AnalysisId == request.ParentRunId)
+            .Where(t => t.AnalysisId == analysisId)
             .Where(SharedModelBackup.IsAccessoryOfModelSnapshotRoot)
             .ToList();
         // When promotion changes nothing and a model edit was requested, the first backup task
@@ -156,11 +161,11 @@ public sealed class ScenarioTaskCloneService
         var backupResult = ScenarioBackupPromotion.Promote(
             accessoryTasks,
             sourceModelSnapshotTaskId: null,
-            request.ParentRunId);
+            analysisId);
         if (!backupResult.Changed && !string.IsNullOrWhiteSpace(request.ModelEditPayload))
         {
             var fallbackBackup = ctx.Tasks.Local
-                .Where(t => t.AnalysisId == request.ParentRunId &&
+                .Where(t => t.AnalysisId == analysisId &&
                             t.TaskId != trackedRoot.TaskId)
                 .FirstOrDefault(t =>
                     t.Name.StartsWith(
@@ -172,7 +177,7 @@ public sealed class ScenarioTaskCloneService
             if (fallbackBackup?.WorkingDirectory is { Length: > 0 } fallbackSnapshotDir)
             {
                 var promoted = SharedModelBackup.EnsureSharedFromSnapshot(
-                    request.ParentRunId,
+                    analysisId,
                     fallbackBackup.TaskId,
                     fallbackSnapshotDir,
                     trackedRoot.WorkingDirectory ?? string.Empty,
@@ -205,7 +210,7 @@ public sealed class ScenarioTaskCloneService
             request.ModelEditPayload);
 
         var clonedTasks = ctx.Tasks.Local
-            .Where(t => t.AnalysisId == request.ParentRunId && sourceToClone.ContainsValue(t.TaskId))
+            .Where(t => t.AnalysisId == analysisId && sourceToClone.ContainsValue(t.TaskId))
             .ToList();
         var runFilesResult = SourceInputFileNormalizer.Apply(
             ctx,
@@ -220,7 +225,7 @@ public sealed class ScenarioTaskCloneService
             editTask,
             request.ModelEditPayload,
             SourceInputFileNormalizer.PreferredRoots,
-            request.ParentRunId,
+            analysisId,
             sourceToClone.Values.ToHashSet());
 
         // This stays empty when byproducts are included, and then no metadata is merged again.
@@ -232,7 +237,7 @@ public sealed class ScenarioTaskCloneService
             // layers. Hide the cloned root + descendants (and, for workflows, the
             // whole clone run).
             hiddenTaskIds = CollectSubtree(
-                    ctx.Tasks.Local.Where(t => t.AnalysisId == request.ParentRunId).ToList(),
+                    ctx.Tasks.Local.Where(t => t.AnalysisId == analysisId).ToList(),
                     trackedRoot.TaskId,
                     includeDescendants: true)
                 .ToList();
@@ -244,7 +249,7 @@ public sealed class ScenarioTaskCloneService
         {
             // The merge records request.SourceTaskId as source_task_id for every hidden task,
             // replacing the per-task source id that CloneTask wrote.
-            var hidden = ctx.Tasks.Local.First(t => t.TaskId == taskId && t.AnalysisId == request.ParentRunId);
+            var hidden = ctx.Tasks.Local.First(t => t.TaskId == taskId && t.AnalysisId == analysisId);
             hidden.Metadata = MergeMetadata(hidden.Metadata, request, request.SourceTaskId, hidden.TaskId, now);
             hidden.UpdatedAt = now;
         }

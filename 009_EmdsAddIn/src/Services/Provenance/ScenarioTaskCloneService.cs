@@ -13,7 +13,7 @@ namespace Emds.AddIn.Services.Provenance;
 
 /// <summary>
 /// ParentRunId defaults to null and TreatWorkflowTaskAsUnit to true, so callers may omit both.
-/// ParentRunId names the analysis the source task sits in. The edit payloads are JSON; a null
+/// ParentRunId names the baseline run the scenario starts from; the analysis is the source task's. The edit payloads are JSON; a null
 /// payload leaves that part of the clone unchanged.
 /// </summary>
 public sealed record ScenarioTaskCloneRequest(

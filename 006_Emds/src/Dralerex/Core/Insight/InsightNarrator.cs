@@ -121,7 +121,7 @@ public static class InsightNarrator
             "5. If something is not in the pack, say \"not in evidence\" rather than guessing.\n" +
             "6. Truth values run -1 (no support / false) to +1 (full support / true); *_dd values are\n" +
             "   data dissatisfaction (0..1, higher = less trustworthy).\n" +
-            "7. Reference the pack keys you used (e.g. topics[3].mean) so a reviewer can verify each claim.\n";
+            "7. In key_numbers, name each number after the pack field that holds it (e.g. row_count, a topic name, or a run field such as rows_processed) so a reviewer can verify each claim.\n";
 
         var narration = "";
         var responseText = "";

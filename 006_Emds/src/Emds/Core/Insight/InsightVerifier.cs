@@ -361,6 +361,10 @@ public static class InsightVerifier
         // Names are stored lowercased and compared ordinally, which together make citation
         // case-insensitive.
         var names = new HashSet<string>(WellKnownFields.Select(f => f.ToLowerInvariant()), StringComparer.Ordinal);
+        // The run context's numeric fields the add-in puts into a run pack (e.g. rows_processed).
+        if (pack.TryGetProperty("run", out var run) && run.ValueKind == JsonValueKind.Object)
+            foreach (var field in run.EnumerateObject().Where(f => f.Value.ValueKind == JsonValueKind.Number))
+                names.Add(field.Name.ToLowerInvariant());
 
         if (pack.TryGetProperty("topics", out var topics) && topics.ValueKind == JsonValueKind.Array)
             foreach (var t in topics.EnumerateArray())
