@@ -232,3 +232,126 @@ public sealed class Issue15InsightCitationTests
         Assert.Contains(verdict.Rejections, r => r.Check == "citations");
     }
 }
+
+/// <summary>A scenario of a CDP task: cloned beside its source, run through the engine with another model, and compared with its baseline run.</summary>
+[Collection(ArcGisHost.Name)]
+public sealed class Issue15ScenarioTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("emds-scenario-").FullName;
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Geodatabase.ClearInMemory();
+        MapView.Active = null;
+        Directory.Delete(_folder, true);
+    }
+
+    private string Model(string name, int slopeMax)
+    {
+        var path = Path.Combine(_folder, name);
+        File.WriteAllText(path, $"""
+            hierarchy Stand priority
+            level 1;Goal
+            level 2;Criteria
+            block 1;1;0;1;Priority
+            block 2;2;1;3;Slope;Numeric;[0 - {slopeMax}]
+            block 3;2;1;1;Cover;Verbal;Dense|Medium|Sparse
+            """);
+        return path;
+    }
+
+    /// <summary>The study's Stands layer (two stands) in the active map, and a workspace, study and analysis for it.</summary>
+    private async Task<(Workspace Workspace, Study Study, Analysis Analysis)> SeedStandsAsync()
+    {
+        await MasterDatabase.EnsureAsync();
+        var stands = Geodatabase.CreateInMemoryFeatureClass(Path.Combine(_folder, "data.gdb"), "stands", GeometryType.Point, SpatialReferences.WebMercator,
+            new Field("SLOPE", FieldType.Double), new Field("COVER", FieldType.String));
+        foreach (var (slope, cover) in new[] { (10.0, "Dense"), (40.0, "Sparse") })
+        {
+            using var buffer = stands.CreateRowBuffer();
+            (buffer["SLOPE"], buffer["COVER"]) = (slope, cover);
+            buffer["Shape"] = MapPointBuilderEx.CreateMapPoint(slope, slope, SpatialReferences.WebMercator);
+            stands.CreateRow(buffer).Dispose();
+        }
+        await Project.CreateAsync(new CreateProjectSettings { Name = "forest", LocationPath = _folder });
+        var map = MapFactory.Instance.CreateMap("Map");
+        LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(stands) { Name = "Stands" }, map);
+        MapView.Active = new MapView(map);
+
+        var workspace = new Workspace { Name = "Forest", ProjectFile = Path.Combine(_folder, "forest.aprx") };
+        var study = new Study { WorkspaceId = workspace.WorkspaceId, Name = "Watersheds" };
+        var analysis = new Analysis { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, Name = "Soil" };
+        return (workspace, study, analysis);
+    }
+
+    [Fact]
+    public async Task Scenario_IsClonedRunAndComparedWithItsBaseline()
+    {
+        var (workspace, study, analysis) = await SeedStandsAsync();
+        var task = new EmdsTask
+        {
+            WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, AnalysisId = analysis.AnalysisId, Name = "Priority", EngineType = "CDP",
+            ModelPath = Model("stands.cdpx", 50), InputTables = """["Stands"]""",
+            Metadata = """{"workflow_step_config":{"field_mappings":{"SLOPE":"Slope","COVER":"Cover"},"primary_key":"OBJECTID","output_column_prefix":"p1_"}}""",
+        };
+        var baseline = new WorkflowRun { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, AnalysisId = analysis.AnalysisId, RunKind = "baseline", Status = "completed", EndTime = DateTime.UtcNow };
+        await using (var db = MasterDatabase.Open())
+        {
+            db.AddRange(workspace, study, analysis, task, baseline,
+                new WorkflowStepRun { RunId = baseline.Id, TaskId = task.TaskId, Name = "Priority", EngineType = "CDP", Status = "completed", ParametersJson = $$"""{"model_path":{{JsonSerializer.Serialize(task.ModelPath)}}}""" });
+            await db.SaveChangesAsync();
+        }
+
+        var run = await WizardLauncher.RunTaskScenarioSandboxAsync(new ScenarioSandboxExecutionRequest(task.TaskId, "Steeper", ScenarioTaskCloneMode.SelectedTaskAndDescendants, null,
+            TaskSettingsOverride: new ScenarioTaskSettingsOverride(null, null, Model("steeper.cdpx", 100), new Dictionary<string, object?>())));
+
+        Assert.True(run!.ExecutionResult.Success, run.ExecutionResult.ErrorMessage);
+        await using (var db = MasterDatabase.Open())
+        {
+            var scenario = await db.WorkflowRuns.SingleAsync(r => r.Id == run.RunContext.RunId);
+            Assert.Equal(("scenario", "completed", (Guid?)baseline.Id), (scenario.RunKind, scenario.Status, scenario.ParentRunId));
+            var clone = await db.Tasks.SingleAsync(t => t.AnalysisId == analysis.AnalysisId && t.TaskId != task.TaskId);
+            Assert.Equal("Steeper", clone.Name);
+        }
+        var target = await ResultActionService.RunTargetAsync(new MainPaneNodeKey(WorkspaceTreeNodeKind.Run, run.RunContext.RunId));
+        Assert.Equal(baseline.Id, target!.Value.ParentRunId);
+        var comparison = ProvenanceComparisonService.Compare(
+            (await ResultActionService.LoadProvenanceAsync(new MainPaneNodeKey(WorkspaceTreeNodeKind.Run, baseline.Id)))!,
+            (await ResultActionService.LoadProvenanceAsync(new MainPaneNodeKey(WorkspaceTreeNodeKind.Run, run.RunContext.RunId)))!);
+        Assert.Contains(comparison.Differences, d => d.IsDifferent && d.Label == "Run kind");
+        Assert.Contains(comparison.Differences, d => d.IsDifferent && d.Label == "Parameters" && d.Right!.Contains("steeper.cdpx"));
+    }
+
+    [Fact]
+    public async Task PipelineScenario_RunsTheCopiedDefinitionUnderItsCurrentRevision()
+    {
+        var (workspace, study, analysis) = await SeedStandsAsync();
+        var payload = JsonSerializer.Serialize(new
+        {
+            name = "Flow",
+            steps = new[] { new { id = "cdp", step_type = "task", name = "Priority", config = new Dictionary<string, object>
+            {
+                ["engine_type"] = "CDP", ["model_path"] = Model("stands.cdpx", 50), ["input_table_name"] = "Stands", ["store_result_as"] = "cdp",
+                ["field_mappings"] = new { SLOPE = "Slope", COVER = "Cover" }, ["primary_key"] = "OBJECTID", ["output_column_prefix"] = "p1_",
+            } } },
+        });
+        var definition = new WorkflowDefinition { WorkspaceId = workspace.WorkspaceId, Name = "Flow", Payload = payload };
+        var pipeline = new EmdsTask { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, AnalysisId = analysis.AnalysisId, Name = "Pipeline", EngineType = "WORKFLOW", WorkflowDefinitionId = definition.WorkflowDefinitionId };
+        await using (var db = MasterDatabase.Open())
+        {
+            db.AddRange(workspace, study, analysis, definition, pipeline);
+            await db.SaveChangesAsync();
+        }
+
+        var run = await WizardLauncher.RunTaskScenarioSandboxAsync(new ScenarioSandboxExecutionRequest(pipeline.TaskId, "Copy", ScenarioTaskCloneMode.SelectedTaskAndDescendants, null));
+
+        Assert.True(run!.ExecutionResult.Success, run.ExecutionResult.ErrorMessage);
+        await using (var db = MasterDatabase.Open())
+        {
+            var scenario = await db.WorkflowRuns.SingleAsync(r => r.Id == run.RunContext.RunId);
+            var revision = await db.WorkflowDefinitionRevisions.SingleAsync(r => r.Id == scenario.WorkflowDefinitionRevisionId);
+            Assert.Equal(definition.WorkflowDefinitionId, revision.WorkflowDefinitionId);
+        }
+    }
+}
