@@ -242,6 +242,28 @@ namespace Emds.AddIn.ViewModels
                 case Presentation.ContextualActionId.MoreActions:
                     MoreActionsRequested?.Invoke(this, EventArgs.Empty);
                     return true;
+                // The result viewers, comparisons, run details and scenarios open on the target node.
+                case Presentation.ContextualActionId.ViewResultsOnMap when key is not null:
+                    await WizardLauncher.ViewResultsOnMapAsync(key).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.ViewResultsTable when key is not null:
+                    await WizardLauncher.ViewResultsTableAsync(key).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.ViewResultsChart when key is not null:
+                    await WizardLauncher.ViewResultsChartAsync(key).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.OpenHotlinkViewer when key is not null:
+                    await WizardLauncher.OpenHotlinkViewerAsync(key).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.CompareResults when key is not null:
+                    await WizardLauncher.CompareResultsAsync(key).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.ViewRunDetails when key is not null:
+                    await WizardLauncher.ViewRunDetailsAsync(key).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.ManageScenarios when key is not null:
+                    await WizardLauncher.ManageScenariosAsync(key).ConfigureAwait(true);
+                    return true;
             }
             // The create, task and item actions work on the ids along the target's path.
             var path = Presentation.MainPaneNavigationPolicy.Path(Workspaces, key);

@@ -148,9 +148,9 @@ public sealed class MainPaneDispatcherTests : IDisposable
 
         Assert.True(await vm.RunPaneActionAsync(ContextualActionId.MoreActions, key));
         Assert.Equal(1, menus);
-        // Finishing setup without an edit, and running a task, are wired by later issues.
+        // Finishing setup without an edit is not an action of the pane; the footer scopes name no operation.
         Assert.False(await vm.RunPaneActionAsync(ContextualActionId.FinishTaskSetup, key));
-        Assert.False(await vm.RunPaneActionAsync(ContextualActionId.RunTask, key));
+        Assert.False(await vm.RunPaneActionAsync(ContextualActionId.OpenLatestResult, key));
     }
 
     private sealed class RecordingOpener : IWorkspaceOpenService
