@@ -134,6 +134,9 @@ namespace ArcGIS.Core.Data
             lock (GdbStore.Gate) return new RowCursor(this, Data.Rows.ToList());
         }
 
+        /// <summary>The number of rows (the query filter is not applied).</summary>
+        public long GetCount(QueryFilter queryFilter = null) { lock (GdbStore.Gate) return Data.Rows.Count; }
+
         public RowBuffer CreateRowBuffer() => new(Data);
 
         /// <summary>Adds a row with the buffer's values and the next object id.</summary>
