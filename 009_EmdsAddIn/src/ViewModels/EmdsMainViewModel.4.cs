@@ -261,6 +261,13 @@ namespace Emds.AddIn.ViewModels
                 case Presentation.ContextualActionId.ViewRunDetails when key is not null:
                     await WizardLauncher.ViewRunDetailsAsync(key).ConfigureAwait(true);
                     return true;
+                case Presentation.ContextualActionId.ManageWorkspaces:
+                    if (await WizardLauncher.ManageWorkspacesAsync().ConfigureAwait(true) is { } copyId)
+                    {
+                        await LoadAsync().ConfigureAwait(true);
+                        SelectNode(WorkspaceTreeNodeKind.Workspace, copyId);
+                    }
+                    return true;
                 case Presentation.ContextualActionId.ManageScenarios when key is not null:
                     await WizardLauncher.ManageScenariosAsync(key).ConfigureAwait(true);
                     return true;
