@@ -18,6 +18,8 @@ internal sealed class SchemaAnswer
     private (string Label, double Value)? _current;
     private JsonNode? _root;
     private int _depth;
+    private readonly HashSet<string> _expanding = [];
+    private readonly HashSet<string> _ids = [];
 
     public SchemaAnswer(IReadOnlyList<string> contents)
     {
@@ -43,7 +45,11 @@ internal sealed class SchemaAnswer
         _root ??= schema;
         // "#/$defs/name" (or "#/definitions/name") points into the root schema.
         if (schema["$ref"]?.ToString() is { } reference && reference.StartsWith("#/", StringComparison.Ordinal))
-            schema = reference[2..].Split('/').Aggregate(_root, (node, part) => node?[part]) ?? new JsonObject();
+        {
+            _expanding.Add(reference);
+            try { return Build(Resolve(schema), property); }
+            finally { _expanding.Remove(reference); }
+        }
         if (schema["const"] is { } constant) return constant.DeepClone();
         if (schema["enum"] is JsonArray choices)
             return (choices.FirstOrDefault(c => c is not null && _all.Contains(c.ToString(), StringComparison.OrdinalIgnoreCase)) ?? choices[0])?.DeepClone();
@@ -64,7 +70,12 @@ internal sealed class SchemaAnswer
                 // An object holding a number describes one fact: its name fields and number fields share it.
                 _current = properties.Any(p => Kind(p.Value) is "number" or "integer") ? NextNumber() : null;
                 var result = new JsonObject();
-                foreach (var (name, sub) in properties) result[name] = sub is null ? null : Build(sub, name);
+                // Optional properties (a "required" list that leaves them out) are answered only when
+                // the request limits their values; free text is left out, as a model leaves out what it was not asked for.
+                var required = (schema["required"] as JsonArray)?.Select(r => r?.ToString()).ToHashSet();
+                foreach (var (name, sub) in properties)
+                    if (required is null || required.Contains(name) || Constrained(sub))
+                        result[name] = sub is null ? null : Build(sub, name);
                 _current = saved;
                 return result;
             case "array":
@@ -72,7 +83,7 @@ internal sealed class SchemaAnswer
                 var wanted = NeedsNumber(items) ? Math.Min(3, _numbers.Count - _nextNumber)
                     : Kind(items) == "string" ? Math.Min(2, _texts.Count) : 1;
                 // A schema that refers to itself (steps holding steps) gets only its minimum below the top levels.
-                var count = _depth >= 2 ? schema["minItems"]?.GetValue<int>() ?? 0
+                var count = _depth >= 2 || items["$ref"]?.ToString() is { } inner && _expanding.Contains(inner) ? schema["minItems"]?.GetValue<int>() ?? 0
                     : Math.Clamp(wanted, schema["minItems"]?.GetValue<int>() ?? 0, schema["maxItems"]?.GetValue<int>() ?? 3);
                 _depth++;
                 var array = new JsonArray(Enumerable.Range(0, count).Select(_ => Build(items, property)).ToArray());
@@ -84,15 +95,37 @@ internal sealed class SchemaAnswer
                 var fact = _current ?? NextNumber();
                 return JsonValue.Create(fact is { } f && f.Value == Math.Floor(f.Value) && Math.Abs(f.Value) < int.MaxValue ? (int)f.Value : _numbers.Count);
             case "boolean":
-                return JsonValue.Create(_all.Contains(property, StringComparison.OrdinalIgnoreCase));
+                // A value the request states ("name=false", "name": true) wins over the name merely appearing.
+                var stated = Regex.Match(_all, Regex.Escape(property) + @"""?\s*[=:]\s*(true|false)\b");
+                return JsonValue.Create(stated.Success ? stated.Groups[1].Value == "true" : _all.Contains(property, StringComparison.OrdinalIgnoreCase));
             case "null":
                 return null;
             default:
                 var text = _current is { } named && NameKeys.Any(k => property.Contains(k, StringComparison.OrdinalIgnoreCase))
                     ? named.Label : Text();
+                // An id is a name for code: the text's words joined by '_', numbered when taken already.
+                if (property == "id") text = Id(text);
                 var limit = schema["maxLength"]?.GetValue<int>() ?? int.MaxValue;
                 return JsonValue.Create(text.Length > limit ? text[..limit] : text);
         }
+    }
+
+    private JsonNode Resolve(JsonNode schema) =>
+        schema["$ref"]?.ToString() is { } reference && reference.StartsWith("#/", StringComparison.Ordinal)
+            ? reference[2..].Split('/').Aggregate(_root, (node, part) => node?[part]) ?? new JsonObject()
+            : schema;
+
+    /// <summary>A schema that lists the allowed values (enum/const), itself or for its items.</summary>
+    private bool Constrained(JsonNode? schema) =>
+        schema is not null && (Resolve(schema) is var s && (s["enum"] is not null || s["const"] is not null || Constrained(s["items"])));
+
+    private string Id(string text)
+    {
+        var id = Regex.Replace(text, "[^A-Za-z0-9]+", "_").Trim('_');
+        id = id.Length == 0 ? "id" : id[..Math.Min(60, id.Length)];
+        var unique = id;
+        for (var n = 2; !_ids.Add(unique); n++) unique = id + "_" + n;
+        return unique;
     }
 
     private static string? Kind(JsonNode? schema) =>

@@ -208,6 +208,9 @@ namespace Emds.AddIn.ViewModels
 
         internal event EventHandler DescribeItRequested;
 
+        /// <summary>The dispatcher's entry for DescribeToEmds: the view opens Describe it.</summary>
+        internal void RequestDescribeIt() => DescribeItRequested?.Invoke(this, EventArgs.Empty);
+
         // Durable aid to virtualized keyboard navigation: only a visible target
         // ever receives selection; absence is reported without mutating it.
         internal bool FindNext(string text)

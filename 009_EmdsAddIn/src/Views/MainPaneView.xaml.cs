@@ -108,10 +108,12 @@ namespace Emds.AddIn.Views
             if (e.OldValue is ViewModels.EmdsMainViewModel old)
             {
                 old.MoreActionsRequested -= OnMoreActionsRequested;
+                old.DescribeItRequested -= OnDescribeItRequested;
             }
             if (e.NewValue is ViewModels.EmdsMainViewModel vm)
             {
                 vm.MoreActionsRequested += OnMoreActionsRequested;
+                vm.DescribeItRequested += OnDescribeItRequested;
             }
         }
 
@@ -725,6 +727,17 @@ namespace Emds.AddIn.Views
             e.Handled = true;
             (AskChatPanel.DataContext as ViewModels.AskEmdsChatViewModel)?.AskAsync();
         }
+
+        private void OnDescribeItRequested(object sender, EventArgs e) => OpenDescribeIt();
+
+        private ViewModels.MainPaneWorkflowAssistantViewModel Assistant =>
+            DraftExpander.DataContext as ViewModels.MainPaneWorkflowAssistantViewModel;
+
+        private void OnDraftClick(object sender, RoutedEventArgs e) => _ = Assistant?.GenerateAsync();
+
+        private void OnDraftAnswerClick(object sender, RoutedEventArgs e) => _ = Assistant?.AnswerQuestionsAsync();
+
+        private void OnDraftApplyClick(object sender, RoutedEventArgs e) => _ = Assistant?.ApplyAsync();
 
         /// <summary>
         /// Entry point for the contextual Describe it route: opens Ask and

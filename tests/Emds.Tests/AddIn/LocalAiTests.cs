@@ -132,7 +132,7 @@ public sealed class LocalAiTests
     // ---- Workflow drafting ----
 
     /// <summary>An analysis with one CDP task, as EmdsMainViewModel.BuildWorkflowAssistantContext gathers it.</summary>
-    private static WorkflowAssistantContext DraftContext()
+    internal static WorkflowAssistantContext DraftContext()
     {
         var model = Path.Combine(TestEnvironment.Root, "fuels.cdpx");
         File.WriteAllText(model, "hierarchy\n");
@@ -149,7 +149,7 @@ public sealed class LocalAiTests
     }
 
     [Fact]
-    public async Task Draft_TheStandInsAnswerIsRejectedByTheValidator()
+    public async Task Draft_TheStandInsAnswerPassesTheValidator_WithTheMappingLeftToTheUser()
     {
         var context = DraftContext();
         try
@@ -158,14 +158,11 @@ public sealed class LocalAiTests
                 "Rank the stands by fire risk with the CDP model.", context,
                 MainPaneLocalRuntimeHost.Instance.GetRuntime()!, CancellationToken.None);
 
-            // The schema's steps are "$ref": "#/$defs/step", which the stand-in does not follow: it
-            // answers every step as a string, and the validator refuses a step that is not an
-            // object with exactly the step keys. Structural issues leave no proposal.
-            Assert.Null(result.Proposal);
-            var issue = Assert.Single(result.Issues);
-            Assert.Equal(("MainPaneAssistantInvalidResponse", null, true), (issue.ResourceKey, issue.StepId, issue.BlocksHandoff));
-            Assert.False(result.CanOpenBuilder);
-            Assert.False(result.NeedsClarification);
+            // The stand-in follows the schema's $ref into the step and answers only the config keys the request limits
+            // (engine, model, fields, topics): one task step, with the field mapping left as incomplete configuration.
+            Assert.True(result.CanOpenBuilder);
+            Assert.Equal("task", Assert.Single(result.Proposal.Payload.Steps).StepType);
+            Assert.All(result.Issues, issue => Assert.True(issue.IsIncompleteConfiguration && !issue.BlocksHandoff));
         }
         finally
         {

@@ -34,7 +34,7 @@ internal static class WorkflowDraftApplication
             explanation = validation.Proposal.Explanation,
             help_references = validation.Proposal.HelpReferences,
             questions = validation.Proposal.Questions,
-            payload = validation.Proposal.Payload
+            workflow = validation.Proposal.Payload
         });
         var modelContext = WorkflowAssistantContextBuilder.WithModels(
             currentContext,

@@ -1,0 +1,93 @@
+using Emds.AddIn.Presentation;
+using Emds.AddIn.Services;
+using Emds.AddIn.Services.WorkflowAssistant;
+using Emds.AddIn.ViewModels;
+using Emds.Core.Domain;
+using Emds.Data;
+using Emds.Workflow.Steps;
+using Xunit.Abstractions;
+
+namespace Emds.Tests.AddIn;
+
+/// <summary>Issue 16: Ask and Describe it through their view models over the pane's local runtime (the llama-server
+/// stand-in). Local-AI collection: it runs alone, so the Ask test may point HOME (the master database) at a temp folder.</summary>
+[Collection(LocalAiHost.Name)]
+public sealed class Issue16AiTests(ITestOutputHelper output)
+{
+    [Fact]
+    public async Task Ask_ThePanesChatAnswersAQuestionFromTheSelectedTasksFacts()
+    {
+        var home = Directory.CreateTempSubdirectory("emds-ask-").FullName;
+        var oldHome = Environment.GetEnvironmentVariable("HOME");
+        Directory.CreateDirectory(Path.Combine(home, "Documents"));
+        Environment.SetEnvironmentVariable("HOME", home);
+        try
+        {
+            var workspace = new Workspace { Name = "Blue Ridge", ProjectFile = Path.Combine(home, "ridge.aprx") };
+            var study = new Study { Name = "North unit", WorkspaceId = workspace.WorkspaceId };
+            var analysis = new Analysis { Name = "Fuels 2025", WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId };
+            var task = new EmdsTask { Name = "Fire risk", EngineType = "CDP", WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, AnalysisId = analysis.AnalysisId };
+            WizardLauncher.EnsureDbDirectoryExists();
+            await using (var db = await EmdsDbContextFactory.CreateAndEnsureSchemaAsync(WizardLauncher.ConnectionString))
+            {
+                db.AddRange(workspace, study, analysis, task);
+                await db.SaveChangesAsync();
+            }
+            var vm = new EmdsMainViewModel();
+            await vm.LoadAsync();
+            var chat = vm.AskChat;
+            vm.NavigateMainPane(MainPaneNavigationPolicy.KeyFor(vm.Workspaces, Find(vm.Workspaces, task.TaskId)));
+            Assert.True(chat.IsAvailable && chat.IsAiReady);
+
+            chat.Question = "Which engine does the Fire risk task use?";
+            await chat.AskAsync();
+
+            var answer = Assert.Single(chat.Answers);
+            output.WriteLine(answer.Text + " | " + answer.TagText + " | " + answer.NoteText);
+            Assert.False(answer.IsRefused, answer.TagText);
+            // The model was asked (not the guide alone), and the stand-in copied its words from the FACTS the pane sent.
+            Assert.Contains("emds.ask_facts/v1", answer.Text);
+            Assert.DoesNotContain(Emds.AddIn.Properties.Resources.ResourceString("AskEmdsGuideOnlyNote"), answer.NoteText);
+            Assert.Equal("", chat.Question);
+        }
+        finally
+        {
+            MainPaneLocalRuntimeHost.ReleaseHold();
+            Environment.SetEnvironmentVariable("HOME", oldHome);
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(home, true);
+        }
+    }
+
+    private static WorkspaceTreeNode Find(IEnumerable<WorkspaceTreeNode> nodes, Guid id) =>
+        nodes.Select(node => node.Id == id && node.Kind == WorkspaceTreeNodeKind.Task ? node : Find(node.Children, id)).FirstOrDefault(node => node is not null)!;
+
+    [Fact]
+    public async Task DescribeIt_DraftsAWorkflowAndHandsItToTheBuildersPayload()
+    {
+        var context = LocalAiTests.DraftContext();
+        WorkflowDefinitionPayload handed = null;
+        var builderId = Guid.NewGuid().ToString("D");
+        // The hand-off as WizardLauncher.ShowCreateComplexTaskFromDraftAsync starts it: the builder's payload.
+        var assistant = new MainPaneWorkflowAssistantViewModel(() => context, () => MainPaneLocalRuntimeHost.Instance.GetRuntime(),
+            (validation, current, _) => Task.FromResult(handed = WorkflowDraftApplication.PreparePayload(validation, current, builderId)));
+        try
+        {
+            assistant.Objective = "Rank the stands by fire risk with the CDP model.";
+            await assistant.GenerateAsync();
+            Assert.True(assistant.CanApply, assistant.Status + " " + string.Join(" / ", assistant.IssueLines));
+            await assistant.ApplyAsync();
+
+            Assert.True(handed is not null, assistant.Status + " " + string.Join(" / ", assistant.IssueLines));
+            Assert.Equal(builderId, handed.Id);
+            var step = Assert.Single(handed.Steps);
+            Assert.Equal(("task", "CDP", context.Models[0].ModelPath), (step.StepType, step.Config["engine_type"]?.ToString(), step.Config["model_path"]?.ToString()));
+            Assert.True(Guid.TryParse(step.Id, out _)); // the model's step id is replaced
+            Assert.False(assistant.CanApply); // applied once
+        }
+        finally
+        {
+            MainPaneLocalRuntimeHost.ReleaseHold();
+        }
+    }
+}
