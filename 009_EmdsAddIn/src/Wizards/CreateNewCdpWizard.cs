@@ -102,6 +102,23 @@ namespace Emds.AddIn.Wizards
                 : Properties.Resources.ResourceString("AutoMapNoCriteria");
         }
 
+        // The local AI suggests columns for the unmapped criteria; the user ticks the ones to keep.
+        private async void OnSuggestFieldsClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var runtime = Services.MainPaneLocalRuntimeHost.Instance.GetGroundedRuntime()
+                    ?? throw new InvalidOperationException(Properties.Resources.ResourceString("AskEmdsChatUnavailable"));
+                var suggestions = await ViewModel.SuggestFieldsAsync(runtime, System.Threading.CancellationToken.None);
+                var window = new Views.FieldSuggestionWindow(suggestions) { Owner = this };
+                var count = suggestions.Count > 0 && window.ShowDialog() == true ? ViewModel.ApplyFieldSuggestions(window.Accepted) : 0;
+                MappingStatusText.Text = count > 0
+                    ? Properties.Resources.Format("AutoMapMatchedCriteriaFormat", count)
+                    : Properties.Resources.ResourceString("AutoMapNoCriteria");
+            }
+            catch (Exception ex) { MappingStatusText.Text = ex.Message; }
+        }
+
         private async void OnLoadPresetClick(object sender, RoutedEventArgs e)
         {
             try

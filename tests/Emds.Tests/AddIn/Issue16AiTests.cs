@@ -2,6 +2,9 @@ using Emds.AddIn.Presentation;
 using Emds.AddIn.Services;
 using Emds.AddIn.Services.WorkflowAssistant;
 using Emds.AddIn.ViewModels;
+using Emds.AddIn.ViewModels.Wizards;
+using Emds.Data.Repositories;
+using Emds.Data.Services;
 using Emds.Core.Domain;
 using Emds.Data;
 using Emds.Workflow.Steps;
@@ -84,6 +87,33 @@ public sealed class Issue16AiTests(ITestOutputHelper output)
             Assert.Equal(("task", "CDP", context.Models[0].ModelPath), (step.StepType, step.Config["engine_type"]?.ToString(), step.Config["model_path"]?.ToString()));
             Assert.True(Guid.TryParse(step.Id, out _)); // the model's step id is replaced
             Assert.False(assistant.CanApply); // applied once
+        }
+        finally
+        {
+            MainPaneLocalRuntimeHost.ReleaseHold();
+        }
+    }
+
+    [Fact]
+    public async Task SuggestFields_TheCdpWizardMapsTheAcceptedSuggestion()
+    {
+        using var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=:memory:");
+        using var db = EmdsDbContextFactory.CreateInMemory(connection);
+        var vm = new CreateNewCdpViewModel(WizardLauncher.SharedCdpEngine, new TaskCreationService(new TaskRepository(db), new AnalysisRepository(db)));
+        foreach (var field in new[] { "Slope", "Canopy", "Fuel" }) vm.Mappings.Add(new FieldMappingRow { ModelField = field });
+        vm.Mappings[2].DataSourceField = "FUEL_LOAD";
+        foreach (var column in new[] { "FUEL_LOAD", "SLOPE_PCT", "CANOPY_CVR" }) vm.InputColumns.Add(column);
+        try
+        {
+            var suggestions = await vm.SuggestFieldsAsync(MainPaneLocalRuntimeHost.Instance.GetGroundedRuntime()!, CancellationToken.None);
+
+            // Only unmapped criteria and free columns come back (Parse drops anything else).
+            var suggestion = Assert.Single(suggestions);
+            Assert.Contains(suggestion.Variable, new[] { "Slope", "Canopy" });
+            Assert.Contains(suggestion.Column, new[] { "SLOPE_PCT", "CANOPY_CVR" });
+            Assert.Equal(1, vm.ApplyFieldSuggestions(suggestions));
+            Assert.Equal(suggestion.Column, vm.Mappings.Single(row => row.ModelField == suggestion.Variable).DataSourceField);
+            Assert.Equal(0, vm.ApplyFieldSuggestions(suggestions)); // a mapped criterion is not overwritten
         }
         finally
         {

@@ -336,4 +336,40 @@ public abstract class EngineTaskWizardViewModel : ViewModelBase
             AddWarning(result.ErrorMessage!);
         return result;
     }
+
+    /// <summary>
+    /// Asks the local AI (006's InsightFieldSuggester) which input column feeds each unmapped model
+    /// field. The columns are offered by name, less those already mapped; what comes back is
+    /// checked against both lists.
+    /// </summary>
+    internal async Task<IReadOnlyList<Emds.Core.Insight.InsightFieldSuggester.Suggestion>> SuggestFieldsAsync(
+        Services.AskEmds.IGroundedRuntime runtime, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(runtime);
+        var used = Mappings.Select(r => r.DataSourceField).Where(f => !string.IsNullOrWhiteSpace(f)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var variables = Mappings.Where(r => string.IsNullOrWhiteSpace(r.DataSourceField) && !string.IsNullOrWhiteSpace(r.ModelField))
+            .Select(r => new Emds.Core.Insight.InsightFieldSuggester.VariableFacts(r.ModelField, null, null, null)).ToList();
+        var columns = InputColumns.Where(c => !used.Contains(c))
+            .Select(c => new Emds.Core.Insight.InsightFieldSuggester.ColumnFacts(c, false, 0, 0, null, null, Array.Empty<string>())).ToList();
+        if (variables.Count == 0 || columns.Count == 0)
+            return Array.Empty<Emds.Core.Insight.InsightFieldSuggester.Suggestion>();
+        var (content, _, _) = await runtime.GenerateAsync(Emds.Core.Insight.InsightFieldSuggester.SystemRules,
+            [Emds.Core.Insight.InsightFieldSuggester.Context(variables, columns)],
+            Emds.Core.Insight.InsightFieldSuggester.ResponseSchema(variables, columns), Emds.Core.Insight.InsightFieldSuggester.SchemaName,
+            Emds.Core.Insight.InsightFieldSuggester.UserPreamble, Emds.Core.Insight.InsightFieldSuggester.UserInstruction, ct).ConfigureAwait(true);
+        return Emds.Core.Insight.InsightFieldSuggester.Parse(content, variables, columns).Suggestions;
+    }
+
+    /// <summary>Maps each accepted suggestion's model field, if still unmapped, to its column; returns how many it mapped.</summary>
+    internal int ApplyFieldSuggestions(IEnumerable<Emds.Core.Insight.InsightFieldSuggester.Suggestion> accepted)
+    {
+        var count = 0;
+        foreach (var suggestion in accepted)
+            if (Mappings.FirstOrDefault(r => r.ModelField == suggestion.Variable && string.IsNullOrWhiteSpace(r.DataSourceField)) is { } row)
+            {
+                row.DataSourceField = suggestion.Column;
+                count++;
+            }
+        return count;
+    }
 }
