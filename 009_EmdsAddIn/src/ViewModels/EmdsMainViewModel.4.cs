@@ -264,6 +264,9 @@ namespace Emds.AddIn.ViewModels
                 case Presentation.ContextualActionId.ViewRunDetails when key is not null:
                     await WizardLauncher.ViewRunDetailsAsync(key).ConfigureAwait(true);
                     return true;
+                case Presentation.ContextualActionId.DescribeToEmds:
+                    RequestDescribeIt();
+                    return true;
                 case Presentation.ContextualActionId.ManageWorkspaces:
                     if (await WizardLauncher.ManageWorkspacesAsync().ConfigureAwait(true) is { } copyId)
                     {
