@@ -1300,10 +1300,12 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
             : step.Name;
 
         await using var db = _dbFactory();
+        // An empty parent (a pipeline run from its analysis, no task) makes the step's task a root task.
+        Guid? parentTaskId = _parentTaskId == Guid.Empty ? null : _parentTaskId;
         // Without a step id no row is reused, and the new row is untagged.
         if (!string.IsNullOrWhiteSpace(step.Id)) {
             var sameName = await db.Tasks
-                .Where(t => t.ParentTaskId == _parentTaskId
+                .Where(t => t.ParentTaskId == parentTaskId
                             && t.AnalysisId == _analysisId
                             && t.Name == name)
                 .OrderBy(t => t.CreatedAt)
@@ -1343,7 +1345,7 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
 
         var task = new EmdsTask {
             TaskId = Guid.NewGuid(),
-            ParentTaskId = _parentTaskId,
+            ParentTaskId = parentTaskId,
             AnalysisId = _analysisId,
             StudyId = _studyId,
             WorkspaceId = _workspaceId,

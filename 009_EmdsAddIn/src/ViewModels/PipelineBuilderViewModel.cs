@@ -451,9 +451,11 @@ public sealed class PipelineBuilderViewModel : ViewModelBase
 
     /// <summary>
     /// Saves pending edits, then runs the payload through the workflow executor over the engines and
-    /// records the run (a scenario run in scenario mode). Failures come back as an unsuccessful result.
+    /// records the run (a scenario run in scenario mode) with its results; <paramref name="initialVariables"/> are the
+    /// run options. Failures come back as an unsuccessful result.
     /// </summary>
-    public async Task<WorkflowExecutionResult> RunAsync(CancellationToken ct = default)
+    public async Task<WorkflowExecutionResult> RunAsync(
+        IReadOnlyDictionary<string, object?>? initialVariables = null, CancellationToken ct = default)
     {
         if (HasBlockingIssues())
             return Failed(StatusMessage = Resources.ResourceString("PipelineBuilderRunBlockedByValidation"));
@@ -482,21 +484,11 @@ public sealed class PipelineBuilderViewModel : ViewModelBase
 
         // The executor works on a copy, so the edited steps are not touched while it runs.
         var payload = WorkflowDefinitionJson.Deserialize(WorkflowDefinitionJson.Serialize(Payload));
-        var taskRunner = new CompositeTaskRunner(
-            WizardLauncher.BuildEngineRoutingRunner(),
-            WizardLauncher.NewContext,
-            ParentTaskId,
-            AnalysisId,
-            StudyId,
-            WorkspaceId,
-            FailureMode,
-            runContext,
-            artifactPersistence: await ArtifactPersistenceForAsync(db, payload, ct));
-        var executor = new WorkflowDefinitionExecutor(taskRunner);
 
         try
         {
-            var result = await executor.ExecuteAsync(payload, ct: ct);
+            var result = await WizardLauncher.ExecuteRecordedRunAsync(payload, runContext, ParentTaskId, FailureMode, runKind,
+                null, initialVariables, null, ct);
             await recorder.CompleteRunAsync(runContext, result.Success ? "completed" : "failed", result.ErrorMessage, ct);
             if (IsScenarioMode && result.Success)
                 _lastScenarioRun = runContext;
@@ -505,10 +497,10 @@ public sealed class PipelineBuilderViewModel : ViewModelBase
                 : Resources.Format("PipelineBuilderRunFailedFormat", Payload.Name, result.ErrorMessage);
             return result;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException ex)
         {
-            await recorder.CompleteRunAsync(runContext, "cancelled", "Cancelled by the user.", CancellationToken.None);
-            StatusMessage = Resources.Format("PipelineBuilderRunFailedFormat", Payload.Name, "cancelled");
+            await recorder.CompleteRunAsync(runContext, "cancelled", WizardLauncher.CancelledRunNote(ex), CancellationToken.None);
+            StatusMessage = Resources.Format("PipelineBuilderRunFailedFormat", Payload.Name, WizardLauncher.CancelledRunNote(ex));
             throw;
         }
         catch (Exception ex)
@@ -517,31 +509,6 @@ public sealed class PipelineBuilderViewModel : ViewModelBase
             StatusMessage = Resources.Format("PipelineBuilderRunFailedFormat", Payload.Name, ex.Message);
             return Failed(ex.Message);
         }
-    }
-
-    /// <summary>
-    /// Python V2 task steps write their tables as workflow artifacts into the workspace folder, as
-    /// the scenario path does; null when no such step or no workspace folder exists.
-    /// </summary>
-    private async Task<PipelineArtifactPersistenceOptions?> ArtifactPersistenceForAsync(
-        EmdsDbContext db, WorkflowDefinitionPayload payload, CancellationToken ct)
-    {
-        var hasPythonV2 = PipelineValidationService.Flatten(payload.Steps).Any(step =>
-            string.Equals(step.StepType, "task", StringComparison.OrdinalIgnoreCase) &&
-            step.Config.TryGetValue("python_contract", out var contract) &&
-            string.Equals(contract?.ToString(), "emds.python_task/v2", StringComparison.OrdinalIgnoreCase));
-        if (!hasPythonV2) return null;
-
-        var projectFile = await db.Workspaces.AsNoTracking()
-            .Where(w => w.WorkspaceId == WorkspaceId).Select(w => w.ProjectFile).SingleOrDefaultAsync(ct);
-        var directory = string.IsNullOrWhiteSpace(projectFile) ? null : Path.GetDirectoryName(Path.GetFullPath(projectFile));
-        if (string.IsNullOrWhiteSpace(directory)) return null;
-
-        var store = new ArcGisFileGeodatabaseArtifactStore();
-        var validator = new WorkflowArtifactValidator();
-        return new PipelineArtifactPersistenceOptions(
-            dbContext => new WorkflowArtifactCommitService(new WorkflowArtifactRepository(dbContext), store, validator),
-            new WorkflowArtifactStoreLocation(directory));
     }
 
     /// <summary>

@@ -347,7 +347,7 @@ public sealed class ScenarioPathExecutionService
     /// holding a V2 task, only B is recorded. Keying by loop Id keeps a loop with several V2 tasks
     /// to one entry.
     /// </summary>
-    private static IReadOnlyList<WorkflowDefinitionStep> FindCheckpointLoops(WorkflowDefinitionPayload payload)
+    internal static IReadOnlyList<WorkflowDefinitionStep> FindCheckpointLoops(WorkflowDefinitionPayload payload)
     {
         var result = new Dictionary<string, WorkflowDefinitionStep>(StringComparer.Ordinal);
         var loopPath = new List<WorkflowDefinitionStep>();
@@ -382,7 +382,7 @@ public sealed class ScenarioPathExecutionService
         return result.Values.ToArray();
     }
 
-    private static bool IsPythonV2(WorkflowDefinitionStep step)
+    internal static bool IsPythonV2(WorkflowDefinitionStep step)
     {
         return string.Equals(step.StepType, "task", StringComparison.OrdinalIgnoreCase)
                && step.Config.TryGetValue("python_contract", out var value)
@@ -394,7 +394,7 @@ public sealed class ScenarioPathExecutionService
     /// CDP or NetWeaver step found anywhere in the loop body, and the engine type is compared
     /// ignoring case.
     /// </summary>
-    private static IReadOnlyCollection<string> CheckpointOutputBindings(WorkflowDefinitionStep loop)
+    internal static IReadOnlyCollection<string> CheckpointOutputBindings(WorkflowDefinitionStep loop)
     {
         var result = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {

@@ -1,0 +1,118 @@
+using ArcGIS.Core.Data;
+using ArcGIS.Core.Geometry;
+using ArcGIS.Desktop.Core;
+using ArcGIS.Desktop.Mapping;
+using Emds.AddIn.Services;
+using Emds.AddIn.ViewModels;
+using Emds.Core.Domain;
+using Emds.Data;
+using Microsoft.EntityFrameworkCore;
+
+namespace Emds.Tests.AddIn;
+
+/// <summary>Issue 14: pipelines built in the builder, saved, reloaded and run through the launcher's run core;
+/// runs held while they run so the pane can pause, cancel and follow them.</summary>
+[Collection(ArcGisHost.Name)]
+public sealed class Issue14PipelineTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("emds-j14-").FullName;
+    private readonly Func<EmdsDbContext, Emds.AddIn.Services.Provenance.IWorkflowRunRecorder?, IResultPersistenceService> _persistence =
+        WizardLauncher.ResultPersistenceServiceFactory;
+
+    public void Dispose()
+    {
+        WizardLauncher.ResultPersistenceServiceFactory = _persistence;
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Geodatabase.ClearInMemory();
+        Directory.Delete(_folder, true);
+    }
+
+    private async Task<(Workspace, Study, Analysis)> SeedAsync()
+    {
+        WizardLauncher.EnsureDbDirectoryExists();
+        await (await EmdsDbContextFactory.CreateAndEnsureSchemaAsync(WizardLauncher.ConnectionString)).DisposeAsync();
+        var workspace = new Workspace { Name = "Forest", ProjectFile = Path.Combine(_folder, "forest.aprx") };
+        var study = new Study { WorkspaceId = workspace.WorkspaceId, Name = "Watersheds" };
+        var analysis = new Analysis { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, Name = "Soil" };
+        await using var db = WizardLauncher.NewContext();
+        db.AddRange(workspace, study, analysis);
+        await db.SaveChangesAsync();
+        return (workspace, study, analysis);
+    }
+
+    [Fact]
+    public async Task PipelineBuiltSavedAndReloaded_RunsToItsPersistedResult()
+    {
+        var model = Path.Combine(_folder, "stands.cdpx");
+        File.WriteAllText(model, """
+            hierarchy Stand priority
+            level 1;Goal
+            level 2;Criteria
+            block 1;1;0;1;Priority
+            block 2;2;1;3;Slope;Numeric;[0 - 50]
+            block 3;2;1;1;Cover;Verbal;Dense|Medium|Sparse
+            """);
+        var stands = Geodatabase.CreateInMemoryFeatureClass(Path.Combine(_folder, "data.gdb"), "stands", GeometryType.Point,
+            SpatialReferences.WebMercator, new Field("SLOPE", FieldType.Double), new Field("COVER", FieldType.String));
+        foreach (var (slope, cover) in new[] { (10.0, "Dense"), (40.0, "Sparse") })
+        {
+            using var buffer = stands.CreateRowBuffer();
+            (buffer["SLOPE"], buffer["COVER"]) = (slope, cover);
+            buffer["Shape"] = MapPointBuilderEx.CreateMapPoint(slope, slope, SpatialReferences.WebMercator);
+            stands.CreateRow(buffer).Dispose();
+        }
+        await Project.CreateAsync(new CreateProjectSettings { Name = "forest", LocationPath = _folder });
+        var map = MapFactory.Instance.CreateMap("Map");
+        LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(stands) { Name = "Stands" }, map);
+        MapView.Active = new MapView(map);
+        // ArcGisResultPersistenceService draws through 002's WPF TruthValueScheme (see PipelineRunTests).
+        WizardLauncher.ResultPersistenceServiceFactory = (db, _) => new ResultRow(db);
+        var (workspace, study, analysis) = await SeedAsync();
+
+        var builder = new PipelineBuilderViewModel { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, AnalysisId = analysis.AnalysisId };
+        builder.NewPipeline("Flow");
+        builder.AddStep("log");
+        var step = builder.AddStep("task");
+        step.Name = "Priority";
+        ((TaskPipelineStepInspectorViewModel)builder.SelectedStepInspector!).ModelPath = model;
+        foreach (var (key, value) in new Dictionary<string, object?>
+                 {
+                     ["engine_type"] = "CDP", ["input_source"] = "assessment", ["display_field"] = "COVER", ["input_table_name"] = "Stands",
+                     ["field_mappings"] = new Dictionary<string, string> { ["SLOPE"] = "Slope", ["COVER"] = "Cover" },
+                     ["primary_key"] = "OBJECTID", ["output_column_prefix"] = "p1_",
+                 })
+            step.Config[key] = value;
+        builder.MoveSelectedStep(-1);
+        builder.SelectedStep = builder.Payload.Steps[1];
+        builder.DeleteSelectedStep();
+        await builder.SaveAsync();
+        Assert.False(builder.IsDirty, string.Join("; ", builder.ValidationIssues.Select(i => i.Message)));
+
+        var reloaded = await WizardLauncher.CreatePipelineBuilderViewModelAsync(builder.WorkflowDefinitionId, null,
+            analysis.AnalysisId, study.StudyId, workspace.WorkspaceId);
+        Assert.Equal(["Priority"], reloaded!.Payload.Steps.Select(s => s.Name));
+        var result = await reloaded.RunAsync();
+
+        Assert.True(result.Success, result.ErrorMessage);
+        await using var db = WizardLauncher.NewContext();
+        var run = await db.WorkflowRuns.SingleAsync(r => r.WorkflowDefinitionId == builder.WorkflowDefinitionId);
+        var stepRun = await db.WorkflowStepRuns.SingleAsync(s => s.RunId == run.Id);
+        Assert.Equal(("completed", "completed", 2), (run.Status, stepRun.Status, stepRun.RowsProcessed));
+        Assert.Equal("Priority", (await db.Results.SingleAsync(r => r.ResultId == stepRun.ResultId)).LayerName);
+    }
+
+    private sealed class ResultRow(EmdsDbContext db) : IResultPersistenceService
+    {
+        public async Task<ResultPersistenceOutcome> PersistAsync(ResultPersistenceRequest request, CancellationToken ct = default)
+        {
+            var row = new Result
+            {
+                TaskId = request.TaskId, AnalysisId = request.AnalysisId, StudyId = request.StudyId,
+                WorkspaceId = request.WorkspaceId, LayerName = request.TaskName,
+            };
+            db.Results.Add(row);
+            await db.SaveChangesAsync(ct);
+            return new ResultPersistenceOutcome(row, request.FgdbPath, request.InputFeatureClassName, request.TaskName, request.PrimaryScoreField);
+        }
+    }
+}
