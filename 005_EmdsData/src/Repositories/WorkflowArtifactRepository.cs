@@ -100,6 +100,9 @@ public sealed class WorkflowArtifactRepository : IWorkflowArtifactRepository
         _ctx.WorkflowArtifacts.Add(artifact);
         await _ctx.SaveChangesAsync(ct);
         await transaction.CommitAsync(ct);
+        // State moves by bulk updates from here on; a tracked copy would write its stale state back
+        // with the next SaveChanges of this context (FinalizeReadyAsync's lineage insert).
+        _ctx.Entry(artifact).State = EntityState.Detached;
         return artifact;
     }
 

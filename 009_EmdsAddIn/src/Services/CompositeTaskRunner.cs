@@ -99,6 +99,10 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
         // restore, the next iteration would reuse this iteration's input instead of the new
         // previous result.
         var hadAuthoredInputJson = step.Config.TryGetValue("input_table_json", out var authoredInputJson);
+        // A stored pipeline's config comes back as JSON elements; the input readers take the XML as a string.
+        if (authoredInputJson is JsonElement { ValueKind: JsonValueKind.String } authoredText) {
+            step.Config["input_table_json"] = authoredText.GetString();
+        }
         try {
             return await RunTaskScopedAsync(step, variables, ct).ConfigureAwait(false);
         } finally {
@@ -211,12 +215,13 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
 
         await using var db = _dbFactory();
         var commit = _artifactPersistence.CommitServiceFactory(db);
-        foreach (var declaration in declarations) {
+        foreach (var (declaration, index) in declarations.Select((declaration, index) => (declaration, index))) {
             var artifact = NewArtifact(step, stepRun, declaration.Port, declaration.Role,
                 declaration.Table, variables, iteration, declaration.Port);
             // Binding ordinals follow the order from ResolveInputArtifacts: seed first, then
-            // artifact_inputs, then previous or named result.
-            var bindings = inputs.Select((input, ordinal) => new WorkflowArtifactBinding {
+            // artifact_inputs, then previous or named result. A step run binds each input port once,
+            // so the inputs go in with its first output.
+            var bindings = inputs.Where(_ => index == 0).Select((input, ordinal) => new WorkflowArtifactBinding {
                 RunId = _workflowRunContext.RunId,
                 StepRunId = stepRun.StepRunId,
                 ArtifactId = input.Reference.ArtifactId,
@@ -490,15 +495,16 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
         var key = string.IsNullOrWhiteSpace(configuredKey) || !table.Columns.Contains(configuredKey)
             ? table.PrimaryKey.FirstOrDefault()?.ColumnName ?? (table.Columns.Count > 0 ? table.Columns[0].ColumnName : string.Empty)
             : configuredKey;
+        // The artifact table schema as WorkflowArtifactValidator reads it.
         return JsonSerializer.Serialize(new {
-            version = 1,
+            schema_version = 1,
             columns = table.Columns.Cast<DataColumn>().Select(column => new {
                 name = column.ColumnName,
-                type = ToArtifactLogicalType(column.DataType),
+                logical_type = ToArtifactLogicalType(column.DataType),
                 nullable = !string.Equals(column.ColumnName, key, StringComparison.Ordinal)
             }).ToArray(),
-            primaryKey = new[] { key },
-            metadata = (object?)null
+            key_columns = new[] { key },
+            geometry = (object?)null
         });
     }
 

@@ -378,11 +378,10 @@ public static partial class WizardLauncher
         var folder = Path.GetDirectoryName(Path.GetFullPath(workspace.ProjectFile!))!;
 
         var store = new ArcGisFileGeodatabaseArtifactStore();
-        var checkpoints = new WorkflowCheckpointRepository(db);
-        var service = new WorkflowResumeService(checkpoints, new WorkflowArtifactRepository(db),
+        WorkflowResumeService Service(EmdsDbContext ctx) => new(new WorkflowCheckpointRepository(ctx), new WorkflowArtifactRepository(ctx),
             new WorkflowArtifactMaterializer(store, new WorkflowArtifactValidator()),
             new WorkflowResumeServiceOptions(new WorkflowArtifactStoreLocation(folder)));
-        var plan = await service.PrepareAsync(new WorkflowResumeRequest(checkpoint.Id, runId, checkpoint.WorkspaceId,
+        var plan = await Service(db).PrepareAsync(new WorkflowResumeRequest(checkpoint.Id, runId, checkpoint.WorkspaceId,
             checkpoint.WorkflowDefinitionId, checkpoint.WorkflowDefinitionRevisionId, checkpoint.WorkflowDefinitionRevisionSha256,
             checkpoint.RunKind, checkpoint.ScenarioId, checkpoint.ExecutionFingerprintJson, checkpoint.IterationVariablesJson,
             checkpoint.LoopStepId), ct);
@@ -394,11 +393,14 @@ public static partial class WizardLauncher
             continuation = await recorder.StartRunAsync(new StartWorkflowRunRequest(plan.WorkspaceId, run.StudyId ?? Guid.Empty,
                 run.AnalysisId ?? Guid.Empty, plan.WorkflowDefinitionId, plan.WorkflowDefinitionRevisionId, plan.RunKind, plan.ScenarioId,
                 runId, run.Label, Resources.Format("PipelineRunResumedFormat", plan.NextIterationIndex + 1), RunId: plan.DestinationRunId), ct);
-            await service.ConsumeAsync(plan, ct);
+            // The claim is consumed on a context of its own: the preflight's context still tracks the unclaimed checkpoint.
+            await using var claimDb = NewContext();
+            await Service(claimDb).ConsumeAsync(plan, ct);
         }
         catch
         {
-            await service.ReleaseUnconsumedAsync(plan, CancellationToken.None);
+            await using var releaseDb = NewContext();
+            await Service(releaseDb).ReleaseUnconsumedAsync(plan, CancellationToken.None);
             throw;
         }
 

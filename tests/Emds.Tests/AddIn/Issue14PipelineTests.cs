@@ -3,9 +3,12 @@ using ArcGIS.Core.Geometry;
 using ArcGIS.Desktop.Core;
 using ArcGIS.Desktop.Mapping;
 using Emds.AddIn.Services;
+using Emds.AddIn.Services.Provenance;
 using Emds.AddIn.ViewModels;
 using Emds.Core.Domain;
 using Emds.Data;
+using Emds.Data.Repositories;
+using Emds.Workflow.Steps;
 using Microsoft.EntityFrameworkCore;
 
 namespace Emds.Tests.AddIn;
@@ -99,6 +102,92 @@ public sealed class Issue14PipelineTests : IDisposable
         var stepRun = await db.WorkflowStepRuns.SingleAsync(s => s.RunId == run.Id);
         Assert.Equal(("completed", "completed", 2), (run.Status, stepRun.Status, stepRun.RowsProcessed));
         Assert.Equal("Priority", (await db.Results.SingleAsync(r => r.ResultId == stepRun.ResultId)).LayerName);
+    }
+
+    private const string GrowScript = """
+        import json, sqlite3, sys, time
+        m = json.load(sys.stdin)
+        inputs = {i["transport"]["table"]: i["transport"] for i in m["inputs"]}
+        source = inputs.get("input") or inputs["current_input"]
+        rows = sqlite3.connect(source["path"]).execute('SELECT id, total FROM "%s"' % source["table"]).fetchall()
+        out = sqlite3.connect(m["outputs"]["database"])
+        columns = [{"name": "id", "logical_type": "int64", "nullable": False}, {"name": "total", "logical_type": "float64", "nullable": True}]
+        outputs = []
+        for name in ("next_input", "interpreted_result"):
+            out.execute('CREATE TABLE "%s" (id INTEGER, total REAL)' % name)
+            out.executemany('INSERT INTO "%s" VALUES (?, ?)' % name, [(i, t + 1) for i, t in rows])
+            outputs.append({"binding": name, "schema": {"schema_version": 1, "columns": columns, "key_columns": ["id"]},
+                            "transport": {"format": "sqlite", "path": m["outputs"]["database"], "table": name}})
+        out.commit()
+        time.sleep(0.3)
+        print(json.dumps({"contract": m["contract"], "outputs": outputs, "metrics": {}}))
+        """;
+
+    [Fact]
+    public async Task ForLoopRunPausedAfterAnIteration_ResumesFromItsCheckpointToTheEnd()
+    {
+        var script = Path.Combine(_folder, "grow.py");
+        File.WriteAllText(script, GrowScript);
+        var seed = new System.Data.DataTable("seed");
+        seed.Columns.Add("id", typeof(long));
+        seed.Columns.Add("total", typeof(double));
+        seed.Rows.Add(1L, 0.0);
+        using var xml = new StringWriter();
+        seed.WriteXml(xml, System.Data.XmlWriteMode.WriteSchema);
+        // The workspace geodatabase that keeps the run's artifact tables.
+        Geodatabase.CreateInMemoryFeatureClass(Path.Combine(_folder, "data.gdb"), "stands", GeometryType.Point,
+            SpatialReferences.WebMercator, new Field("SLOPE", FieldType.Double));
+        await Project.CreateAsync(new CreateProjectSettings { Name = "forest", LocationPath = _folder });
+        var (workspace, study, analysis) = await SeedAsync();
+        var loop = new WorkflowDefinitionStep { Id = "years", StepType = "for_loop", Name = "Years" };
+        foreach (var (key, value) in new Dictionary<string, object?> { ["loop_type"] = "range", ["start"] = 0, ["end"] = 2, ["step"] = 1, ["variable_name"] = "year" })
+            loop.Config[key] = value;
+        var grow = new WorkflowDefinitionStep { Id = "grow", StepType = "task", Name = "Grow" };
+        foreach (var (key, value) in new Dictionary<string, object?>
+                 {
+                     ["engine_type"] = "PYTHONSCRIPT", ["python_contract"] = "emds.python_task/v2", ["script_path"] = script,
+                     ["input_source"] = "previous_result", ["input_table_json"] = xml.ToString(), ["primary_key"] = "id",
+                     ["artifact_outputs"] = new Dictionary<string, object?>
+                     {
+                         ["next_input"] = new Dictionary<string, object?> { ["store_as"] = "next_{{year}}" },
+                         ["interpreted_result"] = new Dictionary<string, object?> { ["store_as"] = "result_{{year}}" },
+                     },
+                 })
+            grow.Config[key] = value;
+        loop.Children.Add(grow);
+        var payload = new WorkflowDefinitionPayload { Name = "Growth" };
+        payload.Steps.Add(loop);
+        var payloadJson = WorkflowDefinitionJson.Serialize(payload);
+        var definition = new WorkflowDefinition { WorkspaceId = workspace.WorkspaceId, Name = "Growth", Payload = payloadJson };
+        WorkflowRunContext run;
+        await using (var db = WizardLauncher.NewContext())
+        {
+            db.Add(definition);
+            await db.SaveChangesAsync();
+            var revision = await new ProvenanceRepository(db).EnsureWorkflowRevisionAsync(definition.WorkflowDefinitionId, payloadJson, "first");
+            run = await new WorkflowRunRecorder(new ProvenanceRepository(db)).StartRunAsync(new StartWorkflowRunRequest(
+                workspace.WorkspaceId, study.StudyId, analysis.AnalysisId, definition.WorkflowDefinitionId, revision.Id));
+        }
+
+        var running = WizardLauncher.ExecuteRecordedRunAsync(WorkflowDefinitionJson.Deserialize(payloadJson)!, run, Guid.Empty,
+            "stop_partial", "baseline", null, null, null, CancellationToken.None);
+        while (!WizardLauncher.PauseAfterCurrentIteration(run.RunId) && !running.IsCompleted)
+            await Task.Delay(10);
+        var paused = await Assert.ThrowsAsync<PipelineRunPausedException>(() => running);
+        await using (var db = WizardLauncher.NewContext())
+            await new WorkflowRunRecorder(new ProvenanceRepository(db)).CompleteRunAsync(run, "cancelled", paused.Message);
+
+        var resumed = await WizardLauncher.ResumeRunAsync(run.RunId);
+
+        Assert.True(resumed.Success, resumed.ErrorMessage);
+        await using (var db = WizardLauncher.NewContext())
+        {
+            var committed = await db.WorkflowIterationCheckpoints.Where(c => c.Status == "committed")
+                .OrderBy(c => c.IterationIndex).Select(c => new { c.RunId, c.IterationIndex }).ToListAsync();
+            var continuation = await db.WorkflowRuns.SingleAsync(r => r.ParentRunId == run.RunId);
+            Assert.Equal(("completed", resumed.ReusedIterationCount), (continuation.Status, committed.Count(c => c.RunId == run.RunId)));
+            Assert.Equal([0, 1, 2], committed.Where(c => c.RunId == run.RunId || c.RunId == continuation.Id).Select(c => c.IterationIndex));
+        }
     }
 
     private sealed class ResultRow(EmdsDbContext db) : IResultPersistenceService

@@ -461,7 +461,8 @@ public sealed class WorkflowCheckpointRepository : IWorkflowCheckpointRepository
             return false;
         if (checkpoint.Status != "committed" ||
             checkpoint.RunId != resumeSource.SourceRunId ||
-            checkpoint.ParentRunId != resumeSource.ParentRunId ||
+            // The continuation's parent is the checkpoint's own run (as WorkflowResumeService records it) or that run's parent.
+            (checkpoint.ParentRunId != resumeSource.ParentRunId && checkpoint.RunId != resumeSource.ParentRunId) ||
             checkpoint.WorkspaceId != resumeSource.WorkspaceId ||
             checkpoint.WorkflowDefinitionId != resumeSource.WorkflowDefinitionId ||
             checkpoint.WorkflowDefinitionRevisionId != resumeSource.WorkflowDefinitionRevisionId ||
