@@ -316,6 +316,39 @@ namespace Emds.AddIn.ViewModels
                 case Presentation.ContextualActionId.ConfigureTaskWithWizard when IdOf(WorkspaceTreeNodeKind.Task) is { } task:
                     await WizardLauncher.OpenPipelineBuilderForTaskAsync(task).ConfigureAwait(true);
                     return true;
+                // The pipeline builder and the runs: task actions on the task of the path, run actions on its run.
+                case Presentation.ContextualActionId.OpenPipelineBuilder when path.LastOrDefault() is { } node:
+                    await WizardLauncher.OpenPipelineBuilderForNodeAsync(node.Kind, node.Id).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.AddPipelineStep when IdOf(WorkspaceTreeNodeKind.Task) is { } task:
+                    await WizardLauncher.AddPipelineStepAsync(task).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.ResolvePipelineIssues when IdOf(WorkspaceTreeNodeKind.Task) is { } task:
+                    await WizardLauncher.ResolvePipelineIssuesAsync(task).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.RunTask when IdOf(WorkspaceTreeNodeKind.Task) is { } task:
+                    await WizardLauncher.RunTaskAsync(task).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.RunPipeline when path.LastOrDefault(node => node.Kind is WorkspaceTreeNodeKind.Task
+                        or WorkspaceTreeNodeKind.Analysis) is { } owner:
+                    await WizardLauncher.RunPipelineAsync(owner.Kind, owner.Id).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.RetryRun when IdOf(WorkspaceTreeNodeKind.Run) is { } run:
+                    await WizardLauncher.RetryRunAsync(run).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.ViewProgress when IdOf(WorkspaceTreeNodeKind.Run) is { } run:
+                    WizardLauncher.ViewProgress(run);
+                    return true;
+                case Presentation.ContextualActionId.PauseAfterCurrentIteration when IdOf(WorkspaceTreeNodeKind.Run) is { } run:
+                    return WizardLauncher.PauseAfterCurrentIteration(run);
+                case Presentation.ContextualActionId.CancelRun when IdOf(WorkspaceTreeNodeKind.Run) is { } run:
+                    return WizardLauncher.CancelRun(run);
+                case Presentation.ContextualActionId.ReviewFailure when IdOf(WorkspaceTreeNodeKind.Run) is { } run:
+                    await WizardLauncher.ReviewFailureAsync(run).ConfigureAwait(true);
+                    return true;
+                case Presentation.ContextualActionId.ResumeFromCheckpoint when IdOf(WorkspaceTreeNodeKind.Run) is { } run:
+                    await WizardLauncher.ResumeFromCheckpointAsync(run).ConfigureAwait(true);
+                    return true;
                 case Presentation.ContextualActionId.ArchiveItem when path.LastOrDefault() is { } item:
                     if (await WizardLauncher.ToggleArchivedAsync(item.Kind, item.Id, item.IsArchived).ConfigureAwait(true))
                         await LoadAsync().ConfigureAwait(true);
