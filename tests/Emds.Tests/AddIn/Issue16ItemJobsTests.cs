@@ -113,6 +113,7 @@ public sealed class Issue16ItemJobsTests : IDisposable
 }
 
 /// <summary>Settings and the log viewer, as the Settings window and ViewLogsView use them.</summary>
+[Collection(ArcGisHost.Name)]
 public sealed class Issue16SettingsAndLogsTests
 {
     [Fact]

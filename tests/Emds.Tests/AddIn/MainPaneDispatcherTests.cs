@@ -10,14 +10,12 @@ using Microsoft.EntityFrameworkCore;
 namespace Emds.Tests.AddIn;
 
 /// <summary>The main pane's dispatcher on a real EmdsMainViewModel. The pane loads from WizardLauncher.ConnectionString,
-/// which lies under MyDocuments: on Linux $HOME/Documents when that folder exists, else "" and so the working directory.
-/// HOME points at a temporary folder with a Documents folder while these tests run, so the master database is a fresh one
-/// there. The project association is global state, hence the ArcGIS host collection.</summary>
+/// which lies under MyDocuments, the test process's own folder (TestEnvironment). The project association is global
+/// state, hence the ArcGIS host collection.</summary>
 [Collection(ArcGisHost.Name)]
 public sealed class MainPaneDispatcherTests : IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory("emds-pane-").FullName;
-    private readonly string? _oldHome = Environment.GetEnvironmentVariable("HOME");
     private readonly Workspace _workspace = new() { Name = "Forest" };
     private readonly Study _study = new() { Name = "Watersheds" };
     private readonly Analysis _analysis = new() { Name = "Soil" };
@@ -25,16 +23,9 @@ public sealed class MainPaneDispatcherTests : IDisposable
     private readonly EmdsTask _cover = new() { Name = "Cover priority", EngineType = "CDP" };
     private readonly WorkflowDefinition _definition = new() { Name = "Slope flow" };
 
-    public MainPaneDispatcherTests()
-    {
-        Directory.CreateDirectory(Path.Combine(_home, "Documents"));
-        Environment.SetEnvironmentVariable("HOME", _home);
-    }
-
     public void Dispose()
     {
         ProjectWorkspaceContext.ClearCurrentProject(_workspace.ProjectFile);
-        Environment.SetEnvironmentVariable("HOME", _oldHome);
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         Directory.Delete(_home, true);
     }
@@ -43,7 +34,7 @@ public sealed class MainPaneDispatcherTests : IDisposable
     /// builds the pane and waits for its load.</summary>
     private async Task<EmdsMainViewModel> PaneAsync(bool projectOpen = false)
     {
-        Assert.StartsWith(_home, WizardLauncher.ConnectionString["Data Source=".Length..]);
+        Assert.StartsWith(TestEnvironment.Root, WizardLauncher.ConnectionString["Data Source=".Length..]);
         _workspace.ProjectFile = Path.Combine(_home, "forest.aprx");
         (_study.WorkspaceId, _analysis.WorkspaceId, _analysis.StudyId) = (_workspace.WorkspaceId, _workspace.WorkspaceId, _study.StudyId);
         foreach (var task in new[] { _slope, _cover })

@@ -3,7 +3,7 @@ using Emds.Workflow.Steps;
 
 namespace Emds.Tests.AddIn;
 
-/// <summary>The pipeline builder's dry run and the log viewer.</summary>
+/// <summary>The pipeline builder's dry run.</summary>
 public sealed class PipelineToolsTests
 {
     private static WorkflowDefinitionPayload Pipeline() => WorkflowDefinitionJson.Deserialize("""
@@ -34,31 +34,5 @@ public sealed class PipelineToolsTests
         var only = await PipelineDryRunService.RunAsync(payload, defaults, payload.Steps[1]);
         Assert.Equal("last", Assert.Single(only.Steps).StepId);
         Assert.Equal(2, payload.Steps.Count);
-    }
-
-    [Fact]
-    public async Task LogViewer_ReadsEntriesNewestFirst_WithLevelsAndDetails_AndExportsThem()
-    {
-        var folder = Directory.CreateTempSubdirectory("emds-log-").FullName;
-        try
-        {
-            var log = Path.Combine(folder, "emds-startup-diag.log");
-            File.WriteAllText(log, """
-                [2026-12-01 08:00:00.000] ArcGIS Pro session start.
-                [2026-12-01 08:00:05.250] !! EXCEPTION in LoadAsync
-                   [0] System.IO.IOException: boom
-                [2026-12-01 08:00:06.000] Overlay: warning, layer missing
-                """);
-
-            var entries = await LogViewerService.LoadAsync(log);
-
-            Assert.Equal(["Warning", "Error", "Info"], entries.Select(entry => entry.Level));
-            Assert.Equal(("LoadAsync", "[0] System.IO.IOException: boom"), (entries[1].Source, entries[1].Details.Trim()));
-            Assert.Empty(await LogViewerService.LoadAsync(Path.Combine(folder, "missing.log")));
-            var export = Path.Combine(folder, "export.tsv");
-            await LogViewerService.ExportAsync(entries, export);
-            Assert.Equal(5, File.ReadAllLines(export).Length);
-        }
-        finally { Directory.Delete(folder, true); }
     }
 }
