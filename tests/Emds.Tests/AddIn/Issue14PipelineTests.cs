@@ -69,7 +69,7 @@ public sealed class Issue14PipelineTests : IDisposable
         LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(stands) { Name = "Stands" }, map);
         MapView.Active = new MapView(map);
         // ArcGisResultPersistenceService draws through 002's WPF TruthValueScheme (see PipelineRunTests).
-        WizardLauncher.ResultPersistenceServiceFactory = (db, _) => new ResultRow(db);
+        WizardLauncher.ResultPersistenceServiceFactory = (db, _) => new PipelineRunTests.ResultRowPersistence(db);
         var (workspace, study, analysis) = await SeedAsync();
 
         var builder = new PipelineBuilderViewModel { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, AnalysisId = analysis.AnalysisId };
@@ -187,21 +187,6 @@ public sealed class Issue14PipelineTests : IDisposable
             var continuation = await db.WorkflowRuns.SingleAsync(r => r.ParentRunId == run.RunId);
             Assert.Equal(("completed", resumed.ReusedIterationCount), (continuation.Status, committed.Count(c => c.RunId == run.RunId)));
             Assert.Equal([0, 1, 2], committed.Where(c => c.RunId == run.RunId || c.RunId == continuation.Id).Select(c => c.IterationIndex));
-        }
-    }
-
-    private sealed class ResultRow(EmdsDbContext db) : IResultPersistenceService
-    {
-        public async Task<ResultPersistenceOutcome> PersistAsync(ResultPersistenceRequest request, CancellationToken ct = default)
-        {
-            var row = new Result
-            {
-                TaskId = request.TaskId, AnalysisId = request.AnalysisId, StudyId = request.StudyId,
-                WorkspaceId = request.WorkspaceId, LayerName = request.TaskName,
-            };
-            db.Results.Add(row);
-            await db.SaveChangesAsync(ct);
-            return new ResultPersistenceOutcome(row, request.FgdbPath, request.InputFeatureClassName, request.TaskName, request.PrimaryScoreField);
         }
     }
 }

@@ -121,7 +121,7 @@ public sealed class PipelineRunTests : IDisposable
         Assert.Equal([0.4, 0.6], output.Rows.Cast<DataRow>().Select(row => Math.Round(Convert.ToDouble(row["p1_priority_scores"]), 6)));
     }
 
-    private sealed class ResultRowPersistence(EmdsDbContext db) : IResultPersistenceService
+    internal sealed class ResultRowPersistence(EmdsDbContext db) : IResultPersistenceService
     {
         public async Task<ResultPersistenceOutcome> PersistAsync(ResultPersistenceRequest request, CancellationToken ct = default)
         {
