@@ -46,28 +46,8 @@ public sealed class Issue14PipelineTests : IDisposable
     [Fact]
     public async Task PipelineBuiltSavedAndReloaded_RunsToItsPersistedResult()
     {
-        var model = Path.Combine(_folder, "stands.cdpx");
-        File.WriteAllText(model, """
-            hierarchy Stand priority
-            level 1;Goal
-            level 2;Criteria
-            block 1;1;0;1;Priority
-            block 2;2;1;3;Slope;Numeric;[0 - 50]
-            block 3;2;1;1;Cover;Verbal;Dense|Medium|Sparse
-            """);
-        var stands = Geodatabase.CreateInMemoryFeatureClass(Path.Combine(_folder, "data.gdb"), "stands", GeometryType.Point,
-            SpatialReferences.WebMercator, new Field("SLOPE", FieldType.Double), new Field("COVER", FieldType.String));
-        foreach (var (slope, cover) in new[] { (10.0, "Dense"), (40.0, "Sparse") })
-        {
-            using var buffer = stands.CreateRowBuffer();
-            (buffer["SLOPE"], buffer["COVER"]) = (slope, cover);
-            buffer["Shape"] = MapPointBuilderEx.CreateMapPoint(slope, slope, SpatialReferences.WebMercator);
-            stands.CreateRow(buffer).Dispose();
-        }
-        await Project.CreateAsync(new CreateProjectSettings { Name = "forest", LocationPath = _folder });
-        var map = MapFactory.Instance.CreateMap("Map");
-        LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(stands) { Name = "Stands" }, map);
-        MapView.Active = new MapView(map);
+        var model = Stands.WriteCdpModel(_folder);
+        await Stands.PutOnActiveMapAsync(_folder);
         // ArcGisResultPersistenceService draws through 002's WPF TruthValueScheme (see PipelineRunTests).
         WizardLauncher.ResultPersistenceServiceFactory = (db, _) => new PipelineRunTests.ResultRowPersistence(db);
         var (workspace, study, analysis) = await SeedAsync();

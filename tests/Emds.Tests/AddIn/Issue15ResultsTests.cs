@@ -265,19 +265,7 @@ public sealed class Issue15ScenarioTests : IDisposable
     private async Task<(Workspace Workspace, Study Study, Analysis Analysis)> SeedStandsAsync()
     {
         await MasterDatabase.EnsureAsync();
-        var stands = Geodatabase.CreateInMemoryFeatureClass(Path.Combine(_folder, "data.gdb"), "stands", GeometryType.Point, SpatialReferences.WebMercator,
-            new Field("SLOPE", FieldType.Double), new Field("COVER", FieldType.String));
-        foreach (var (slope, cover) in new[] { (10.0, "Dense"), (40.0, "Sparse") })
-        {
-            using var buffer = stands.CreateRowBuffer();
-            (buffer["SLOPE"], buffer["COVER"]) = (slope, cover);
-            buffer["Shape"] = MapPointBuilderEx.CreateMapPoint(slope, slope, SpatialReferences.WebMercator);
-            stands.CreateRow(buffer).Dispose();
-        }
-        await Project.CreateAsync(new CreateProjectSettings { Name = "forest", LocationPath = _folder });
-        var map = MapFactory.Instance.CreateMap("Map");
-        LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(stands) { Name = "Stands" }, map);
-        MapView.Active = new MapView(map);
+        await Stands.PutOnActiveMapAsync(_folder);
 
         var workspace = new Workspace { Name = "Forest", ProjectFile = Path.Combine(_folder, "forest.aprx") };
         var study = new Study { WorkspaceId = workspace.WorkspaceId, Name = "Watersheds" };

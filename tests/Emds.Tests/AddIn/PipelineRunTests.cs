@@ -21,6 +21,45 @@ namespace Emds.Tests.AddIn;
 [CollectionDefinition(Name)]
 public sealed class ArcGisHost { public const string Name = "ArcGIS host"; }
 
+/// <summary>Two stands (slope 10 dense, 40 sparse) as the layer "Stands" of a new project's active map, and a
+/// CDP model that weighs slope three times cover.</summary>
+internal static class Stands
+{
+    public static string WriteCdpModel(string folder)
+    {
+        var model = Path.Combine(folder, "stands.cdpx");
+        File.WriteAllText(model, """
+            hierarchy Stand priority
+            level 1;Goal
+            level 2;Criteria
+            block 1;1;0;1;Priority
+            block 2;2;1;3;Slope;Numeric;[0 - 50]
+            block 3;2;1;1;Cover;Verbal;Dense|Medium|Sparse
+            """);
+        return model;
+    }
+
+    /// <summary>Returns the geodatabase (folder/data.gdb) that holds the stands.</summary>
+    public static async Task<string> PutOnActiveMapAsync(string folder)
+    {
+        var gdb = Path.Combine(folder, "data.gdb");
+        var stands = Geodatabase.CreateInMemoryFeatureClass(gdb, "stands", GeometryType.Point, SpatialReferences.WebMercator,
+            new Field("SLOPE", FieldType.Double), new Field("COVER", FieldType.String));
+        foreach (var (slope, cover) in new[] { (10.0, "Dense"), (40.0, "Sparse") })
+        {
+            using var buffer = stands.CreateRowBuffer();
+            (buffer["SLOPE"], buffer["COVER"]) = (slope, cover);
+            buffer["Shape"] = MapPointBuilderEx.CreateMapPoint(slope, slope, SpatialReferences.WebMercator);
+            stands.CreateRow(buffer).Dispose();
+        }
+        await Project.CreateAsync(new CreateProjectSettings { Name = "forest", LocationPath = folder });
+        var map = MapFactory.Instance.CreateMap("Map");
+        LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(stands) { Name = "Stands" }, map);
+        MapView.Active = new MapView(map);
+        return gdb;
+    }
+}
+
 /// <summary>A pipeline run as the add-in runs one: the executor, the composite runner, an engine of 008,
 /// the run recorder and the result persisted into the (stand-in) project geodatabase.</summary>
 [Collection(ArcGisHost.Name)]
@@ -38,29 +77,8 @@ public sealed class PipelineRunTests : IDisposable
     [Fact]
     public async Task CdpTaskOnAMapLayer_RunsAndIsRecordedWithItsResult()
     {
-        var model = Path.Combine(_folder, "stands.cdpx");
-        File.WriteAllText(model, """
-            hierarchy Stand priority
-            level 1;Goal
-            level 2;Criteria
-            block 1;1;0;1;Priority
-            block 2;2;1;3;Slope;Numeric;[0 - 50]
-            block 3;2;1;1;Cover;Verbal;Dense|Medium|Sparse
-            """);
-        var gdb = Path.Combine(_folder, "data.gdb");
-        var stands = Geodatabase.CreateInMemoryFeatureClass(gdb, "stands", GeometryType.Point, SpatialReferences.WebMercator,
-            new Field("NAME", FieldType.String), new Field("SLOPE", FieldType.Double), new Field("COVER", FieldType.String));
-        foreach (var (name, slope, cover) in new[] { ("A", 10.0, "Dense"), ("B", 40.0, "Sparse") })
-        {
-            using var buffer = stands.CreateRowBuffer();
-            (buffer["NAME"], buffer["SLOPE"], buffer["COVER"]) = (name, slope, cover);
-            buffer["Shape"] = MapPointBuilderEx.CreateMapPoint(slope, slope, SpatialReferences.WebMercator);
-            stands.CreateRow(buffer).Dispose();
-        }
-        await Project.CreateAsync(new CreateProjectSettings { Name = "forest", LocationPath = _folder });
-        var map = MapFactory.Instance.CreateMap("Map");
-        LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(stands) { Name = "Stands" }, map);
-        MapView.Active = new MapView(map);
+        var model = Stands.WriteCdpModel(_folder);
+        var gdb = await Stands.PutOnActiveMapAsync(_folder);
 
         var connection = $"Data Source={Path.Combine(_folder, "emds.sqlite")}";
         await (await EmdsDbContextFactory.CreateAndEnsureSchemaAsync(connection)).DisposeAsync();
