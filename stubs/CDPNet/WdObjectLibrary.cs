@@ -1,18 +1,22 @@
 // Stand-in for the CDPNet/WDObjNet decision library (a weighted criteria hierarchy that scores
-// alternatives). It reads a model in this text format:
-//   # comment
-//   hierarchy <name>
-//   note <text>
-//   level <LevelID>;<name>
-//   block <HBlockID>;<LevelID>;<parent HBlockID, 0 for the goal>;<weight>;<name>[;<scale type>;<scale details>[;<description>]]
-// One block has parent 0 (the goal). Weights are relative among siblings. A block without
-// children is a lowest criterion and needs a scale: Numeric "[min - max]" (rated min=0 .. max=1)
-// or Verbal "best|...|worst" (first item 1, last item 0). The rows of the table handed to
-// ExecuteAgainstDataTable are the alternatives; PriorityScores is the weighted sum of their ratings,
-// empty when a mapped criterion has no (or an unknown) value.
+// alternatives). It reads the model file as the XML that CdpxDocument (006) declares: root CDP;
+// StoreHModel/Name (the hierarchy's name); HLevels/StoreHLevel (HLevelsCounter, Name); HBlocks/HBlock
+// (Name, HBlockID, Note, Cell/Level, Descendants/Descendant (ChildHBIndex, RawWeights, PVector),
+// Parents/Parent/ParentHBIndex). The goal is the one block with no parent; its Note is the hierarchy's
+// note. A block has at most one parent (the stand-in scores trees). A child's weight is its parent's
+// Descendant entry for it (PVector, else RawWeights), relative among siblings. A block without
+// children is a lowest criterion and needs a scale in two elements of the stand-in's own, which
+// CdpxDocument does not declare: PrimaryScaleType Numeric with ScaleDetails "[min - max]" (rated
+// min=0 .. max=1) or PrimaryScaleType Verbal with ScaleDetails "best|...|worst" (first item 1, last
+// item 0). The rows of the table handed to ExecuteAgainstDataTable are the alternatives;
+// PriorityScores is the weighted sum of their ratings, empty when a mapped criterion has no (or an
+// unknown) value.
 using System.Data;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Xml;
+using System.Xml.Linq;
+using System.Xml.XPath;
 using WDObjNet;
 
 namespace CDPNet;
@@ -37,7 +41,7 @@ public class WdObjectLibrary
             Load(modelPath);
             IsModelLoaded = true;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or InvalidDataException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or InvalidDataException or XmlException)
         {
             Error = new WdError { ErrorNumber = 1, ErrorDescription = ex.Message };
         }
@@ -220,46 +224,41 @@ public class WdObjectLibrary
 
     private void Load(string path)
     {
-        var parents = new Dictionary<Block, int>();
-        foreach (var raw in File.ReadLines(path))
-        {
-            var line = raw.Trim();
-            if (line.Length == 0 || line.StartsWith('#')) continue;
-            var space = line.IndexOf(' ');
-            var keyword = space < 0 ? line : line[..space];
-            var rest = space < 0 ? string.Empty : line[(space + 1)..].Trim();
-            var fields = rest.Split(';');
-            switch (keyword)
+        var root = XDocument.Load(path).Root!;
+        if (root.Name != "CDP") throw new InvalidDataException($"A CDP model's root element is CDP, not {root.Name}.");
+        HierarchyName = (string)root.Element("StoreHModel")?.Element("Name");
+        foreach (var level in root.Elements("HLevels").Elements("StoreHLevel"))
+            _levels.Add((Number(level, "HLevelsCounter"), (string)level.Element("Name")));
+        var elements = root.Elements("HBlocks").Elements("HBlock").ToList();
+        foreach (var element in elements)
+            _blocks.Add(new Block
             {
-                case "hierarchy": HierarchyName = rest; break;
-                case "note": HierarchyNote = rest; break;
-                case "level": _levels.Add((int.Parse(fields[0], CultureInfo.InvariantCulture), fields[1])); break;
-                case "block" when fields.Length >= 5:
-                    var block = new Block
-                    {
-                        Index = _blocks.Count,
-                        Id = int.Parse(fields[0], CultureInfo.InvariantCulture),
-                        Level = int.Parse(fields[1], CultureInfo.InvariantCulture),
-                        Weight = double.Parse(fields[3], CultureInfo.InvariantCulture),
-                        Name = fields[4],
-                        ScaleType = fields.Length > 6 ? fields[5] : string.Empty,
-                        ScaleDetails = fields.Length > 6 ? fields[6] : string.Empty,
-                        Description = fields.Length > 7 ? fields[7] : string.Empty,
-                    };
-                    parents[block] = int.Parse(fields[2], CultureInfo.InvariantCulture);
-                    _blocks.Add(block);
-                    break;
-                default: throw new InvalidDataException($"CDP model line not understood: '{line}'.");
-            }
-        }
-        foreach (var (block, parentId) in parents)
+                Index = _blocks.Count,
+                Id = Number(element, "HBlockID"),
+                Level = Number(element, "Cell/Level"),
+                Name = (string)element.Element("Name") ?? string.Empty,
+                Description = (string)element.Element("Note") ?? string.Empty,
+                ScaleType = (string)element.Element("PrimaryScaleType") ?? string.Empty,
+                ScaleDetails = (string)element.Element("ScaleDetails") ?? string.Empty,
+            });
+        foreach (var block in _blocks)
         {
-            block.Parent = parentId == 0 ? null : Find(parentId) ?? throw new InvalidDataException($"Block {block.Id} names the unknown parent {parentId}.");
-            block.Parent?.Children.Add(block);
+            var parentIds = elements[block.Index].Elements("Parents").Elements("Parent").Select(p => Number(p, "ParentHBIndex")).ToList();
+            if (parentIds.Count == 0) continue;
+            if (parentIds.Count > 1) throw new InvalidDataException($"Block {block.Id} has {parentIds.Count} parents; the stand-in scores trees only.");
+            block.Parent = Find(parentIds[0]) ?? throw new InvalidDataException($"Block {block.Id} names the unknown parent {parentIds[0]}.");
+            var entry = elements[block.Parent.Index].Elements("Descendants").Elements("Descendant").FirstOrDefault(d => Number(d, "ChildHBIndex") == block.Id)
+                ?? throw new InvalidDataException($"Block {block.Parent.Id} has no Descendant entry for its child {block.Id}.");
+            block.Weight = (double?)entry.Element("PVector") ?? (double?)entry.Element("RawWeights") ?? 0;
+            block.Parent.Children.Add(block);
         }
-        if (_blocks.Count(b => b.Parent is null) != 1) throw new InvalidDataException("A CDP model needs exactly one goal block (parent 0).");
+        if (_blocks.Count(b => b.Parent is null) != 1) throw new InvalidDataException("A CDP model needs exactly one goal block (a block with no parent).");
+        HierarchyNote = Goal.Description;
         foreach (var leaf in _blocks.Where(b => b.IsLeaf)) leaf.ParseScale();
     }
+
+    private static int Number(XElement element, string path)
+        => (int?)element.XPathSelectElement(path) ?? throw new InvalidDataException($"A CDP model's {element.Name} needs {path}.");
 
     private sealed class Block
     {
@@ -322,7 +321,7 @@ public class WdObjectLibrary
             }
             var bounds = Regex.Match(ScaleDetails, @"^\s*\[\s*(\S+?)\s*-\s*(\S+)\s*\]\s*$");
             if (!ScaleType.Contains("Numeric", StringComparison.OrdinalIgnoreCase) || !bounds.Success)
-                throw new InvalidDataException($"Lowest criterion '{Name}' needs a Numeric [min - max] or Verbal a|b scale.");
+                throw new InvalidDataException($"Lowest criterion '{Name}' needs a scale: PrimaryScaleType Numeric with ScaleDetails [min - max], or Verbal with a|b.");
             _min = double.Parse(bounds.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture);
             _max = double.Parse(bounds.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture);
         }

@@ -1,8 +1,11 @@
 using System.Data;
+using System.Globalization;
 using System.IO.Compression;
 using Emds.AddIn.Services;
 using Emds.AddIn.ViewModels.Hotlinks;
 using Emds.Core.Domain;
+using Emds.Tests.Engines;
+using EmdsForArcGisPro3.Controls.Services;
 
 namespace Emds.Tests.AddIn;
 
@@ -98,6 +101,30 @@ public sealed class HotlinkViewModelTests
         vm.Topics[0].IncludeOnMap = false;
         Assert.Single(vm.TopicsToRemove());
         Assert.All(vm.TopicEdges(), edge => Assert.True(edge.IsRoot));
+    }
+
+    [Fact]
+    public async Task Cdp_viewer_hierarchy_read_by_the_parser_agrees_with_the_engine_session()
+    {
+        using var data = new EngineTestData();
+        var vm = new CdpHotlinkViewModel(Result(), "Priority", EngineTestData.Stands(), new ResultMetadataDto
+        {
+            ModelPath = data.Cdp, PrimaryKey = "OBJECTID", DisplayField = "NAME",
+            FieldMappings = new() { ["SLOPE"] = "Slope", ["COVER"] = "Cover" },
+        });
+
+        // As CdpHotlinkWindow does: the hierarchy pane from the parser, the analysis tabs from the session.
+        var document = CdpxParser.LoadFromFile(vm.Metadata.ModelPath!);
+        var session = await vm.EnsureSessionAsync();
+        var sensitivity = await session.GetSensitivityAsync();
+
+        Assert.Equal(document.Levels.LevelList.Select(l => (l.Counter, l.Name)), session.Levels.Select(l => (l.LevelId, l.Name)));
+        Assert.Equal(document.Blocks.BlockList.Select(b => (b.BlockID, b.Cell.Level, b.Name)),
+            session.ContributionCriteria.Select(c => (c.HBlockId, c.LevelId, c.Name)));
+        var goal = document.Blocks.BlockList.Single(b => b.ParentBlocks.Count == 0);
+        var raw = goal.Descendants.DescendantList.Select(d => d.RawWeights).ToList();
+        Assert.Equal(goal.ChildBlocks.Select((child, i) => ($"{goal.BlockID}-{child.BlockID}", (raw[i] / raw.Sum()).ToString(CultureInfo.InvariantCulture))),
+            sensitivity.Rows.Cast<DataRow>().Select(r => ((string)r["WeightID"], (string)r["WeightValue"])));
     }
 
     [Fact]

@@ -13,6 +13,8 @@ using Emds.AddIn.ViewModels.Hotlinks;
 using Emds.Core.Domain;
 using Emds.Core.Insight;
 using Emds.Data;
+using Emds.Tests.Engines;
+using Emds.Workflow.Execution;
 using Emds.Workflow.Steps;
 using Microsoft.EntityFrameworkCore;
 
@@ -247,19 +249,7 @@ public sealed class Issue15ScenarioTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    private string Model(string name, int slopeMax)
-    {
-        var path = Path.Combine(_folder, name);
-        File.WriteAllText(path, $"""
-            hierarchy Stand priority
-            level 1;Goal
-            level 2;Criteria
-            block 1;1;0;1;Priority
-            block 2;2;1;3;Slope;Numeric;[0 - {slopeMax}]
-            block 3;2;1;1;Cover;Verbal;Dense|Medium|Sparse
-            """);
-        return path;
-    }
+    private string Model(string name, int slopeMax) => EngineTestData.WriteCdpModel(Path.Combine(_folder, name), slopeMax);
 
     /// <summary>The study's Stands layer (two stands) in the active map, and a workspace, study and analysis for it.</summary>
     private async Task<(Workspace Workspace, Study Study, Analysis Analysis)> SeedStandsAsync()
@@ -273,16 +263,19 @@ public sealed class Issue15ScenarioTests : IDisposable
         return (workspace, study, analysis);
     }
 
+    /// <summary>The analysis's CDP task over the Stands layer with the stands' model.</summary>
+    private EmdsTask PriorityTask(Analysis analysis) => new()
+    {
+        WorkspaceId = analysis.WorkspaceId, StudyId = analysis.StudyId, AnalysisId = analysis.AnalysisId, Name = "Priority", EngineType = "CDP",
+        ModelPath = Model("stands.cdpx", 50), InputTables = """["Stands"]""",
+        Metadata = """{"workflow_step_config":{"field_mappings":{"SLOPE":"Slope","COVER":"Cover"},"primary_key":"OBJECTID","output_column_prefix":"p1_"}}""",
+    };
+
     [Fact]
     public async Task Scenario_IsClonedRunAndComparedWithItsBaseline()
     {
         var (workspace, study, analysis) = await SeedStandsAsync();
-        var task = new EmdsTask
-        {
-            WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, AnalysisId = analysis.AnalysisId, Name = "Priority", EngineType = "CDP",
-            ModelPath = Model("stands.cdpx", 50), InputTables = """["Stands"]""",
-            Metadata = """{"workflow_step_config":{"field_mappings":{"SLOPE":"Slope","COVER":"Cover"},"primary_key":"OBJECTID","output_column_prefix":"p1_"}}""",
-        };
+        var task = PriorityTask(analysis);
         var baseline = new WorkflowRun { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, AnalysisId = analysis.AnalysisId, RunKind = "baseline", Status = "completed", EndTime = DateTime.UtcNow };
         await using (var db = MasterDatabase.Open())
         {
@@ -309,6 +302,26 @@ public sealed class Issue15ScenarioTests : IDisposable
             (await ResultActionService.LoadProvenanceAsync(new MainPaneNodeKey(WorkspaceTreeNodeKind.Run, run.RunContext.RunId)))!);
         Assert.Contains(comparison.Differences, d => d.IsDifferent && d.Label == "Run kind");
         Assert.Contains(comparison.Differences, d => d.IsDifferent && d.Label == "Parameters" && d.Right!.Contains("steeper.cdpx"));
+    }
+
+    [Fact]
+    public async Task Scenario_WithAnEditedCdpWeight_ScoresTheEditedModel()
+    {
+        var (workspace, study, analysis) = await SeedStandsAsync();
+        var task = PriorityTask(analysis);
+        await using (var db = MasterDatabase.Open())
+        {
+            db.AddRange(workspace, study, analysis, task);
+            await db.SaveChangesAsync();
+        }
+
+        // Slope's weight in Priority goes from 0.75 to 0.25: stand A (slope 10, dense) 0.4 -> 0.8, B (40, sparse) 0.6 -> 0.2.
+        var run = await WizardLauncher.RunTaskScenarioSandboxAsync(new ScenarioSandboxExecutionRequest(task.TaskId, "Gentler", ScenarioTaskCloneMode.SelectedTaskAndDescendants, null,
+            new ScenarioModelEdits("cdp", [new CdpWeightOverride(2, "Slope", 0.75, 0.25)], [])));
+
+        Assert.True(run!.ExecutionResult.Success, run.ExecutionResult.ErrorMessage);
+        var output = WorkflowTaskOutcome.ExtractOutputTable(run.ExecutionResult.Variables["last_task_result"])!;
+        Assert.Equal([0.8, 0.2], output.Rows.Cast<DataRow>().Select(row => Math.Round(Convert.ToDouble(row["p1_priority_scores"]), 6)));
     }
 
     [Fact]

@@ -135,7 +135,7 @@ public sealed class LocalAiTests
     internal static WorkflowAssistantContext DraftContext()
     {
         var model = Path.Combine(TestEnvironment.Root, "fuels.cdpx");
-        File.WriteAllText(model, "hierarchy\n");
+        File.WriteAllText(model, "<CDP />");
         var analysisId = Guid.NewGuid();
         return WorkflowAssistantContextBuilder.Build(
             new WorkflowAssistantScope(Guid.NewGuid(), Guid.NewGuid(), analysisId, "Analysis", analysisId),

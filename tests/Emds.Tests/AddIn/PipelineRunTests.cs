@@ -11,6 +11,7 @@ using Emds.Data;
 using Emds.Data.Repositories;
 using Emds.Engines;
 using Emds.Engines.Adapters;
+using Emds.Tests.Engines;
 using Emds.Workflow.Execution;
 using Emds.Workflow.Steps;
 using Microsoft.EntityFrameworkCore;
@@ -25,19 +26,7 @@ public sealed class ArcGisHost { public const string Name = "ArcGIS host"; }
 /// CDP model that weighs slope three times cover.</summary>
 internal static class Stands
 {
-    public static string WriteCdpModel(string folder)
-    {
-        var model = Path.Combine(folder, "stands.cdpx");
-        File.WriteAllText(model, """
-            hierarchy Stand priority
-            level 1;Goal
-            level 2;Criteria
-            block 1;1;0;1;Priority
-            block 2;2;1;3;Slope;Numeric;[0 - 50]
-            block 3;2;1;1;Cover;Verbal;Dense|Medium|Sparse
-            """);
-        return model;
-    }
+    public static string WriteCdpModel(string folder) => EngineTestData.WriteCdpModel(Path.Combine(folder, "stands.cdpx"));
 
     /// <summary>Returns the geodatabase (folder/data.gdb) that holds the stands.</summary>
     public static async Task<string> PutOnActiveMapAsync(string folder)

@@ -9,15 +9,44 @@ namespace Emds.Tests.Engines;
 /// <summary>A stand table and one model file per engine, written to a fresh folder.</summary>
 internal sealed class EngineTestData : IDisposable
 {
-    public const string CdpModel = """
-        hierarchy Stand priority
-        note Slope weighs three times cover
-        level 1;Goal
-        level 2;Criteria
-        block 1;1;0;1;Priority
-        block 2;2;1;3;Slope;Numeric;[0 - 50];Slope in percent
-        block 3;2;1;1;Cover;Verbal;Dense|Medium|Sparse
-        """;
+    /// <summary>
+    /// Writes the stands' CDP model, .cdpx XML as CdpxDocument reads it: the goal Priority over Slope
+    /// (raw weight 3, Numeric [0 - <paramref name="slopeMax"/>]) and Cover (raw weight 1, Verbal Dense|Medium|Sparse).
+    /// </summary>
+    public static string WriteCdpModel(string path, int slopeMax = 50)
+    {
+        File.WriteAllText(path, $"""
+            <CDP>
+              <StoreHModel><Name>Stand priority</Name><LevelCount>2</LevelCount><HBlockCount>3</HBlockCount></StoreHModel>
+              <HLevels>
+                <StoreHLevel><HLevelsCounter>1</HLevelsCounter><Name>Goal</Name></StoreHLevel>
+                <StoreHLevel><HLevelsCounter>2</HLevelsCounter><Name>Criteria</Name></StoreHLevel>
+              </HLevels>
+              <HBlocks>
+                <HBlock>
+                  <Name>Priority</Name><HBlockID>1</HBlockID><Note>Slope weighs three times cover</Note><Cell><Level>1</Level></Cell>
+                  <ChildCount>2</ChildCount>
+                  <Descendants>
+                    <Descendant><ChildHBIndex>2</ChildHBIndex><RawWeights>3</RawWeights></Descendant>
+                    <Descendant><ChildHBIndex>3</ChildHBIndex><RawWeights>1</RawWeights></Descendant>
+                  </Descendants>
+                  <ParentCount>0</ParentCount>
+                </HBlock>
+                <HBlock>
+                  <Name>Slope</Name><HBlockID>2</HBlockID><Note>Slope in percent</Note><Cell><Level>2</Level></Cell>
+                  <ChildCount>0</ChildCount><ParentCount>1</ParentCount><Parents><Parent><ParentHBIndex>1</ParentHBIndex></Parent></Parents>
+                  <PrimaryScaleType>Numeric</PrimaryScaleType><ScaleDetails>[0 - {slopeMax}]</ScaleDetails>
+                </HBlock>
+                <HBlock>
+                  <Name>Cover</Name><HBlockID>3</HBlockID><Note></Note><Cell><Level>2</Level></Cell>
+                  <ChildCount>0</ChildCount><ParentCount>1</ParentCount><Parents><Parent><ParentHBIndex>1</ParentHBIndex></Parent></Parents>
+                  <PrimaryScaleType>Verbal</PrimaryScaleType><ScaleDetails>Dense|Medium|Sparse</ScaleDetails>
+                </HBlock>
+              </HBlocks>
+            </CDP>
+            """);
+        return path;
+    }
 
     public const string NetWeaverModel = """
         kb Habitat
@@ -46,7 +75,7 @@ internal sealed class EngineTestData : IDisposable
     public EngineTestData()
     {
         Directory.CreateDirectory(Folder);
-        File.WriteAllText(Cdp, CdpModel);
+        WriteCdpModel(Cdp);
         File.WriteAllText(Zallevex, ZallevexModel);
         File.WriteAllText(Smile, SmileModel);
         using var file = File.Create(NetWeaver);
