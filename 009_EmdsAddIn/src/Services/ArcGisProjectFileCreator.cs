@@ -110,13 +110,13 @@ namespace Emds.AddIn.Services
 
                     try
                     {
-                        // Tables are added by path because OpenDataset<FeatureClass> would throw
-                        // for them.
-                        if (layer.DataKind == LayerDataKind.StandaloneTable)
+                        // Tables and rasters are added by path because OpenDataset<FeatureClass>
+                        // would throw for them; a raster goes below the layers already added.
+                        if (layer.DataKind is LayerDataKind.StandaloneTable or LayerDataKind.Raster)
                         {
                             LayerFactory.Instance.CreateLayer(
                                 new Uri(Path.Combine(fgdbPath, fcName)),
-                                groupLayer);
+                                groupLayer, groupLayer.Layers.Count);
                             continue;
                         }
 

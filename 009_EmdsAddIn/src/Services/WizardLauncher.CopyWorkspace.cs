@@ -43,7 +43,8 @@ public static partial class WizardLauncher
     {
         // Read before the new project replaces the open one.
         var map = MapView.Active?.Map ?? throw new InvalidOperationException(Resources.ResourceString("WorkspaceCopyNoActiveMap"));
-        var sources = ReadLayerFacts(map).Select(WorkspaceLayerSourceClassifier.Classify).ToList();
+        var sources = (await ArcGIS.Desktop.Framework.Threading.Tasks.QueuedTask.Run(() => ReadLayerFacts(map)).ConfigureAwait(true))
+            .Select(WorkspaceLayerSourceClassifier.Classify).ToList();
         var plan = WorkspaceCopyPlanner.Plan(sources, sources.Select(s => s.Facts.Uri).ToHashSet(), [],
             new DriveInfo(Path.GetPathRoot(Path.GetFullPath(parentFolder))!).AvailableFreeSpace);
         if (plan.DiskShortfall)
@@ -68,21 +69,25 @@ public static partial class WizardLauncher
         return new WorkspaceCopyResult(workspace, plan, report);
     }
 
-    /// <summary>The map's layers in contents order as plain facts: group layers give the group path, a layer whose data can't be found is broken.</summary>
+    /// <summary>
+    /// The map's layers in contents order, then its standalone tables, as plain facts: group layers give the group path,
+    /// a layer whose data can't be found is broken. Runs on Pro's queued thread.
+    /// </summary>
     internal static IReadOnlyList<WorkspaceLayerFacts> ReadLayerFacts(Map map)
     {
         var facts = new List<WorkspaceLayerFacts>();
-        foreach (var layer in map.GetLayersAsFlattenedList().Where(l => l is not GroupLayer))
+        foreach (var layer in map.GetLayersAsFlattenedList().Where(l => l is not GroupLayer).Cast<MapMember>().Concat(map.StandaloneTables))
         {
             var groups = new List<string>();
-            for (var parent = layer.Parent as GroupLayer; parent is not null; parent = parent.Parent as GroupLayer) groups.Insert(0, parent.Name);
+            for (var parent = (layer as Layer)?.Parent as GroupLayer; parent is not null; parent = parent.Parent as GroupLayer) groups.Insert(0, parent.Name);
             var connection = layer.GetDataConnection() as CIMStandardDataConnection;
             var database = connection?.WorkspaceConnectionString?.Split(';').Select(p => p.Trim())
                 .FirstOrDefault(p => p.StartsWith("DATABASE=", StringComparison.OrdinalIgnoreCase))?[9..];
             var feature = layer as FeatureLayer;
             using var featureClass = feature?.GetFeatureClass();
             facts.Add(new WorkspaceLayerFacts(layer.URI, layer.Name, groups, facts.Count,
-                layer switch { FeatureLayer => WorkspaceLayerClass.Feature, RasterLayer => WorkspaceLayerClass.Raster, _ => WorkspaceLayerClass.Other },
+                layer switch { FeatureLayer => WorkspaceLayerClass.Feature, RasterLayer => WorkspaceLayerClass.Raster,
+                    StandaloneTable => WorkspaceLayerClass.StandaloneTable, _ => WorkspaceLayerClass.Other },
                 connection?.WorkspaceFactory == ArcGIS.Core.CIM.WorkspaceFactory.FileGDB ? WorkspaceDataStore.FileGeodatabase : WorkspaceDataStore.Unknown,
                 IsBroken: feature is not null && featureClass is null,
                 DatasetName: connection?.Dataset,

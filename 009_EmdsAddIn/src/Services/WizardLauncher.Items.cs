@@ -119,16 +119,16 @@ public static partial class WizardLauncher
         (string? Plain, string? Metadata)? row = kind switch
         {
             WorkspaceTreeNodeKind.Workspace => await ctx.Workspaces.AsNoTracking().Where(w => w.WorkspaceId == id)
-                .Select(w => new ValueTuple<string?, string?>(w.Description, w.Metadata)).FirstOrDefaultAsync(ct).ConfigureAwait(true),
+                .Select(w => (ValueTuple<string?, string?>?)new ValueTuple<string?, string?>(w.Description, w.Metadata)).FirstOrDefaultAsync(ct).ConfigureAwait(true),
             WorkspaceTreeNodeKind.Study => await ctx.Studies.AsNoTracking().Where(s => s.StudyId == id)
-                .Select(s => new ValueTuple<string?, string?>(s.Comments, s.Metadata)).FirstOrDefaultAsync(ct).ConfigureAwait(true),
+                .Select(s => (ValueTuple<string?, string?>?)new ValueTuple<string?, string?>(s.Comments, s.Metadata)).FirstOrDefaultAsync(ct).ConfigureAwait(true),
             WorkspaceTreeNodeKind.Analysis => await ctx.Analyses.AsNoTracking().Where(a => a.AnalysisId == id)
-                .Select(a => new ValueTuple<string?, string?>(null, a.Metadata)).FirstOrDefaultAsync(ct).ConfigureAwait(true),
+                .Select(a => (ValueTuple<string?, string?>?)new ValueTuple<string?, string?>(null, a.Metadata)).FirstOrDefaultAsync(ct).ConfigureAwait(true),
             WorkspaceTreeNodeKind.Task => await ctx.Tasks.AsNoTracking().Where(t => t.TaskId == id)
-                .Select(t => new ValueTuple<string?, string?>(null, t.Metadata)).FirstOrDefaultAsync(ct).ConfigureAwait(true),
+                .Select(t => (ValueTuple<string?, string?>?)new ValueTuple<string?, string?>(null, t.Metadata)).FirstOrDefaultAsync(ct).ConfigureAwait(true),
             _ => null,
         };
-        if (row is null || row.Value == default)
+        if (row is null)
             return null;
         JsonObject? metadata = null;
         try { metadata = string.IsNullOrWhiteSpace(row.Value.Metadata) ? null : JsonNode.Parse(row.Value.Metadata) as JsonObject; }
@@ -192,9 +192,10 @@ public static partial class WizardLauncher
             return null;
         try
         {
-            await new ArcGisPortableWorkspaceService().ExportAsync(workspaceId, folder.SelectedDirectory,
+            var package = await PortablePackagePathAsync(workspaceId, folder.SelectedDirectory).ConfigureAwait(true);
+            await new ArcGisPortableWorkspaceService().ExportAsync(workspaceId, package,
                 CancellationToken.None, options.IncludeActivityHistory).ConfigureAwait(true);
-            return folder.SelectedDirectory;
+            return package;
         }
         catch (Exception ex)
         {
@@ -202,5 +203,13 @@ public static partial class WizardLauncher
             MessageBox.Show(ex.Message, Resources.ResourceString("PortableExportFailedCaption"));
             return null;
         }
+    }
+
+    /// <summary>The package a portable export writes in <paramref name="folder"/>: <c>&lt;workspace name&gt;.emdsworkspace</c>.</summary>
+    internal static async Task<string> PortablePackagePathAsync(Guid workspaceId, string folder)
+    {
+        using var ctx = NewContext();
+        var name = await ctx.Workspaces.AsNoTracking().Where(w => w.WorkspaceId == workspaceId).Select(w => w.Name).FirstOrDefaultAsync().ConfigureAwait(true);
+        return System.IO.Path.Combine(folder, name + ".emdsworkspace");
     }
 }

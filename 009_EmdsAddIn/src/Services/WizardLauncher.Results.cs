@@ -96,21 +96,49 @@ public static partial class WizardLauncher
         new ProvenanceWindow(summary) { Owner = System.Windows.Application.Current?.MainWindow }.ShowDialog();
     }
 
-    /// <summary>ManageScenarios: the scenario sandbox of a task or pipeline, or of a run's task with that run as parent.</summary>
-    internal static async Task ManageScenariosAsync(MainPaneNodeKey key)
+    /// <summary>
+    /// ManageScenarios: the scenario sandbox of a task or pipeline, or of a run's task with that run as parent; on an
+    /// analysis, a named scenario copy of it (the new analysis's id, null when none was made).
+    /// </summary>
+    internal static async Task<Guid?> ManageScenariosAsync(MainPaneNodeKey key)
     {
+        if (key.Kind == WorkspaceTreeNodeKind.Analysis)
+            return await DuplicateAnalysisAsScenarioAsync(key.Id, (baseline, taken) =>
+                new ScenarioNameWindow(baseline, taken) is var window && window.ShowDialog() == true ? window.ScenarioName : null).ConfigureAwait(true);
         if (key.Kind is WorkspaceTreeNodeKind.Task or WorkspaceTreeNodeKind.Pipeline)
         {
             await OpenTaskScenarioSandboxAsync(key.Id).ConfigureAwait(true);
-            return;
+            return null;
         }
         if (key.Kind == WorkspaceTreeNodeKind.Run
             && await ResultActionService.RunTargetAsync(key).ConfigureAwait(true) is var (taskId, runId, _))
         {
             await OpenTaskScenarioSandboxAsync(taskId, runId).ConfigureAwait(true);
-            return;
+            return null;
         }
         MessageBox.Show(Properties.Resources.ResourceString("ScenarioSandboxSelectTask"), Properties.Resources.ScenarioBuilderTitle);
+        return null;
+    }
+
+    /// <summary>
+    /// Names the scenario through <paramref name="askName"/> (given the analysis's name and the names its study's analyses
+    /// take) and duplicates the analysis under that name; the scenario analysis's id, or null when the analysis is gone or no name was given.
+    /// </summary>
+    internal static async Task<Guid?> DuplicateAnalysisAsScenarioAsync(Guid analysisId, Func<string, IReadOnlyList<string>, string?> askName,
+        CancellationToken ct = default)
+    {
+        Analysis? analysis;
+        List<string> taken = [];
+        using (var ctx = NewContext())
+        {
+            analysis = await ctx.Analyses.AsNoTracking().FirstOrDefaultAsync(a => a.AnalysisId == analysisId, ct).ConfigureAwait(true);
+            if (analysis is not null)
+                taken = await ctx.Analyses.AsNoTracking().Where(a => a.StudyId == analysis.StudyId).Select(a => a.Name).ToListAsync(ct).ConfigureAwait(true);
+        }
+        if (analysis is null || askName(analysis.Name, taken) is not { } name)
+            return null;
+        return (await new Provenance.AnalysisScenarioDuplicationService()
+            .DuplicateAsync(new WizardDbContextFactory(), analysisId, name, ct).ConfigureAwait(true)).ScenarioAnalysisId;
     }
 
     /// <summary>The engine's hotlink window over its view model; null for none.</summary>

@@ -275,7 +275,11 @@ namespace Emds.AddIn.ViewModels
                     }
                     return true;
                 case Presentation.ContextualActionId.ManageScenarios when key is not null:
-                    await WizardLauncher.ManageScenariosAsync(key).ConfigureAwait(true);
+                    if (await WizardLauncher.ManageScenariosAsync(key).ConfigureAwait(true) is { } scenarioId)
+                    {
+                        await LoadAsync().ConfigureAwait(true);
+                        SelectNode(WorkspaceTreeNodeKind.Analysis, scenarioId);
+                    }
                     return true;
             }
             // The create, task and item actions work on the ids along the target's path.
@@ -317,13 +321,16 @@ namespace Emds.AddIn.ViewModels
                     await WizardLauncher.OpenPipelineBuilderForTaskAsync(task).ConfigureAwait(true);
                     return true;
                 // The pipeline builder and the runs: task actions on the task of the path, run actions on its run.
-                case Presentation.ContextualActionId.OpenPipelineBuilder when path.LastOrDefault() is { } node:
+                case Presentation.ContextualActionId.OpenPipelineBuilder when path.LastOrDefault(node => node.Kind is WorkspaceTreeNodeKind.Task
+                        or WorkspaceTreeNodeKind.Analysis) is { } node:
                     await WizardLauncher.OpenPipelineBuilderForNodeAsync(node.Kind, node.Id).ConfigureAwait(true);
                     return true;
                 case Presentation.ContextualActionId.AddPipelineStep when IdOf(WorkspaceTreeNodeKind.Task) is { } task:
                     await WizardLauncher.AddPipelineStepAsync(task).ConfigureAwait(true);
                     return true;
-                case Presentation.ContextualActionId.ResolvePipelineIssues when IdOf(WorkspaceTreeNodeKind.Task) is { } task:
+                // Finish task setup without an edit (the task's primary button) opens the builder where the issues are fixed.
+                case Presentation.ContextualActionId.ResolvePipelineIssues or Presentation.ContextualActionId.FinishTaskSetup
+                        when IdOf(WorkspaceTreeNodeKind.Task) is { } task:
                     await WizardLauncher.ResolvePipelineIssuesAsync(task).ConfigureAwait(true);
                     return true;
                 case Presentation.ContextualActionId.RunTask when IdOf(WorkspaceTreeNodeKind.Task) is { } task:

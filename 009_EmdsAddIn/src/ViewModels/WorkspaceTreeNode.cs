@@ -16,7 +16,7 @@ namespace Emds.AddIn.ViewModels
     /// </summary>
     public sealed partial class WorkspaceTreeNode : ViewModelBase
     {
-        private const string CommentPlainTextMetadataKey = "emds_comments_plain_text";
+        private const string CommentPlainTextMetadataKey = Emds.Core.Comments.CommentFormats.PlainKey;
         private StudyOverlayState _overlayState;
         private MainPaneSetupState _paneSetupState;
         private ScenarioTaskBadge _paneScenarioBadge;

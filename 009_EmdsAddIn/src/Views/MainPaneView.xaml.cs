@@ -79,8 +79,7 @@ namespace Emds.AddIn.Views
         public MainPaneView()
         {
             InitializeComponent();
-            // Each intent goes to the view model that is the DataContext when it is raised; the
-            // ones whose windows later issues open (delete, rename, settings) stay unsubscribed.
+            // Each intent goes to the view model that is the DataContext when it is raised.
             NavigateRequested += (_, e) => ViewModel?.NavigateMainPane(e.TargetKey);
             FindRequested += (_, e) => ViewModel?.FindNext(e.Text);
             MapToggleRequested += (_, e) => _ = ViewModel?.ToggleMapVisibilityAsync(e.Node);
@@ -118,7 +117,7 @@ namespace Emds.AddIn.Views
         }
 
         /// <summary>
-        /// The context menu: the selection's more actions, then the map commands.
+        /// The context menu: the selection's more actions, then the map commands and the item tools.
         /// </summary>
         private void OnMoreActionsRequested(object sender, EventArgs e)
         {
@@ -135,12 +134,20 @@ namespace Emds.AddIn.Views
                 menu.Items.Add(item);
             }
             menu.Items.Add(new Separator());
+            var (selected, workspace) = (vm.SelectedNode, vm.BrowsedWorkspace);
             foreach (var (key, run) in new (string, Func<Task>)[]
             {
                 ("MainPaneMenuFocusMap", vm.FocusMapOnSelectionAsync),
                 ("MainPaneMenuShowAllLayers", vm.ShowAllLayersAsync),
                 ("MainPaneMenuHideAllLayers", vm.HideAllLayersAsync),
-            })
+                // Then the selection's comments (where it keeps them, reloaded once saved), its workspace's export and the log.
+                (selected?.CanEditComments == true ? "MainPaneMenuEditComments" : null, async () =>
+                {
+                    if (await Services.WizardLauncher.EditCommentsAsync(selected.Kind, selected.Id)) await vm.LoadAsync();
+                }),
+                (workspace is null ? null : "MainPaneMenuExportWorkspace", () => Services.WizardLauncher.ExportPortableWorkspaceAsync(workspace.Id)),
+                ("MainPaneMenuViewLogs", () => { Services.WizardLauncher.ShowLogs(); return Task.CompletedTask; }),
+            }.Where(entry => entry.Item1 is not null))
             {
                 var item = new MenuItem { Header = Properties.Resources.ResourceString(key) };
                 item.Click += (_, _) => _ = run();

@@ -1,5 +1,9 @@
 using Emds.AddIn.Presentation;
+using System.Text.Json;
+using ArcGIS.Core.Data;
+using ArcGIS.Core.Geometry;
 using Emds.AddIn.Services;
+using Emds.AddIn.Services.AskEmds;
 using Emds.AddIn.Services.WorkflowAssistant;
 using Emds.AddIn.ViewModels;
 using Emds.AddIn.ViewModels.Wizards;
@@ -94,19 +98,52 @@ public sealed class Issue16AiTests(ITestOutputHelper output)
         }
     }
 
+    /// <summary>Hands each call to the runtime on, keeping the facts it was given.</summary>
+    private sealed class RecordingRuntime(IGroundedRuntime runtime) : IGroundedRuntime
+    {
+        public string Context { get; private set; } = "";
+
+        public Task<(string, string, int)> GenerateAsync(string systemRules, IReadOnlyList<string> contextTiers, string responseSchema,
+            string schemaName, string userPreamble, string userInstruction, CancellationToken cancellationToken)
+        {
+            Context = contextTiers[0];
+            return runtime.GenerateAsync(systemRules, contextTiers, responseSchema, schemaName, userPreamble, userInstruction, cancellationToken);
+        }
+    }
+
     [Fact]
-    public async Task SuggestFields_TheCdpWizardMapsTheAcceptedSuggestion()
+    public async Task SuggestFields_TheCdpWizardMapsTheAcceptedSuggestion_FromTheInputTablesColumnFacts()
     {
         using var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=:memory:");
         using var db = EmdsDbContextFactory.CreateInMemory(connection);
-        var vm = new CreateNewCdpViewModel(WizardLauncher.SharedCdpEngine, new TaskCreationService(new TaskRepository(db), new AnalysisRepository(db)));
+        // The wizard's input table: the study overlay in the workspace geodatabase (not in the map).
+        var folder = Directory.CreateTempSubdirectory("emds-suggest-").FullName;
+        var gdb = Path.Combine(folder, "data.gdb");
+        using var overlay = Geodatabase.CreateInMemoryFeatureClass(gdb, "ridge_overlay", GeometryType.Point, SpatialReferences.WebMercator,
+            new Field("FUEL_LOAD", FieldType.Double), new Field("SLOPE_PCT", FieldType.Double), new Field("CANOPY_CVR", FieldType.String));
+        foreach (var (fuel, slope, canopy) in new (double, double?, string)[] { (3, 12.5, "dense"), (5, null, "open"), (4, 40, "dense") })
+        {
+            using var buffer = overlay.CreateRowBuffer();
+            (buffer["FUEL_LOAD"], buffer["SLOPE_PCT"], buffer["CANOPY_CVR"]) = (fuel, slope, canopy);
+            buffer["Shape"] = MapPointBuilderEx.CreateMapPoint(fuel, fuel, SpatialReferences.WebMercator);
+            overlay.CreateRow(buffer).Dispose();
+        }
+        var vm = new CreateNewCdpViewModel(WizardLauncher.SharedCdpEngine, new TaskCreationService(new TaskRepository(db), new AnalysisRepository(db)))
+            { InputTableName = "ridge_overlay", InputGeodatabasePath = gdb };
         foreach (var field in new[] { "Slope", "Canopy", "Fuel" }) vm.Mappings.Add(new FieldMappingRow { ModelField = field });
         vm.Mappings[2].DataSourceField = "FUEL_LOAD";
         foreach (var column in new[] { "FUEL_LOAD", "SLOPE_PCT", "CANOPY_CVR" }) vm.InputColumns.Add(column);
+        var runtime = new RecordingRuntime(MainPaneLocalRuntimeHost.Instance.GetGroundedRuntime()!);
         try
         {
-            var suggestions = await vm.SuggestFieldsAsync(MainPaneLocalRuntimeHost.Instance.GetGroundedRuntime()!, CancellationToken.None);
+            var suggestions = await vm.SuggestFieldsAsync(runtime, CancellationToken.None);
 
+            // The free columns go to the model with their facts from the table's three rows.
+            var columns = JsonDocument.Parse(runtime.Context).RootElement.GetProperty("columns").EnumerateArray()
+                .ToDictionary(column => column.GetProperty("name").GetString()!, column => column.GetRawText());
+            Assert.Equal(["SLOPE_PCT", "CANOPY_CVR"], columns.Keys);
+            Assert.Equal("""{"max":40,"min":12.5,"name":"SLOPE_PCT","nulls":1,"rows":3,"samples":["12.5","40"],"type":"number"}""", columns["SLOPE_PCT"]);
+            Assert.Equal("""{"max":null,"min":null,"name":"CANOPY_CVR","nulls":0,"rows":3,"samples":["dense","open"],"type":"text"}""", columns["CANOPY_CVR"]);
             // Only unmapped criteria and free columns come back (Parse drops anything else).
             var suggestion = Assert.Single(suggestions);
             Assert.Contains(suggestion.Variable, new[] { "Slope", "Canopy" });
@@ -118,6 +155,7 @@ public sealed class Issue16AiTests(ITestOutputHelper output)
         finally
         {
             MainPaneLocalRuntimeHost.ReleaseHold();
+            Directory.Delete(folder, true);
         }
     }
 }

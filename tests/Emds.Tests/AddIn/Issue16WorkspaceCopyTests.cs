@@ -108,4 +108,21 @@ public sealed class Issue16WorkspaceCopyTests : IDisposable
         Assert.Equal(["Base Layers", "roads", "stands"], newMap.GetLayersAsFlattenedList().Select(l => l.Name));
         Assert.Contains("\"table_mapping\"", copy.Workspace.Metadata);
     }
+
+    [Fact]
+    public async Task ActiveMap_WithAStandaloneTable_TheTableIsPlannedAndCopiedWithCopyRows()
+    {
+        var source = Path.Combine(_folder, "source.gdb");
+        Geodatabase.CreateInMemoryTable(source, "owners", new Field("OWNER", FieldType.String)).Dispose();
+        await Project.CreateAsync(new CreateProjectSettings { Name = "owners", LocationPath = _folder });
+        var map = MapFactory.Instance.CreateMap("Owners map");
+        LayerFactory.Instance.CreateLayer(new Uri(Path.Combine(source, "owners")), map);
+        MapView.Active = new MapView(map);
+
+        var copy = await WizardLauncher.CopyActiveMapToNewWorkspaceAsync("Owners copy " + Guid.NewGuid().ToString("N")[..6], _folder);
+
+        var item = Assert.Single(copy.Plan.Items);
+        Assert.Equal(("owners", LayerCopyTool.ExportTable, Path.Combine(source, "owners")), (item.Source.Facts.Name, item.Source.Tool, item.Source.Facts.SourcePath));
+        Assert.Equal([Path.Combine(copy.Report.GeodatabasePath, item.OutputName)], copy.Report.CopiedDatasets);
+    }
 }

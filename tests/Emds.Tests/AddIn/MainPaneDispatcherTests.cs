@@ -139,9 +139,66 @@ public sealed class MainPaneDispatcherTests : IDisposable
 
         Assert.True(await vm.RunPaneActionAsync(ContextualActionId.MoreActions, key));
         Assert.Equal(1, menus);
-        // Finishing setup without an edit is not an action of the pane; the footer scopes name no operation.
-        Assert.False(await vm.RunPaneActionAsync(ContextualActionId.FinishTaskSetup, key));
+        // The footer scopes name no operation.
         Assert.False(await vm.RunPaneActionAsync(ContextualActionId.OpenLatestResult, key));
+    }
+
+    /// <summary>The builder window is WPF, which the test runtime lacks: an action that loaded a pipeline and went to show it
+    /// fails there, and the failure's stack names the launcher method that did.</summary>
+    private static async Task<string> BuilderOpenedBy(Task<bool> action) =>
+        (await Assert.ThrowsAsync<FileNotFoundException>(() => action)).StackTrace!;
+
+    [Fact]
+    public async Task FinishTaskSetup_WithoutAnEdit_AndOpenBuilder_GoToTheBuilderOfTheNearestTaskOrAnalysis()
+    {
+        var vm = await PaneAsync(projectOpen: true);
+        var result = new Result { TaskId = _slope.TaskId, AnalysisId = _analysis.AnalysisId, StudyId = _study.StudyId, WorkspaceId = _workspace.WorkspaceId, LayerName = "Slope ranks" };
+        await using (var db = EmdsDbContextFactory.Create(WizardLauncher.ConnectionString))
+        {
+            db.Add(result);
+            await db.SaveChangesAsync();
+        }
+        await vm.LoadAsync();
+
+        Assert.Contains(nameof(WizardLauncher.ResolvePipelineIssuesAsync),
+            await BuilderOpenedBy(vm.RunPaneActionAsync(ContextualActionId.FinishTaskSetup, KeyOf(vm, WorkspaceTreeNodeKind.Task, _slope.TaskId))));
+        Assert.Contains(nameof(WizardLauncher.OpenPipelineBuilderForTaskAsync),
+            await BuilderOpenedBy(vm.RunPaneActionAsync(ContextualActionId.OpenPipelineBuilder, KeyOf(vm, WorkspaceTreeNodeKind.Result, result.ResultId))));
+        Assert.Contains("OpenPipelineBuilderForAnalysisAsync",
+            await BuilderOpenedBy(vm.RunPaneActionAsync(ContextualActionId.OpenPipelineBuilder, KeyOf(vm, WorkspaceTreeNodeKind.Analysis, _analysis.AnalysisId))));
+        Assert.False(await vm.RunPaneActionAsync(ContextualActionId.OpenPipelineBuilder, KeyOf(vm, WorkspaceTreeNodeKind.Study, _study.StudyId)));
+    }
+
+    [Fact]
+    public async Task ManageScenarios_OnAnAnalysis_DuplicatesItUnderTheGivenName_AsAScenarioInThePane()
+    {
+        var vm = await PaneAsync();
+        var asked = "";
+
+        var scenarioId = await WizardLauncher.DuplicateAnalysisAsScenarioAsync(_analysis.AnalysisId, (baseline, taken) =>
+        {
+            asked = baseline + " | taken: " + string.Join(", ", taken);
+            return "Soil, dry years";
+        });
+        await vm.LoadAsync();
+
+        Assert.Equal("Soil | taken: Soil", asked);
+        var scenario = Find(vm.Workspaces, WorkspaceTreeNodeKind.Analysis, scenarioId!.Value);
+        Assert.Equal((_analysis.AnalysisId, "Soil, dry years"), (scenario.ScenarioOfAnalysisId, scenario.Label));
+        Assert.Equal(["Cover priority [CDP]", "Slope priority [CDP]"], scenario.Children.Select(task => task.Label).Order());
+        Assert.Null(await WizardLauncher.DuplicateAnalysisAsScenarioAsync(_analysis.AnalysisId, (_, _) => null));
+    }
+
+    [Fact]
+    public async Task ATasksSavedComment_ShowsInTheTree_AndATaskWithoutMetadataOpensItsComments()
+    {
+        var vm = await PaneAsync();
+
+        Assert.Equal(("", null), await WizardLauncher.ReadCommentsAsync(WorkspaceTreeNodeKind.Task, _cover.TaskId));
+        Assert.True(await WizardLauncher.SaveCommentsAsync(WorkspaceTreeNodeKind.Task, _cover.TaskId, "Check the steep stands first.", null));
+        await vm.LoadAsync();
+
+        Assert.Equal("Check the steep stands first.", Find(vm.Workspaces, WorkspaceTreeNodeKind.Task, _cover.TaskId).CommentsPreview);
     }
 
     private sealed class RecordingOpener : IWorkspaceOpenService

@@ -339,8 +339,8 @@ public abstract class EngineTaskWizardViewModel : ViewModelBase
 
     /// <summary>
     /// Asks the local AI (006's InsightFieldSuggester) which input column feeds each unmapped model
-    /// field. The columns are offered by name, less those already mapped; what comes back is
-    /// checked against both lists.
+    /// field. The columns are offered, less those already mapped, with their facts from the input
+    /// table (<see cref="Emds.Core.Insight.InsightDataSummary"/>); what comes back is checked against both lists.
     /// </summary>
     internal async Task<IReadOnlyList<Emds.Core.Insight.InsightFieldSuggester.Suggestion>> SuggestFieldsAsync(
         Services.AskEmds.IGroundedRuntime runtime, CancellationToken ct)
@@ -349,8 +349,18 @@ public abstract class EngineTaskWizardViewModel : ViewModelBase
         var used = Mappings.Select(r => r.DataSourceField).Where(f => !string.IsNullOrWhiteSpace(f)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var variables = Mappings.Where(r => string.IsNullOrWhiteSpace(r.DataSourceField) && !string.IsNullOrWhiteSpace(r.ModelField))
             .Select(r => new Emds.Core.Insight.InsightFieldSuggester.VariableFacts(r.ModelField, null, null, null)).ToList();
-        var columns = InputColumns.Where(c => !used.Contains(c))
-            .Select(c => new Emds.Core.Insight.InsightFieldSuggester.ColumnFacts(c, false, 0, 0, null, null, Array.Empty<string>())).ToList();
+        // A column the table doesn't hold (or a table that can't be read) is offered by name alone.
+        var summary = Emds.Core.Insight.InsightDataSummary.FromDataTable(await ReadInputTableAsync().ConfigureAwait(true));
+        var rows = (long)summary["row_count"]!;
+        var samples = ((List<object?>)summary["sample_rows"]!).Cast<Dictionary<string, object?>>().ToList();
+        var facts = ((List<object?>)summary["fields"]!).Cast<Dictionary<string, object?>>()
+            .ToDictionary(f => (string)f["name"]!, StringComparer.OrdinalIgnoreCase);
+        var columns = InputColumns.Where(c => !used.Contains(c)).Select(c => facts.TryGetValue(c, out var f)
+            ? new Emds.Core.Insight.InsightFieldSuggester.ColumnFacts(c, (string?)f["type"] == "number", rows, (long)f["nulls"]!,
+                f.GetValueOrDefault("min") as double?, f.GetValueOrDefault("max") as double?,
+                samples.Select(row => row[(string)f["name"]!]).OfType<object>()
+                    .Select(value => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)!).Distinct().Take(5).ToList())
+            : new Emds.Core.Insight.InsightFieldSuggester.ColumnFacts(c, false, 0, 0, null, null, Array.Empty<string>())).ToList();
         if (variables.Count == 0 || columns.Count == 0)
             return Array.Empty<Emds.Core.Insight.InsightFieldSuggester.Suggestion>();
         var (content, _, _) = await runtime.GenerateAsync(Emds.Core.Insight.InsightFieldSuggester.SystemRules,
@@ -358,6 +368,21 @@ public abstract class EngineTaskWizardViewModel : ViewModelBase
             Emds.Core.Insight.InsightFieldSuggester.ResponseSchema(variables, columns), Emds.Core.Insight.InsightFieldSuggester.SchemaName,
             Emds.Core.Insight.InsightFieldSuggester.UserPreamble, Emds.Core.Insight.InsightFieldSuggester.UserInstruction, ct).ConfigureAwait(true);
         return Emds.Core.Insight.InsightFieldSuggester.Parse(content, variables, columns).Suggestions;
+    }
+
+    /// <summary>
+    /// The input table's rows, found as <see cref="InputFieldSchemaReader"/> finds its columns: the in-map layer, else the
+    /// dataset in <see cref="InputGeodatabasePath"/>; empty when neither can be read.
+    /// </summary>
+    private async Task<System.Data.DataTable> ReadInputTableAsync()
+    {
+        try
+        {
+            var table = await ActiveMapTableLoader.LoadAsync(InputTableName ?? string.Empty).ConfigureAwait(true);
+            return table.Columns.Count > 0 || string.IsNullOrWhiteSpace(InputTableName) || string.IsNullOrWhiteSpace(InputGeodatabasePath) ? table
+                : await ResultFcLoader.LoadAsync(InputGeodatabasePath, InputTableName).ConfigureAwait(true);
+        }
+        catch (Exception) { return new System.Data.DataTable(); }
     }
 
     /// <summary>Maps each accepted suggestion's model field, if still unmapped, to its column; returns how many it mapped.</summary>
