@@ -1,6 +1,7 @@
 // Does ArcGIS Pro's part for the add-in, over the ArcGIS stand-in (stubs/ArcGIS): reads the add-in's
 // Config.daml, loads its module, opens a project, creates the buttons and the dock pane the DAML names and
-// shows them in one window. Usage: EmdsHost [project.aprx] (without one, a new project in a temp folder).
+// shows them in one window; the add-in's messages are shown in WPF message boxes. Usage: EmdsHost [project.aprx]
+// (without one, a new project in a temp folder).
 using System.IO;
 using System.Reflection;
 using System.Windows;
@@ -24,6 +25,10 @@ public static class Program
     {
         // Pro shuts down when its own window closes; the add-in's windows (the splash first) must not end it.
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        // The add-in's messages and confirmations are asked of the user (the buttons and icon by their WPF names).
+        ArcGIS.Desktop.Framework.Dialogs.MessageBox.Prompt = (text, caption, buttons, icon) => MessageBox.Show(text, caption,
+            Enum.TryParse<MessageBoxButton>(buttons, out var set) ? set : MessageBoxButton.OK,
+            Enum.TryParse<MessageBoxImage>(icon, out var image) ? image : MessageBoxImage.None).ToString();
         app.Startup += async (_, _) =>
         {
             try

@@ -1,10 +1,13 @@
 // Stand-in for ArcGIS Pro (the host program, which can't be had here): ArcGIS.Core.Data and
-// ArcGIS.Core.Data.Raster over an in-memory "geodatabase" registry keyed by path. Nothing is read from
-// or written to a .gdb on disk. Tables and feature classes hold fields and rows (a feature's shape is a
-// plain Geometry kept in its "Shape" field); rasters hold a grid of numbers. The static
-// Geodatabase.CreateInMemory* methods are the stand-in's own seam for a host or test to put data in
-// (they also make the geodatabase's empty folder, as callers check that it exists).
+// ArcGIS.Core.Data.Raster over an in-memory "geodatabase" registry keyed by path. Tables and feature
+// classes hold fields and rows (a feature's shape is a plain Geometry kept in its "Shape" field); rasters
+// hold a grid of numbers. A file geodatabase on disk that is not yet in the registry is read into it through
+// GDAL (its tables and feature classes; GDAL 3.6 reads no file geodatabase rasters); Project.SaveAsync writes
+// the tables and feature classes back (GdbStore.Save). The static Geodatabase.CreateInMemory* methods are the
+// stand-in's own seam for a host or test to put data in (they also make the geodatabase's empty folder, as
+// callers check that it exists).
 using System.Globalization;
+using System.Text.Json.Nodes;
 using ArcGIS.Core.Data.Raster;
 using ArcGIS.Core.Geometry;
 
@@ -262,7 +265,7 @@ namespace ArcGIS.Core.Data
     {
         private readonly GdbStore _store;
 
-        /// <summary>Opens the store for the path; a path not yet registered is opened as an empty geodatabase if the folder exists on disk.</summary>
+        /// <summary>Opens the store for the path; a path not yet registered is read from its file geodatabase, or opened as an empty geodatabase if it is another folder.</summary>
         public Geodatabase(FileGeodatabaseConnectionPath connectionPath)
         {
             var path = GdbStore.PathOf(connectionPath.Path);
@@ -338,7 +341,7 @@ namespace ArcGIS.Core.Data
             return new RasterDataset(store, store.Add(data));
         }
 
-        /// <summary>Forgets every in-memory geodatabase (folders on disk stay).</summary>
+        /// <summary>Forgets every in-memory geodatabase (what is on disk stays, and is read again when next opened).</summary>
         public static void ClearInMemory()
         {
             lock (GdbStore.Gate) GdbStore.All.Clear();
@@ -419,14 +422,20 @@ namespace ArcGIS.Core.Data
             }
         }
 
-        public DatasetData CopyAs(string name)
+        /// <summary>A copy under the name: as a plain table (no shapes) when asked, with only the rows of the given object ids when given.</summary>
+        public DatasetData CopyAs(string name, DatasetKind? kind = null, ISet<long> oids = null)
         {
-            var copy = new DatasetData(name, Kind, Fields.Where(f => f.FieldType is not (FieldType.OID or FieldType.Geometry)))
+            var copy = new DatasetData(name, kind ?? Kind, Fields.Where(f => f.FieldType is not (FieldType.OID or FieldType.Geometry)))
             {
                 ShapeType = ShapeType, SpatialReference = SpatialReference, Extent = Extent,
                 Pixels = (double[,])Pixels?.Clone(),
             };
-            foreach (var row in Rows) copy.Rows.Add(row.Clone(copy.NextOid++));
+            foreach (var row in Rows.Where(r => oids is null || oids.Contains(r.Oid)))
+            {
+                var clone = row.Clone(copy.NextOid++);
+                if (copy.Kind != DatasetKind.FeatureClass) clone.Values.Remove(ShapeField);
+                copy.Rows.Add(clone);
+            }
             return copy;
         }
     }
@@ -442,6 +451,9 @@ namespace ArcGIS.Core.Data
         public string Path { get; }
         public Dictionary<string, DatasetData> Datasets { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Names removed since the store was read or last saved: Save deletes them on disk too.</summary>
+        private HashSet<string> Removed { get; } = new(StringComparer.OrdinalIgnoreCase);
+
         public static string PathOf(Uri uri) => PathOf(uri.IsAbsoluteUri ? uri.LocalPath : uri.OriginalString);
 
         public static string PathOf(string path)
@@ -452,9 +464,20 @@ namespace ArcGIS.Core.Data
             return full.Length > root.Length ? full.TrimEnd('/', '\\') : full;
         }
 
+        /// <summary>A file geodatabase on disk: a folder with the system catalog table.</summary>
+        public static bool IsFileGdb(string path) => File.Exists(System.IO.Path.Combine(path, "a00000001.gdbtable"));
+
+        /// <summary>The registered store, or else the file geodatabase at the path read through GDAL (and registered); null for neither.</summary>
         public static GdbStore Find(string path)
         {
-            lock (Gate) return All.GetValueOrDefault(path);
+            lock (Gate)
+            {
+                if (All.TryGetValue(path, out var store) || !IsFileGdb(path)) return store;
+                var read = Gdal.Run("read", null, path)["datasets"]!.AsArray().Select(d => Gdal.FromJson(d)).ToList();
+                All[path] = store = new GdbStore(path);
+                foreach (var data in read) store.Add(data);
+                return store;
+            }
         }
 
         public static GdbStore Open(string path, bool makeFolder = false)
@@ -462,7 +485,8 @@ namespace ArcGIS.Core.Data
             if (makeFolder) Directory.CreateDirectory(path);
             lock (Gate)
             {
-                if (!All.TryGetValue(path, out var store)) All[path] = store = new GdbStore(path);
+                var store = Find(path);
+                if (store is null) All[path] = store = new GdbStore(path);
                 return store;
             }
         }
@@ -471,6 +495,33 @@ namespace ArcGIS.Core.Data
         {
             lock (Gate) Datasets[data.Name] = data;
             return data;
+        }
+
+        public void Remove(DatasetData data)
+        {
+            lock (Gate)
+            {
+                Datasets.Remove(data.Name);
+                Removed.Add(data.Name);
+            }
+        }
+
+        /// <summary>
+        /// Writes the tables and feature classes into the file geodatabase at the path through GDAL (an empty or missing
+        /// folder becomes one), each replacing the dataset of its name, and deletes the removed ones there. Rasters stay
+        /// in memory: GDAL 3.6's OpenFileGDB driver writes none.
+        /// </summary>
+        public void Save()
+        {
+            lock (Gate)
+            {
+                Gdal.Run("write", new JsonObject
+                {
+                    ["datasets"] = new JsonArray(Datasets.Values.Where(d => d.Kind != DatasetKind.Raster).Select(d => (JsonNode)Gdal.ToJson(d)).ToArray()),
+                    ["removed"] = new JsonArray(Removed.Select(n => (JsonNode)n).ToArray()),
+                }, Path);
+                Removed.Clear();
+            }
         }
 
         /// <summary>Splits "&lt;geodatabase&gt;/&lt;dataset&gt;" and finds both, or returns nulls.</summary>

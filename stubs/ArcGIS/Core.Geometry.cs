@@ -1,7 +1,7 @@
 // Stand-in for ArcGIS Pro (the host program, which can't be had here): ArcGIS.Core.Geometry as plain
-// coordinate holders. There is no geometry or projection engine: GeometryEngine.Project only re-tags a
-// geometry with the target spatial reference (coordinates unchanged), and ExportToWKT writes the held
-// coordinates as OGC WKT.
+// coordinate holders. There is no geometry engine of its own: GeometryEngine.Project transforms WGS84 <-> Web
+// Mercator by the spherical formulas and any other pair of references through GDAL's osr, and ExportToWKT
+// writes the held coordinates as OGC WKT.
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -77,7 +77,8 @@ namespace ArcGIS.Core.Geometry
         /// <summary>The smallest envelope holding all coordinates (null when empty).</summary>
         public abstract Envelope Extent { get; }
 
-        internal abstract Geometry Retag(SpatialReference spatialReference);
+        /// <summary>The same shape with each vertex (an envelope: each corner) replaced by <paramref name="map"/>'s, in the reference given.</summary>
+        internal abstract Geometry Map(Func<MapPoint, MapPoint> map, SpatialReference spatialReference);
         internal abstract void WriteWkt(StringBuilder sb);
 
         public override string ToString() => GeometryEngine.Instance.ExportToWKT(WktExportFlags.WktExportDefaults, this);
@@ -100,7 +101,11 @@ namespace ArcGIS.Core.Geometry
         public override GeometryType GeometryType => GeometryType.Point;
         public override bool IsEmpty => double.IsNaN(X) || double.IsNaN(Y);
         public override Envelope Extent => IsEmpty ? null : new Envelope(X, Y, X, Y, SpatialReference);
-        internal override Geometry Retag(SpatialReference sr) => new MapPoint(X, Y, sr);
+        internal override Geometry Map(Func<MapPoint, MapPoint> map, SpatialReference sr)
+        {
+            var p = map(this);
+            return new MapPoint(p.X, p.Y, sr);
+        }
         internal override void WriteWkt(StringBuilder sb) => sb.Append(IsEmpty ? "POINT EMPTY" : $"POINT ({Num(X)} {Num(Y)})");
     }
 
@@ -123,7 +128,7 @@ namespace ArcGIS.Core.Geometry
     {
         internal Polyline(IEnumerable<IEnumerable<MapPoint>> paths, SpatialReference sr) : base(paths, sr) { }
         public override GeometryType GeometryType => GeometryType.Polyline;
-        internal override Geometry Retag(SpatialReference sr) => new Polyline(Parts, sr);
+        internal override Geometry Map(Func<MapPoint, MapPoint> map, SpatialReference sr) => new Polyline(Parts.Select(p => p.Select(map)), sr);
         internal override void WriteWkt(StringBuilder sb) => sb.Append(
             IsEmpty ? "LINESTRING EMPTY"
             : Parts.Count == 1 ? $"LINESTRING ({Coords(Parts[0])})"
@@ -135,7 +140,7 @@ namespace ArcGIS.Core.Geometry
     {
         internal Polygon(IEnumerable<IEnumerable<MapPoint>> rings, SpatialReference sr) : base(rings, sr) { }
         public override GeometryType GeometryType => GeometryType.Polygon;
-        internal override Geometry Retag(SpatialReference sr) => new Polygon(Parts, sr);
+        internal override Geometry Map(Func<MapPoint, MapPoint> map, SpatialReference sr) => new Polygon(Parts.Select(p => p.Select(map)), sr);
         internal override void WriteWkt(StringBuilder sb) => sb.Append(IsEmpty ? "POLYGON EMPTY"
             : "POLYGON (" + string.Join(", ", Parts.Select(r => $"({Coords(Closed(r))})")) + ")");
 
@@ -160,7 +165,9 @@ namespace ArcGIS.Core.Geometry
         public override GeometryType GeometryType => GeometryType.Envelope;
         public override bool IsEmpty => double.IsNaN(XMin) || double.IsNaN(YMin);
         public override Envelope Extent => this;
-        internal override Geometry Retag(SpatialReference sr) => new Envelope(XMin, YMin, XMax, YMax, sr);
+        /// <summary>The envelope of the four mapped corners.</summary>
+        internal override Geometry Map(Func<MapPoint, MapPoint> map, SpatialReference sr) => ExtentOf(
+            new[] { (XMin, YMin), (XMax, YMin), (XMax, YMax), (XMin, YMax) }.Select(c => map(new MapPoint(c.Item1, c.Item2, SpatialReference))).ToList(), sr);
 
         public Envelope Union(Envelope other) => other is null ? this
             : new Envelope(Math.Min(XMin, other.XMin), Math.Min(YMin, other.YMin), Math.Max(XMax, other.XMax), Math.Max(YMax, other.YMax), SpatialReference);
@@ -193,7 +200,7 @@ namespace ArcGIS.Core.Geometry
         public static Polygon CreatePolygon(IEnumerable<IEnumerable<MapPoint>> rings, SpatialReference spatialReference = null) => new(rings, spatialReference);
     }
 
-    /// <summary>A from/to pair of spatial references (no transformation maths behind it).</summary>
+    /// <summary>A from/to pair of spatial references that GeometryEngine can project between.</summary>
     public sealed class ProjectionTransformation
     {
         private ProjectionTransformation(SpatialReference input, SpatialReference output) { InputSpatialReference = input; OutputSpatialReference = output; }
@@ -201,8 +208,15 @@ namespace ArcGIS.Core.Geometry
         public SpatialReference InputSpatialReference { get; }
         public SpatialReference OutputSpatialReference { get; }
 
-        public static ProjectionTransformation Create(SpatialReference inputSpatialReference, SpatialReference outputSpatialReference) =>
-            new(inputSpatialReference, outputSpatialReference);
+        /// <summary>Throws when the pair can't be projected (a pair that needs osr is asked of GDAL without points).</summary>
+        public static ProjectionTransformation Create(SpatialReference inputSpatialReference, SpatialReference outputSpatialReference)
+        {
+            ArgumentNullException.ThrowIfNull(inputSpatialReference);
+            ArgumentNullException.ThrowIfNull(outputSpatialReference);
+            if (!inputSpatialReference.Equals(outputSpatialReference) && GeometryEngine.Spherical(inputSpatialReference, outputSpatialReference) is null)
+                ArcGIS.Core.Data.Gdal.Project([], inputSpatialReference, outputSpatialReference);
+            return new(inputSpatialReference, outputSpatialReference);
+        }
     }
 
     public sealed class GeometryEngine
@@ -211,12 +225,34 @@ namespace ArcGIS.Core.Geometry
 
         public static GeometryEngine Instance { get; } = new();
 
-        /// <summary>No projection engine: the geometry comes back unchanged when the references are equal, otherwise with the same coordinates tagged with the target reference.</summary>
+        private const double EarthRadius = 6378137;
+
+        /// <summary>
+        /// The geometry as it is when the references are equal (or no target is given); between WGS84 and Web Mercator by
+        /// the spherical formulas; between other references through GDAL's osr, which throws when it can't.
+        /// </summary>
         public Geometry Project(Geometry geometry, SpatialReference outSpatialReference)
         {
             if (geometry is null) return null;
-            return outSpatialReference is null || Equals(geometry.SpatialReference, outSpatialReference) ? geometry : geometry.Retag(outSpatialReference);
+            var from = geometry.SpatialReference;
+            if (outSpatialReference is null || Equals(from, outSpatialReference)) return geometry;
+            if (from is null) throw new ArgumentException("The geometry has no spatial reference to project from.", nameof(geometry));
+            if (Spherical(from, outSpatialReference) is { } spherical) return geometry.Map(spherical, outSpatialReference);
+            var points = new List<MapPoint>();
+            geometry.Map(p => { points.Add(p); return p; }, from);
+            var projected = new Queue<MapPoint>(ArcGIS.Core.Data.Gdal.Project(points, from, outSpatialReference));
+            return geometry.Map(_ => projected.Dequeue(), outSpatialReference);
         }
+
+        /// <summary>The spherical formulas from WGS84 to Web Mercator or back; null for another pair.</summary>
+        internal static Func<MapPoint, MapPoint> Spherical(SpatialReference from, SpatialReference to) => (from.Wkid, to.Wkid) switch
+        {
+            (4326, 3857) => p => new MapPoint(EarthRadius * p.X * Math.PI / 180,
+                EarthRadius * Math.Log(Math.Tan(Math.PI / 4 + p.Y * Math.PI / 360)), to),
+            (3857, 4326) => p => new MapPoint(p.X / EarthRadius * 180 / Math.PI,
+                (2 * Math.Atan(Math.Exp(p.Y / EarthRadius)) - Math.PI / 2) * 180 / Math.PI, to),
+            _ => null,
+        };
 
         /// <summary>As <see cref="Project"/>, to the transformation's output reference.</summary>
         public Geometry ProjectEx(Geometry geometry, ProjectionTransformation projectionTransformation) =>

@@ -1,9 +1,11 @@
 // Stand-in for ArcGIS Pro (the host program, which can't be had here): ArcGIS.Desktop.Core (the open
-// project and its items, held in memory; the .aprx on disk is only a marker file so that file checks
-// pass), ArcGIS.Desktop.Core.Events (project opened/closed) and ArcGIS.Desktop.Core.Geoprocessing (the
-// few geoprocessing tools the add-in runs, done on the in-memory geodatabases; any other tool answers
-// success and does nothing).
+// project and its items, held in memory; saving writes its data into its file geodatabases and its maps into
+// the .aprx, in the stand-in's own JSON, not Pro's format), ArcGIS.Desktop.Core.Events (project opened/closed)
+// and ArcGIS.Desktop.Core.Geoprocessing (the few geoprocessing tools the add-in runs, done on the in-memory
+// geodatabases, with GDAL where it does the work; any other tool fails with a message naming it).
 using System.Globalization;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Events;
@@ -33,8 +35,8 @@ namespace ArcGIS.Desktop.Core
 
     /// <summary>
     /// The open project. Its maps live in memory for the life of the process; opening a project already
-    /// created or opened in this process gives back the same maps. Closing one raises ProjectClosedEvent,
-    /// opening one ProjectOpenedEvent.
+    /// created or opened in this process gives back the same maps, opening another reads its maps from its
+    /// file. Closing one raises ProjectClosedEvent, opening one ProjectOpenedEvent.
     /// </summary>
     public sealed class Project
     {
@@ -66,10 +68,17 @@ namespace ArcGIS.Desktop.Core
         public void SetDefaultGeoDatabasePath(string path) =>
             DefaultGeodatabasePath = string.IsNullOrWhiteSpace(path) ? throw new ArgumentException("A path is required.", nameof(path)) : path;
 
-        /// <summary>Writes the marker file at URI (not a real .aprx) and answers true.</summary>
+        /// <summary>
+        /// Writes the in-memory tables and feature classes of the default geodatabase and of the geodatabases its maps'
+        /// layers and tables point at into those file geodatabases (through GDAL), then its maps into the file at URI,
+        /// and answers true.
+        /// </summary>
         public Task<bool> SaveAsync()
         {
-            WriteMarker();
+            lock (GdbStore.Gate)
+                foreach (var path in ProjectFile.Databases(this).Append(DefaultGeodatabasePath).Select(GdbStore.PathOf).Distinct(StringComparer.OrdinalIgnoreCase))
+                    GdbStore.All.GetValueOrDefault(path)?.Save();
+            ProjectFile.Write(this);
             return Task.FromResult(true);
         }
 
@@ -79,7 +88,7 @@ namespace ArcGIS.Desktop.Core
             return Task.FromResult(true);
         }
 
-        /// <summary>Creates LocationPath/Name/Name.aprx (a marker file) and opens it. Null when a project file is already there.</summary>
+        /// <summary>Creates LocationPath/Name/Name.aprx (a project without maps) and opens it. Null when a project file is already there.</summary>
         public static Task<Project> CreateAsync(CreateProjectSettings settings)
         {
             ArgumentNullException.ThrowIfNull(settings);
@@ -90,13 +99,13 @@ namespace ArcGIS.Desktop.Core
             var uri = System.IO.Path.GetFullPath(System.IO.Path.Combine(location, name, name + ".aprx"));
             if (File.Exists(uri)) return Task.FromResult<Project>(null);
             var project = new Project(uri);
-            project.WriteMarker();
+            ProjectFile.Write(project);
             lock (Known) Known[uri] = project;
             SwitchTo(project);
             return Task.FromResult(project);
         }
 
-        /// <summary>Opens a project created or opened before in this process, or else an existing file as an empty project.</summary>
+        /// <summary>Opens a project created or opened before in this process, or else reads one from its file (one the stand-in wrote).</summary>
         public static Task<Project> OpenAsync(string path)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(path);
@@ -109,7 +118,9 @@ namespace ArcGIS.Desktop.Core
                 if (!Known.TryGetValue(uri, out project))
                 {
                     if (!File.Exists(uri)) throw new FileNotFoundException("No project file at this path.", uri);
-                    Known[uri] = project = new Project(uri);
+                    project = new Project(uri);
+                    ProjectFile.Read(project);
+                    Known[uri] = project;
                 }
             }
             SwitchTo(project);
@@ -122,12 +133,6 @@ namespace ArcGIS.Desktop.Core
         internal void AddItem(Item item)
         {
             lock (_items) _items.Add(item);
-        }
-
-        private void WriteMarker()
-        {
-            Directory.CreateDirectory(HomeFolderPath);
-            File.WriteAllText(URI, "ArcGIS Pro stand-in project marker (not a real .aprx): " + Name + Environment.NewLine);
         }
 
         private static void SwitchTo(Project next)
@@ -146,6 +151,81 @@ namespace ArcGIS.Desktop.Core
             if (next is null) return;
             Current = next;
             ProjectOpenedEvent.Publish(new ProjectEventArgs(next));
+        }
+    }
+
+    /// <summary>
+    /// The stand-in's own .aprx: JSON naming the default geodatabase and each map's layers (group, feature or raster
+    /// layers with their name, visibility and data connection, group layers with their content) and standalone tables.
+    /// </summary>
+    internal static class ProjectFile
+    {
+        private const string Format = "ArcGIS Pro stand-in project";
+        private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
+
+        private sealed record Member(string Kind, string Name, bool Visible, CIMStandardDataConnection Data, List<Member> Members);
+        private sealed record MapEntry(string Name, List<Member> Members);
+        private sealed record Content(string Format, string DefaultGeodatabase, List<MapEntry> Maps);
+
+        public static void Write(Project project)
+        {
+            var maps = project.GetItems<MapProjectItem>().Select(i => new MapEntry(i.Name, MembersOf(i.GetMap().Content))).ToList();
+            Directory.CreateDirectory(project.HomeFolderPath);
+            File.WriteAllText(project.URI, JsonSerializer.Serialize(new Content(Format, project.DefaultGeodatabasePath, maps), Options));
+        }
+
+        /// <summary>Adds the maps of the project's file to it; a file the stand-in didn't write is refused.</summary>
+        public static void Read(Project project)
+        {
+            Content content;
+            try { content = JsonSerializer.Deserialize<Content>(File.ReadAllText(project.URI), Options); }
+            catch (JsonException) { content = null; }
+            if (content?.Format != Format) throw new InvalidDataException($"{project.URI} is not a project file of the ArcGIS stand-in.");
+            if (!string.IsNullOrWhiteSpace(content.DefaultGeodatabase)) project.SetDefaultGeoDatabasePath(content.DefaultGeodatabase);
+            foreach (var entry in content.Maps ?? [])
+            {
+                var map = new Map(entry.Name);
+                project.AddItem(new MapProjectItem(map));
+                Add(map, entry.Members);
+            }
+        }
+
+        /// <summary>The geodatabase folders the project's layers and standalone tables point at.</summary>
+        public static IEnumerable<string> Databases(Project project) =>
+            project.GetItems<MapProjectItem>().Select(i => i.GetMap())
+                .SelectMany(m => m.GetLayersAsFlattenedList().Cast<MapMember>().Concat(m.StandaloneTables)
+                    .Concat(m.GetLayersAsFlattenedList().OfType<GroupLayer>().SelectMany(g => g.StandaloneTables)))
+                .Select(member => Data.DatabaseOf(member.GetDataConnection())).Where(d => !string.IsNullOrWhiteSpace(d));
+
+        private static List<Member> MembersOf(Members content)
+        {
+            lock (Members.Gate)
+                return content.Layers.Select(l => new Member(l switch { GroupLayer => "group", RasterLayer => "raster", _ => "feature" }, l.Name,
+                        l.IsVisible, l.GetDataConnection() as CIMStandardDataConnection, l is GroupLayer g ? MembersOf(g.Content) : null))
+                    .Concat(content.Tables.Select(t => new Member("table", t.Name, true, t.GetDataConnection() as CIMStandardDataConnection, null)))
+                    .ToList();
+        }
+
+        private static void Add(object container, List<Member> members)
+        {
+            foreach (var member in members ?? [])
+            {
+                if (member.Kind == "table")
+                {
+                    Map.Add(container, new StandaloneTable(new CIMStandaloneTable { Name = member.Name, DataConnection = member.Data }));
+                    continue;
+                }
+                Layer layer = member.Kind switch
+                {
+                    "group" => new GroupLayer(new CIMGroupLayer { Name = member.Name, Visibility = member.Visible }),
+                    "raster" => new RasterLayer(new CIMRasterLayer { Name = member.Name, Visibility = member.Visible, DataConnection = member.Data }),
+                    _ => new FeatureLayer(new CIMFeatureLayer
+                        { Name = member.Name, Visibility = member.Visible, FeatureTable = new CIMFeatureTable { DataConnection = member.Data } }),
+                };
+                lock (Members.Gate) Members.Of(container).Layers.Add(layer);
+                layer.Container = container;
+                if (layer is GroupLayer group) Add(group, member.Members);
+            }
         }
     }
 
@@ -205,7 +285,7 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
         IEnumerable<IGPMessage> ErrorMessages { get; }
     }
 
-    public static class Geoprocessing
+    public static partial class Geoprocessing
     {
         /// <summary>The values as the strings a tool receives (null as "", numbers in invariant culture).</summary>
         public static IReadOnlyList<string> MakeValueArray(params object[] args) =>
@@ -236,9 +316,12 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
         /// <summary>
         /// Runs the tool at once on the in-memory geodatabases. Known tools: management.CreateTable,
         /// management.AddField, management.Delete, management.DeleteField, management.Rename,
-        /// management.CreateFileGDB, conversion.FeatureClassToFeatureClass; they fail (IsFailed) when their
-        /// input is missing or their output exists (unless the overwriteoutput environment is true). Any other
-        /// tool answers success and does nothing. Outputs are never added to a map.
+        /// management.CopyRows, management.CopyRaster (cell for cell: it fails where the environments ask for a
+        /// snap raster, cell size or extent), conversion.FeatureClassToFeatureClass (its where clause only of the
+        /// form OBJECTID IN (…)), and through GDAL management.CreateFileGDB (a real empty file geodatabase) and
+        /// analysis.Identity (OGR's Layer.Identity, all attributes joined). They fail (IsFailed) when their input
+        /// is missing or their output exists (unless the overwriteoutput environment is true); any other tool fails
+        /// with a message naming it. Outputs are never added to a map.
         /// </summary>
         public static Task<IGPResult> ExecuteToolAsync(string toolPath, IEnumerable<string> values, IEnumerable<KeyValuePair<string, string>> environments = null,
             CancellationToken? cancellationToken = null, GPToolExecuteEventHandler callback = null, GPExecuteToolFlags flags = GPExecuteToolFlags.Default)
@@ -246,12 +329,11 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             ArgumentException.ThrowIfNullOrWhiteSpace(toolPath);
             cancellationToken?.ThrowIfCancellationRequested();
             var args = (values ?? []).ToList();
-            var overwrite = environments?.Any(e => e.Key.Equals("overwriteoutput", StringComparison.OrdinalIgnoreCase)
-                && e.Value.Equals("true", StringComparison.OrdinalIgnoreCase)) == true;
+            var env = (environments ?? []).ToDictionary(e => e.Key, e => e.Value, StringComparer.OrdinalIgnoreCase);
             GPResult result;
             try
             {
-                lock (GdbStore.Gate) result = Tools.Run(Tools.Normalize(toolPath), args, overwrite);
+                lock (GdbStore.Gate) result = Tools.Run(Tools.Normalize(toolPath), args, env);
             }
             catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException or GeodatabaseException)
             {
@@ -261,7 +343,7 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             return Task.FromResult<IGPResult>(result);
         }
 
-        private static class Tools
+        private static partial class Tools
         {
             /// <summary>"CreateTable_management" and "management.CreateTable" both become "management.createtable".</summary>
             public static string Normalize(string tool)
@@ -271,9 +353,10 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                 return tool.ToLowerInvariant();
             }
 
-            public static GPResult Run(string tool, IReadOnlyList<string> v, bool overwrite)
+            public static GPResult Run(string tool, IReadOnlyList<string> v, IReadOnlyDictionary<string, string> env)
             {
                 string Arg(int i) => i < v.Count ? v[i] : "";
+                var overwrite = env.GetValueOrDefault("overwriteoutput")?.Equals("true", StringComparison.OrdinalIgnoreCase) == true;
                 switch (tool)
                 {
                     case "management.createfilegdb":
@@ -281,8 +364,9 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                         var name = Arg(1).EndsWith(".gdb", StringComparison.OrdinalIgnoreCase) ? Arg(1) : Arg(1) + ".gdb";
                         var path = GdbStore.PathOf(Path.Combine(Arg(0), name));
                         if ((Directory.Exists(path) || GdbStore.Find(path) is not null) && !overwrite) return GPResult.Failed($"{path} already exists.");
-                        Directory.CreateDirectory(path);
-                        GdbStore.Open(path);
+                        if (Directory.Exists(path)) Directory.Delete(path, true);
+                        GdbStore.All.Remove(path);
+                        Gdal.Run("create", null, path);
                         return GPResult.Succeeded(path);
                     }
                     case "management.createtable":
@@ -296,10 +380,43 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                     {
                         var (_, input) = GdbStore.Resolve(Arg(0));
                         if (input is not { Kind: DatasetKind.FeatureClass }) return GPResult.Failed($"The input feature class {Arg(0)} does not exist.");
-                        var store = OpenStore(Arg(1));
-                        if (store.Datasets.ContainsKey(Arg(2)) && !overwrite) return GPResult.Failed($"{Arg(2)} already exists in {store.Path}.");
-                        store.Add(input.CopyAs(Arg(2)));
-                        return GPResult.Succeeded(Path.Combine(store.Path, Arg(2)));
+                        var where = Arg(3).Trim();
+                        var ids = ObjectIdList().Match(where);
+                        if (where.Length > 0 && !ids.Success)
+                            return GPResult.Failed($"The ArcGIS stand-in takes only a where clause of the form OBJECTID IN (…), not '{where}'.");
+                        var oids = where.Length == 0 ? null
+                            : ids.Groups[1].Value.Split(',', StringSplitOptions.TrimEntries).Select(long.Parse).ToHashSet();
+                        return AddCopy(Path.Combine(Arg(1), Arg(2)), name => input.CopyAs(name, oids: oids), overwrite);
+                    }
+                    case "management.copyrows":
+                    {
+                        var (_, input) = GdbStore.Resolve(Arg(0));
+                        if (input is not { Kind: DatasetKind.Table or DatasetKind.FeatureClass }) return GPResult.Failed($"The input table {Arg(0)} does not exist.");
+                        return AddCopy(Arg(1), name => input.CopyAs(name, DatasetKind.Table), overwrite);
+                    }
+                    case "management.copyraster":
+                    {
+                        var (_, input) = GdbStore.Resolve(Arg(0));
+                        if (input is not { Kind: DatasetKind.Raster }) return GPResult.Failed($"The input raster {Arg(0)} does not exist.");
+                        var resampling = env.Keys.Where(k => k is "snapRaster" or "cellSize" or "extent").ToList();
+                        if (resampling.Count > 0)
+                            return GPResult.Failed($"The ArcGIS stand-in copies rasters cell for cell; it does not resample them to the {string.Join(", ", resampling)} asked for.");
+                        return AddCopy(Arg(1), name => input.CopyAs(name), overwrite);
+                    }
+                    case "analysis.identity":
+                    {
+                        var (_, input) = GdbStore.Resolve(Arg(0));
+                        var (_, identity) = GdbStore.Resolve(Arg(1));
+                        if (input is not { Kind: DatasetKind.FeatureClass }) return GPResult.Failed($"The input feature class {Arg(0)} does not exist.");
+                        if (identity is not { Kind: DatasetKind.FeatureClass }) return GPResult.Failed($"The identity feature class {Arg(1)} does not exist.");
+                        if (Arg(3) is not ("" or "ALL")) return GPResult.Failed($"The ArcGIS stand-in joins all attributes (ALL), not {Arg(3)}.");
+                        var result = Gdal.Run("identity", new System.Text.Json.Nodes.JsonObject { ["input"] = Gdal.ToJson(input), ["identity"] = Gdal.ToJson(identity) });
+                        return AddCopy(Arg(2), name =>
+                        {
+                            var output = Gdal.FromJson(result, name);
+                            (output.ShapeType, output.SpatialReference) = (input.ShapeType, input.SpatialReference);
+                            return output;
+                        }, overwrite);
                     }
                     case "management.addfield":
                     {
@@ -327,7 +444,7 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                         {
                             var (store, data) = GdbStore.Resolve(item);
                             if (data is null) return GPResult.Failed($"{item} does not exist.");
-                            store.Datasets.Remove(data.Name);
+                            store.Remove(data);
                         }
                         return GPResult.Succeeded("true");
                     }
@@ -337,14 +454,26 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                         if (data is null) return GPResult.Failed($"{Arg(0)} does not exist.");
                         var newName = Path.GetFileName(Arg(1).TrimEnd('/', '\\'));
                         if (store.Datasets.TryGetValue(newName, out var other) && other != data) return GPResult.Failed($"{newName} already exists.");
-                        store.Datasets.Remove(data.Name);
+                        store.Remove(data);
                         data.Name = newName;
-                        store.Datasets[newName] = data;
+                        store.Add(data);
                         return GPResult.Succeeded(Path.Combine(store.Path, newName));
                     }
                     default:
-                        return GPResult.Succeeded("");
+                        return GPResult.Failed($"The ArcGIS stand-in does not run the tool {tool}.");
                 }
+            }
+
+            [GeneratedRegex(@"^OBJECTID\s+IN\s*\(\s*(\d+(?:\s*,\s*\d+)*)\s*\)$", RegexOptions.IgnoreCase)]
+            private static partial Regex ObjectIdList();
+
+            /// <summary>Adds the dataset made under the output path's name to the store of its folder (unless the name is taken and overwrite is off).</summary>
+            private static GPResult AddCopy(string outputPath, Func<string, DatasetData> make, bool overwrite)
+            {
+                var full = GdbStore.PathOf(outputPath);
+                var (store, name) = (OpenStore(Path.GetDirectoryName(full) ?? ""), Path.GetFileName(full));
+                if (store.Datasets.ContainsKey(name) && !overwrite) return GPResult.Failed($"{name} already exists in {store.Path}.");
+                return GPResult.Succeeded(Path.Combine(store.Path, store.Add(make(name)).Name));
             }
 
             private static GdbStore OpenStore(string path)

@@ -2,7 +2,8 @@
 // .Contracts, .Dialogs and .Threading.Tasks namespaces as plain classes (no WPF), so that modules, buttons,
 // dock panes and their view models run in a console host or a test. A host registers dock panes and
 // modules itself (DockPaneManager.Register, FrameworkApplication.RegisterModule) and "clicks" buttons with
-// PlugIn.Click(); MessageBox.Show writes to the trace and answers without any UI.
+// PlugIn.Click(); MessageBox.Show asks the host's prompt (MessageBox.Prompt) or, without one, writes to the
+// trace and answers without any UI.
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
@@ -220,11 +221,17 @@ namespace ArcGIS.Desktop.Framework.Dialogs
         public static bool operator !=(MessageBoxAnswer a, MessageBoxAnswer b) => !a.Equals(b);
     }
 
-    /// <summary>No UI: writes the message to the trace and answers at once.</summary>
+    /// <summary>Asks the host's prompt when one is set; otherwise no UI: writes the message to the trace and answers at once.</summary>
     public static class MessageBox
     {
         /// <summary>The stand-in's seam: when set, every Show answers with this button name (e.g. "Cancel", "No"); otherwise OK or Yes.</summary>
         public static string Answer { get; set; }
+
+        /// <summary>
+        /// The stand-in's seam for a host that shows messages (examples/EmdsHost sets a WPF message box): called with the
+        /// text, caption, button set and icon names, it answers the name of the button pressed. Unset, Show answers as above.
+        /// </summary>
+        public static Func<string, string, string, string, string> Prompt { get; set; }
 
         public static MessageBoxAnswer Show(string messageText) => Reply(messageText, "", "OK", "");
         public static MessageBoxAnswer Show(string messageText, string caption) => Reply(messageText, caption, "OK", "");
@@ -239,6 +246,7 @@ namespace ArcGIS.Desktop.Framework.Dialogs
 
         private static MessageBoxAnswer Reply(string text, string caption, string buttons, string icon)
         {
+            if (Prompt is { } prompt) return new MessageBoxAnswer(prompt(text, caption, buttons, icon));
             var answer = Answer ?? (buttons.StartsWith("Yes", StringComparison.OrdinalIgnoreCase) ? "Yes" : "OK");
             Trace.WriteLine($"[ArcGIS MessageBox] {caption}{(icon.Length > 0 ? " (" + icon + ")" : "")}: {text} [{buttons} -> {answer}]");
             return new MessageBoxAnswer(answer);

@@ -517,11 +517,15 @@ namespace ArcGIS.Desktop.Mapping
 
         public static (GdbStore Store, DatasetData Data) Resolve(CIMDataConnection connection)
         {
-            if (connection is not CIMStandardDataConnection { Dataset: { } dataset } standard) return (null, null);
-            var database = (standard.WorkspaceConnectionString ?? "").Split(';')
-                .Select(part => part.Trim()).FirstOrDefault(part => part.StartsWith("DATABASE=", StringComparison.OrdinalIgnoreCase))?[9..];
-            return string.IsNullOrWhiteSpace(database) ? (null, null) : GdbStore.Resolve(Path.Combine(database, dataset));
+            var database = DatabaseOf(connection);
+            return string.IsNullOrWhiteSpace(database) || connection is not CIMStandardDataConnection { Dataset: { } dataset }
+                ? (null, null) : GdbStore.Resolve(Path.Combine(database, dataset));
         }
+
+        /// <summary>The DATABASE= folder of a standard data connection, or null.</summary>
+        public static string DatabaseOf(CIMDataConnection connection) =>
+            ((connection as CIMStandardDataConnection)?.WorkspaceConnectionString ?? "").Split(';')
+                .Select(part => part.Trim()).FirstOrDefault(part => part.StartsWith("DATABASE=", StringComparison.OrdinalIgnoreCase))?[9..];
 
         public static (GdbStore Store, DatasetData Data) ResolveUri(Uri uri)
         {
