@@ -188,12 +188,6 @@ namespace ArcGIS.Core.Geometry
         public static MapPoint CreateMapPoint(double x, double y, SpatialReference spatialReference = null) => new(x, y, spatialReference);
     }
 
-    public static class PolylineBuilderEx
-    {
-        public static Polyline CreatePolyline(IEnumerable<MapPoint> points, SpatialReference spatialReference = null) => new([points], spatialReference);
-        public static Polyline CreatePolyline(IEnumerable<IEnumerable<MapPoint>> paths, SpatialReference spatialReference = null) => new(paths, spatialReference);
-    }
-
     public static class PolygonBuilderEx
     {
         public static Polygon CreatePolygon(IEnumerable<MapPoint> ring, SpatialReference spatialReference = null) => new([ring], spatialReference);

@@ -103,11 +103,6 @@ namespace ArcGIS.Desktop.Framework
             lock (Modules) { modules = Modules.Values.ToArray(); Modules.Clear(); }
             foreach (var module in modules) module.RunUninitialize();
         }
-
-        public static Module FindModule(string id)
-        {
-            lock (Modules) return Modules.GetValueOrDefault(id);
-        }
     }
 }
 
@@ -175,9 +170,6 @@ namespace ArcGIS.Desktop.Framework.Contracts
             OnShow(false);
             NotifyPropertyChanged(nameof(IsVisible));
         }
-
-        /// <summary>The stand-in's seam: what Pro does when the user presses F1 or the pane's help button.</summary>
-        public void RequestHelp() => OnHelpRequested();
 
         protected virtual void OnShow(bool isVisible) { }
         protected virtual void OnHelpRequested() { }

@@ -264,19 +264,6 @@ namespace ArcGIS.Desktop.Mapping
             LayersRemovedEvent.Publish(new LayerEventsArgs([layer]));
         }
 
-        /// <summary>Moves the layer within its container (raises LayersMovedEvent).</summary>
-        public void MoveLayer(Layer layer, int index)
-        {
-            if (layer?.Map != this) return;
-            var list = Members.Of(layer.Container).Layers;
-            lock (Members.Gate)
-            {
-                list.Remove(layer);
-                list.Insert(Math.Clamp(index, 0, list.Count), layer);
-            }
-            LayersMovedEvent.Publish(new LayerEventsArgs([layer]));
-        }
-
         internal static void Add(ILayerContainerEdit container, Layer layer, int index)
         {
             var members = Members.Of(container);

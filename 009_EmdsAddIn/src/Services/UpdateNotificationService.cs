@@ -86,24 +86,24 @@ public static class UpdateNotificationService
     /// <summary>Opens the release notes link of the last check that found an update; false when there is none or it fails.</summary>
     public static bool OpenReleaseNotes() => OpenLink(UiPreferences.Instance.LastAvailableUpdateReleaseNotesUrl);
 
-    /// <summary>The feed's JSON: <c>version</c>, <c>downloadUrl</c>, <c>releaseNotesUrl</c> (names in any case, or snake_case).</summary>
+    /// <summary>The feed's JSON: <c>version</c>, <c>downloadUrl</c>, <c>releaseNotesUrl</c> (names in any case).</summary>
     internal static UpdateFeed? ParseFeed(string json)
     {
         using var doc = JsonDocument.Parse(json);
         if (doc.RootElement.ValueKind != JsonValueKind.Object)
             return null;
-        string? Read(params string[] names)
+        string? Read(string name)
         {
             foreach (var property in doc.RootElement.EnumerateObject())
-                if (names.Any(n => string.Equals(n, property.Name, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(name, property.Name, StringComparison.OrdinalIgnoreCase)
                     && property.Value.ValueKind == JsonValueKind.String)
                     return property.Value.GetString();
             return null;
         }
-        var version = Read("version", "latestVersion", "latest_version");
+        var version = Read("version");
         return string.IsNullOrWhiteSpace(version)
             ? null
-            : new UpdateFeed(version.Trim(), Read("downloadUrl", "download_url"), Read("releaseNotesUrl", "release_notes_url"));
+            : new UpdateFeed(version.Trim(), Read("downloadUrl"), Read("releaseNotesUrl"));
     }
 
     private static bool TryParseVersion(string text, out Version version)

@@ -37,10 +37,6 @@ public sealed class TaskPipelineStepInspectorViewModel : ViewModelBase
     /// <summary>The step's engine_type ("CDP", "NETWEAVER", …); empty when not chosen yet.</summary>
     public string EngineType => ReadString("engine_type") ?? string.Empty;
 
-    /// <summary>Whether the step's settings came from a configuring wizard.</summary>
-    public bool IsConfiguredViaWizard =>
-        Step.Config.TryGetValue("configured_via_wizard", out var v) && string.Equals(ToText(v), "true", StringComparison.OrdinalIgnoreCase);
-
     /// <summary>
     /// The model file. A new path unpins the step from an earlier model snapshot and registry version,
     /// so the next run snapshots the file given here.
