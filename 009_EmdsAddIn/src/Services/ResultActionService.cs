@@ -56,7 +56,7 @@ internal static class ResultActionService
 
         ArcGisLayerPlacement placement;
         string? engineKind;
-        await using (var db = new EmdsDbContext(EmdsDbContextFactory.CreateOptions(WizardLauncher.ConnectionString)))
+        await using (var db = WizardLauncher.NewContext())
         {
             var task = await db.Tasks.AsNoTracking()
                 .Where(row => row.TaskId == result.TaskId)
@@ -105,7 +105,7 @@ internal static class ResultActionService
     public static async Task<IReadOnlyList<Result>> ResultsForNodeAsync(MainPaneNodeKey key, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(key);
-        await using var db = new EmdsDbContext(EmdsDbContextFactory.CreateOptions(WizardLauncher.ConnectionString));
+        await using var db = WizardLauncher.NewContext();
         var results = key.Kind switch
         {
             WorkspaceTreeNodeKind.Result => db.Results.Where(r => r.ResultId == key.Id),
@@ -127,7 +127,7 @@ internal static class ResultActionService
         if (located is not var (result, fgdb, metadata) || metadata?.IsRaster == true)
             return null;
         EmdsTask? task;
-        await using (var db = new EmdsDbContext(EmdsDbContextFactory.CreateOptions(WizardLauncher.ConnectionString)))
+        await using (var db = WizardLauncher.NewContext())
             task = await db.Tasks.AsNoTracking().FirstOrDefaultAsync(t => t.TaskId == result.TaskId, ct).ConfigureAwait(true);
         var table = await ResultFcLoader.LoadAsync(fgdb, result.TableName!).ConfigureAwait(true);
         return (metadata?.EngineKind ?? task?.EngineType ?? string.Empty).Trim().ToUpperInvariant() switch
@@ -185,7 +185,7 @@ internal static class ResultActionService
     public static async Task<ProvenanceSummary?> LoadProvenanceAsync(MainPaneNodeKey key, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(key);
-        await using var db = new EmdsDbContext(EmdsDbContextFactory.CreateOptions(WizardLauncher.ConnectionString));
+        await using var db = WizardLauncher.NewContext();
         var repository = new ProvenanceRepository(db);
         var provenance = key.Kind switch
         {
@@ -211,7 +211,7 @@ internal static class ResultActionService
     public static async Task<(Guid TaskId, Guid RunId, Guid? ParentRunId)?> RunTargetAsync(MainPaneNodeKey key, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(key);
-        await using var db = new EmdsDbContext(EmdsDbContextFactory.CreateOptions(WizardLauncher.ConnectionString));
+        await using var db = WizardLauncher.NewContext();
         Guid? runId = null, taskId = null;
         if (key.Kind == WorkspaceTreeNodeKind.Run)
         {
@@ -240,7 +240,7 @@ internal static class ResultActionService
     private static async Task<(Result Result, string Fgdb, ResultMetadataDto? Metadata)?> LocateAsync(
         Guid resultId, CancellationToken ct)
     {
-        await using var db = new EmdsDbContext(EmdsDbContextFactory.CreateOptions(WizardLauncher.ConnectionString));
+        await using var db = WizardLauncher.NewContext();
         var result = await db.Results.AsNoTracking()
             .FirstOrDefaultAsync(row => row.ResultId == resultId, ct).ConfigureAwait(true);
         if (result is null || string.IsNullOrWhiteSpace(result.TableName))
