@@ -380,7 +380,8 @@ public sealed class ArcGisFileGeodatabaseArtifactStore : IWorkflowArtifactStore
         // The count includes the column itself, so a count of 1 means the name is unique.
         int collisions = allColumns.Count(
             c => string.Equals(SanitizeIdentifier(c.Name).Take(64).AsString(), baseName, StringComparison.OrdinalIgnoreCase));
-        if (collisions <= 1)
+        // OBJECTID is the field every new table already has, so a column of that name is suffixed too.
+        if (collisions <= 1 && !string.Equals(baseName, "OBJECTID", StringComparison.OrdinalIgnoreCase))
         {
             return baseName;
         }

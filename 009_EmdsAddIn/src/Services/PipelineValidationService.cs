@@ -279,10 +279,11 @@ public static class PipelineValidationService
 
         private void ValidatePortfolio(WorkflowDefinitionStep step)
         {
+            // Without parameters the cost field and the budget are missing too, so their setup rows show.
             if (Json(step, "portfolio_parameters") is not { ValueKind: JsonValueKind.Object } parameters)
             {
                 Add(step, PipelineValidationIssueCode.PortfolioParametersRequired, "set up the portfolio parameters.");
-                return;
+                parameters = JsonSerializer.SerializeToElement(new { });
             }
             if (!parameters.TryGetProperty("CostField", out var cost) || cost.ValueKind != JsonValueKind.String || IsBlank(cost.GetString()))
                 Add(step, PipelineValidationIssueCode.PortfolioCostFieldRequired, "choose the field that holds each item's cost.");
@@ -294,6 +295,9 @@ public static class PipelineValidationService
 
         private void ValidateInput(WorkflowDefinitionStep step, Scope scope)
         {
+            // The runner reads an input table written into the step before any input source.
+            if (!IsBlank(Text(step, "input_table_json")))
+                return;
             var source = Text(step, "input_source").Trim().ToLowerInvariant();
             switch (source)
             {
@@ -334,7 +338,7 @@ public static class PipelineValidationService
                     })))
                     Add(step, PipelineValidationIssueCode.ArtifactInputRequired, "every artifact input must name the result it reads.");
             }
-            var v2 = python && string.Equals(Text(step, "python_contract").Trim(), "emds.python_task/v2", StringComparison.OrdinalIgnoreCase);
+            var v2 = python && IsPythonV2(step);
             var outputs = Json(step, "artifact_outputs");
             if (v2)
             {
@@ -397,8 +401,11 @@ public static class PipelineValidationService
             scope.Define(Text(step, "store_result_as"), tabular: !python);
             if (!python)
                 scope.Define(Text(step, "collect_rows_into"), tabular: true);
-            // A Python result never replaces a table already in the previous-result slot.
-            scope.Previous = python ? (Previous)Math.Max((int)scope.Previous, (int)Previous.NotTabular) : Previous.Tabular;
+            // A version 2 Python task's next_input output is a table that the executor passes on as
+            // the previous result; any other Python result never replaces a table already there.
+            var nextInput = python && IsPythonV2(step) && Json(step, "artifact_outputs") is { ValueKind: JsonValueKind.Object } outputs
+                && outputs.EnumerateObject().Any(port => string.Equals(port.Name, "next_input", StringComparison.OrdinalIgnoreCase));
+            scope.Previous = python && !nextInput ? (Previous)Math.Max((int)scope.Previous, (int)Previous.NotTabular) : Previous.Tabular;
         }
 
         private void ValidateLoop(WorkflowDefinitionStep step)
@@ -454,6 +461,9 @@ public static class PipelineValidationService
     private static bool IsBlank(string? value) => string.IsNullOrWhiteSpace(value);
 
     private static bool IsPython(string engine) => engine is "PYTHONSCRIPT" or "PYTHON_SCRIPT";
+
+    private static bool IsPythonV2(WorkflowDefinitionStep step) =>
+        string.Equals(Text(step, "python_contract").Trim(), "emds.python_task/v2", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>A JSON string is unwrapped; other values give their text, so the number 5 reads as "5".</summary>
     private static string Text(WorkflowDefinitionStep step, string key) =>

@@ -146,19 +146,8 @@ public static partial class WizardLauncher
             }
             default:
             {
-                // Engines without a wizard get their task row straight from the picker's choice.
                 using var ctx = NewContext();
-                var service = new TaskCreationService(new TaskRepository(ctx), new AnalysisRepository(ctx));
-                var created = await service.CreateAsync(new TaskCreationRequest(
-                    WorkspaceId: workspaceId,
-                    StudyId: sid,
-                    AnalysisId: aid,
-                    AnalysisName: string.Empty,
-                    Name: Resources.Format("CreateTaskDefaultNameFormat", engine),
-                    EngineType: engine,
-                    ModelPath: modelPath,
-                    ParentTaskId: taskId)).ConfigureAwait(true);
-                await PersistCreatedTaskAsync(ctx, created, SingleStepPayload(created)).ConfigureAwait(true);
+                await CreatePickedTaskAsync(ctx, workspaceId, study, aid, engine, modelPath, taskId).ConfigureAwait(true);
                 break;
             }
         }
@@ -167,6 +156,28 @@ public static partial class WizardLauncher
         {
             return await CreatedTaskSelection.ResolveAsync(ctx, workspaceId, before).ConfigureAwait(true);
         }
+    }
+
+    /// <summary>
+    /// Engines without a wizard get their task row straight from the picker's choice; like a wizard's
+    /// task, it reads the study's overlay.
+    /// </summary>
+    internal static async Task<EmdsTask> CreatePickedTaskAsync(EmdsDbContext ctx, Guid workspaceId, Study study, Guid analysisId,
+        string engine, string? modelPath, Guid? parentTaskId)
+    {
+        var service = new TaskCreationService(new TaskRepository(ctx), new AnalysisRepository(ctx));
+        var created = await service.CreateAsync(new TaskCreationRequest(
+            WorkspaceId: workspaceId,
+            StudyId: study.StudyId,
+            AnalysisId: analysisId,
+            AnalysisName: string.Empty,
+            Name: Resources.Format("CreateTaskDefaultNameFormat", engine),
+            EngineType: engine,
+            ModelPath: modelPath,
+            InputTables: StudyOverlayName.Resolve(study) is { } overlay ? JsonSerializer.Serialize(new[] { overlay }) : null,
+            ParentTaskId: parentTaskId)).ConfigureAwait(true);
+        await PersistCreatedTaskAsync(ctx, created, SingleStepPayload(created)).ConfigureAwait(true);
+        return created;
     }
 
     /// <summary>
@@ -492,18 +503,20 @@ public static partial class WizardLauncher
     /// <summary>The one-step workflow of a task made without a wizard: the task's engine, model and id.</summary>
     internal static WorkflowDefinitionPayload SingleStepPayload(EmdsTask task)
     {
+        var engine = (task.EngineType ?? string.Empty).Trim().ToUpperInvariant();
         var step = new WorkflowDefinitionStep
         {
             Name = task.Name,
             StepType = "task",
             Config = new Dictionary<string, object?>
             {
-                ["engine_type"] = (task.EngineType ?? string.Empty).Trim().ToUpperInvariant(),
+                ["engine_type"] = engine,
                 ["task_id"] = task.TaskId.ToString()
             }
         };
+        // A Python task's picked file is its script, which every reader of the step takes from script_path.
         if (!string.IsNullOrWhiteSpace(task.ModelPath))
-            step.Config["model_path"] = task.ModelPath;
+            step.Config[engine == "PYTHONSCRIPT" ? "script_path" : "model_path"] = task.ModelPath;
         var payload = new WorkflowDefinitionPayload { Name = task.Name };
         payload.Steps.Add(step);
         return payload;

@@ -137,9 +137,13 @@ public static partial class WizardLauncher
         var executor = new WorkflowDefinitionExecutor(runner, session);
         try
         {
-            if (resume == null)
-                return await executor.ExecuteAsync(payload, initialVariables, session.Cancellation.Token);
-            return await ExecuteResumedAsync(executor, payload, initialVariables, resume, session.Cancellation.Token);
+            var result = resume == null
+                ? await executor.ExecuteAsync(payload, initialVariables, session.Cancellation.Token)
+                : await ExecuteResumedAsync(executor, payload, initialVariables, resume, session.Cancellation.Token);
+            // Results that were not saved go in the run's note; the run still counts as finished.
+            if (runner.PersistenceFailures.Count > 0)
+                result.ErrorMessage ??= Resources.Format("PipelineRunResultsNotSavedFormat", string.Join("; ", runner.PersistenceFailures));
+            return result;
         }
         catch (OperationCanceledException) when (session.PauseRequested)
         {
@@ -264,18 +268,32 @@ public static partial class WizardLauncher
             await RunWithOptionsAsync(vm);
     }
 
-    /// <summary>RetryRun: runs the failed or cancelled run's pipeline again.</summary>
-    public static async Task RetryRunAsync(Guid runId)
+    /// <summary>RetryRun: runs the failed or cancelled run's pipeline again; a task's run, as Run task runs the task.</summary>
+    public static async Task RetryRunAsync(Guid runId, Guid? taskId = null)
+    {
+        if (await LoadRetryRunAsync(runId, taskId) is { } vm)
+            await RunWithOptionsAsync(vm);
+    }
+
+    /// <summary>
+    /// The builder view model that retries the run: for a task other than a WORKFLOW task, the task's run
+    /// as Run task builds it; otherwise the run's definition.
+    /// </summary>
+    internal static async Task<PipelineBuilderViewModel?> LoadRetryRunAsync(Guid runId, Guid? taskId, CancellationToken ct = default)
     {
         WorkflowRun? run;
+        EmdsTask? task;
         using (var ctx = NewContext())
-            run = await ctx.WorkflowRuns.AsNoTracking().FirstOrDefaultAsync(r => r.Id == runId);
+        {
+            run = await ctx.WorkflowRuns.AsNoTracking().FirstOrDefaultAsync(r => r.Id == runId, ct);
+            task = await ctx.Tasks.AsNoTracking().FirstOrDefaultAsync(t => t.TaskId == taskId, ct);
+        }
         if (run?.WorkflowDefinitionId is not { } definitionId)
-            return;
-        var vm = await CreatePipelineBuilderViewModelAsync(definitionId, null, run.AnalysisId ?? Guid.Empty, run.StudyId ?? Guid.Empty,
-            run.WorkspaceId ?? Guid.Empty);
-        if (vm != null)
-            await RunWithOptionsAsync(vm);
+            return null;
+        if (task != null && !string.Equals(task.EngineType, "WORKFLOW", StringComparison.OrdinalIgnoreCase))
+            return await LoadTaskRunAsync(task.TaskId, ct);
+        return await CreatePipelineBuilderViewModelAsync(definitionId, null, run.AnalysisId ?? Guid.Empty, run.StudyId ?? Guid.Empty,
+            run.WorkspaceId ?? Guid.Empty, ct: ct);
     }
 
     /// <summary>Asks for the run options when the pipeline has inputs, runs it, tells the outcome and refreshes the pane.</summary>

@@ -421,11 +421,16 @@ public static partial class WizardLauncher
     {
         // "stop_partial" is the failure mode stored on every single-step definition created here.
         var payloadJson = JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = false });
+        // Definition names are unique in a workspace: a taken name gets the first 8 hex digits of the
+        // task id, as a cloned definition's name does (InlineTaskSetupService).
+        var name = payload.Name ?? task.Name;
+        if (await ctx.WorkflowDefinitions.AnyAsync(d => d.WorkspaceId == task.WorkspaceId && d.Name == name, ct))
+            name += " " + task.TaskId.ToString("N")[..8];
         var wfDef = new WorkflowDefinition
         {
             WorkflowDefinitionId = Guid.NewGuid(),
             WorkspaceId = task.WorkspaceId,
-            Name = payload.Name ?? task.Name,
+            Name = name,
             Description = payload.Description,
             Payload = payloadJson,
             FailureMode = "stop_partial"

@@ -334,7 +334,7 @@ namespace Emds.AddIn.ViewModels
                     await WizardLauncher.RunPipelineAsync(owner.Kind, owner.Id).ConfigureAwait(true);
                     return true;
                 case Presentation.ContextualActionId.RetryRun when IdOf(WorkspaceTreeNodeKind.Run) is { } run:
-                    await WizardLauncher.RetryRunAsync(run).ConfigureAwait(true);
+                    await WizardLauncher.RetryRunAsync(run, IdOf(WorkspaceTreeNodeKind.Task)).ConfigureAwait(true);
                     return true;
                 case Presentation.ContextualActionId.ViewProgress when IdOf(WorkspaceTreeNodeKind.Run) is { } run:
                     WizardLauncher.ViewProgress(run);

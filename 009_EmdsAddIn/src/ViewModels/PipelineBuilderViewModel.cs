@@ -6,6 +6,7 @@ using Emds.AddIn.Services.Provenance;
 using Emds.Core.Domain;
 using Emds.Data;
 using Emds.Data.Repositories;
+using Emds.Data.Services;
 using Emds.Workflow.Execution;
 using Emds.Workflow.Steps;
 using Microsoft.EntityFrameworkCore;
@@ -409,6 +410,11 @@ public sealed class PipelineBuilderViewModel : ViewModelBase
         }
 
         await using var ctx = WizardLauncher.NewContext();
+        var shadowId = AnalysisId == Guid.Empty ? null : ShadowPipelineSyncService.ShadowDefinitionIdOf(await ctx.Analyses.AsNoTracking()
+            .Where(a => a.AnalysisId == AnalysisId).Select(a => a.Metadata).FirstOrDefaultAsync(ct));
+        // The analysis pipeline's task steps stand for its tasks, and a sync drops a step without one.
+        if (WorkflowDefinitionId != Guid.Empty && shadowId == WorkflowDefinitionId)
+            await AddTaskRowsAsync(ctx, Payload.Steps, null, ct);
         var definition = WorkflowDefinitionId == Guid.Empty
             ? null
             : await ctx.WorkflowDefinitions.FirstOrDefaultAsync(d => d.WorkflowDefinitionId == WorkflowDefinitionId, ct);
@@ -436,17 +442,38 @@ public sealed class PipelineBuilderViewModel : ViewModelBase
 
         // A task's own definition feeds the analysis shadow pipeline, so that one is resynced; the
         // shadow itself is not, as a sync would rewrite what was just saved.
-        if (AnalysisId != Guid.Empty)
-        {
-            var metadata = await ctx.Analyses.AsNoTracking()
-                .Where(a => a.AnalysisId == AnalysisId).Select(a => a.Metadata).FirstOrDefaultAsync(ct);
-            if (ShadowPipelineSyncService.ShadowDefinitionIdOf(metadata) != WorkflowDefinitionId)
-                await ShadowPipelineSyncService.TrySyncForAnalysisAsync(ctx, AnalysisId, ct);
-        }
+        if (AnalysisId != Guid.Empty && shadowId != WorkflowDefinitionId)
+            await ShadowPipelineSyncService.TrySyncForAnalysisAsync(ctx, AnalysisId, ct);
 
         _draftOrigin = null;
         IsDirty = false;
         StatusMessage = Resources.Format("PipelineBuilderSavedFormat", definition.Name);
+    }
+
+    /// <summary>
+    /// Gives each task step without a task its task row (under the task of the step it sits in) and
+    /// writes the row's id into the step; a scenario variant stays as it is.
+    /// </summary>
+    private async Task AddTaskRowsAsync(EmdsDbContext ctx, IEnumerable<WorkflowDefinitionStep> steps, Guid? parentTaskId, CancellationToken ct)
+    {
+        foreach (var step in steps)
+        {
+            var taskId = parentTaskId;
+            if (step.StepType == "task" && !step.Config.ContainsKey("scenario_variant"))
+            {
+                if (!Guid.TryParse(WizardLauncher.GetStepConfigString(step, "task_id"), out var id))
+                {
+                    var engine = WizardLauncher.GetStepConfigString(step, "engine_type");
+                    id = (await new TaskCreationService(new TaskRepository(ctx), new AnalysisRepository(ctx)).CreateAsync(new TaskCreationRequest(
+                        WorkspaceId, StudyId, AnalysisId, string.Empty, string.IsNullOrWhiteSpace(step.Name) ? engine : step.Name, engine,
+                        WizardLauncher.GetStepConfigString(step, "model_path"), ParentTaskId: parentTaskId), ct)).TaskId;
+                    step.Config["task_id"] = id.ToString("D");
+                }
+                taskId = id;
+            }
+            await AddTaskRowsAsync(ctx, step.Children, taskId, ct);
+            await AddTaskRowsAsync(ctx, step.ElseChildren, taskId, ct);
+        }
     }
 
     /// <summary>
@@ -492,8 +519,10 @@ public sealed class PipelineBuilderViewModel : ViewModelBase
             await recorder.CompleteRunAsync(runContext, result.Success ? "completed" : "failed", result.ErrorMessage, ct);
             if (IsScenarioMode && result.Success)
                 _lastScenarioRun = runContext;
+            // A finished run's note tells the results that were not saved.
             StatusMessage = result.Success
                 ? Resources.Format("PipelineBuilderRunFinishedFormat", Payload.Name, result.Events.Count)
+                  + (result.ErrorMessage is { } note ? " " + note : string.Empty)
                 : Resources.Format("PipelineBuilderRunFailedFormat", Payload.Name, result.ErrorMessage);
             return result;
         }

@@ -159,7 +159,8 @@ public sealed class Issue14CreationTests : IDisposable
             new ZallevexEngineAdapter(_folder, new DefaultProcessRunner()), engine, new SmileEngineAdapter());
         async Task<PortfolioParameters> Route(string parameters)
         {
-            var step = new WorkflowDefinitionStep { StepType = "task", Config = new() { ["engine_type"] = "PORTFOLIO", ["portfolio_parameters"] = parameters } };
+            var step = new WorkflowDefinitionStep { StepType = "task", Config = new() { ["engine_type"] = "PORTFOLIO", ["portfolio_parameters"] = parameters,
+                ["input_table_json"] = EngineTestData.ToXml(new System.Data.DataTable("items") { Columns = { "ItemId", "COST", "Benefit" } }) } };
             await router.RunTaskAsync(step, new Dictionary<string, object?>(), CancellationToken.None);
             return engine.Parameters!;
         }

@@ -30,11 +30,12 @@ public sealed class Issue14PipelineTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    private async Task<(Workspace, Study, Analysis)> SeedAsync()
+    /// <summary>A workspace (its project in <paramref name="folder"/>), a study and an analysis in the master database.</summary>
+    internal static async Task<(Workspace, Study, Analysis)> SeedAsync(string folder)
     {
         WizardLauncher.EnsureDbDirectoryExists();
         await (await EmdsDbContextFactory.CreateAndEnsureSchemaAsync(WizardLauncher.ConnectionString)).DisposeAsync();
-        var workspace = new Workspace { Name = "Forest", ProjectFile = Path.Combine(_folder, "forest.aprx") };
+        var workspace = new Workspace { Name = "Forest", ProjectFile = Path.Combine(folder, "forest.aprx") };
         var study = new Study { WorkspaceId = workspace.WorkspaceId, Name = "Watersheds" };
         var analysis = new Analysis { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, Name = "Soil" };
         await using var db = WizardLauncher.NewContext();
@@ -50,7 +51,7 @@ public sealed class Issue14PipelineTests : IDisposable
         await Stands.PutOnActiveMapAsync(_folder);
         // ArcGisResultPersistenceService draws through 002's WPF TruthValueScheme (see PipelineRunTests).
         WizardLauncher.ResultPersistenceServiceFactory = (db, _) => new PipelineRunTests.ResultRowPersistence(db);
-        var (workspace, study, analysis) = await SeedAsync();
+        var (workspace, study, analysis) = await SeedAsync(_folder);
 
         var builder = new PipelineBuilderViewModel { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, AnalysisId = analysis.AnalysisId };
         builder.NewPipeline("Flow");
@@ -118,7 +119,7 @@ public sealed class Issue14PipelineTests : IDisposable
         Geodatabase.CreateInMemoryFeatureClass(Path.Combine(_folder, "data.gdb"), "stands", GeometryType.Point,
             SpatialReferences.WebMercator, new Field("SLOPE", FieldType.Double));
         await Project.CreateAsync(new CreateProjectSettings { Name = "forest", LocationPath = _folder });
-        var (workspace, study, analysis) = await SeedAsync();
+        var (workspace, study, analysis) = await SeedAsync(_folder);
         var loop = new WorkflowDefinitionStep { Id = "years", StepType = "for_loop", Name = "Years" };
         foreach (var (key, value) in new Dictionary<string, object?> { ["loop_type"] = "range", ["start"] = 0, ["end"] = 2, ["step"] = 1, ["variable_name"] = "year" })
             loop.Config[key] = value;

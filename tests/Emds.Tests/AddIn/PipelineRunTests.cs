@@ -21,8 +21,8 @@ namespace Emds.Tests.AddIn;
 [CollectionDefinition(Name)]
 public sealed class ArcGisHost { public const string Name = "ArcGIS host"; }
 
-/// <summary>Two stands (slope 10 dense, 40 sparse) as the layer "Stands" of a new project's active map, and a
-/// CDP model that weighs slope three times cover.</summary>
+/// <summary>Two stands (slope 10 dense costing 300, 40 sparse costing 100) as the layer "Stands" of a new project's
+/// active map, and a CDP model that weighs slope three times cover.</summary>
 internal static class Stands
 {
     public static string WriteCdpModel(string folder)
@@ -44,11 +44,11 @@ internal static class Stands
     {
         var gdb = Path.Combine(folder, "data.gdb");
         var stands = Geodatabase.CreateInMemoryFeatureClass(gdb, "stands", GeometryType.Point, SpatialReferences.WebMercator,
-            new Field("SLOPE", FieldType.Double), new Field("COVER", FieldType.String));
-        foreach (var (slope, cover) in new[] { (10.0, "Dense"), (40.0, "Sparse") })
+            new Field("SLOPE", FieldType.Double), new Field("COVER", FieldType.String), new Field("COST", FieldType.Double));
+        foreach (var (slope, cover, cost) in new[] { (10.0, "Dense", 300.0), (40.0, "Sparse", 100.0) })
         {
             using var buffer = stands.CreateRowBuffer();
-            (buffer["SLOPE"], buffer["COVER"]) = (slope, cover);
+            (buffer["SLOPE"], buffer["COVER"], buffer["COST"]) = (slope, cover, cost);
             buffer["Shape"] = MapPointBuilderEx.CreateMapPoint(slope, slope, SpatialReferences.WebMercator);
             stands.CreateRow(buffer).Dispose();
         }

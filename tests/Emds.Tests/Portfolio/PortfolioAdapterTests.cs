@@ -19,7 +19,7 @@ public class PortfolioAdapterTests
         var step = new WorkflowDefinitionStep { Config = { ["engine_type"] = "PORTFOLIO", ["input_table_json"] = xml.ToString(),
             ["portfolio_parameters"] = """{"Strategy":1,"Direction":0,"OverallBudget":70,"PortfolioName":"Plan"}""" } };
 
-        var result = (PortfolioResult)(await new EngineRoutingTaskRunner(null!, null!, null!, adapter, null!).RunTaskAsync(step, new Dictionary<string, object?>(), default))!;
+        var result = ((PortfolioTaskOutput)(await new EngineRoutingTaskRunner(null!, null!, null!, adapter, null!).RunTaskAsync(step, new Dictionary<string, object?>(), default))!).Result;
 
         Assert.Equal("p3,p5,p2,p1,p4", string.Join(",", result.Rows.Select(r => r.ItemId)));
         Assert.Equal("10101", string.Join("", result.Rows.Select(r => r.InPortfolioSort)));

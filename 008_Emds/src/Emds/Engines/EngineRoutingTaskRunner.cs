@@ -118,9 +118,12 @@ public sealed class EngineRoutingTaskRunner : IWorkflowTaskRunner
 
         var p = ReadPortfolioParameters(paramsJson);
 
-        var rows = ReadPortfolioRows(input);
-
-        return await _portfolio.RunAsync(rows, p, ct);
+        // The rows are read from the parameters' fields, and the results are joined back onto the
+        // input rows in their order, so the output is a table of the input's rows.
+        var result = await _portfolio.RunAsync(PortfolioTableProjection.ReadRows(input, p), p, ct);
+        var output = PortfolioTableProjection.JoinOutput(input, result.Rows, PortfolioTableProjection.UniqueColumn(input, p),
+            ConfigString(step, "output_column_prefix") ?? string.Empty);
+        return new PortfolioTaskOutput(result, output);
     }
 
     /// <summary>
@@ -241,32 +244,5 @@ public sealed class EngineRoutingTaskRunner : IWorkflowTaskRunner
             // case.
             return new DataTable();
         }
-    }
-
-    private static IReadOnlyList<PortfolioInputRow> ReadPortfolioRows(DataTable t)
-    {
-        var rows = new List<PortfolioInputRow>(t.Rows.Count);
-
-        // Column presence is checked once per table rather than per row; missing columns fall back
-        // to defaults.
-        var hasItemId = t.Columns.Contains("ItemId");
-        var hasCost = t.Columns.Contains("Cost");
-        var hasBenefit = t.Columns.Contains("Benefit");
-        var hasPri = t.Columns.Contains("Prioritization");
-        var hasBudget = t.Columns.Contains("BudgetCode");
-
-        foreach (DataRow r in t.Rows)
-        {
-            // Missing or DBNull numbers become 0.0 and a missing BudgetCode becomes "B1"; a value
-            // Convert cannot turn into a double throws.
-            rows.Add(new PortfolioInputRow(
-                hasItemId ? Convert.ToString(r["ItemId"]) ?? string.Empty : string.Empty,
-                hasCost && !r.IsNull("Cost") ? Convert.ToDouble(r["Cost"]) : 0.0,
-                hasBenefit && !r.IsNull("Benefit") ? Convert.ToDouble(r["Benefit"]) : 0.0,
-                hasPri && !r.IsNull("Prioritization") ? Convert.ToDouble(r["Prioritization"]) : 0.0,
-                hasBudget ? Convert.ToString(r["BudgetCode"]) ?? "B1" : "B1"));
-        }
-
-        return rows;
     }
 }

@@ -57,8 +57,9 @@ internal static class TaskSubtreePayloadBuilder
         var root = path[path.Count - 1];
 
         // A missing or blank input_source counts as reading the previous result; a top-level seed
-        // keeps its own input.
-        if (containers.Count > 0 && ReadsPreviousResult(root))
+        // keeps its own input unless a parent output is given (a child task added after its parent
+        // is placed at the top level).
+        if (ReadsPreviousResult(root) && (containers.Count > 0 || !string.IsNullOrWhiteSpace(parentOutputTable)))
         {
             if (string.IsNullOrWhiteSpace(parentOutputTable))
             {

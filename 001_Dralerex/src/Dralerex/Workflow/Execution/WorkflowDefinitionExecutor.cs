@@ -251,7 +251,9 @@ public sealed class WorkflowDefinitionExecutor
             var forwarded = outcome.ArtifactOutputs.FirstOrDefault(entry =>
                 string.Equals(entry.Port, "next_input", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(entry.Port, "netweaver_output", StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(entry.Port, "effective_output", StringComparison.OrdinalIgnoreCase));
+                string.Equals(entry.Port, "effective_output", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(entry.Port, "cdp_output", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(entry.Port, "engine_output", StringComparison.OrdinalIgnoreCase));
             if (forwarded is not null)
             {
                 result.Variables["__previous_step_output_artifact__"] = forwarded.Reference;
