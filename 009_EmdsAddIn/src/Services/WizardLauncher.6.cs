@@ -34,10 +34,10 @@ public static partial class WizardLauncher
     private static readonly Lazy<ServiceProvider> Engines =
         new(() => new ServiceCollection().AddEmdsEngines(EnginesRoot).BuildServiceProvider());
 
-    /// <summary>The CDP engine of <see cref="EnginesRoot"/>, shared by model summaries and snapshots.</summary>
     private static TaskCreationService NewTaskCreationService(EmdsDbContext ctx) =>
         new(new TaskRepository(ctx), new AnalysisRepository(ctx));
 
+    /// <summary>The CDP engine of <see cref="EnginesRoot"/>, shared by model summaries and snapshots.</summary>
     internal static ICdpEngine SharedCdpEngine => Engines.Value.GetRequiredService<ICdpEngine>();
 
     /// <summary>The NetWeaver engine of <see cref="EnginesRoot"/>, shared by model summaries and snapshots.</summary>
@@ -200,26 +200,7 @@ public static partial class WizardLauncher
             return;
         }
 
-        Guid? definitionId;
-        Analysis? analysis;
-        using (var ctx = NewContext())
-        {
-            analysis = await ctx.Analyses.AsNoTracking().FirstOrDefaultAsync(a => a.AnalysisId == analysisId).ConfigureAwait(true);
-            definitionId = analysis == null
-                ? null
-                : await new ShadowPipelineSyncService().SyncForAnalysisAsync(ctx, analysisId).ConfigureAwait(true);
-        }
-        if (analysis == null || definitionId is not { } defId || defId == Guid.Empty)
-        {
-            ShowMessage(Resources.ResourceString("PipelineBuilderNoAnalysisPipeline"),
-                Resources.ResourceString("PipelineBuilderCaption"));
-            return;
-        }
-
-        var vm = await CreatePipelineBuilderViewModelAsync(defId, taskId: null, analysisId: analysisId,
-            studyId: analysis.StudyId, workspaceId: analysis.WorkspaceId).ConfigureAwait(true);
-        if (vm != null)
-            await ShowPipelineBuilderButton.ShowOrActivateForAsync(vm).ConfigureAwait(true);
+        await OpenPipelineBuilderForAnalysisAsync(analysisId).ConfigureAwait(true);
     }
 
     /// <summary>
