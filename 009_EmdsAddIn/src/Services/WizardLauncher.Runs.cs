@@ -173,7 +173,7 @@ public static partial class WizardLauncher
 
     /// <summary>The note recorded with a run that ended in a cancellation: paused after an iteration, or cancelled.</summary>
     internal static string CancelledRunNote(OperationCanceledException ex) =>
-        ex is PipelineRunPausedException ? ex.Message : "Cancelled by the user.";
+        ex is PipelineRunPausedException ? ex.Message : Resources.ResourceString("RunCancelledByUser");
 
     /// <summary>Pane "Open builder" / OpenPipelineBuilder: the task's pipeline, or the analysis's shadow pipeline.</summary>
     public static Task OpenPipelineBuilderForNodeAsync(WorkspaceTreeNodeKind kind, Guid id) =>
