@@ -20,10 +20,14 @@ internal sealed class SchemaAnswer
     private int _depth;
     private readonly HashSet<string> _expanding = [];
     private readonly HashSet<string> _ids = [];
+    private readonly HashSet<string>? _citable;
 
     public SchemaAnswer(IReadOnlyList<string> contents)
     {
         _all = string.Join("\n", contents);
+        // Notes that list the names a number may be cited by ("... or use one of: score, margin.").
+        if (Regex.Match(_all, @"use one of: ([\w, ]+)") is { Success: true } listed)
+            _citable = listed.Groups[1].Value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // The last message (the user's) is read first: it carries the evidence or context.
         foreach (var content in contents.Reverse())
             foreach (var json in EmbeddedJson(content))
@@ -148,7 +152,8 @@ internal sealed class SchemaAnswer
 
     /// <summary>
     /// Numbers take the nearest enclosing name (an object's name/title/label field), or their own
-    /// key; strings are kept as text facts. An object's scalars come before its children.
+    /// key, kept only when the request's list of citable names holds it; strings are kept as text
+    /// facts. An object's scalars come before its children.
     /// </summary>
     private void Collect(JsonNode? node, string? label)
     {
@@ -163,7 +168,8 @@ internal sealed class SchemaAnswer
         foreach (var (key, value) in obj)
         {
             if (value is not JsonValue scalar) continue;
-            if (scalar.GetValueKind() == JsonValueKind.Number) _numbers.Add((own ?? label ?? key, scalar.GetValue<double>()));
+            if (scalar.GetValueKind() == JsonValueKind.Number && (own ?? label ?? (_citable?.Contains(key) == false ? null : key)) is { } name)
+                _numbers.Add((name, scalar.GetValue<double>()));
             else if (scalar.GetValueKind() == JsonValueKind.String && scalar.GetValue<string>().Trim() is { Length: > 0 and <= 200 } text && !_texts.Contains(text))
                 _texts.Add(text);
         }
