@@ -261,7 +261,7 @@ namespace Emds.AddIn.Services
         /// <summary>
         /// Optional keys are added only when they hold a value. Provenance keys are added last.
         /// </summary>
-        private static string SerializeMetadata(ResultPersistenceRequest request)
+        internal static string SerializeMetadata(ResultPersistenceRequest request)
         {
             // Keep the JSON small but enough to reconstruct what the user
             // chose for this run. Engine-specific keys keep dispatch legible.

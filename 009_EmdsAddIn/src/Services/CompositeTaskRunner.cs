@@ -1040,6 +1040,14 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
             var service = _resultPersistence.ServiceFactory(db, null);
             // Per-execution short id so each pipeline run keeps its own result lineage chain.
             var lineageShortId = (stepRunContext?.StepRunId ?? Guid.NewGuid()).ToString("N").Substring(0, 8);
+            // The viewers read the step's mappings and a NetWeaver run's topic columns, named as the
+            // engine named them (EngineFieldNaming, the input's columns reserved).
+            var topicFields = string.Equals(engineType, "NETWEAVER", StringComparison.OrdinalIgnoreCase)
+                ? Emds.Engines.Schema.EngineFieldNaming.NetWeaverTopicFieldsFor(
+                    (ReadStepConfigNode(step, "selected_topics") as JsonArray ?? new JsonArray()).Select(topic => topic?.ToString() ?? string.Empty),
+                    ExtractString(step, "output_column_prefix") ?? string.Empty,
+                    ReadConfiguredInputTable(step)?.Columns.Cast<DataColumn>().Select(column => column.ColumnName))
+                : null;
             var request = new ResultPersistenceRequest(
                 _workspaceId,
                 _studyId,
@@ -1054,9 +1062,9 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
                 originalModelPath,
                 ExtractString(step, "display_field"),
                 ExtractString(step, "primary_key"),
-                null,
-                null,
-                null,
+                (ReadStepConfigNode(step, "field_mappings") as JsonObject)?.ToDictionary(pair => pair.Key, pair => pair.Value?.ToString() ?? string.Empty),
+                topicFields?.ToDictionary(fields => fields.Topic, fields => fields.ScoreColumn),
+                topicFields?.ToDictionary(fields => fields.Topic, fields => fields.DissatisfactionColumn),
                 null,
                 null,
                 ExtractMetadata(result),
@@ -1236,6 +1244,10 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
         }
         return JsonSerializer.Serialize(raw);
     }
+
+    /// <summary>A step config value as JSON; null when the key is missing or null.</summary>
+    private static JsonNode? ReadStepConfigNode(WorkflowDefinitionStep step, string key)
+        => SerializeStepConfigValue(step, key) is { } json ? JsonNode.Parse(json) : null;
 
     internal static string? SerializeInputRefs(WorkflowDefinitionStep step)
     {

@@ -389,7 +389,7 @@ public static partial class WizardLauncher
             }
         }
 
-        return await CreatePipelineBuilderViewModelAsync(
+        var builder = await CreatePipelineBuilderViewModelAsync(
             workflowDefinitionId,
             taskId: taskId,
             analysisId: analysisId,
@@ -398,6 +398,11 @@ public static partial class WizardLauncher
             taskRunPlan: null,
             scenarioStep: scenarioStep,
             ct: ct).ConfigureAwait(true);
+        // A scenario's runs are compared with the task's latest completed baseline run, their parent.
+        if (builder != null && scenarioStep != null)
+            builder.BaselineRunId = (await new ScenarioPathExecutionService()
+                .FindLatestCompletedBaselineRunForTaskAsync(new WizardDbContextFactory(), taskId, ct).ConfigureAwait(true))?.Id;
+        return builder;
     }
 
     /// <summary>Open a transient baseline rerun pipeline for a specific scenario result row.</summary>

@@ -56,6 +56,9 @@ public sealed class PipelineBuilderViewModel : ViewModelBase
     /// <summary>True when the builder holds a scenario variant of a pipeline; its runs are recorded as scenario runs.</summary>
     public bool IsScenarioMode { get; set; }
 
+    /// <summary>The baseline run a scenario-mode builder's runs are recorded under as their parent; null for none.</summary>
+    public Guid? BaselineRunId { get; set; }
+
     public Guid WorkspaceId { get; set; }
     public Guid StudyId { get; set; }
     public Guid AnalysisId { get; set; }
@@ -480,7 +483,7 @@ public sealed class PipelineBuilderViewModel : ViewModelBase
         var recorder = new WorkflowRunRecorder(new ProvenanceRepository(db));
         var runKind = IsScenarioMode ? "scenario" : "baseline";
         var runContext = await recorder.StartRunAsync(new StartWorkflowRunRequest(
-            WorkspaceId, StudyId, AnalysisId, WorkflowDefinitionId, _lastRevisionId, runKind, Label: Payload.Name), ct);
+            WorkspaceId, StudyId, AnalysisId, WorkflowDefinitionId, _lastRevisionId, runKind, PriorWorkflowRunId: BaselineRunId, Label: Payload.Name), ct);
 
         // The executor works on a copy, so the edited steps are not touched while it runs.
         var payload = WorkflowDefinitionJson.Deserialize(WorkflowDefinitionJson.Serialize(Payload));

@@ -64,7 +64,8 @@ public sealed class HotlinkViewModelTests
     [Fact]
     public void Zallevex_counts_conclusions_and_colours_each()
     {
-        var vm = new ZallevexHotlinkViewModel(Result(), "Task", Table(), new ResultMetadataDto());
+        // A run stores its first number column as the score field; that is no conclusion.
+        var vm = new ZallevexHotlinkViewModel(Result(), "Task", Table(), new ResultMetadataDto { PrimaryScoreField = "nw_Habitat" });
         Assert.Equal("Conclusion", vm.ResultField);
         Assert.Equal(("keep", 2), (vm.ConclusionRows[0].Conclusion, vm.ConclusionRows[0].Count));
         Assert.Equal(2, vm.CategoryColorMap.Count);

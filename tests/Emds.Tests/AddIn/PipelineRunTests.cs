@@ -128,18 +128,35 @@ public sealed class PipelineRunTests : IDisposable
         Assert.Equal([0.4, 0.6], output.Rows.Cast<DataRow>().Select(row => Math.Round(Convert.ToDouble(row["p1_priority_scores"]), 6)));
     }
 
+    /// <summary>
+    /// ArcGisResultPersistenceService as far as it can run here: the engine output becomes the result's feature class
+    /// (its columns as they are, a point per row) and the result row gets the metadata the service stores.
+    /// </summary>
     internal sealed class ResultRowPersistence(EmdsDbContext db) : IResultPersistenceService
     {
         public async Task<ResultPersistenceOutcome> PersistAsync(ResultPersistenceRequest request, CancellationToken ct = default)
         {
+            var name = $"{request.EngineKind.ToLowerInvariant()}_result_{request.OutputNameSuffix}";
+            var columns = request.EngineOutput.Columns.Cast<DataColumn>().Where(c => c.ColumnName != "OBJECTID").ToList();
+            var table = Geodatabase.CreateInMemoryFeatureClass(request.FgdbPath, name, GeometryType.Point, SpatialReferences.WebMercator,
+                columns.Select(c => new Field(c.ColumnName, c.DataType == typeof(string) ? FieldType.String : FieldType.Double)).ToArray());
+            for (var i = 0; i < request.EngineOutput.Rows.Count; i++)
+            {
+                using var buffer = table.CreateRowBuffer();
+                foreach (var column in columns)
+                    buffer[column.ColumnName] = request.EngineOutput.Rows[i].IsNull(column) ? null : request.EngineOutput.Rows[i][column];
+                buffer["Shape"] = MapPointBuilderEx.CreateMapPoint(i, i, SpatialReferences.WebMercator);
+                table.CreateRow(buffer).Dispose();
+            }
             var row = new Result
             {
                 TaskId = request.TaskId, AnalysisId = request.AnalysisId, StudyId = request.StudyId,
-                WorkspaceId = request.WorkspaceId, LayerName = request.TaskName,
+                WorkspaceId = request.WorkspaceId, LayerName = request.TaskName, TableName = name,
+                Metadata = ArcGisResultPersistenceService.SerializeMetadata(request),
             };
             db.Results.Add(row);
             await db.SaveChangesAsync(ct);
-            return new ResultPersistenceOutcome(row, request.FgdbPath, request.InputFeatureClassName, request.TaskName, request.PrimaryScoreField);
+            return new ResultPersistenceOutcome(row, request.FgdbPath, name, request.TaskName, request.PrimaryScoreField);
         }
     }
 }

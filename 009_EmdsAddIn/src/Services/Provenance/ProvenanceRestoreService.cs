@@ -90,85 +90,29 @@ public sealed class ProvenanceRestoreService
                 "No step was found in the workflow payload to restore.");
         }
 
-        // Restore the model snapshot pointer captured on the recorded run.
-        if (summary.ModelSnapshotId is { } snapshotId)
-        {
-            // The snapshot ID is written to the step even when no snapshot row exists. The task is
-            // only repointed when the row is found.
-            step.Config["model_snapshot_id"] = snapshotId.ToString();
-            // Also point the task at this snapshot so the next run binds it.
-            var bag = await ctx.ModelSnapshots.FirstOrDefaultAsync(m => m.Id == snapshotId);
-            if (bag != null)
-            {
-                task.ModelSnapshotId = snapshotId;
-                // Align the task's model path with the snapshot's SourcePath.
-                // A null SourcePath keeps the current ModelPath.
-                if (!string.IsNullOrWhiteSpace(bag.SourcePath))
-                {
-                    task.ModelPath = bag.SourcePath;
-                    step.Config["model_path"] = bag.SourcePath!;
-                }
-            }
-        }
-        else
-        {
-            // A run with no recorded snapshot clears the pointer on both the step and the task.
-            step.Config.Remove("model_snapshot_id");
-            task.ModelSnapshotId = null;
-        }
+        // Restore the model snapshot pointer captured on the recorded run: the task is pointed at
+        // it when its row exists, so the next run binds it, and at none when the run recorded none.
+        var bag = summary.ModelSnapshotId is { } snapshotId
+            ? await ctx.ModelSnapshots.FirstOrDefaultAsync(m => m.Id == snapshotId)
+            : null;
+        if (bag != null || summary.ModelSnapshotId is null)
+            task.ModelSnapshotId = bag?.Id;
+        // Align the task's model path with the snapshot's SourcePath.
+        // A null SourcePath keeps the current ModelPath.
+        if (!string.IsNullOrWhiteSpace(bag?.SourcePath))
+            task.ModelPath = bag.SourcePath;
+        RestoreStep(step.Config, summary, bag?.SourcePath);
 
-        // Restore each recorded parameter key as a Config entry.
-        if (!string.IsNullOrWhiteSpace(summary.ParametersJson))
-        {
-            try
-            {
-                // Parameters are merged key by key into Config. Existing keys not in the recorded
-                // set stay. Malformed JSON is skipped silently, leaving the step's parameters as
-                // they were.
-                var values =
-                    JsonSerializer.Deserialize<Dictionary<string, object?>>(summary.ParametersJson!);
-                if (values != null)
-                {
-                    foreach (var kv in values)
-                        step.Config[kv.Key] = kv.Value;
-                }
-            }
-            catch { /* ignore */ }
-        }
-
-        if (!string.IsNullOrWhiteSpace(summary.FieldMappingsJson))
-        {
-            try
-            {
-                // Mappings replace the whole "field_mappings" entry. A JSON null or unparsable
-                // text leaves the current entry in place. Blank text removes it.
-                var mappings = JsonSerializer.Deserialize<object?>(summary.FieldMappingsJson!);
-                if (mappings != null)
-                    step.Config["field_mappings"] = mappings;
-            }
-            catch { /* ignore */ }
-        }
-        else
-        {
-            step.Config.Remove("field_mappings");
-        }
-
-        // Restore input references.
-        if (!string.IsNullOrWhiteSpace(summary.InputRefsJson))
-        {
-            try
-            {
-                // Inputs go into the same Config as parameters and are applied last, so an input
-                // key with a parameter's name overwrites it.
-                var refs = JsonSerializer.Deserialize<Dictionary<string, object?>>(summary.InputRefsJson!);
-                if (refs != null)
-                {
-                    foreach (var kv in refs)
-                        step.Config[kv.Key] = kv.Value;
-                }
-            }
-            catch { /* ignore */ }
-        }
+        // Runs are cut from the analysis's pipeline, so its steps of this task get the same edit
+        // (as InlineTaskSetupService edits both).
+        var pipelineId = ShadowPipelineSyncService.ShadowDefinitionIdOf(await ctx.Analyses
+            .Where(a => a.AnalysisId == task.AnalysisId).Select(a => a.Metadata).FirstOrDefaultAsync());
+        var pipeline = pipelineId is { } id && id != wfDef.WorkflowDefinitionId
+            ? await ctx.WorkflowDefinitions.FirstOrDefaultAsync(w => w.WorkflowDefinitionId == id)
+            : null;
+        if (pipeline != null && !InlineTaskSetupService.EditPayload(
+                pipeline, taskId, config => RestoreStep(config, summary, bag?.SourcePath), ownsSingleStep: false))
+            pipeline = null;
 
         // Persist the mutated payload.
         var newPayload = JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = false });
@@ -186,6 +130,77 @@ public sealed class ProvenanceRestoreService
         var label = string.IsNullOrWhiteSpace(summary.RunLabel)
             ? "previous run" : summary.RunLabel;
         await rev.EnsureRevisionAsync(wfDef, $"Restored config to state of {label}");
+        if (pipeline != null)
+            await rev.EnsureRevisionAsync(pipeline, $"Restored config to state of {label}");
+    }
+
+    /// <summary>
+    /// The restore's step edit: the recorded snapshot pointer (and the snapshot's model path), the
+    /// parameters, the field mappings and the input references of the recorded run.
+    /// </summary>
+    private static void RestoreStep(IDictionary<string, object?> config, ProvenanceSummary summary, string? snapshotModelPath)
+    {
+        // The snapshot ID is written to the step even when no snapshot row exists; a run with no
+        // recorded snapshot clears it.
+        if (summary.ModelSnapshotId is { } snapshotId)
+            config["model_snapshot_id"] = snapshotId.ToString();
+        else
+            config.Remove("model_snapshot_id");
+        if (!string.IsNullOrWhiteSpace(snapshotModelPath))
+            config["model_path"] = snapshotModelPath;
+
+        // Restore each recorded parameter key as a Config entry.
+        if (!string.IsNullOrWhiteSpace(summary.ParametersJson))
+        {
+            try
+            {
+                // Parameters are merged key by key into Config. Existing keys not in the recorded
+                // set stay. Malformed JSON is skipped silently, leaving the step's parameters as
+                // they were.
+                var values =
+                    JsonSerializer.Deserialize<Dictionary<string, object?>>(summary.ParametersJson!);
+                if (values != null)
+                {
+                    foreach (var kv in values)
+                        config[kv.Key] = kv.Value;
+                }
+            }
+            catch { /* ignore */ }
+        }
+
+        if (!string.IsNullOrWhiteSpace(summary.FieldMappingsJson))
+        {
+            try
+            {
+                // Mappings replace the whole "field_mappings" entry. A JSON null or unparsable
+                // text leaves the current entry in place. Blank text removes it.
+                var mappings = JsonSerializer.Deserialize<object?>(summary.FieldMappingsJson!);
+                if (mappings != null)
+                    config["field_mappings"] = mappings;
+            }
+            catch { /* ignore */ }
+        }
+        else
+        {
+            config.Remove("field_mappings");
+        }
+
+        // Restore input references.
+        if (!string.IsNullOrWhiteSpace(summary.InputRefsJson))
+        {
+            try
+            {
+                // Inputs go into the same Config as parameters and are applied last, so an input
+                // key with a parameter's name overwrites it.
+                var refs = JsonSerializer.Deserialize<Dictionary<string, object?>>(summary.InputRefsJson!);
+                if (refs != null)
+                {
+                    foreach (var kv in refs)
+                        config[kv.Key] = kv.Value;
+                }
+            }
+            catch { /* ignore */ }
+        }
     }
 
     private static WorkflowDefinitionStep? FindStep(System.Collections.ObjectModel.ObservableCollection<WorkflowDefinitionStep> steps, string id)

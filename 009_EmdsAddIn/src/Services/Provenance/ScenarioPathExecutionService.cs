@@ -280,6 +280,11 @@ public sealed class ScenarioPathExecutionService
             plan.WorkflowDefinitionId, plan.WorkflowDefinitionRevisionId, definitionHash,
             runKind: "scenario", failureMode: plan.FailureMode, scenarioId: plan.ScenarioId,
             runtimeInputs: plan.Payload.Inputs!);
+        // The run's results are kept in the workspace geodatabase, as an ordinary run keeps them
+        // (WizardLauncher.ExecuteRecordedRunAsync), so the sandbox's Compare finds them.
+        var workspace = await provenanceDb.Workspaces.AsNoTracking()
+            .FirstOrDefaultAsync(row => row.WorkspaceId == plan.WorkspaceId, ct).ConfigureAwait(false);
+        var fgdb = workspace == null ? null : StudyOverlayProbe.WorkspaceGeodatabasePath(workspace);
         var taskRunner = new CompositeTaskRunner(
             engineRunner,
             contextFactory,
@@ -289,6 +294,7 @@ public sealed class ScenarioPathExecutionService
             plan.WorkspaceId,
             plan.FailureMode,
             runContext,
+            resultPersistence: fgdb == null ? null : new PipelineResultPersistenceOptions(WizardLauncher.ResultPersistenceServiceFactory, fgdb, string.Empty),
             artifactPersistence: artifactPersistence,
             scenarioId: plan.ScenarioId);
 
@@ -594,6 +600,9 @@ public sealed class ScenarioPathExecutionService
 
         if (!string.IsNullOrWhiteSpace(settings.ModelPath))
         {
+            // A snapshot of the step's old model would win over another model's path.
+            if (!string.Equals(ExtractString(step, "model_path"), settings.ModelPath, StringComparison.OrdinalIgnoreCase))
+                step.Config.Remove("model_snapshot_id");
             step.Config["model_path"] = settings.ModelPath;
         }
 
@@ -1046,14 +1055,14 @@ public sealed class ScenarioPathExecutionService
                 }
             }
 
-            // Only top-level properties of the definition payload are inspected, and only
+            // The settings are in the config of the definition's first task step; only
             // allow-listed keys are kept.
             if (config.Count == 0 && workflow1ConfigByTask.TryGetValue(task.TaskId, out var workflow1PayloadJson))
             {
                 try
                 {
-                    using var doc = JsonDocument.Parse(workflow1PayloadJson);
-                    CopyConfigObject(doc.RootElement, config);
+                    if (FirstTaskStep(WorkflowDefinitionJson.Deserialize(workflow1PayloadJson).Steps) is { } taskStep)
+                        CopyTaskSettings(taskStep.Config, config);
                 }
                 catch
                 {

@@ -31,8 +31,10 @@ public sealed class ZallevexHotlinkViewModel : HotlinkViewModelBase
     public ZallevexHotlinkViewModel(Result result, string? taskName, DataTable resultTable, ResultMetadataDto? metadata)
         : base(result, taskName, resultTable, metadata)
     {
-        ResultField = ResolveColumn(Metadata.PrimaryScoreField) ?? ResolveColumn(DefaultResultField)
-            ?? Metadata.PrimaryScoreField ?? DefaultResultField;
+        // The stored score field is the conclusion only when it is text (a run stores its first number column).
+        var primary = ResolveColumn(Metadata.PrimaryScoreField);
+        ResultField = (primary is not null && resultTable.Columns[primary]!.DataType == typeof(string) ? primary : null)
+            ?? ResolveColumn(DefaultResultField) ?? DefaultResultField;
         ConclusionRows = BuildConclusionRows(resultTable, ResultField);
         CategoryColorMap = BuildColorMap(resultTable, ResultField);
     }
