@@ -345,40 +345,17 @@ public sealed class PipelineBuilderViewModel : ViewModelBase
         switch (type)
         {
             case "task":
-                step.Name = "New task";
+                step.Name = Resources.ResourceString("PipelineBuilderNewTaskStep");
                 step.Config["engine_type"] = string.Empty;
                 step.Config["model_path"] = string.Empty;
                 step.Config["input_source"] = "previous_result";
                 break;
-            case "for_loop":
-                step.Name = "New loop";
-                step.Config["loop_type"] = "range";
-                step.Config["start"] = 1;
-                step.Config["end"] = 1;
-                step.Config["step"] = 1;
-                step.Config["index_variable_name"] = "loop_index";
-                break;
-            case "if_else":
-                step.Name = "New condition";
-                step.Config["variable_name"] = string.Empty;
-                step.Config["operator"] = IfOperators.Equals;
-                step.Config["expected_value"] = string.Empty;
-                break;
-            case "set_variable":
-                step.Name = "New variable";
-                step.Config["variable_name"] = string.Empty;
-                step.Config["value"] = string.Empty;
-                break;
-            case "log":
-                step.Name = "New log message";
-                step.Config["message"] = string.Empty;
-                break;
             case "try_catch":
-                step.Name = "New try/catch";
+                step.Name = Resources.ResourceString("PipelineBuilderNewTryCatchStep");
                 step.Config["error_variable"] = "last_error";
                 break;
             default:
-                step.Name = "New step";
+                step.Name = Resources.ResourceString("PipelineBuilderNewStep");
                 break;
         }
         return step;

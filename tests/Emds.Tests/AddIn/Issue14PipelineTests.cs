@@ -55,7 +55,7 @@ public sealed class Issue14PipelineTests : IDisposable
 
         var builder = new PipelineBuilderViewModel { WorkspaceId = workspace.WorkspaceId, StudyId = study.StudyId, AnalysisId = analysis.AnalysisId };
         builder.NewPipeline("Flow");
-        builder.AddStep("log");
+        builder.AddStep("try_catch");
         var step = builder.AddStep("task");
         step.Name = "Priority";
         ((TaskPipelineStepInspectorViewModel)builder.SelectedStepInspector!).ModelPath = model;

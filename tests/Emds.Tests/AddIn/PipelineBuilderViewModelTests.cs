@@ -22,10 +22,10 @@ public sealed class PipelineBuilderViewModelTests
     public void AddInsertsAfterSelectionAndSelectsTheNewStep()
     {
         var vm = Builder();
-        var first = vm.AddStep("log");
-        var second = vm.AddStep("set_variable");
+        var first = vm.AddStep("try_catch");
+        var second = vm.AddStep("try_catch");
         vm.SelectedStep = first;
-        var middle = vm.AddStep("log");
+        var middle = vm.AddStep("try_catch");
 
         Assert.Equal(new[] { first, middle, second }, vm.Payload.Steps);
         Assert.Same(middle, vm.SelectedStep);
@@ -37,8 +37,8 @@ public sealed class PipelineBuilderViewModelTests
     public void MoveDeleteAndUndoRedoRestoreTheSteps()
     {
         var vm = Builder();
-        var a = vm.AddStep("log");
-        var b = vm.AddStep("log");
+        var a = vm.AddStep("try_catch");
+        var b = vm.AddStep("try_catch");
         vm.MoveStepUpCommand.Execute(null);
         Assert.Equal(new[] { b.Id, a.Id }, vm.Payload.Steps.Select(s => s.Id));
 
@@ -59,14 +59,14 @@ public sealed class PipelineBuilderViewModelTests
     public void DuplicateGivesTheCopyAndItsInnerStepsNewIds()
     {
         var vm = Builder();
-        var loop = vm.AddStep("for_loop");
+        var composite = vm.AddStep("try_catch");
         var inner = vm.AddChildStep("task")!;
-        vm.SelectedStep = loop;
+        vm.SelectedStep = composite;
         vm.DuplicateSelectedStepCommand.Execute(null);
 
         Assert.Equal(2, vm.Payload.Steps.Count);
         var copy = vm.Payload.Steps[1];
-        Assert.NotEqual(loop.Id, copy.Id);
+        Assert.NotEqual(composite.Id, copy.Id);
         Assert.NotEqual(inner.Id, copy.Children.Single().Id);
         Assert.DoesNotContain(vm.ValidationIssues, i => i.Message.Contains("is used by another step"));
     }
@@ -90,7 +90,7 @@ public sealed class PipelineBuilderViewModelTests
         inspector.FieldMappings[0].Target = "SLOPE";
         Assert.Equal("SLOPE", ((IReadOnlyDictionary<string, string>)task.Config["field_mappings"]!)["Slope"]);
 
-        vm.SelectedStep = vm.AddStep("log");
+        vm.SelectedStep = vm.AddStep("try_catch");
         Assert.Null(vm.SelectedStepInspector);
     }
 
