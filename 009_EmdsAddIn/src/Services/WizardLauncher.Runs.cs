@@ -93,6 +93,11 @@ public static partial class WizardLauncher
     internal static Func<EmdsDbContext, IWorkflowRunRecorder?, IResultPersistenceService> ResultPersistenceServiceFactory { get; set; } =
         (db, recorder) => new ArcGisResultPersistenceService(new ResultRepository(db), new TaskRepository(db), recorder);
 
+    /// <summary>Where a run's results are kept: the workspace geodatabase; null without one.</summary>
+    internal static PipelineResultPersistenceOptions? ResultPersistenceFor(Workspace? workspace) =>
+        workspace != null && StudyOverlayProbe.WorkspaceGeodatabasePath(workspace) is { } gdb
+            ? new PipelineResultPersistenceOptions(ResultPersistenceServiceFactory, gdb, string.Empty) : null;
+
     /// <summary>
     /// Runs <paramref name="payload"/> under the recorded <paramref name="run"/>: results persisted into the
     /// workspace geodatabase, python V2 outputs kept as artifacts, a single checkpoint loop checkpointed, and the
@@ -110,8 +115,7 @@ public static partial class WizardLauncher
         await using (var db = NewContext())
         {
             var workspace = await db.Workspaces.AsNoTracking().FirstOrDefaultAsync(w => w.WorkspaceId == run.WorkspaceId, ct);
-            var gdb = workspace == null ? null : StudyOverlayProbe.WorkspaceGeodatabasePath(workspace);
-            results = gdb == null ? null : new PipelineResultPersistenceOptions(ResultPersistenceServiceFactory, gdb, string.Empty);
+            results = ResultPersistenceFor(workspace);
             var folder = workspace?.ProjectFile is { Length: > 0 } project ? Path.GetDirectoryName(Path.GetFullPath(project)) : null;
             var store = new ArcGisFileGeodatabaseArtifactStore();
             // Python V2 task steps keep their tables as workflow artifacts in the workspace folder.

@@ -284,7 +284,6 @@ public sealed class ScenarioPathExecutionService
         // (WizardLauncher.ExecuteRecordedRunAsync), so the sandbox's Compare finds them.
         var workspace = await provenanceDb.Workspaces.AsNoTracking()
             .FirstOrDefaultAsync(row => row.WorkspaceId == plan.WorkspaceId, ct).ConfigureAwait(false);
-        var fgdb = workspace == null ? null : StudyOverlayProbe.WorkspaceGeodatabasePath(workspace);
         var taskRunner = new CompositeTaskRunner(
             engineRunner,
             contextFactory,
@@ -294,7 +293,7 @@ public sealed class ScenarioPathExecutionService
             plan.WorkspaceId,
             plan.FailureMode,
             runContext,
-            resultPersistence: fgdb == null ? null : new PipelineResultPersistenceOptions(WizardLauncher.ResultPersistenceServiceFactory, fgdb, string.Empty),
+            resultPersistence: WizardLauncher.ResultPersistenceFor(workspace),
             artifactPersistence: artifactPersistence,
             scenarioId: plan.ScenarioId);
 
