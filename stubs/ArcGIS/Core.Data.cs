@@ -2,10 +2,11 @@
 // ArcGIS.Core.Data.Raster over an in-memory "geodatabase" registry keyed by path. Tables and feature
 // classes hold fields and rows (a feature's shape is a plain Geometry kept in its "Shape" field); rasters
 // hold a grid of numbers. A file geodatabase on disk that is not yet in the registry is read into it through
-// GDAL (its tables and feature classes; GDAL 3.6 reads no file geodatabase rasters); Project.SaveAsync writes
-// the tables and feature classes back (GdbStore.Save). The static Geodatabase.CreateInMemory* methods are the
-// stand-in's own seam for a host or test to put data in (they also make the geodatabase's empty folder, as
-// callers check that it exists).
+// GDAL; Project.SaveAsync writes its data back (GdbStore.Save). GDAL 3.6 neither reads nor writes file geodatabase
+// rasters, so a geodatabase's rasters are kept in the stand-in's own storage inside it (GeoTIFFs under
+// <gdb>/standin-rasters, Python/standin_gdal.py), where the stand-in's arcpy (Python/arcpy) finds them too. The
+// static Geodatabase.CreateInMemory* methods are the stand-in's own seam for a host or test to put data in (they
+// also make the geodatabase's empty folder, as callers check that it exists).
 using System.Globalization;
 using System.Text.Json.Nodes;
 using ArcGIS.Core.Data.Raster;
@@ -92,7 +93,6 @@ namespace ArcGIS.Core.Data
 
         public GeometryType GetShapeType() => _data.ShapeType;
         public SpatialReference GetSpatialReference() => _data.SpatialReference;
-        public string GetShapeField() => DatasetData.ShapeField;
 
         /// <summary>The union of the shapes' extents, or null when no row has a shape.</summary>
         public Envelope GetExtent()
@@ -390,6 +390,9 @@ namespace ArcGIS.Core.Data
         public double[,] Pixels { get; set; }
         public Envelope Extent { get; set; }
 
+        /// <summary>True while the raster's file in the stand-in's raster storage holds these cells (read from there, or saved).</summary>
+        public bool Written { get; set; }
+
         public Field FieldOf(string name) =>
             Fields.FirstOrDefault(f => f.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
             ?? throw new ArgumentException($"The field '{name}' does not exist in '{Name}'.", nameof(name));
@@ -508,18 +511,20 @@ namespace ArcGIS.Core.Data
 
         /// <summary>
         /// Writes the tables and feature classes into the file geodatabase at the path through GDAL (an empty or missing
-        /// folder becomes one), each replacing the dataset of its name, and deletes the removed ones there. Rasters stay
-        /// in memory: GDAL 3.6's OpenFileGDB driver writes none.
+        /// folder becomes one), each replacing the dataset of its name, and the rasters not yet written into the stand-in's
+        /// raster storage there, and deletes the removed ones there.
         /// </summary>
         public void Save()
         {
             lock (Gate)
             {
+                var saved = Datasets.Values.Where(d => d.Kind != DatasetKind.Raster || !d.Written).ToList();
                 Gdal.Run("write", new JsonObject
                 {
-                    ["datasets"] = new JsonArray(Datasets.Values.Where(d => d.Kind != DatasetKind.Raster).Select(d => (JsonNode)Gdal.ToJson(d)).ToArray()),
+                    ["datasets"] = new JsonArray(saved.Select(d => (JsonNode)Gdal.ToJson(d)).ToArray()),
                     ["removed"] = new JsonArray(Removed.Select(n => (JsonNode)n).ToArray()),
                 }, Path);
+                saved.ForEach(d => d.Written = true);
                 Removed.Clear();
             }
         }

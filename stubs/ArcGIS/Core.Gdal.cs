@@ -1,7 +1,8 @@
 // Stand-in for ArcGIS Pro (the host program, which can't be had here): the stand-in's way to GDAL, which does the
-// work the stand-in has no engine for (file geodatabases on disk, Identity, projections through osr). It runs Pro's
-// Python as the build lays it out (Python/envs/arcgispro-py3/python.exe beside ArcGIS.dll, a launcher of
-// /usr/bin/python3 with Debian's python3-gdal) on Python/standin_gdal.py, whose header describes the requests.
+// work the stand-in has no engine for (file geodatabases on disk, with its own raster storage in them, Identity,
+// projections through osr). It runs Pro's Python as the build lays it out (Python/envs/arcgispro-py3/python.exe beside
+// ArcGIS.dll, a launcher of /usr/bin/python3 with Debian's python3-gdal) on Python/standin_gdal.py, whose header
+// describes the requests.
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -32,28 +33,50 @@ namespace ArcGIS.Core.Data
             return JsonNode.Parse(output.Result);
         }
 
-        /// <summary>A table or feature class as standin_gdal.py reads it: fields without OBJECTID and Shape, shapes as WKT.</summary>
-        public static JsonObject ToJson(DatasetData data) => new()
+        /// <summary>A table or feature class as standin_gdal.py reads it: fields without OBJECTID and Shape, shapes as WKT; a raster
+        /// with its extent and its cells row by row from the top.</summary>
+        public static JsonObject ToJson(DatasetData data)
         {
-            ["name"] = data.Name,
-            ["shapeType"] = data.Kind == DatasetKind.FeatureClass ? data.ShapeType.ToString() : null,
-            ["sr"] = data.SpatialReference is { } sr ? new JsonObject { ["wkid"] = sr.Wkid, ["wkt"] = sr.Wkt } : null,
-            ["fields"] = new JsonArray(data.Fields.Where(f => f.FieldType is not (FieldType.OID or FieldType.Geometry))
-                .Select(f => (JsonNode)new JsonObject { ["name"] = f.Name, ["type"] = f.FieldType.ToString() }).ToArray()),
-            ["rows"] = new JsonArray(data.Rows.Select(row => (JsonNode)new JsonObject
+            var json = new JsonObject
+            {
+                ["name"] = data.Name,
+                ["sr"] = data.SpatialReference is { } sr ? new JsonObject { ["wkid"] = sr.Wkid, ["wkt"] = sr.Wkt } : null,
+            };
+            if (data.Kind == DatasetKind.Raster)
+            {
+                json["extent"] = data.Extent is { } e ? new JsonArray(e.XMin, e.YMin, e.XMax, e.YMax) : null;
+                json["pixels"] = new JsonArray(Enumerable.Range(0, data.Pixels.GetLength(0)).Select(r => (JsonNode)new JsonArray(
+                    Enumerable.Range(0, data.Pixels.GetLength(1)).Select(c => (JsonNode)data.Pixels[r, c]).ToArray())).ToArray());
+                return json;
+            }
+            json["shapeType"] = data.Kind == DatasetKind.FeatureClass ? data.ShapeType.ToString() : null;
+            json["fields"] = new JsonArray(data.Fields.Where(f => f.FieldType is not (FieldType.OID or FieldType.Geometry))
+                .Select(f => (JsonNode)new JsonObject { ["name"] = f.Name, ["type"] = f.FieldType.ToString() }).ToArray());
+            json["rows"] = new JsonArray(data.Rows.Select(row => (JsonNode)new JsonObject
             {
                 ["oid"] = row.Oid,
                 ["values"] = new JsonObject(row.Values.Where(v => !v.Key.Equals(DatasetData.ShapeField, StringComparison.OrdinalIgnoreCase))
                     .Select(v => KeyValuePair.Create(v.Key, JsonSerializer.SerializeToNode(v.Value)))),
                 ["shape"] = (row.Values.GetValueOrDefault(DatasetData.ShapeField) as Geometry.Geometry)?.ToString(),
-            }).ToArray()),
-        };
+            }).ToArray());
+            return json;
+        }
 
-        /// <summary>A dataset standin_gdal.py gave back (shapes as GeoJSON geometry), under its own name or the one given.</summary>
+        /// <summary>A dataset standin_gdal.py gave back (shapes as GeoJSON geometry), under its own name or the one given; a raster
+        /// from the stand-in's raster storage counts as written there.</summary>
         public static DatasetData FromJson(JsonNode node, string name = null)
         {
             var shapeType = (string)node["shapeType"];
             var sr = node["sr"] is { } s ? Reference((int)s["wkid"], (string)s["wkt"]) : null;
+            if (node["pixels"] is JsonArray cells)
+            {
+                var pixels = new double[cells.Count, cells.FirstOrDefault()?.AsArray().Count ?? 0];
+                for (var r = 0; r < pixels.GetLength(0); r++)
+                    for (var c = 0; c < pixels.GetLength(1); c++)
+                        pixels[r, c] = (double)cells[r]![c]!;
+                var extent = node["extent"] is JsonArray x ? EnvelopeBuilderEx.CreateEnvelope((double)x[0], (double)x[1], (double)x[2], (double)x[3], sr) : null;
+                return new DatasetData(name ?? (string)node["name"], DatasetKind.Raster, []) { Pixels = pixels, Extent = extent, SpatialReference = sr, Written = true };
+            }
             var data = new DatasetData(name ?? (string)node["name"], shapeType is null ? DatasetKind.Table : DatasetKind.FeatureClass,
                 node["fields"]!.AsArray().Select(f => new Field((string)f["name"], Enum.Parse<FieldType>((string)f["type"]))))
             {

@@ -116,7 +116,6 @@ namespace ArcGIS.Core.Geometry
             Parts = parts.Select(p => (IReadOnlyList<MapPoint>)p.ToList()).Where(p => p.Count > 0).ToList();
 
         public IReadOnlyList<IReadOnlyList<MapPoint>> Parts { get; }
-        public int PartCount => Parts.Count;
         public IReadOnlyList<MapPoint> Points => Parts.SelectMany(p => p).ToList();
         public override bool IsEmpty => Parts.Count == 0;
         public override Envelope Extent => Geometry.ExtentOf(Points, SpatialReference);

@@ -69,7 +69,7 @@ namespace ArcGIS.Desktop.Core
             DefaultGeodatabasePath = string.IsNullOrWhiteSpace(path) ? throw new ArgumentException("A path is required.", nameof(path)) : path;
 
         /// <summary>
-        /// Writes the in-memory tables and feature classes of the default geodatabase and of the geodatabases its maps'
+        /// Writes the in-memory tables, feature classes and rasters of the default geodatabase and of the geodatabases its maps'
         /// layers and tables point at into those file geodatabases (through GDAL), then its maps into the file at URI,
         /// and answers true.
         /// </summary>
@@ -316,8 +316,8 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
         /// <summary>
         /// Runs the tool at once on the in-memory geodatabases. Known tools: management.CreateTable,
         /// management.AddField, management.Delete, management.DeleteField, management.Rename,
-        /// management.CopyRows, management.CopyRaster (cell for cell: it fails where the environments ask for a
-        /// snap raster, cell size or extent), conversion.FeatureClassToFeatureClass (its where clause only of the
+        /// management.CopyRows, management.CopyRaster (cell for cell: it fails where a snap raster, extent or
+        /// cell size of the environments would put the copy on another grid than its input's), conversion.FeatureClassToFeatureClass (its where clause only of the
         /// form OBJECTID IN (…)), and through GDAL management.CreateFileGDB (a real empty file geodatabase) and
         /// analysis.Identity (OGR's Layer.Identity, all attributes joined). They fail (IsFailed) when their input
         /// is missing or their output exists (unless the overwriteoutput environment is true); any other tool fails
@@ -398,7 +398,7 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                     {
                         var (_, input) = GdbStore.Resolve(Arg(0));
                         if (input is not { Kind: DatasetKind.Raster }) return GPResult.Failed($"The input raster {Arg(0)} does not exist.");
-                        var resampling = env.Keys.Where(k => k is "snapRaster" or "cellSize" or "extent").ToList();
+                        var resampling = env.Where(e => e.Key is "snapRaster" or "cellSize" or "extent" && !KeepsGrid(input, e.Key, e.Value)).Select(e => e.Key).ToList();
                         if (resampling.Count > 0)
                             return GPResult.Failed($"The ArcGIS stand-in copies rasters cell for cell; it does not resample them to the {string.Join(", ", resampling)} asked for.");
                         return AddCopy(Arg(1), name => input.CopyAs(name), overwrite);
@@ -455,7 +455,7 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                         var newName = Path.GetFileName(Arg(1).TrimEnd('/', '\\'));
                         if (store.Datasets.TryGetValue(newName, out var other) && other != data) return GPResult.Failed($"{newName} already exists.");
                         store.Remove(data);
-                        data.Name = newName;
+                        (data.Name, data.Written) = (newName, false);
                         store.Add(data);
                         return GPResult.Succeeded(Path.Combine(store.Path, newName));
                     }
@@ -474,6 +474,29 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                 var (store, name) = (OpenStore(Path.GetDirectoryName(full) ?? ""), Path.GetFileName(full));
                 if (store.Datasets.ContainsKey(name) && !overwrite) return GPResult.Failed($"{name} already exists in {store.Path}.");
                 return GPResult.Succeeded(Path.Combine(store.Path, store.Add(make(name)).Name));
+            }
+
+            /// <summary>
+            /// Whether a CopyRaster environment leaves the input on its own grid, so that a cell-for-cell copy honours it: a cell
+            /// size equal to the input's, a snap raster of its cell size whose cells line up with its cells, an extent raster on its grid.
+            /// </summary>
+            private static bool KeepsGrid(DatasetData input, string name, string value)
+            {
+                static bool Same(double a, double b) => Math.Abs(a - b) <= 1e-9 * Math.Max(1, Math.Abs(b));
+                static bool Whole(double cells) => Same(cells, Math.Round(cells));
+                static (double X, double Y) Cell(DatasetData raster) => raster.Extent is { } extent
+                    ? (extent.Width / raster.Pixels.GetLength(1), extent.Height / raster.Pixels.GetLength(0)) : (double.NaN, double.NaN);
+                var cell = Cell(input);
+                if (name == "cellSize")
+                    return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var size) && Same(size, cell.X) && Same(size, cell.Y);
+                var (_, other) = GdbStore.Resolve(value);
+                if (other == input) return true;
+                if (other is not { Kind: DatasetKind.Raster, Extent: { } o } || input.Extent is not { } e) return false;
+                var otherCell = Cell(other);
+                if (!Same(otherCell.X, cell.X) || !Same(otherCell.Y, cell.Y)) return false;
+                return name == "snapRaster"
+                    ? Whole((o.XMin - e.XMin) / cell.X) && Whole((o.YMax - e.YMax) / cell.Y)
+                    : Same(o.XMin, e.XMin) && Same(o.YMin, e.YMin) && Same(o.XMax, e.XMax) && Same(o.YMax, e.YMax);
             }
 
             private static GdbStore OpenStore(string path)

@@ -325,10 +325,9 @@ namespace ArcGIS.Desktop.Mapping
             get => _active;
             set
             {
-                var outgoing = _active;
-                if (outgoing == value) return;
+                if (_active == value) return;
                 _active = value;
-                ActiveMapViewChangedEvent.Publish(new ActiveMapViewChangedEventArgs(value, outgoing));
+                ActiveMapViewChangedEvent.Publish(new ActiveMapViewChangedEventArgs());
             }
         }
 
@@ -586,11 +585,7 @@ namespace ArcGIS.Desktop.Mapping.Events
         public IEnumerable<MapMemberEventHint> EventHints { get; } = eventHints;
     }
 
-    public sealed class ActiveMapViewChangedEventArgs(MapView incomingView, MapView outgoingView) : EventArgs
-    {
-        public MapView IncomingView { get; } = incomingView;
-        public MapView OutgoingView { get; } = outgoingView;
-    }
+    public sealed class ActiveMapViewChangedEventArgs : EventArgs { }
 
     public sealed class MapClosedEventArgs(Map map) : EventArgs
     {

@@ -1,25 +1,21 @@
-"""Exchanges one raster between a workspace geodatabase and the portable package with GDAL's Python bindings.
+"""Exchanges one raster between a workspace geodatabase and the portable package: arcpy's CopyRaster does the geodatabase
+side, GDAL's Python bindings the package side (the grid check and the attribute table).
 
 ArcGisPortableRasterStore runs it with Pro's Python: portable_raster.py <export|import> <source> <target> <info.json> <rat.json>
   export: the raster <source> (<geodatabase>/<name>) -> GeoTIFF <target>, its grid to <info.json>, its attribute table
           (if it has one) to <rat.json>.
-  import: GeoTIFF <source> -> <target> (<geodatabase>/<name>), checked against <info.json>; <rat.json>, if present,
+  import: GeoTIFF <source>, checked against <info.json>, -> <target> (<geodatabase>/<name>); <rat.json>, if present,
           becomes the raster's attribute table.
 """
 import json
 import os
 import sys
+import tempfile
 
+import arcpy
 from osgeo import gdal
 
 gdal.UseExceptions()
-
-
-def open_raster(path):
-    # A raster file opens as it is; one inside a file geodatabase is OpenFileGDB:"<gdb>":<name> to GDAL (3.7+).
-    if os.path.exists(path):
-        return gdal.Open(path)
-    return gdal.Open(f'OpenFileGDB:"{os.path.dirname(path)}":{os.path.basename(path)}')
 
 
 def grid(dataset):
@@ -55,8 +51,8 @@ def write_table(band, content):
 def main(mode, source, target, info, rat):
     os.makedirs(os.path.dirname(os.path.abspath(target)), exist_ok=True)
     if mode == "export":
-        raster = open_raster(source)
-        gdal.Translate(target, raster, format="GTiff").FlushCache()
+        arcpy.management.CopyRaster(source, target)
+        raster = gdal.Open(target)
         with open(info, "w", encoding="utf-8") as out:
             json.dump(grid(raster), out, indent=1)
         table = read_table(raster.GetRasterBand(1))
@@ -64,15 +60,19 @@ def main(mode, source, target, info, rat):
             with open(rat, "w", encoding="utf-8") as out:
                 json.dump(table, out, indent=1)
     elif mode == "import":
-        copy = gdal.Translate(target, open_raster(source), format="GTiff")
         with open(info, encoding="utf-8") as recorded:
             expected = json.load(recorded)
-        if grid(copy) != expected:
-            raise SystemExit(f"The raster {target} does not match its recorded grid {info}.")
-        if os.path.exists(rat):
-            with open(rat, encoding="utf-8") as recorded:
-                write_table(copy.GetRasterBand(1), json.load(recorded))
-        copy.FlushCache()
+        if grid(gdal.Open(source)) != expected:
+            raise SystemExit(f"The raster {source} does not match its recorded grid {info}.")
+        # The attribute table goes onto a staged copy, which CopyRaster then carries into the geodatabase.
+        with tempfile.TemporaryDirectory() as folder:
+            staged = os.path.join(folder, os.path.basename(source))
+            copy = gdal.Translate(staged, gdal.Open(source), format="GTiff")
+            if os.path.exists(rat):
+                with open(rat, encoding="utf-8") as recorded:
+                    write_table(copy.GetRasterBand(1), json.load(recorded))
+            copy = None  # closing it writes the copy and its table
+            arcpy.management.CopyRaster(staged, target)
     else:
         raise SystemExit(f"Unknown mode {mode}: export or import.")
 

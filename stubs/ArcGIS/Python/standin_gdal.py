@@ -1,17 +1,21 @@
 """Stand-in for ArcGIS Pro (the host program, which can't be had here): the work the ArcGIS stand-in hands on to GDAL.
 Core.Gdal.cs runs it with Pro's Python as the build lays it out, a JSON request on stdin and the answer on stdout:
   create <gdb>   an empty file geodatabase (GDAL's OpenFileGDB driver)
-  read <gdb>     its tables and feature classes: {"datasets": [dataset, ...]}
-  write <gdb>    {"datasets": [dataset, ...], "removed": [name, ...]}: each dataset replaces the layer of its name, the
-                 removed ones are deleted (a folder that is still empty becomes a file geodatabase first)
+  read <gdb>     its tables, feature classes and rasters: {"datasets": [dataset, ...]}
+  write <gdb>    {"datasets": [dataset, ...], "removed": [name, ...]}: each dataset replaces the layer or raster of its
+                 name, the removed ones are deleted (a folder that is still empty becomes a file geodatabase first)
   identity       {"input": dataset, "identity": dataset}: Layer.Identity of the two, as a dataset
   project        {"from": sr, "to": sr, "points": [[x, y], ...]}: the points transformed by osr
 A dataset is {"name", "shapeType" (null for a table), "sr": {"wkid", "wkt"}, "fields": [{"name", "type"}],
 "rows": [{"oid", "values": {field: value}, "shape"}]}; field and shape types are the stand-in's FieldType and
-GeometryType names; a shape goes in as WKT and comes out as GeoJSON geometry.
+GeometryType names; a shape goes in as WKT and comes out as GeoJSON geometry. A raster is {"name", "sr", "extent":
+[xmin, ymin, xmax, ymax] (or null), "pixels": [[cell, ...], ...] (rows from the top)}.
+GDAL 3.6 neither reads nor writes file geodatabase rasters, so the stand-in keeps a geodatabase's raster <name> in its
+own storage, the one-band Float64 GeoTIFF <gdb>/standin-rasters/<name>.tif, where the stand-in's arcpy finds it too.
 """
 import json
 import os
+import struct
 import sys
 
 from osgeo import gdal, ogr, osr
@@ -106,6 +110,47 @@ def value(feature, i, kind):
     return feature.GetField(i)
 
 
+def raster_folder(gdb):
+    return os.path.join(gdb, "standin-rasters")
+
+
+def raster_file(gdb, name):
+    return os.path.join(raster_folder(gdb), name + ".tif")
+
+
+def put_raster(gdb, raster):
+    rows, columns = len(raster["pixels"]), len(raster["pixels"][0]) if raster["pixels"] else 0
+    os.makedirs(raster_folder(gdb), exist_ok=True)
+    dataset = gdal.GetDriverByName("GTiff").Create(raster_file(gdb, raster["name"]), columns, rows, 1, gdal.GDT_Float64)
+    if raster.get("extent"):
+        xmin, ymin, xmax, ymax = raster["extent"]
+        dataset.SetGeoTransform([xmin, (xmax - xmin) / columns, 0, ymax, 0, -(ymax - ymin) / rows])
+    if reference(raster.get("sr")) is not None:
+        dataset.SetProjection(reference(raster["sr"]).ExportToWkt())
+    cells = [cell for row in raster["pixels"] for cell in row]
+    dataset.GetRasterBand(1).WriteRaster(0, 0, columns, rows, struct.pack(f"<{len(cells)}d", *cells), buf_type=gdal.GDT_Float64)
+    dataset.FlushCache()
+
+
+def get_raster(path):
+    dataset = gdal.Open(path)
+    columns, rows = dataset.RasterXSize, dataset.RasterYSize
+    transform = dataset.GetGeoTransform(can_return_null=True)
+    if transform is not None and (transform[2] or transform[4]):
+        raise ValueError(f"The stand-in holds no rotated rasters ({path}).")
+    cells = struct.unpack(f"<{columns * rows}d", dataset.GetRasterBand(1).ReadRaster(buf_type=gdal.GDT_Float64))
+    return {"name": os.path.splitext(os.path.basename(path))[0], "sr": reference_out(dataset.GetSpatialRef()),
+            "extent": None if transform is None else [transform[0], transform[3] + rows * transform[5],
+                                                     transform[0] + columns * transform[1], transform[3]],
+            "pixels": [list(cells[r * columns:(r + 1) * columns]) for r in range(rows)]}
+
+
+def rasters(gdb):
+    folder = raster_folder(gdb)
+    return [get_raster(os.path.join(folder, f)) for f in sorted(os.listdir(folder)) if f.endswith(".tif")] \
+        if os.path.isdir(folder) else []
+
+
 def create(path):
     if ogr.GetDriverByName("OpenFileGDB").CreateDataSource(path) is None:
         raise ValueError(f"GDAL could not create the file geodatabase {path}.")
@@ -124,8 +169,14 @@ def write(path, request):
             if source.GetLayer(i).GetName().lower() == name.lower():
                 source.DeleteLayer(i)
                 break
+        for stale in (raster_file(path, name), raster_file(path, name) + ".aux.xml"):
+            if os.path.exists(stale):
+                os.remove(stale)
     for dataset in request["datasets"]:
-        put(source, dataset)
+        if "pixels" in dataset:
+            put_raster(path, dataset)
+        else:
+            put(source, dataset)
 
 
 def identity(request):
@@ -164,7 +215,7 @@ def main(command, path=None):
         create(path)
     elif command == "read":
         source = gdal.OpenEx(path, gdal.OF_VECTOR)
-        return {"datasets": [get(source.GetLayer(i)) for i in range(source.GetLayerCount())]}
+        return {"datasets": [get(source.GetLayer(i)) for i in range(source.GetLayerCount())] + rasters(path)}
     elif command == "write":
         write(path, request)
     elif command == "identity":

@@ -36,12 +36,16 @@ public sealed class Issue16WorkspaceCopyTests : IDisposable
     [Fact]
     public async Task Raster_IsExportedToThePackage_WithItsAttributeTable_AndImportedBack_Unchanged()
     {
-        var gdb = Directory.CreateDirectory(Path.Combine(_folder, "data.gdb")).FullName;
-        var restored = Directory.CreateDirectory(Path.Combine(_folder, "restored.gdb")).FullName;
+        var gdb = Path.Combine(_folder, "data.gdb");
+        var restored = Path.Combine(_folder, "restored.gdb");
+        // Two file geodatabases, the first with the raster "cover" in the ArcGIS stand-in's raster storage.
         await Python("""
-            import struct, sys
-            from osgeo import gdal
-            d = gdal.GetDriverByName("GTiff").Create(sys.argv[1], 3, 2, 1, gdal.GDT_Int32)
+            import os, struct, sys
+            from osgeo import gdal, ogr
+            for gdb in sys.argv[1:]:
+                ogr.GetDriverByName("OpenFileGDB").CreateDataSource(gdb)
+            os.makedirs(os.path.join(sys.argv[1], "standin-rasters"))
+            d = gdal.GetDriverByName("GTiff").Create(os.path.join(sys.argv[1], "standin-rasters", "cover.tif"), 3, 2, 1, gdal.GDT_Int32)
             d.SetGeoTransform([500000, 30, 0, 4100000, 0, -30])
             b = d.GetRasterBand(1)
             b.WriteRaster(0, 0, 3, 2, struct.pack("6i", 1, 2, 2, 3, 1, 1))
@@ -52,7 +56,7 @@ public sealed class Issue16WorkspaceCopyTests : IDisposable
                 t.SetValueAsInt(r, 0, v); t.SetValueAsString(r, 1, c)
             b.SetDefaultRAT(t)
             d = None
-            """, Path.Combine(gdb, "cover"));
+            """, gdb, restored);
         var dataset = new PortableDataset { Id = Guid.NewGuid(), Name = "cover", TableName = "cover", Kind = "raster" };
         dataset.Path = $"data/{dataset.Id:N}.tif";
         var root = Path.Combine(_folder, "package");
@@ -64,9 +68,10 @@ public sealed class Issue16WorkspaceCopyTests : IDisposable
         Assert.Equal($"data/{dataset.Id:N}.rat.json", dataset.ExtensionData!["rat_path"].GetString());
         Assert.Contains("Sparse", await File.ReadAllTextAsync(Path.Combine(root, "data", $"{dataset.Id:N}.rat.json")));
         const string read = """
-            import sys
+            import os, sys
             from osgeo import gdal
-            d = gdal.Open(sys.argv[1]); b = d.GetRasterBand(1); t = b.GetDefaultRAT()
+            d = gdal.Open(os.path.join(os.path.dirname(sys.argv[1]), "standin-rasters", os.path.basename(sys.argv[1]) + ".tif"))
+            b = d.GetRasterBand(1); t = b.GetDefaultRAT()
             print(b.Checksum(), d.GetGeoTransform()[0], [t.GetValueAsString(r, 1) for r in range(t.GetRowCount())])
             """;
         Assert.Equal(await Python(read, Path.Combine(gdb, "cover")), await Python(read, target));

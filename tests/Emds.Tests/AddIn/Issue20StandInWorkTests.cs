@@ -11,8 +11,9 @@ using Emds.Data.Services;
 
 namespace Emds.Tests.AddIn;
 
-/// <summary>Issue 20: the add-in's jobs over the ArcGIS stand-in get the work they report — a study of the selected
-/// stands, an overlay laid with Identity, a workspace to a portable package and back, a workspace copy of a table and a raster.</summary>
+/// <summary>Issues 20 and 27: the add-in's jobs over the ArcGIS stand-in get the work they report — a study of the selected
+/// stands, an overlay laid with Identity, a workspace to a portable package and back, a workspace copy of a table and a raster,
+/// a raster study of a DEM, a workspace with a DEM to a package and back.</summary>
 [Collection(ArcGisHost.Name)]
 public sealed class Issue20StandInWorkTests : IDisposable
 {
@@ -137,5 +138,60 @@ public sealed class Issue20StandInWorkTests : IDisposable
         Assert.Equal([7, 9], Rows(geodatabase.OpenDataset<Table>("plots")).Select(r => r["PLOT"]));
         using var raster = geodatabase.OpenDataset<RasterDataset>("elevation").CreateFullRaster();
         Assert.Equal([1.0, 2, 3, 4], raster.Read(0, 0, raster.CreatePixelBlock(2, 2)).GetPixelData(0, false).Cast<double>());
+    }
+
+    private static readonly double[,] Dem = { { 100, 110, 120 }, { 130, 140, 150 } };
+
+    /// <summary>A new workspace whose data.gdb holds a 10 m DEM of 3 x 2 cells, on its active map as "DEM".</summary>
+    private async Task<(Workspace Workspace, string Gdb)> DemWorkspaceAsync()
+    {
+        var workspace = await WizardLauncher.CreateWorkspaceAsync("Slopes", _folder);
+        var gdb = Project.Current.DefaultGeodatabasePath;
+        Geodatabase.CreateInMemoryRaster(gdb, "elevation", Dem, EnvelopeBuilderEx.CreateEnvelope(0, 0, 30, 20, SpatialReferences.WebMercator));
+        var map = MapFactory.Instance.CreateMap("Map");
+        LayerFactory.Instance.CreateLayer(new Uri(Path.Combine(gdb, "elevation")), map, 0, "DEM");
+        MapView.Active = new MapView(map);
+        return (workspace, gdb);
+    }
+
+    private static double[] Cells(Raster raster) =>
+        raster.Read(0, 0, raster.CreatePixelBlock(raster.GetWidth(), raster.GetHeight())).GetPixelData(0, false).Cast<double>().ToArray();
+
+    [Fact]
+    public async Task RasterStudy_OfADem_CopiesItIntoTheWorkspace_AndRefusesAnotherCellSize()
+    {
+        var (workspace, gdb) = await DemWorkspaceAsync();
+        using var ctx = WizardLauncher.NewContext();
+        var vm = new CreateStudyAreaViewModel(new StudyCreationService(new StudyRepository(ctx), new WorkspaceRepository(ctx)))
+            { WorkspaceId = workspace.WorkspaceId, WorkspaceFolder = Path.GetDirectoryName(gdb)!, WorkspaceFgdbPath = gdb, Name = "Terrain" };
+        foreach (var row in await ActiveMapStudyLayerLister.ListAsync())
+            vm.Layers.Add(row);
+        vm.Layers.Single(l => l.LayerName == "DEM").Role = LayerRole.IncludeAsTarget;
+        var study = await vm.CreateAsync();
+
+        var report = await new ArcGisRasterStudyAreaBuilder().BuildAsync(study, vm.BuildRequest(), gdb);
+        vm.RasterCellSize = "30";
+        var resampled = await new ArcGisRasterStudyAreaBuilder().BuildAsync(study, vm.BuildRequest(), gdb);
+
+        Assert.Empty(report.Errors);
+        using var geodatabase = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdb)));
+        Assert.Equal(Dem.Cast<double>(), Cells(geodatabase.OpenDataset<RasterDataset>(report.OverlayFeatureClass).CreateFullRaster()));
+        Assert.Contains("does not resample them to the cellSize", Assert.Single(resampled.Errors));
+    }
+
+    [Fact]
+    public async Task Workspace_WithADem_IsExportedAndImported_WithTheRasterLayersCells()
+    {
+        var (workspace, _) = await DemWorkspaceAsync();
+        ProjectWorkspaceContext.SetCurrentProject(workspace.ProjectFile);
+        var package = Path.Combine(_folder, "slopes.emdsworkspace");
+
+        var service = new ArcGisPortableWorkspaceService();
+        await service.ExportAsync(workspace.WorkspaceId, package);
+        await service.ImportAsync(package, Path.Combine(_folder, "Restored"));
+
+        var layer = Project.Current.GetItems<MapProjectItem>().Single().GetMap().GetLayersAsFlattenedList().OfType<RasterLayer>().Single();
+        Assert.Equal("DEM", layer.Name);
+        Assert.Equal(Dem.Cast<double>(), Cells(layer.GetRaster()));
     }
 }
