@@ -484,6 +484,9 @@ public sealed class ArcGisPortableWorkspaceService
                     Message = "Raster renderer for '" + layer.Name + "' remains in its native project; raster cells and attributes are portable.",
                 });
             }
+            foreach (var table in WizardLauncher.ReadLayerFacts(map).Where(f => f.Class == WorkspaceLayerClass.StandaloneTable))
+                if (!manifest.Datasets.Any(d => string.Equals(d.SourcePath, table.SourcePath, StringComparison.OrdinalIgnoreCase)))
+                    throw new NotSupportedException("External table '" + table.Name + "' must be copied into the EMDS workspace before export.");
             manifest.Map.Layers = manifest.Map.Layers.OrderBy(l => layerOrder[l.Id]).ToList();
             if (MapView.Active?.Extent is { } e) manifest.Map.Extent = [e.XMin, e.YMin, e.XMax, e.YMax];
         }).ConfigureAwait(true);

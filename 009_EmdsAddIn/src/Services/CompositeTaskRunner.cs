@@ -1128,7 +1128,8 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
 
     /// <summary>
     /// Picks, in order: the first column starting with the output prefix, then a priority-scores
-    /// column, then the first floating or decimal column, then the last column.
+    /// column, then a ZALLEVEX run's conclusion (the column its engine added to the input), then
+    /// the first floating or decimal column, then the last column.
     /// </summary>
     private static string ResolvePrimaryScoreField(WorkflowDefinitionStep step, DataTable output)
     {
@@ -1146,6 +1147,11 @@ public sealed partial class CompositeTaskRunner : IWorkflowTaskRunner
             c.ColumnName.Equals("PriorityScores", StringComparison.OrdinalIgnoreCase));
         if (pScore != null) {
             return pScore.ColumnName;
+        }
+        var input = ExtractEngineType(step) == "ZALLEVEX" ? ReadConfiguredInputTable(step) : null;
+        var conclusion = input == null ? null : columns.FirstOrDefault(c => !input.Columns.Contains(c.ColumnName));
+        if (conclusion != null) {
+            return conclusion.ColumnName;
         }
         var numeric = columns.FirstOrDefault(c =>
             c.DataType == typeof(double) || c.DataType == typeof(float) || c.DataType == typeof(decimal));

@@ -76,7 +76,7 @@ public sealed class Issue21TaskRunTests : IDisposable
     }
 
     /// <summary>A task with its one-step definition of <paramref name="config"/>, persisted as the wizards persist theirs.</summary>
-    private static async Task<EmdsTask> TaskAsync(Analysis analysis, string name, Dictionary<string, object?> config, Guid? parent = null)
+    internal static async Task<EmdsTask> TaskAsync(Analysis analysis, string name, Dictionary<string, object?> config, Guid? parent = null)
     {
         await using var ctx = WizardLauncher.NewContext();
         var task = await new TaskCreationService(new TaskRepository(ctx), new AnalysisRepository(ctx)).CreateAsync(new TaskCreationRequest(

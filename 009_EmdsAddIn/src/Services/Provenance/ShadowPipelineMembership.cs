@@ -4,8 +4,8 @@ namespace Emds.AddIn.Services.Provenance;
 
 /// <summary>
 /// Which tasks of an analysis the shadow pipeline mirrors: every task that is not hidden
-/// (archived, replaced by a scenario, a workflow's hidden child) and has no hidden ancestor among
-/// the given tasks.
+/// (archived, replaced by a scenario, a workflow's hidden child), has no hidden ancestor among
+/// the given tasks and is no pipeline step's execution row (those mirror steps, not tasks).
 /// </summary>
 public static class ShadowPipelineMembership
 {
@@ -31,6 +31,6 @@ public static class ShadowPipelineMembership
             return true;
         }
 
-        return list.Where(IsVisible).ToList();
+        return list.Where(task => IsVisible(task) && !EntityMetadataFlags.IsPipelineExecutionRow(task.Metadata)).ToList();
     }
 }

@@ -147,6 +147,9 @@ public sealed class CdpHotlinkViewModel : HotlinkViewModelBase
 
         var input = resultTable.Copy();
         if (input.Columns.Contains("WKT")) input.Columns.Remove("WKT");
+        // The run's score column is the engine's output, not an input (unprefixed, the engine adds it again).
+        if (!string.IsNullOrWhiteSpace(metadata.PrimaryScoreField) && input.Columns.Contains(metadata.PrimaryScoreField))
+            input.Columns.Remove(metadata.PrimaryScoreField);
         var primaryKey = string.IsNullOrWhiteSpace(metadata.PrimaryKey) ? HotlinkRowLocator.ObjectIdField : metadata.PrimaryKey;
         var displayField = string.IsNullOrWhiteSpace(metadata.DisplayField) ? primaryKey : metadata.DisplayField;
         IReadOnlyDictionary<string, string> mappings = metadata.FieldMappings ?? new Dictionary<string, string>();

@@ -31,7 +31,7 @@ public sealed class ZallevexHotlinkViewModel : HotlinkViewModelBase
     public ZallevexHotlinkViewModel(Result result, string? taskName, DataTable resultTable, ResultMetadataDto? metadata)
         : base(result, taskName, resultTable, metadata)
     {
-        // The stored score field is the conclusion only when it is text (a run stores its first number column).
+        // The stored score field is the conclusion only when it is text (older runs stored their first number column).
         var primary = ResolveColumn(Metadata.PrimaryScoreField);
         ResultField = (primary is not null && resultTable.Columns[primary]!.DataType == typeof(string) ? primary : null)
             ?? ResolveColumn(DefaultResultField) ?? DefaultResultField;

@@ -571,7 +571,8 @@ public partial class NetWeaverHotlinkWindow : RadWindow
         // The primary key is passed only when the table really has that column; otherwise the pack
         // gets none.
         if (string.IsNullOrWhiteSpace(primaryKey) || !table.Columns.Contains(primaryKey)) primaryKey = null;
-        return InsightEvidencePack.BuildRunPack(table, context, BuildInsightHierarchy(), rowKeyField: primaryKey);
+        return InsightEvidencePack.BuildRunPack(table, context, BuildInsightHierarchy(), rowKeyField: primaryKey,
+            topicColumns: _vm.Metadata.TopicColumns);
     }
 
     /// <summary>

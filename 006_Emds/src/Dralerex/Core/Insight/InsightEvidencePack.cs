@@ -79,7 +79,8 @@ public static class InsightEvidencePack
         string? inPortfolioField = null,
         string? costField = null,
         string? benefitField = null,
-        string? strategy = null)
+        string? strategy = null,
+        IReadOnlyDictionary<string, string>? topicColumns = null)
     {
         ArgumentNullException.ThrowIfNull(results);
 
@@ -92,18 +93,9 @@ public static class InsightEvidencePack
             rowKeyField = null;
         }
 
-        var topics = new List<Dictionary<string, object?>>();
-        foreach (DataColumn column in results.Columns)
-        {
-            if (!IsTopicResultColumn(column.ColumnName))
-            {
-                continue;
-            }
-            var derivedName = ColumnToTopicName(column.ColumnName);
-            topics.Add(TopicStats(results, column,
-                string.IsNullOrEmpty(derivedName) ? column.ColumnName : derivedName,
-                keyColumn, ddThreshold, extremesN));
-        }
+        // The run's own topic columns (topic name → column) when given, else the columns named like topic columns.
+        var topics = InsightSelectionPack.TopicColumns(results, topicColumns)
+            .Select(topic => TopicStats(results, topic.Column, topic.Name, keyColumn, ddThreshold, extremesN)).ToList();
         // Sorting by display name, then column, makes topic order independent of table column
         // order. The pack and core hashes depend on this order.
         topics = topics.OrderBy(t => (string)t["name"]!, StringComparer.Ordinal)

@@ -176,7 +176,7 @@ public static class InsightSelectionPack
         return (truthValued, calculated);
     }
 
-    private static List<(DataColumn Column, string Name)> TopicColumns(DataTable results, IReadOnlyDictionary<string, string>? topicColumns)
+    internal static List<(DataColumn Column, string Name)> TopicColumns(DataTable results, IReadOnlyDictionary<string, string>? topicColumns)
     {
         if (topicColumns is { Count: > 0 })
         {
