@@ -8,21 +8,21 @@ namespace Dralerex.Workflow.Steps;
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum StepType
 {
-    [JsonPropertyName("task")]
+    [JsonStringEnumMemberName("task")]
     Task,
 
-    [JsonPropertyName("set_variable")]
+    [JsonStringEnumMemberName("set_variable")]
     SetVariable,
 
-    [JsonPropertyName("for_loop")]
+    [JsonStringEnumMemberName("for_loop")]
     ForLoop,
 
-    [JsonPropertyName("if_else")]
+    [JsonStringEnumMemberName("if_else")]
     IfElse,
 
-    [JsonPropertyName("log")]
+    [JsonStringEnumMemberName("log")]
     Log,
 
-    [JsonPropertyName("try_catch")]
+    [JsonStringEnumMemberName("try_catch")]
     TryCatch
 }
