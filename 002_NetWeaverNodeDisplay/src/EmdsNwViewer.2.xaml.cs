@@ -132,9 +132,9 @@ namespace NetWeaverNodeDisplay
                     infoViewer.DbMapping = DbMapping;
                     infoViewer.data = data;
                     infoViewer.ModelName = ModelName;
-                    // Ids are Count + 1, so after a pane is closed a later pane can get the same
-                    // id as one still open. Selection and close then hit the first match.
-                    infoViewer.NodeViewerId = NwViewerList.Children.Count + 1;
+                    // Ids are one above the highest id still open, so a new pane never shares an
+                    // id with an open pane.
+                    infoViewer.NodeViewerId = NextViewerId();
                     // The suffix is milliseconds plus seconds, for example 500 + 30 gives
                     // "dgControl530". Two panes made in different moments can still get the same
                     // name.
@@ -191,6 +191,14 @@ namespace NetWeaverNodeDisplay
             }
         }
 
+        private int NextViewerId()
+        {
+            int max = 0;
+            foreach (object o in NwViewerList.Children)
+                if (o is NodeViewer v && v.NodeViewerId > max) max = v.NodeViewerId;
+            return max + 1;
+        }
+
         private void NodeViewer_NodePaneSelected(object sender, NodePaneEventArgs e)
         {
             try
@@ -241,6 +249,8 @@ namespace NetWeaverNodeDisplay
                 NodeLoadedList.Add(nodeName);
                 NodeViewer p = new NodeViewer { StartNodeName = nodeName, NwEngine = NwEngine, NodeNameDisplayed = nodeName };
                 p.InitViewer();
+                p.NodeSelected += NodeDisplay_NodeSelected;
+                p.NodePaneSelected += NodeDisplay_NodePaneSelected;
                 NwViewerList.Children.Add(p);
                 return true;
             }
