@@ -972,7 +972,12 @@ namespace NetWeaverNodeDisplay
                         {
                             // UseShellExecute must be true on .NET so the URI opens with the
                             // system's default handler instead of being started as an executable.
-                            Process.Start(new ProcessStartInfo(args.Uri.ToString()) { UseShellExecute = true });
+                            if (args.Uri == null || !args.Uri.IsAbsoluteUri
+                                || (args.Uri.Scheme != Uri.UriSchemeHttp && args.Uri.Scheme != Uri.UriSchemeHttps))
+                            {
+                                return;
+                            }
+                            Process.Start(new ProcessStartInfo(args.Uri.AbsoluteUri) { UseShellExecute = true });
                         }
                         catch (Exception)
                         {
