@@ -353,9 +353,9 @@ namespace executeZALLEVEXPortfolio
                             {
                                 Dictionary<string, string> ReturnResult = new Dictionary<string, string>();
 
-                                // Any exception from here on is swallowed. No results file is
-                                // written, and whatever the output path held before is left in
-                                // place.
+                                // Any exception that reaches the outer catch is rethrown. No
+                                // results file is written, and whatever the output path held
+                                // before is left in place.
                                 try
                                 {
                                     DataTable dataResults = FetchDataFromProlog(1000);
@@ -380,7 +380,7 @@ namespace executeZALLEVEXPortfolio
                                     // When ranking used InputRoot, the engine's Benefit column is
                                     // renamed Prioritization. Benefit is then refilled with the
                                     // original benefit values, read again from the data file and
-                                    // matched as integers on the first column of both tables. Rows
+                                    // matched as integers on the key column and ItemId. Rows
                                     // without a match keep DBNull.
                                     if (WithPortfolioBenefits || WithCostBenefitRatio)
                                     {
@@ -392,7 +392,7 @@ namespace executeZALLEVEXPortfolio
                                         {
                                             foreach (DataRow olddr in dataold2.Rows)
                                             {
-                                                if (Convert.ToInt32(olddr[0]) == Convert.ToInt32(res[0]))
+                                                if (Convert.ToInt32(olddr[key]) == Convert.ToInt32(res["ItemId"]))
                                                 {
                                                     res["Benefit"] = olddr[benefit];
                                                     break;
@@ -510,7 +510,7 @@ namespace executeZALLEVEXPortfolio
                                     }
                                 }
                                 catch (Exception ex)
-                                { }
+                                { throw; }
                             }
                         }
                     }
@@ -643,6 +643,7 @@ namespace executeZALLEVEXPortfolio
                                 dataResults.Columns.Add(new DataColumn("CumCost", Type.GetType("System.Double")));
                                 dataResults.Columns.Add(new DataColumn("ActSort", Type.GetType("System.Int32")));
 
+                                portsort.Clear();
                                 try
                                 {
                                     int deare = 0;

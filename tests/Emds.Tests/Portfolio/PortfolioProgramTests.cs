@@ -29,11 +29,16 @@ public class PortfolioProgramTests
         return string.Join(";;;;;", f) + ";;;;;";
     }
 
-    static (int Exit, string Error, string? Json) Run(string parameters)
+    static (int Exit, string Error, string? Json) Run(string parameters, bool leadingObjectId = false)
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var table = new DataTable("rSchema") { Columns = { "ItemId", { "Cost", typeof(double) }, { "Benefit", typeof(double) }, { "Prioritization", typeof(double) }, "BudgetCode" } };
         foreach (var i in Items) table.Rows.Add(i[0].ToString(), i[1], i[2], i[3], "A");
+        if (leadingObjectId)
+        {
+            table.Columns.Add("OBJECTID", typeof(int)).SetOrdinal(0);
+            foreach (DataRow row in table.Rows) row["OBJECTID"] = 100 + int.Parse((string)row["ItemId"]);
+        }
         table.WriteXml(Path.Combine(dir, "in.xml"), XmlWriteMode.WriteSchema);
         File.WriteAllText(Path.Combine(dir, "p.txt"), parameters);
         var start = new ProcessStartInfo(Path.Combine(EnginesRoot(), "Portfolio", "executeZALLEVEXPortfolio.exe"),
@@ -83,6 +88,16 @@ public class PortfolioProgramTests
             benefit += Convert.ToDouble(act[i]["Benefit"]);
             Assert.Equal((i + 1, cost, benefit), ((int)act[i]["ActSort"], (double)act[i]["CumCost"], (double)act[i]["CumBenefit"]));
         }
+    }
+
+    [Fact]
+    public void PrioritizationRunKeepsEachItemsBenefit_WhenTheKeyIsNotTheFirstColumn()
+    {
+        var (exit, error, json) = Run(Params(16, false), leadingObjectId: true);
+        Assert.True(exit == 0, error);
+        var results = new DataTable();
+        results.ReadXml(new StringReader(JsonSerializer.Deserialize<Dictionary<string, string>>(json!)!["Results"]));
+        Assert.All(results.Rows.Cast<DataRow>(), r => Assert.Equal(Items.Single(i => i[0] == (int)r["ItemId"])[2], Convert.ToDouble(r["Benefit"])));
     }
 
     [Theory]
