@@ -77,6 +77,7 @@ public class VisiruleAnalyzer
 {
     DataTable paths;
     public IntServer vr;
+    private static int liveInstances;
     public static Color ColorFromHSV (double h, double s, double v, int alpha)
     {
         double r = 0;
@@ -150,14 +151,16 @@ public class VisiruleAnalyzer
     }
     public VisiruleAnalyzer ()
     {
+        System.Threading.Interlocked.Increment(ref liveInstances);
         vr = IntServer.Instance;
         vr.loadProlog("",256000);
     }
     /// <summary>
-    /// The finalizer halts the engine obtained from IntServer.Instance.
+    /// The finalizer of the last live analyzer halts the engine obtained from IntServer.Instance.
     /// </summary>
     ~VisiruleAnalyzer () {
-        vr.haltProlog();
+        if (System.Threading.Interlocked.Decrement(ref liveInstances) == 0)
+            vr.haltProlog();
     }
     public string  loadFiles (string filename)
     {
@@ -361,8 +364,8 @@ public class VisiruleAnalyzer
         }
         foreach (object r in row.ItemArray)
         {
-            // Only strings are quoted as atoms; other values go in as their ToString text.
-            if (r.GetType().Equals(typeof(string)))
+            // Strings and database nulls are quoted as atoms; other values go in as their ToString text.
+            if (r.GetType().Equals(typeof(string)) || r == DBNull.Value)
             {
                 localrow.Add(prolog.Atom(quoteChars(r.ToString())));
             }
@@ -413,11 +416,11 @@ public class VisiruleAnalyzer
     public string callOneGoal (string goal)
     {
         // Only the first solution is read before the goal is closed. An init error comes back
-        // prefixed text, not the raw reply.
+        // as the raw reply.
         string initstr = vr.initGoal(goal + " . ");
         if (initstr[0] == 'E')
         {
-            return ("initGoal Error: " + initstr);
+            return (initstr);
         }
         string resultstr = vr.callGoal();
         vr.exitGoal();
