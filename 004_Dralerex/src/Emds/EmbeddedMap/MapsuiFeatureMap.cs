@@ -733,7 +733,10 @@ namespace Emds.EmbeddedMap
                 // Envelope containment includes the boundary, while Geometry.Contains below
                 // excludes it. A click exactly on a polygon edge therefore misses that polygon.
                 // Line features match anywhere inside their bounding box.
-                if (!gf.Geometry.EnvelopeInternal.Contains(point.Coordinate))
+                var envelope = new Envelope(gf.Geometry.EnvelopeInternal);
+                // A few pixels of slack let points and thin lines be hit.
+                envelope.ExpandBy(HostMap.Map.Navigator.Viewport.Resolution * 3);
+                if (!envelope.Contains(point.Coordinate))
                 {
                     continue;
                 }
@@ -864,14 +867,19 @@ namespace Emds.EmbeddedMap
         /// Rebuild the host map's layer chain to match the current value of
         /// <see cref="_useRasterCache"/>: wrap the inner MemoryLayer in a
         /// fresh RasterizingLayer when ON, otherwise add the inner
-        /// MemoryLayer directly. Clears every layer present before adding
-        /// (so the caller doesn't need to manage cleanup separately).
+        /// MemoryLayer directly. Clears every layer present before adding,
+        /// keeping a loaded raster layer at the bottom.
         /// </summary>
         private void RebuildLayerChain()
         {
             if (_featureLayer is null) { return; }
 
+            bool keepRaster = _rasterLayer is not null && HostMap.Map.Layers.Contains(_rasterLayer);
             HostMap.Map.Layers.Clear();
+            if (keepRaster)
+            {
+                HostMap.Map.Layers.Add(_rasterLayer!);
+            }
 
             // A fresh RasterizingLayer starts with an empty tile cache. This is what makes style
             // changes visible.
@@ -978,7 +986,7 @@ namespace Emds.EmbeddedMap
         /// Project a geometry to Web Mercator based on the WKT's original
         /// coordinate system (carried by caller via table.ExtendedProperties
         /// "EsriWkt"). Web Mercator inputs pass through untouched.
-        /// Lat/lon (WGS84) polygons are reprojected via Mapsui's SphericalMercator.
+        /// Lat/lon (WGS84) geometries are reprojected via Mapsui's SphericalMercator.
         /// Unknown projections return null so the caller can skip rather than
         /// render in the wrong coordinate space.
         /// </summary>
@@ -1007,6 +1015,10 @@ namespace Emds.EmbeddedMap
             {
                 Polygon p => ProjectPolygon(p),
                 MultiPolygon mp => ProjectMultiPolygon(mp),
+                NetTopologySuite.Geometries.Point pt => ProjectPoint(pt),
+                LineString ls => ProjectLineString(ls),
+                MultiPoint mpt => ProjectMultiPoint(mpt),
+                MultiLineString mls => ProjectMultiLineString(mls),
                 _ => geom,
             };
         }
@@ -1061,6 +1073,52 @@ namespace Emds.EmbeddedMap
             // Bad parts are dropped one by one. The multipolygon becomes null only when no part
             // survives.
             return polygons.Count == 0 ? null : multi.Factory.CreateMultiPolygon(polygons.ToArray());
+        }
+
+        private static bool InLonLatRange(Coordinate c) =>
+            double.IsFinite(c.X) && double.IsFinite(c.Y)
+            && Math.Abs(c.X) <= MaxLonLatLongitude && Math.Abs(c.Y) <= MaxLonLatLatitude;
+
+        private static NetTopologySuite.Geometries.Point? ProjectPoint(NetTopologySuite.Geometries.Point point)
+        {
+            if (point.IsEmpty) { return point; }
+            var c = point.Coordinate;
+            if (!InLonLatRange(c)) { return null; }
+            return point.Factory.CreatePoint(ToMercatorCoord(c.X, c.Y));
+        }
+
+        private static LineString? ProjectLineString(LineString line)
+        {
+            var coords = line.Coordinates;
+            var mercator = new Coordinate[coords.Length];
+            for (int i = 0; i < coords.Length; i++)
+            {
+                if (!InLonLatRange(coords[i])) { return null; }
+                mercator[i] = ToMercatorCoord(coords[i].X, coords[i].Y);
+            }
+            return line.Factory.CreateLineString(mercator);
+        }
+
+        private static MultiPoint? ProjectMultiPoint(MultiPoint multi)
+        {
+            var points = new List<NetTopologySuite.Geometries.Point>(multi.NumGeometries);
+            for (int i = 0; i < multi.NumGeometries; i++)
+            {
+                var p = ProjectPoint((NetTopologySuite.Geometries.Point)multi.GetGeometryN(i));
+                if (p is not null) { points.Add(p); }
+            }
+            return points.Count == 0 ? null : multi.Factory.CreateMultiPoint(points.ToArray());
+        }
+
+        private static MultiLineString? ProjectMultiLineString(MultiLineString multi)
+        {
+            var lines = new List<LineString>(multi.NumGeometries);
+            for (int i = 0; i < multi.NumGeometries; i++)
+            {
+                var l = ProjectLineString((LineString)multi.GetGeometryN(i));
+                if (l is not null) { lines.Add(l); }
+            }
+            return lines.Count == 0 ? null : multi.Factory.CreateMultiLineString(lines.ToArray());
         }
 
         // Mapsui's SphericalMercator.FromLonLat asserts on coordinates
