@@ -504,7 +504,9 @@ namespace Emds.EmbeddedMap
                 foreach (var f in _featureCache)
                 {
                     if (f is not GeometryFeature gfn || gfn.Geometry is null) continue;
-                    var env = gfn.Geometry.EnvelopeInternal;
+                    var env = new Envelope(gfn.Geometry.EnvelopeInternal);
+                    // A few pixels of slack let points and thin lines be hit.
+                    env.ExpandBy(vp.Resolution * 3);
                     if (!env.Contains(pt.Coordinate)) continue;
                     if (gfn.Geometry is Polygon or MultiPolygon)
                     {
@@ -527,14 +529,16 @@ namespace Emds.EmbeddedMap
         }
 
         /// <summary>
-        /// Replaces the whole layer list with the feature layer alone. When raster caching is on,
+        /// Replaces the layer list with the feature layer. When raster caching is on,
         /// it wraps that layer in a new RasterizingLayer, so the next draw redraws the current
-        /// feature styles. Any raster layer from LoadRaster is not re-added here.
+        /// feature styles. A raster layer from LoadRaster that is still shown is kept beneath it.
         /// </summary>
         private void RebuildLayerChain()
         {
             if (_featureLayer is null) return;
+            var keepRaster = _rasterLayer is not null && HostMap.Map.Layers.Contains(_rasterLayer);
             HostMap.Map.Layers.Clear();
+            if (keepRaster) HostMap.Map.Layers.Add(_rasterLayer!);
             if (_useRasterCache)
                 HostMap.Map.Layers.Add(new RasterizingLayer(_featureLayer));
             else
@@ -613,14 +617,23 @@ namespace Emds.EmbeddedMap
 
         private static Geometry ProjectToWebMercator(Geometry geom, DataTable table)
         {
-            var coords = geom.Coordinates
-                .Select(c => ToMercatorCoord(c.X, c.Y))
-                .ToArray();
-            return geom switch
+            var projected = geom.Copy();
+            projected.Apply(new MercatorFilter());
+            projected.GeometryChanged();
+            return projected;
+        }
+
+        private sealed class MercatorFilter : ICoordinateSequenceFilter
+        {
+            public bool Done => false;
+            public bool GeometryChanged => true;
+
+            public void Filter(CoordinateSequence seq, int i)
             {
-                Polygon => new GeometryFactory().CreatePolygon(coords),
-                _ => geom,
-            };
+                var c = ToMercatorCoord(seq.GetX(i), seq.GetY(i));
+                seq.SetX(i, c.X);
+                seq.SetY(i, c.Y);
+            }
         }
 
         /// <summary>
