@@ -108,6 +108,19 @@ public static class ActivityEventsSchemaMigrationRunner
             Execute(connection, "BEGIN IMMEDIATE;");
             try
             {
+                // Another runner may have recorded the marker while this one waited for the lock.
+                if (Scalar(connection,
+                        "SELECT ddl_sha256 FROM emds_schema_migrations WHERE migration_id=$id;",
+                        ("$id", MigrationId)) is string raced)
+                {
+                    Execute(connection, "ROLLBACK;");
+                    var racedError = string.Equals(raced, CanonicalDdlSha256, StringComparison.Ordinal)
+                        ? ShapeError(connection)
+                        : $"Migration {MigrationId} has checksum {raced}, expected {CanonicalDdlSha256}.";
+                    return racedError is null
+                        ? Result(SharedSchemaCapability.Available, "Activity log is available.")
+                        : Result(SharedSchemaCapability.RepairRequired, racedError);
+                }
                 Execute(connection, CanonicalDdl);
                 var shapeError = ShapeError(connection);
                 // CREATE TABLE IF NOT EXISTS leaves an existing table untouched even if it lacks
@@ -232,8 +245,8 @@ public static class ActivityLog
         try
         {
             ctx.ActivityEvents.Add(activity);
-            // This save also flushes every change already pending on ctx, so those changes succeed
-            // or fail together with the event.
+            // This save also flushes every change already pending on ctx. If it fails, those
+            // changes are saved again without the event, and their own failure reaches the caller.
             await ctx.SaveChangesAsync(ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -241,6 +254,8 @@ public static class ActivityLog
             // The failed event is detached so a later SaveChanges on the same context does not try
             // to insert it again.
             ctx.Entry(activity).State = EntityState.Detached;
+            if (ctx.ChangeTracker.HasChanges())
+                await ctx.SaveChangesAsync(ct).ConfigureAwait(false);
         }
     }
 
