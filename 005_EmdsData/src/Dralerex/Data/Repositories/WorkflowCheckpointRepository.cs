@@ -451,6 +451,7 @@ public sealed class WorkflowCheckpointRepository : IWorkflowCheckpointRepository
         EnsureAvailable();
         ValidateResumeSource(resumeSource);
         ValidateClaimToken(claimToken);
+        consumedAt = NormalizeUtc(consumedAt);
         var tokenSha = WorkflowCheckpointContracts.Sha256Utf8(claimToken);
 
         await using var transaction = await _ctx.Database.BeginTransactionAsync(ct);
