@@ -287,6 +287,19 @@ public static class WorkflowCheckpointSchemaMigrationRunner
             await ExecuteAsync(connection, "BEGIN IMMEDIATE;", ct).ConfigureAwait(false);
             began = true;
 
+            // Another runner may have recorded the ledger row while this one waited for the lock.
+            if (await ReadLedgerHashAsync(connection, ct).ConfigureAwait(false) is string raced)
+            {
+                await ExecuteAsync(connection, "ROLLBACK;", ct).ConfigureAwait(false);
+                began = false;
+                var racedProblem = string.Equals(raced, CanonicalDdlSha256, StringComparison.Ordinal)
+                    ? await ValidateShapeAsync(connection, requireTable: true, ct).ConfigureAwait(false)
+                    : $"Migration {MigrationId} has checksum {raced}, expected {CanonicalDdlSha256}.";
+                return racedProblem is null
+                    ? Result(SharedSchemaCapability.Available, "Checkpoint schema is available.", backupPath)
+                    : Result(SharedSchemaCapability.RepairRequired, racedProblem, backupPath);
+            }
+
             // These are the same bytes whose hash goes into the ledger, so a recorded hash always
             // describes exactly the script that ran.
             await ExecuteAsync(connection, CanonicalDdl, ct).ConfigureAwait(false);
@@ -350,6 +363,11 @@ public static class WorkflowCheckpointSchemaMigrationRunner
                 $"Checkpoint migration rolled back: {ex.Message}",
                 backupPath,
                 ex);
+        }
+        catch (OperationCanceledException)
+        {
+            if (began) await TryRollbackAsync(connection).ConfigureAwait(false);
+            throw;
         }
     }
 
