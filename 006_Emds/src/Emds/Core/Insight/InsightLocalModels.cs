@@ -235,7 +235,7 @@ public static class InsightLocalModels
             // An already installed copy returns without touching the network.
             if (InstalledPath(entry, directory) is { } installed) return installed;
             // A partial file from a larger replace of this model must not survive: storage is checked against bytes not yet held.
-            if (Have() > total) File.Delete(part);
+            if (Have() >= total) File.Delete(part);
             // For example, total 4,000,000,000 with 1,000,000,000 held needs 3,536,870,912 bytes,
             // reported as "3537 MB".
             if (new DriveInfo(Path.GetFullPath(directory)).AvailableFreeSpace < total - Have() + FreeSpaceMargin)
