@@ -57,14 +57,21 @@ public static class InsightModelDownloader
                 var entry = order[0];
                 Set(new InsightModelDownloadStatus("downloading", entry.Tier, entry.DisplayName, 0, entry.Bytes ?? 0, ""));
                 var lastReport = DateTime.MinValue;
+                var finished = false;
                 await InsightLocalModels.DownloadAsync(entry, catalog, directory, progress: new Progress<(long Done, long Total)>(p =>
                 {
                     // Updates are throttled to one per 250 ms, but the report that reaches the
                     // total always gets through.
                     if ((DateTime.UtcNow - lastReport).TotalMilliseconds < 250 && p.Done < p.Total) return;
                     lastReport = DateTime.UtcNow;
-                    Set(new InsightModelDownloadStatus("downloading", entry.Tier, entry.DisplayName, p.Done, p.Total, ""));
+                    lock (Gate)
+                    {
+                        if (finished) return;
+                        _status = new InsightModelDownloadStatus("downloading", entry.Tier, entry.DisplayName, p.Done, p.Total, "");
+                    }
+                    StatusChanged?.Invoke(null, EventArgs.Empty);
                 }), cancellationToken: cancel.Token, handler: handler).ConfigureAwait(false);
+                lock (Gate) finished = true;
                 Set(new InsightModelDownloadStatus("done", entry.Tier, entry.DisplayName, entry.Bytes ?? 0, entry.Bytes ?? 0, ""));
                 onDone?.Invoke();
             }
