@@ -74,6 +74,7 @@ public class InsightNarrationTests
     [Theory]
     [InlineData("""{"summary":"Rows: 3.","key_numbers":[{"name":"row_count","value":3}],"caveats":[]}""", "stop", null)]
     [InlineData("""{"summary":"Rows: 42.","key_numbers":[],"caveats":[]}""", "stop", "numerals")]
+    [InlineData("""{"summary":"Share: .42 of rows.","key_numbers":[],"caveats":[]}""", "stop", "numerals")]
     [InlineData("""{"summary":"","key_numbers":[{"name":"rainfall","value":3}],"caveats":[]}""", "stop", "citations")]
     [InlineData("""{"summary":"Rows: 3.","key_numbers":[],"caveats":[]}""", "length", "finish_reason")]
     [InlineData("""{"summary":"x","caveats":[]}""", "stop", "schema")]

@@ -53,7 +53,7 @@ public static class InsightVerifier
     /// the token, so "1e3" is checked as 1000.
     /// </summary>
     static readonly Regex NumberToken = new(
-        @"(?<![\w.])-?\d+(?:\.\d+)?(?:[eE][-+]?\d+)?(?!\w)(?!\.\d)",
+        @"(?<![\w.])-?(?:\d+(?:\.\d+)?|\.\d+)(?:[eE][-+]?\d+)?(?!\w)(?!\.\d)",
         RegexOptions.Compiled);
 
     /// <summary>
