@@ -5,14 +5,15 @@ namespace Emds.Tests.Core;
 
 public class ProvenanceAndPortabilityTests
 {
-    // Study s1 has analysis a1 (scenario child a2) and a kept study s2 with analysis b1.
+    // Study s1 has analysis a1 (scenario child a2) and a kept study s2 with analysis b1. A task without an id sits
+    // under t1, and b1 has a result without a task link.
     private static readonly DeletionCatalog Catalog = new(
         [new("s1", "Study 1", ["overlay1"], ["roads"]), new("s2", "Study 2", [], ["roads"])],
         [new("a1", "s1", "A1", null, "d1", ["out_a1"]), new("a2", "s1", "A2", "a1", "", []), new("b1", "s2", "B1", null, "d2", [])],
         [new("t1", "a1", null, "T1", ["t1_out"], ["roads"], null), new("t2", "a1", "t1", "T2", [], ["t1_out"], null),
          new("t3", "b1", null, "T3", ["shared"], [], null), new("t4", "b1", null, "T4", ["t4_out"], ["shared"], "t5"),
-         new("t5", "a2", null, "T5", [], [], null)],
-        [new("r1", "t1", "a1", "t1_out", false, ["v"]), new("r3", "t3", "b1", "shared", true, ["band1"])],
+         new("t5", "a2", null, "T5", [], [], null), new("", "a1", "t1", "Unsaved", [], [], null)],
+        [new("r1", "t1", "a1", "t1_out", false, ["v"]), new("r3", "t3", "b1", "shared", true, ["band1"]), new("r4", "", "b1", "b1_out", false, ["v"])],
         [new("d1", "W1", "{}"), new("d2", "W2", "{}"), new("d3", "W3", "{\"task\":\"t1\"}")],
         [new("run1", "s1", "a1", "d1"), new("run2", "s2", "b1", "d2")],
         [new("sr1", "run1", "t1", "r1"), new("sr2", "run2", "t3", "r3")],

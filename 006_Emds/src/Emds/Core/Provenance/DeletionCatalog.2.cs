@@ -48,7 +48,7 @@ public sealed record DeletionPlan(
             // Children are expanded only the first time an item is seen, so cycles and diamonds in
             // the link graph still end.
             if (found.Add(item) && children.TryGetValue(item, out var next))
-                foreach (var child in next) pending.Push(child);
+                foreach (var child in next.Where(child => child.Length > 0)) pending.Push(child);
         }
         return found;
     }
