@@ -127,7 +127,7 @@ public sealed class LegacyDbReader : IDisposable
             yield return new LegacyTaskDetail(
                 Id:                 reader.GetString(0),
                 ProvenanceId:       reader.GetString(1),
-                ParentTaskId:       reader.IsDBNull(2) ? null : reader.GetString(2),
+                ParentTaskID:       reader.IsDBNull(2) ? null : reader.GetString(2),
                 TaskDetailName:     reader.GetString(3),
                 EngineType:         reader.IsDBNull(4) ? null : reader.GetString(4),
                 ModelFilename:      reader.IsDBNull(5) ? null : reader.GetString(5),
