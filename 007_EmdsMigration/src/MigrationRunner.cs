@@ -129,9 +129,18 @@ public sealed class MigrationRunner
             {
                 foreach (var ltd in src.ReadTaskDetails())
                 {
-                    // ParseGuid is outside the per-row try, so a throw here reaches the outer
-                    // catch, ends the run, and skips this stage's SaveChanges.
-                    Guid analysisId = MigrationMapper.ParseGuid(ltd.ProvenanceId);
+                    // A row whose provenance id cannot be parsed is recorded as an error and
+                    // skipped, so the rest of the stage still runs and is saved.
+                    Guid analysisId;
+                    try
+                    {
+                        analysisId = MigrationMapper.ParseGuid(ltd.ProvenanceId);
+                    }
+                    catch (Exception ex)
+                    {
+                        report.Errors.Add($"Task '{ltd.TaskDetailName}' failed: {ex.Message}");
+                        continue;
+                    }
                     if (!analysisMap.TryGetValue(analysisId, out var parents))
                     {
                         report.Warnings.Add(

@@ -86,6 +86,28 @@ public sealed class EmdsMigrateTests : IDisposable
     }
 
     [Fact]
+    public void Migrate_ATaskWithAMalformedAnalysisId_IsAnErrorAndTheOtherTasksAreSaved()
+    {
+        var legacy = BuildLegacy();
+        using (var c = new SqliteConnection($"Data Source={legacy};Pooling=false"))
+        {
+            c.Open();
+            using var cmd = c.CreateCommand();
+            cmd.CommandText = "INSERT INTO TaskDetails (Id, ProvenanceId, TaskDetailName) VALUES ($id, 'not-a-guid', 'Broken');";
+            cmd.Parameters.AddWithValue("$id", Guid.NewGuid().ToString("D"));
+            cmd.ExecuteNonQuery();
+        }
+        var target = Path.Combine(_dir, "new.sqlite");
+
+        var (code, output) = Run(legacy, target);
+
+        Assert.Equal(1, code);
+        Assert.Contains("Task 'Broken' failed", output);
+        using var db = EmdsDbContextFactory.Create($"Data Source={target}");
+        Assert.Equal([T1, T2], db.Tasks.AsNoTracking().OrderBy(t => t.Name).Select(t => t.TaskId));
+    }
+
+    [Fact]
     public void Inspect_ListsTablesWithRowCounts()
     {
         var (code, output) = Run("--inspect", BuildLegacy());
