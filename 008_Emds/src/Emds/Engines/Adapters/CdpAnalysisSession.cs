@@ -9,6 +9,7 @@ internal sealed class CdpAnalysisSession : ICdpAnalysisSession, IDisposable
 {
     private readonly WdObjectLibrary _lib;
     private bool _disposed;
+    private readonly object _libLock = new();
 
     public CdpAnalysisSession(
         WdObjectLibrary lib,
@@ -68,8 +69,7 @@ internal sealed class CdpAnalysisSession : ICdpAnalysisSession, IDisposable
             var target = targetHBlockId;
             var level = sourceLevelId;
             // Passed by ref, so the result carries the ids as they stand after the call.
-            var table = _lib.RetrieveContributions(ref target, ref level);
-            var info = _lib.Error;
+            var (table, info) = LockedCall(() => (_lib.RetrieveContributions(ref target, ref level), _lib.Error));
             // The library call itself cannot be interrupted; this check only drops a result
             // finished after cancellation.
             ct.ThrowIfCancellationRequested();
@@ -89,7 +89,7 @@ internal sealed class CdpAnalysisSession : ICdpAnalysisSession, IDisposable
             ct.ThrowIfCancellationRequested();
             // Rank 1 is sent as -1, and other ranks pass unchanged.
             var focus = focusAltRank == 1 ? -1 : focusAltRank;
-            return ValidateTable(_lib.RetrieveSensitivity(focus), "sensitivity");
+            return LockedCall(() => ValidateTable(_lib.RetrieveSensitivity(focus), "sensitivity"));
         }, ct);
     }
 
@@ -100,8 +100,14 @@ internal sealed class CdpAnalysisSession : ICdpAnalysisSession, IDisposable
         {
             ct.ThrowIfCancellationRequested();
             var block = refBlockId;
-            return ValidateTable(_lib.RetrieveTradeOffs(ref block), "tradeoffs");
+            return LockedCall(() => ValidateTable(_lib.RetrieveTradeOffs(ref block), "tradeoffs"));
         }, ct);
+    }
+
+    private T LockedCall<T>(Func<T> call)
+    {
+        lock (_libLock)
+            return call();
     }
 
     private DataTable ValidateTable(DataTable? table, string operation)
