@@ -259,7 +259,9 @@ public static class CdpInputValidation
                 {
                     // A numeric cell that reaches this point passed TryConvertDouble, was replaced
                     // by a scale value, or was cleared to DBNull.
-                    target[column.ColumnName] = Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                    target[column.ColumnName] = TryConvertDouble(value, out var number)
+                        ? number
+                        : Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 }
                 else if (descriptor is VerbalScale)
                 {
