@@ -90,15 +90,16 @@ internal static class MainPaneNavigationPolicy
         IEnumerable<WorkspaceTreeNode> roots,
         Func<WorkspaceTreeNode, Guid?, bool> matches)
     {
-        // Reference identity, not Id, marks a node as visited, so a shared or cyclic node is
-        // walked once and the first path found wins.
+        // Reference identity, not Id, marks a node as on the current path, so a cyclic node is
+        // not re-entered, a shared node is walked under each branch, and the first path found wins.
         var seen = new HashSet<WorkspaceTreeNode>(ReferenceEqualityComparer.Instance);
+        var visited = 0;
         var path = new List<WorkspaceTreeNode>();
 
         bool Walk(WorkspaceTreeNode node, Guid? owningTask)
         {
             if (path.Count >= MaximumDepth ||
-                seen.Count >= MaximumVisitedNodes ||
+                visited++ >= MaximumVisitedNodes ||
                 !seen.Add(node))
             {
                 return false;
@@ -127,6 +128,7 @@ internal static class MainPaneNavigationPolicy
 
             // Backtracks so that path holds only the chain from a root to the match.
             path.RemoveAt(path.Count - 1);
+            seen.Remove(node);
             return false;
         }
 
