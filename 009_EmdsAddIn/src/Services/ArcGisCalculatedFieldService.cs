@@ -66,7 +66,10 @@ internal static class ArcGisCalculatedFieldService
         var record = snapshot.NewRow();
         record["OBJECTID"] = row.GetObjectID();
         foreach (var field in fields)
-          record[field.Name] = row[field.Name] ?? DBNull.Value;
+        {
+          var value = row[field.Name];
+          record[field.Name] = value is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : value ?? DBNull.Value;
+        }
         snapshot.Rows.Add(record);
       }
       return CalculatedFieldService.Evaluate(snapshot, spec);
