@@ -34,8 +34,17 @@ public sealed class ArcGisFileGeodatabaseArtifactStore : IWorkflowArtifactStore
     public string GetStagingObjectName(WorkflowArtifact artifact)
     {
         // The staging name always begins "__emds_staging_emds_", which is the form
-        // IsPhase7StagingName matches. It can run up to 15 characters past MaxObjectNameLength.
-        return StagingPrefix + GetFinalObjectName(artifact);
+        // IsPhase7StagingName matches. When it would exceed MaxObjectNameLength, the binding part
+        // is shortened and the "_" + artifact id suffix (33 characters) is kept.
+        string final = GetFinalObjectName(artifact);
+        string staging = StagingPrefix + final;
+        int excess = staging.Length - MaxObjectNameLength;
+        if (excess > 0)
+        {
+            int keep = Math.Max(0, final.Length - 33 - excess);
+            staging = StagingPrefix + final[..keep] + final[^33..];
+        }
+        return staging;
     }
 
     public string GetFinalObjectName(WorkflowArtifact artifact)
