@@ -47,7 +47,11 @@ public sealed class ArcGisLayerVisibilityService
                     if (!allStudyAreaNames.Any(n => string.Equals(n, group.Name, StringComparison.OrdinalIgnoreCase))) continue;
                     // Names match case-insensitively, so "Area A" and "area a" both count as the
                     // chosen area.
-                    try { group.SetVisibility(string.Equals(group.Name, studyAreaName, StringComparison.OrdinalIgnoreCase)); }
+                    try
+                    {
+                        if (string.Equals(group.Name, studyAreaName, StringComparison.OrdinalIgnoreCase)) SetSubtreeVisibility(group, true);
+                        else group.SetVisibility(false);
+                    }
                     catch (Exception) { /* soft-fail per group */ }
                 }
             }
@@ -55,9 +59,9 @@ public sealed class ArcGisLayerVisibilityService
         }).ConfigureAwait(true);
     }
     /// <summary>
-    /// Makes every listed study-area group visible, together with all of its descendants, so that
-    /// a saved project carries all of its results again. Groups that are not in the list are left
-    /// as they are.
+    /// Makes every listed or assessment-stamped study-area group visible, together with all of its
+    /// descendants, so that a saved project carries all of its results again. Groups that are
+    /// neither listed nor stamped are left as they are.
     /// </summary>
     public async Task ShowAllAsync(IReadOnlyCollection<string> allStudyAreaNames, CancellationToken ct = default)
     {
@@ -71,8 +75,9 @@ public sealed class ArcGisLayerVisibilityService
                 foreach (var group in map.Layers.OfType<GroupLayer>())
                 {
                     if (IsAlwaysVisibleGroup(group.Name)) continue;
-                    // Only the listed study-area groups are restored; every other group is left alone.
-                    if (!allStudyAreaNames.Any(n => string.Equals(n, group.Name, StringComparison.OrdinalIgnoreCase))) continue;
+                    // Only listed or stamped study-area groups are restored; every other group is left alone.
+                    if (!ArcGisMapLayers.ReadStamps(group).ContainsKey("emds/assessment_id")
+                        && !allStudyAreaNames.Any(n => string.Equals(n, group.Name, StringComparison.OrdinalIgnoreCase))) continue;
                     try
                     {
                         // The parent first, then every descendant.
