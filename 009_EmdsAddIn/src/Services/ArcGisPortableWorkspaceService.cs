@@ -574,7 +574,7 @@ public sealed class ArcGisPortableWorkspaceService
                             -1, name);
                 if (ds.Kind == "raster")
                 {
-                    var raster = LayerFactory.Instance.CreateLayer(new Uri(mappings[item.DatasetId.ToString()]), target, 0);
+                    var raster = LayerFactory.Instance.CreateLayer(new Uri(mappings[item.DatasetId.ToString()]), target, target.Layers.Count);
                     raster.SetName(item.Name);
                     raster.SetVisibility(item.Visible);
                     raster.SetTransparency((int)Math.Round((1 - item.Opacity) * 100));

@@ -182,7 +182,14 @@ public sealed class Issue20StandInWorkTests : IDisposable
     [Fact]
     public async Task Workspace_WithADem_IsExportedAndImported_WithTheRasterLayersCells()
     {
-        var (workspace, _) = await DemWorkspaceAsync();
+        var (workspace, gdb) = await DemWorkspaceAsync();
+        var stands = Geodatabase.CreateInMemoryFeatureClass(gdb, "stands", GeometryType.Polygon, SpatialReferences.WebMercator, new Field("NAME", FieldType.String));
+        using (var buffer = stands.CreateRowBuffer())
+        {
+            (buffer["NAME"], buffer["Shape"]) = ("A", Square(0, 10));
+            stands.CreateRow(buffer).Dispose();
+        }
+        LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(stands) { Name = "Stands" }, MapView.Active.Map);
         ProjectWorkspaceContext.SetCurrentProject(workspace.ProjectFile);
         var package = Path.Combine(_folder, "slopes.emdsworkspace");
 
@@ -190,8 +197,9 @@ public sealed class Issue20StandInWorkTests : IDisposable
         await service.ExportAsync(workspace.WorkspaceId, package);
         await service.ImportAsync(package, Path.Combine(_folder, "Restored"));
 
-        var layer = Project.Current.GetItems<MapProjectItem>().Single().GetMap().GetLayersAsFlattenedList().OfType<RasterLayer>().Single();
-        Assert.Equal("DEM", layer.Name);
+        var layers = Project.Current.GetItems<MapProjectItem>().Single().GetMap().GetLayersAsFlattenedList();
+        Assert.Equal(["Stands", "DEM"], layers.Select(l => l.Name));
+        var layer = layers.OfType<RasterLayer>().Single();
         Assert.Equal(Dem.Cast<double>(), Cells(layer.GetRaster()));
     }
 }
