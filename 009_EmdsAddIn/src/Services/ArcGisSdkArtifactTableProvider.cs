@@ -90,7 +90,7 @@ internal sealed class ArcGisSdkArtifactTableProvider : IArcGisArtifactTableProvi
     public async Task RenameAsync(string geodatabasePath, string oldName, string newName, CancellationToken ct = default)
     {
         IReadOnlyList<string> values = await QueuedTask.Run(() =>
-            Geoprocessing.MakeValueArray(SystemPath.Combine(geodatabasePath, oldName), newName, "Table"),
+            Geoprocessing.MakeValueArray(SystemPath.Combine(geodatabasePath, oldName), SystemPath.Combine(geodatabasePath, newName), "Table"),
             System.Threading.Tasks.TaskCreationOptions.None).ConfigureAwait(false);
         IGPResult result = await Geoprocessing.ExecuteToolAsync(
             "management.Rename",
