@@ -1,6 +1,7 @@
 using ArcGIS.Core.CIM;
 using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Framework.Dialogs;
+using ArcGIS.Desktop.Framework.Threading.Tasks;
 using ArcGIS.Desktop.Mapping;
 using Emds.AddIn.Presentation;
 using Emds.AddIn.ViewModels;
@@ -198,8 +199,9 @@ public sealed class ArcGisWorkspaceOpenService : IWorkspaceOpenService
 
         try
         {
+            var map = await QueuedTask.Run(() => firstMapItem.GetMap()).ConfigureAwait(true);
             var newPane = await ArcGIS.Desktop.Core.FrameworkExtender
-                .CreateMapPaneAsync(FrameworkApplication.Panes, firstMapItem.GetMap(), null, (TimeRange)null)
+                .CreateMapPaneAsync(FrameworkApplication.Panes, map, null, (TimeRange)null)
                 .ConfigureAwait(true);
 
             if (newPane is ArcGIS.Desktop.Framework.Contracts.Pane pane)
