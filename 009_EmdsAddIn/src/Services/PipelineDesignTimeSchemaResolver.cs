@@ -260,6 +260,9 @@ public sealed class PipelineDesignTimeSchemaResolver
                     "NAMED_RESULT_BRANCH_AMBIGUOUS",
                     $"Named result '{key}' has different schemas across branches and cannot safely populate downstream mappings.",
                     "warning"));
+                target.NamedResults[key] = UnknownInput(
+                    "NAMED_RESULT_BRANCH_AMBIGUOUS",
+                    $"Named result '{key}' has different schemas across branches and cannot safely populate downstream mappings.");
             }
         }
     }
