@@ -168,9 +168,14 @@ public sealed class ModelRegistrySettingsService : IModelRegistrySettingsService
             try
             {
                 // Ordering by length picks the shortest, and so usually the shallowest, match
-                // under this root. OrderBy has to walk the whole tree first, so one unreadable
-                // subfolder throws and drops every match in this root.
-                var candidate = Directory.EnumerateFiles(root, executableName, SearchOption.AllDirectories)
+                // under this root. OrderBy has to walk the whole tree first, so unreadable
+                // subfolders are skipped rather than ending the walk.
+                var candidate = Directory.EnumerateFiles(root, executableName, new EnumerationOptions
+                    {
+                        RecurseSubdirectories = true,
+                        IgnoreInaccessible = true,
+                        AttributesToSkip = 0,
+                    })
                     .OrderBy(p => p.Length)
                     .FirstOrDefault();
                 if (candidate is not null) return candidate;
