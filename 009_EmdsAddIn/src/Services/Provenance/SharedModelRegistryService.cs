@@ -127,7 +127,7 @@ public sealed class SharedModelRegistryService
         var extension = NormalizeSourceFormat(version.SourceFormat) ?? DefaultSourceFormat(version.ModelKind);
         var filePath = Path.Combine(
             root,
-            $"emds-registry-{SanitizeFileName(version.ModelName)}-{version.VersionId}-{Guid.NewGuid():N}{extension}");
+            $"emds-registry-{SanitizeFileName(version.ModelName)}-{SanitizeFileName(version.VersionId)}-{Guid.NewGuid():N}{SanitizeFileName(extension)}");
         await File.WriteAllBytesAsync(filePath, version.ContentBlob, ct).ConfigureAwait(false);
         return filePath;
     }
