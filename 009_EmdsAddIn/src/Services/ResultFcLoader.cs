@@ -104,7 +104,7 @@ public static class ResultFcLoader
                 {
                     // A value that cannot be read or converted leaves the cell as DBNull rather
                     // than dropping the row.
-                    try { row2[f] = row[f] ?? DBNull.Value; } catch { /* leave null */ }
+                    try { row2[f] = row[f] is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : row[f] ?? DBNull.Value; } catch { /* leave null */ }
                 }
                 table.Rows.Add(row2);
             }
@@ -123,7 +123,8 @@ public static class ResultFcLoader
         FieldType.Single => typeof(float),
         FieldType.Double => typeof(double),
         FieldType.Date or FieldType.DateOnly => typeof(DateTime),
-        FieldType.OID or FieldType.GlobalID => typeof(long),
+        FieldType.OID => typeof(long),
+        FieldType.GlobalID => typeof(Guid),
         _ => typeof(string),
     };
 }
