@@ -183,7 +183,7 @@ public static class TargetLayerWktLoader
                     {
                         // Null attributes become DBNull. A value the column type rejects throws,
                         // and that cell stays DBNull.
-                        newRow[name] = row[name] ?? (object)DBNull.Value;
+                        newRow[name] = row[name] is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : row[name] ?? (object)DBNull.Value;
                     }
                     catch
                     {
@@ -214,7 +214,7 @@ public static class TargetLayerWktLoader
         FieldType.Date         => typeof(DateTime),
         FieldType.DateOnly     => typeof(DateTime),
         FieldType.OID          => typeof(long),
-        FieldType.GlobalID     => typeof(long),
+        FieldType.GlobalID     => typeof(Guid),
         _                      => typeof(string),
     };
 }
