@@ -455,6 +455,10 @@ namespace Emds.AddIn.Services
                     }
                     var final = await _store.ReadFinalAsync(artifact, location, ct).ConfigureAwait(false);
                     var validation = _validator.Validate(artifact, final);
+                    // The final table must carry the schema recorded when the artifact was
+                    // allocated; otherwise the record is not finalized.
+                    if (!string.Equals(validation.SchemaSha256, artifact.SchemaSha256, StringComparison.OrdinalIgnoreCase))
+                        throw new WorkflowArtifactPersistenceException("ARTIFACT_DURABILITY_VALIDATION_FAILED", "Promoted artifact schema differs from the recorded schema.");
                     // The request's lineage is not available here, so it is rebuilt from the
                     // producer step's recorded inputs.
                     var lineage = await RebuildLineageAsync(artifact, ct).ConfigureAwait(false);
