@@ -990,7 +990,8 @@ namespace Emds.AddIn.Views
                     return;
                 }
             }
-            if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None)
+            if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None
+                && Tree.IsKeyboardFocusWithin)
             {
                 if (Hybrid?.Pane.SelectedNode != null)
                 {
@@ -999,7 +1000,8 @@ namespace Emds.AddIn.Views
                     return;
                 }
             }
-            if (e.Key == Key.F2 && Keyboard.Modifiers == ModifierKeys.None)
+            if (e.Key == Key.F2 && Keyboard.Modifiers == ModifierKeys.None
+                && Tree.IsKeyboardFocusWithin)
             {
                 if (Hybrid?.Pane.SelectedNode != null)
                 {
