@@ -143,6 +143,8 @@ public partial class PipelineBuilderView : UserControl
 
     private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
+        if (e.PropertyName is nameof(PipelineBuilderViewModel.Payload))
+            RootCardList.Steps = Vm?.Payload.Steps;
         if (e.PropertyName is nameof(PipelineBuilderViewModel.SelectedStep) or nameof(PipelineBuilderViewModel.Payload))
             RefreshGraph();
     }
@@ -543,9 +545,19 @@ public partial class PipelineBuilderView : UserControl
 
         // Export and import both use System.Text.Json default naming, so an exported file can be
         // imported back.
-        var json = JsonSerializer.Serialize(Vm.Payload, new JsonSerializerOptions { WriteIndented = true });
-        File.WriteAllText(dlg.FileName, json);
-        Vm.StatusMessage = Properties.Resources.Format("ExportedPipelineFormat", dlg.FileName);
+        try
+        {
+            var json = JsonSerializer.Serialize(Vm.Payload, new JsonSerializerOptions { WriteIndented = true });
+            File.WriteAllText(dlg.FileName, json);
+            Vm.StatusMessage = Properties.Resources.Format("ExportedPipelineFormat", dlg.FileName);
+        }
+        catch (System.Exception ex)
+        {
+            MessageBox.Show(
+                Properties.Resources.Format("SaveFailedFormat", ex.GetType().Name, ex.Message),
+                Properties.Resources.ResourceString("PipelineBuilderCaption"),
+                MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     /// <summary>
