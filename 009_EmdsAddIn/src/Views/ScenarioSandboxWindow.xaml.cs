@@ -69,7 +69,7 @@ public partial class ScenarioSandboxWindow : RadWindow
         {
             // Enabled is reapplied only on the apply step; a completed full run keeps Run disabled
             // while preview and test stay available.
-            RunButton.IsEnabled = !_fullScenarioCompleted;
+            RunButton.IsEnabled = TestButton.IsEnabled && !_fullScenarioCompleted;
         }
     }
 
