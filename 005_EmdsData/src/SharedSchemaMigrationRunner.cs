@@ -76,6 +76,18 @@ public static class SharedSchemaMigrationRunner
             Execute(connection, "BEGIN IMMEDIATE;");
             try
             {
+                // Another runner may have recorded the marker while this one waited for the lock.
+                if (Scalar(connection, "SELECT ddl_sha256 FROM emds_schema_migrations WHERE migration_id=$id;",
+                        ("$id", MigrationId)) is string raced)
+                {
+                    Execute(connection, "ROLLBACK;");
+                    var racedError = string.Equals(raced, CanonicalDdlSha256, StringComparison.Ordinal)
+                        ? ShapeError(connection)
+                        : $"Migration {MigrationId} has checksum {raced}, expected {CanonicalDdlSha256}.";
+                    return racedError is null
+                        ? Result(SharedSchemaCapability.Available, "Workflow artifact schema is available.")
+                        : Result(SharedSchemaCapability.RepairRequired, racedError);
+                }
                 Execute(connection, CanonicalDdl);
                 var shapeError = ShapeError(connection);
                 if (shapeError is not null)
