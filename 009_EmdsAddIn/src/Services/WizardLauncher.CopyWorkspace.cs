@@ -11,7 +11,7 @@ namespace Emds.AddIn.Services;
 public sealed record WorkspaceCopyResult(Workspace Workspace, WorkspaceCopyPlan Plan, GeodatabaseProvisioningReport Report);
 
 /// <summary>
-/// "Manage workspaces" (issue 16): the active map copied into a new workspace — the map's layers read as
+/// "Manage workspaces": the active map copied into a new workspace — the map's layers read as
 /// <see cref="WorkspaceLayerFacts"/>, classified and planned, copied into the new workspace's data.gdb and
 /// laid out in its map.
 /// </summary>

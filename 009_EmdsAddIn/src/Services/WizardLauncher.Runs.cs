@@ -83,7 +83,7 @@ public sealed class PipelineRunSession : IWorkflowIterationObserver, IDisposable
 /// <summary>A run stopped by a pause after an iteration; its message says how many iterations were committed.</summary>
 public sealed class PipelineRunPausedException(string message) : OperationCanceledException(message);
 
-/// <summary>Running, pausing, cancelling and resuming pipelines from the pane and the builder (issue 14).</summary>
+/// <summary>Running, pausing, cancelling and resuming pipelines from the pane and the builder.</summary>
 public static partial class WizardLauncher
 {
     /// <summary>

@@ -19,7 +19,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Emds.Tests.AddIn;
 
-/// <summary>Issue 14: a workspace, its study area, an analysis and a task of each engine, as the launcher creates them.</summary>
+/// <summary>A workspace, its study area, an analysis and a task of each engine, as the launcher creates them.</summary>
 [Collection(ArcGisHost.Name)]
 public sealed class Issue14CreationTests : IDisposable
 {

@@ -13,7 +13,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Emds.Tests.AddIn;
 
-/// <summary>Issue 14: pipelines built in the builder, saved, reloaded and run through the launcher's run core;
+/// <summary>Pipelines built in the builder, saved, reloaded and run through the launcher's run core;
 /// runs held while they run so the pane can pause, cancel and follow them.</summary>
 [Collection(ArcGisHost.Name)]
 public sealed class Issue14PipelineTests : IDisposable

@@ -39,7 +39,7 @@ internal static class MasterDatabase
 }
 
 /// <summary>
-/// Issue 15's jobs through the add-in's own services: a result's table and map layer, its hotlink
+/// Jobs through the add-in's own services: a result's table and map layer, its hotlink
 /// view model, the comparison of two runs and a restore from a run's provenance.
 /// </summary>
 [Collection(ArcGisHost.Name)]

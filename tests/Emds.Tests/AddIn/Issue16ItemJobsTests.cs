@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Emds.Tests.AddIn;
 
 /// <summary>
-/// Issue 16's item jobs as the pane's openers run them (WizardLauncher, on the master database and
+/// Item jobs as the pane's openers run them (WizardLauncher, on the master database and
 /// the stand-in's map): delete with its map cleanup, rename with its group layers, archive, comments.
 /// </summary>
 [Collection(ArcGisHost.Name)]

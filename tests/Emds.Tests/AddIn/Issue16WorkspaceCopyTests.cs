@@ -9,7 +9,7 @@ using Emds.Core.Portability;
 
 namespace Emds.Tests.AddIn;
 
-/// <summary>Issue 16's last two jobs: a raster to the portable package and back through Pro's Python
+/// <summary>A raster to the portable package and back through Pro's Python
 /// (stubs/ArcGIS lays out its stand-in) and portable_raster.py, and the active map copied into a new workspace.</summary>
 [Collection(ArcGisHost.Name)]
 public sealed class Issue16WorkspaceCopyTests : IDisposable

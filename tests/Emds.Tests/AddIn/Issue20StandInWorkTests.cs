@@ -11,7 +11,7 @@ using Emds.Data.Services;
 
 namespace Emds.Tests.AddIn;
 
-/// <summary>Issues 20 and 27: the add-in's jobs over the ArcGIS stand-in get the work they report — a study of the selected
+/// <summary>The add-in's jobs over the ArcGIS stand-in get the work they report — a study of the selected
 /// stands, an overlay laid with Identity, a workspace to a portable package and back, a workspace copy of a table and a raster,
 /// a raster study of a DEM, a workspace with a DEM to a package and back.</summary>
 [Collection(ArcGisHost.Name)]

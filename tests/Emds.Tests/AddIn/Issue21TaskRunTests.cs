@@ -17,7 +17,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Emds.Tests.AddIn;
 
-/// <summary>Issue 21: tasks made from the engine picker, late child tasks, portfolio tasks, builder-added task
+/// <summary>Tasks made from the engine picker, late child tasks, portfolio tasks, builder-added task
 /// steps, Python v2 steps after an engine step, and retries, over the stands layer of the active map.</summary>
 [Collection(ArcGisHost.Name)]
 public sealed class Issue21TaskRunTests : IDisposable

@@ -18,7 +18,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Emds.Tests.AddIn;
 
 /// <summary>
-/// Issue 22: a task made as the wizards make one (its settings in its own one-step definition, its
+/// A task made as the wizards make one (its settings in its own one-step definition, its
 /// model snapshot on the row), run from the pane over the two stands, then viewed, varied as a
 /// scenario and restored.
 /// </summary>

@@ -13,7 +13,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Emds.Tests.AddIn;
 
-/// <summary>Issue 28: results of tasks made as the wizards make them (no output prefix) in their viewers, the analysis
+/// <summary>Results of tasks made as the wizards make them (no output prefix) in their viewers, the analysis
 /// pipeline after a scenario builder run, and the export of a map with a table from outside the workspace.</summary>
 [Collection(ArcGisHost.Name)]
 public sealed class Issue28Tests : IDisposable

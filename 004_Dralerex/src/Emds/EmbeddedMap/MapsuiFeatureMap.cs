@@ -248,7 +248,7 @@ namespace Emds.EmbeddedMap
             // used later.
             _featureLayer = layer;
 
-            // Phase 3.1 - cache features so identify-on-click, after a
+            // Cache features so identify-on-click, after a
             // rasterize-cache flush, can find features without re-querying
             // the inner MemoryLayer's IEnumerable source.
             _featureCache.Clear();
@@ -474,7 +474,7 @@ namespace Emds.EmbeddedMap
             HostMap.Map.Navigator.ZoomToBox(padded);
         }
 
-        // ===== Phase 3.2 - graduated (choropleth) symbology =====
+        // ===== Graduated (choropleth) symbology =====
 
         /// <summary>
         /// Paint every loaded feature by graduated bucket of the named
@@ -568,7 +568,7 @@ namespace Emds.EmbeddedMap
             return null;
         }
 
-        // ===== Post-edit recolor (Sync #1 Phase 8.2) =====
+        // ===== Post-edit recolor =====
 
         /// <summary>
         /// Batch-update stored attribute values on cached Mapsui features by
@@ -667,7 +667,7 @@ namespace Emds.EmbeddedMap
             return updated;
         }
 
-        // ---------- Clickable identify (Phase 3.1) ----------
+        // ---------- Clickable identify ----------
 
         /// <summary>
         /// Fires when the user clicks on a feature (LMB without drag).

@@ -14,7 +14,7 @@ namespace Emds.AddIn.Services.Provenance;
 
 /// <summary>
 /// Fills the sandbox box's ranked top-3 leverage from the run that was RUN
-/// (Sandbox §3.2 step 3, the earned version of the v1 placeholder chips).
+/// (the earned version of the v1 placeholder chips).
 /// <para>
 /// The same read path the strip uses: load the pinned result's table via
 /// <see cref="ResultActionService"/>, open the model's analysis session
