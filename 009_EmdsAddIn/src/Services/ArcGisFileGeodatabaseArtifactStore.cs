@@ -12,7 +12,7 @@ namespace Emds.AddIn.Services;
 public sealed class ArcGisFileGeodatabaseArtifactStore : IWorkflowArtifactStore
 {
     /// <summary>
-    /// IsPhase7StagingName relies on this literal followed by "emds_", so the two must change
+    /// IsStagingName relies on this literal followed by "emds_", so the two must change
     /// together.
     /// </summary>
     public const string StagingPrefix = "__emds_staging_";
@@ -34,7 +34,7 @@ public sealed class ArcGisFileGeodatabaseArtifactStore : IWorkflowArtifactStore
     public string GetStagingObjectName(WorkflowArtifact artifact)
     {
         // The staging name always begins "__emds_staging_emds_", which is the form
-        // IsPhase7StagingName matches. When it would exceed MaxObjectNameLength, the binding part
+        // IsStagingName matches. When it would exceed MaxObjectNameLength, the binding part
         // is shortened and the "_" + artifact id suffix (33 characters) is kept.
         string final = GetFinalObjectName(artifact);
         string staging = StagingPrefix + final;
@@ -188,7 +188,7 @@ public sealed class ArcGisFileGeodatabaseArtifactStore : IWorkflowArtifactStore
     {
         // Reconciliation may delete only tables whose names have the staging form this store
         // produces, so final tables cannot be removed here.
-        if (!IsPhase7StagingName(objectName))
+        if (!IsStagingName(objectName))
         {
             throw Error(
                 "ARTIFACT_DELETE_SCOPE_VIOLATION",
@@ -201,7 +201,7 @@ public sealed class ArcGisFileGeodatabaseArtifactStore : IWorkflowArtifactStore
         }
     }
 
-    public async Task<IReadOnlyList<WorkflowArtifactStoreObject>> ListPhase7StagingAsync(
+    public async Task<IReadOnlyList<WorkflowArtifactStoreObject>> ListStagingAsync(
         WorkflowArtifactStoreLocation location,
         CancellationToken ct = default)
     {
@@ -210,7 +210,7 @@ public sealed class ArcGisFileGeodatabaseArtifactStore : IWorkflowArtifactStore
             .ListAsync(container, ct)
             .ConfigureAwait(false);
         // Other tables in the container are left out of the result.
-        return objects.Where(item => IsPhase7StagingName(item.Name)).ToArray();
+        return objects.Where(item => IsStagingName(item.Name)).ToArray();
     }
 
     public string CreateFinalLocatorJson(WorkflowArtifact artifact, WorkflowArtifactStoreLocation location)
@@ -563,7 +563,7 @@ public sealed class ArcGisFileGeodatabaseArtifactStore : IWorkflowArtifactStore
         return trimmed;
     }
 
-    private static bool IsPhase7StagingName(string name)
+    private static bool IsStagingName(string name)
     {
         return name.StartsWith("__emds_staging_emds_", StringComparison.Ordinal);
     }

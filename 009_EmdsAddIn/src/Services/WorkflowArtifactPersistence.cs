@@ -496,7 +496,7 @@ namespace Emds.AddIn.Services
                 }
             }
 
-            var objects = await _store.ListPhase7StagingAsync(location, ct).ConfigureAwait(false);
+            var objects = await _store.ListStagingAsync(location, ct).ConfigureAwait(false);
             foreach (var obj in objects)
             {
                 // Only staging tables not expected above and created before the cutoff are

@@ -29,7 +29,7 @@ namespace Emds.AddIn.Services
             CancellationToken ct = default);
         Task DeleteObjectAsync(string objectName, WorkflowArtifactStoreLocation location,
             CancellationToken ct = default);
-        Task<IReadOnlyList<WorkflowArtifactStoreObject>> ListPhase7StagingAsync(WorkflowArtifactStoreLocation location,
+        Task<IReadOnlyList<WorkflowArtifactStoreObject>> ListStagingAsync(WorkflowArtifactStoreLocation location,
             CancellationToken ct = default);
 
         /// <summary>
