@@ -356,16 +356,16 @@ namespace Emds.AddIn.Services
         {
             int ready = 0, failed = 0, orphaned = 0, deleted = 0;
             var diagnostics = new List<string>();
-            // Only incomplete records older than the cutoff that pass IsPhase7Record are
+            // Only incomplete records older than the cutoff that pass IsSupportedRecord are
             // reconciled.
-            var phase7 = (await _repository.FindIncompleteOlderThanAsync(cutoffUtc, ct).ConfigureAwait(false))
-                .Where(IsPhase7Record).ToArray();
+            var stale = (await _repository.FindIncompleteOlderThanAsync(cutoffUtc, ct).ConfigureAwait(false))
+                .Where(IsSupportedRecord).ToArray();
             // Staging names of the stale records found here are collected before the loop. The
             // sweep at the end therefore spares them even when the loop fails or finalizes the
             // record. Other staging tables are kept only by the age check in the sweep.
-            var expectedStaging = new HashSet<string>(phase7.Select(_store.GetStagingObjectName), StringComparer.Ordinal);
+            var expectedStaging = new HashSet<string>(stale.Select(_store.GetStagingObjectName), StringComparer.Ordinal);
 
-            foreach (var artifact in phase7)
+            foreach (var artifact in stale)
             {
                 // Cancellation is checked per record and is not caught below, so a cancelled pass
                 // skips the staging sweep.
@@ -514,7 +514,7 @@ namespace Emds.AddIn.Services
         }
 
         /// <summary>
-        /// Checks only "ready" records that pass IsPhase7Record; any other entries in the list are
+        /// Checks only "ready" records that pass IsSupportedRecord; any other entries in the list are
         /// ignored.
         /// </summary>
         public async Task<WorkflowArtifactReconciliationResult> VerifyReadyAsync(
@@ -524,7 +524,7 @@ namespace Emds.AddIn.Services
         {
             int missing = 0;
             var diagnostics = new List<string>();
-            var ready = artifacts.Where(artifact => IsPhase7Record(artifact) &&
+            var ready = artifacts.Where(artifact => IsSupportedRecord(artifact) &&
                 string.Equals(WorkflowArtifactStates.Normalize(artifact.State), "ready", StringComparison.Ordinal));
             foreach (var artifact in ready)
             {
@@ -612,7 +612,7 @@ namespace Emds.AddIn.Services
         /// <summary>
         /// All four conditions must hold; records failing them are neither reconciled nor verified.
         /// </summary>
-        private static bool IsPhase7Record(WorkflowArtifact artifact)
+        private static bool IsSupportedRecord(WorkflowArtifact artifact)
             => artifact.ContractVersion == 1
                && WorkflowArtifactKinds.IsSupported(artifact.ArtifactKind)
                && string.Equals(artifact.MediaType, "application/vnd.emds.table", StringComparison.Ordinal)
