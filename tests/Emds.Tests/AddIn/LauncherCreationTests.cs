@@ -21,7 +21,7 @@ namespace Emds.Tests.AddIn;
 
 /// <summary>A workspace, its study area, an analysis and a task of each engine, as the launcher creates them.</summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue14CreationTests : IDisposable
+public sealed class LauncherCreationTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-create-").FullName;
     private readonly EngineTestData _models = new();
