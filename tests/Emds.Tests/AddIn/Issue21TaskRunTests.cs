@@ -44,7 +44,7 @@ public sealed class Issue21TaskRunTests : IDisposable
         _model = Stands.WriteCdpModel(_folder);
         await Stands.PutOnActiveMapAsync(_folder);
         WizardLauncher.ResultPersistenceServiceFactory = (db, _) => new PipelineRunTests.ResultRowPersistence(db);
-        var (workspace, study, analysis) = await Issue14PipelineTests.SeedAsync(_folder);
+        var (workspace, study, analysis) = await LauncherPipelineTests.SeedAsync(_folder);
         study.OutputLayerName = "Stands";
         return (workspace, study, analysis);
     }

@@ -51,7 +51,7 @@ public sealed class Issue28Tests : IDisposable
     private async Task<EmdsTask> TaskAsync(Dictionary<string, object?> config)
     {
         await Stands.PutOnActiveMapAsync(_folder);
-        var (_, _, analysis) = await Issue14PipelineTests.SeedAsync(_folder);
+        var (_, _, analysis) = await LauncherPipelineTests.SeedAsync(_folder);
         return await Issue21TaskRunTests.TaskAsync(analysis, "Priority", config);
     }
 

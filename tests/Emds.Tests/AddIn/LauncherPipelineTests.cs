@@ -16,7 +16,7 @@ namespace Emds.Tests.AddIn;
 /// <summary>Pipelines built in the builder, saved, reloaded and run through the launcher's run core;
 /// runs held while they run so the pane can pause, cancel and follow them.</summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue14PipelineTests : IDisposable
+public sealed class LauncherPipelineTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-j14-").FullName;
     private readonly Func<EmdsDbContext, Emds.AddIn.Services.Provenance.IWorkflowRunRecorder?, IResultPersistenceService> _persistence =
