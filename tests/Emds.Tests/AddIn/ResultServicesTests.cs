@@ -43,7 +43,7 @@ internal static class MasterDatabase
 /// view model, the comparison of two runs and a restore from a run's provenance.
 /// </summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue15ResultsTests : IDisposable
+public sealed class ResultServicesTests : IDisposable
 {
     private const string ScoreField = "p1_priority_scores";
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-results-").FullName;
@@ -192,7 +192,7 @@ public sealed class Issue15ResultsTests : IDisposable
 }
 
 /// <summary>What the run narration may cite agrees with what the verifier accepts: the run context the add-in packs.</summary>
-public sealed class Issue15InsightCitationTests
+public sealed class RunNarrationCitationTests
 {
     private sealed class CitingRuntime(string narration) : IInsightRuntime
     {
@@ -237,7 +237,7 @@ public sealed class Issue15InsightCitationTests
 
 /// <summary>A scenario of a CDP task: cloned beside its source, run through the engine with another model, and compared with its baseline run.</summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue15ScenarioTests : IDisposable
+public sealed class CdpScenarioTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-scenario-").FullName;
 
