@@ -19,7 +19,7 @@ namespace Emds.Tests.AddIn;
 /// <summary>Ask and Describe it through their view models over the pane's local runtime (the llama-server
 /// stand-in). Local-AI collection: it runs alone, so the Ask test may point HOME (the master database) at a temp folder.</summary>
 [Collection(LocalAiHost.Name)]
-public sealed class Issue16AiTests(ITestOutputHelper output)
+public sealed class LocalAiViewModelTests(ITestOutputHelper output)
 {
     [Fact]
     public async Task Ask_ThePanesChatAnswersAQuestionFromTheSelectedTasksFacts()
