@@ -15,7 +15,7 @@ namespace Emds.Tests.AddIn;
 /// the stand-in's map): delete with its map cleanup, rename with its group layers, archive, comments.
 /// </summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue16ItemJobsTests : IDisposable
+public sealed class ItemJobsTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-items-").FullName;
 
@@ -114,7 +114,7 @@ public sealed class Issue16ItemJobsTests : IDisposable
 
 /// <summary>Settings and the log viewer, as the Settings window and ViewLogsView use them.</summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue16SettingsAndLogsTests
+public sealed class SettingsAndLogsTests
 {
     [Fact]
     public async Task Settings_AreSavedAndReadBack_AndTheManualUpdateCheckReadsTheFeedAtItsAddress()
@@ -180,7 +180,7 @@ public sealed class Issue16SettingsAndLogsTests
 
 /// <summary>A workspace's vector dataset to a portable GeoPackage and back into a file geodatabase through GDAL,
 /// with the converter's feature and field checks (on the GDAL that is installed, 3.6 included).</summary>
-public sealed class Issue16PortableDatasetTests
+public sealed class PortableDatasetTests
 {
     [Fact]
     public async Task VectorDataset_IsExportedToThePackage_AndImportedBack_Unchanged()
