@@ -12,7 +12,7 @@ namespace Emds.Tests.AddIn;
 /// <summary>A raster to the portable package and back through Pro's Python
 /// (stubs/ArcGIS lays out its stand-in) and portable_raster.py, and the active map copied into a new workspace.</summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue16WorkspaceCopyTests : IDisposable
+public sealed class WorkspaceCopyTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-copy-").FullName;
 
