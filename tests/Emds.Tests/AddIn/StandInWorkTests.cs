@@ -15,7 +15,7 @@ namespace Emds.Tests.AddIn;
 /// stands, an overlay laid with Identity, a workspace to a portable package and back, a workspace copy of a table and a raster,
 /// a raster study of a DEM, a workspace with a DEM to a package and back.</summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue20StandInWorkTests : IDisposable
+public sealed class StandInWorkTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-standin-").FullName;
 
