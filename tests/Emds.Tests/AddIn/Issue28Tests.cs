@@ -52,7 +52,7 @@ public sealed class Issue28Tests : IDisposable
     {
         await Stands.PutOnActiveMapAsync(_folder);
         var (_, _, analysis) = await LauncherPipelineTests.SeedAsync(_folder);
-        return await Issue21TaskRunTests.TaskAsync(analysis, "Priority", config);
+        return await TaskRunTests.TaskAsync(analysis, "Priority", config);
     }
 
     /// <summary>Runs the task from the pane and opens its result's viewer.</summary>

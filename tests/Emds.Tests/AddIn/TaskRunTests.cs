@@ -20,7 +20,7 @@ namespace Emds.Tests.AddIn;
 /// <summary>Tasks made from the engine picker, late child tasks, portfolio tasks, builder-added task
 /// steps, Python v2 steps after an engine step, and retries, over the stands layer of the active map.</summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue21TaskRunTests : IDisposable
+public sealed class TaskRunTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-i21-").FullName;
     private readonly EngineTestData _models = new();
