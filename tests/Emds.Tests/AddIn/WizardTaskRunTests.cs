@@ -23,13 +23,13 @@ namespace Emds.Tests.AddIn;
 /// scenario and restored.
 /// </summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue22Tests : IDisposable
+public sealed class WizardTaskRunTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-i22-").FullName;
     private readonly Func<EmdsDbContext, IWorkflowRunRecorder?, IResultPersistenceService> _persistence =
         WizardLauncher.ResultPersistenceServiceFactory;
 
-    public Issue22Tests() =>
+    public WizardTaskRunTests() =>
         // ArcGisResultPersistenceService draws through 002's WPF TruthValueScheme (see PipelineRunTests).
         WizardLauncher.ResultPersistenceServiceFactory = (db, _) => new PipelineRunTests.ResultRowPersistence(db);
 
@@ -174,7 +174,7 @@ public sealed class Issue22Tests : IDisposable
 
 /// <summary>A CDP result's explanation, as the CDP viewer asks for it, through the llama-server stand-in.</summary>
 [Collection(LocalAiHost.Name)]
-public sealed class Issue22NarrationTests
+public sealed class CdpExplanationTests
 {
     [Fact]
     public async Task CdpExplanation_ThroughTheLocalRuntime_IsVerified()
