@@ -16,14 +16,14 @@ namespace Emds.Tests.AddIn;
 /// <summary>Results of tasks made as the wizards make them (no output prefix) in their viewers, the analysis
 /// pipeline after a scenario builder run, and the export of a map with a table from outside the workspace.</summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue28Tests : IDisposable
+public sealed class WizardTaskResultTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-i28-").FullName;
     private readonly EngineTestData _models = new();
     private readonly Func<EmdsDbContext, IWorkflowRunRecorder?, IResultPersistenceService> _persistence =
         WizardLauncher.ResultPersistenceServiceFactory;
 
-    public Issue28Tests() =>
+    public WizardTaskResultTests() =>
         WizardLauncher.ResultPersistenceServiceFactory = (db, _) => new PipelineRunTests.ResultRowPersistence(db);
 
     public void Dispose()
