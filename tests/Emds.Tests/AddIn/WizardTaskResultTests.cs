@@ -13,17 +13,17 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Emds.Tests.AddIn;
 
-/// <summary>Issue 28: results of tasks made as the wizards make them (no output prefix) in their viewers, the analysis
+/// <summary>Results of tasks made as the wizards make them (no output prefix) in their viewers, the analysis
 /// pipeline after a scenario builder run, and the export of a map with a table from outside the workspace.</summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue28Tests : IDisposable
+public sealed class WizardTaskResultTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-i28-").FullName;
     private readonly EngineTestData _models = new();
     private readonly Func<EmdsDbContext, IWorkflowRunRecorder?, IResultPersistenceService> _persistence =
         WizardLauncher.ResultPersistenceServiceFactory;
 
-    public Issue28Tests() =>
+    public WizardTaskResultTests() =>
         WizardLauncher.ResultPersistenceServiceFactory = (db, _) => new PipelineRunTests.ResultRowPersistence(db);
 
     public void Dispose()
@@ -51,8 +51,8 @@ public sealed class Issue28Tests : IDisposable
     private async Task<EmdsTask> TaskAsync(Dictionary<string, object?> config)
     {
         await Stands.PutOnActiveMapAsync(_folder);
-        var (_, _, analysis) = await Issue14PipelineTests.SeedAsync(_folder);
-        return await Issue21TaskRunTests.TaskAsync(analysis, "Priority", config);
+        var (_, _, analysis) = await LauncherPipelineTests.SeedAsync(_folder);
+        return await TaskRunTests.TaskAsync(analysis, "Priority", config);
     }
 
     /// <summary>Runs the task from the pane and opens its result's viewer.</summary>

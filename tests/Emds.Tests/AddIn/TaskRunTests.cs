@@ -17,10 +17,10 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Emds.Tests.AddIn;
 
-/// <summary>Issue 21: tasks made from the engine picker, late child tasks, portfolio tasks, builder-added task
+/// <summary>Tasks made from the engine picker, late child tasks, portfolio tasks, builder-added task
 /// steps, Python v2 steps after an engine step, and retries, over the stands layer of the active map.</summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue21TaskRunTests : IDisposable
+public sealed class TaskRunTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-i21-").FullName;
     private readonly EngineTestData _models = new();
@@ -44,7 +44,7 @@ public sealed class Issue21TaskRunTests : IDisposable
         _model = Stands.WriteCdpModel(_folder);
         await Stands.PutOnActiveMapAsync(_folder);
         WizardLauncher.ResultPersistenceServiceFactory = (db, _) => new PipelineRunTests.ResultRowPersistence(db);
-        var (workspace, study, analysis) = await Issue14PipelineTests.SeedAsync(_folder);
+        var (workspace, study, analysis) = await LauncherPipelineTests.SeedAsync(_folder);
         study.OutputLayerName = "Stands";
         return (workspace, study, analysis);
     }

@@ -19,9 +19,9 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Emds.Tests.AddIn;
 
-/// <summary>Issue 14: a workspace, its study area, an analysis and a task of each engine, as the launcher creates them.</summary>
+/// <summary>A workspace, its study area, an analysis and a task of each engine, as the launcher creates them.</summary>
 [Collection(ArcGisHost.Name)]
-public sealed class Issue14CreationTests : IDisposable
+public sealed class LauncherCreationTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emds-create-").FullName;
     private readonly EngineTestData _models = new();
