@@ -248,13 +248,13 @@ namespace executeZALLEVEXPortfolio
                             fundingtable.Columns.Add("budget1", typeof(int));
                             fundingtable.Columns.Add("budget2", typeof(int));
                             fundingtable.Columns.Add("budget3", typeof(int));
-                            var dr3 = fundingtable.NewRow();
+                            var fundingRow = fundingtable.NewRow();
 
-                            dr3[0] = "Budget1";
-                            dr3[1] = 100;
-                            dr3[2] = 0;
-                            dr3[3] = 0;
-                            fundingtable.Rows.Add(dr3);
+                            fundingRow[0] = "Budget1";
+                            fundingRow[1] = 100;
+                            fundingRow[2] = 0;
+                            fundingRow[3] = 0;
+                            fundingtable.Rows.Add(fundingRow);
                             bool status2 = ExportFundingTable(fundingtable);
                             // Several of these flags may be true at once. Each branch exports the
                             // same datatable again and runs the rules with budget1 as budget A and
@@ -285,11 +285,11 @@ namespace executeZALLEVEXPortfolio
                                 if (datatable.Columns[1].ColumnName != "benefit")
                                 {
                                     int benefitOrdinal = 0;
-                                    for (int ii2 = 0; ii2 < datatable.Columns.Count; ii2++)
+                                    for (int ii = 0; ii < datatable.Columns.Count; ii++)
                                     {
-                                        if (datatable.Columns[ii2].ColumnName.ToLower().Trim() == "benefits")
+                                        if (datatable.Columns[ii].ColumnName.ToLower().Trim() == "benefits")
                                         {
-                                            benefitOrdinal = ii2;
+                                            benefitOrdinal = ii;
                                             break;
                                         }
                                     }
@@ -365,13 +365,13 @@ namespace executeZALLEVEXPortfolio
                                     if (!dataResults.Columns.Contains(key))
                                     {
                                         dataResults.Columns.Add(new DataColumn(key, typeof(string)));
-                                        foreach (DataRow idR in data.Rows)
+                                        foreach (DataRow inputRow in data.Rows)
                                         {
-                                            foreach (DataRow idrR in dataResults.Rows)
+                                            foreach (DataRow resultRow in dataResults.Rows)
                                             {
-                                                if (Convert.ToInt32(idrR["ItemId"]) == Convert.ToInt32(idR[key]))
+                                                if (Convert.ToInt32(resultRow["ItemId"]) == Convert.ToInt32(inputRow[key]))
                                                 {
-                                                    idrR[key] = idR[key];
+                                                    resultRow[key] = inputRow[key];
                                                     break;
                                                 }
                                             }
@@ -387,14 +387,14 @@ namespace executeZALLEVEXPortfolio
                                         dataResults.Columns["Benefit"].ColumnName = "Prioritization";
                                         dataResults.Columns.Add(new DataColumn("Benefit", typeof(double)));
                                         // now update the this column with the newly added data
-                                        DataTable dataold2 = ConvertXmlStringToDataTable(File.ReadAllText(args[1]));
+                                        DataTable originalData = ConvertXmlStringToDataTable(File.ReadAllText(args[1]));
                                         foreach (DataRow res in dataResults.Rows)
                                         {
-                                            foreach (DataRow olddr in dataold2.Rows)
+                                            foreach (DataRow originalRow in originalData.Rows)
                                             {
-                                                if (Convert.ToInt32(olddr[key]) == Convert.ToInt32(res["ItemId"]))
+                                                if (Convert.ToInt32(originalRow[key]) == Convert.ToInt32(res["ItemId"]))
                                                 {
-                                                    res["Benefit"] = olddr[benefit];
+                                                    res["Benefit"] = originalRow[benefit];
                                                     break;
                                                 }
                                             }
@@ -412,7 +412,7 @@ namespace executeZALLEVEXPortfolio
                                         SortedDictionary<int, int> portsort = new SortedDictionary<int, int>();
                                         try
                                         {
-                                            int deare = 0;
+                                            int rowIndex = 0;
                                             // Every row starts with zero sums and ActSort -1. The
                                             // -1 marks it as not yet ranked for the second pass.
                                             // Convert.ToBoolean on the integer flag is true for
@@ -424,15 +424,15 @@ namespace executeZALLEVEXPortfolio
                                                 rowA["ActSort"] = -1;
                                                 if (Convert.ToBoolean(rowA["InPortfolioSort"]))
                                                 {
-                                                    portsort.Add(deare, Convert.ToInt32(rowA["ItemId"]));
+                                                    portsort.Add(rowIndex, Convert.ToInt32(rowA["ItemId"]));
                                                 }
-                                                deare++;
+                                                rowIndex++;
                                             }
                                         }
                                         catch (Exception)
                                         { }
 
-                                        int succ = 1;
+                                        int nextRank = 1;
                                         try
                                         {
                                             double cbsum = 0, ccsum = 0;
@@ -454,20 +454,20 @@ namespace executeZALLEVEXPortfolio
                                                 dataResults.Rows[kvp.Key]["CumCost"] = ccsum;
                                                 if (Convert.ToDouble(dataResults.Rows[kvp.Key]["InPortfolioSort"]) == 1)
                                                 {
-                                                    dataResults.Rows[kvp.Key]["ActSort"] = succ;
-                                                    succ++;
+                                                    dataResults.Rows[kvp.Key]["ActSort"] = nextRank;
+                                                    nextRank++;
                                                 }
                                             }
                                             foreach (DataRow rowB in dataResults.Rows)
                                             {
                                                 if (Convert.ToInt32(rowB["ActSort"]) < 0)
                                                 {
-                                                    rowB["ActSort"] = succ;
+                                                    rowB["ActSort"] = nextRank;
                                                     cbsum += Convert.ToDouble(rowB["Benefit"]);
                                                     ccsum += Convert.ToDouble(rowB["Cost"]);
                                                     rowB["CumBenefit"] = cbsum;
                                                     rowB["CumCost"] = ccsum;
-                                                    succ++;
+                                                    nextRank++;
                                                 }
                                             }
                                         }
@@ -483,7 +483,7 @@ namespace executeZALLEVEXPortfolio
                                             {
                                                 dataResults.Columns[key].ColumnName = "ItemId";
                                             }
-                                            catch (Exception ex3)
+                                            catch (Exception)
                                             { }
                                             dataResults.TableName = "resultsTbl";
                                             // The schema is written with the data, so readers get
@@ -646,7 +646,7 @@ namespace executeZALLEVEXPortfolio
                                 portsort.Clear();
                                 try
                                 {
-                                    int deare = 0;
+                                    int rowIndex = 0;
                                     foreach (DataRow rowA in dataResults.Rows)
                                     {
                                         rowA["CumBenefit"] = 0;
@@ -654,15 +654,15 @@ namespace executeZALLEVEXPortfolio
                                         rowA["ActSort"] = -1;
                                         if (Convert.ToBoolean(rowA["InPortfolioSort"]))
                                         {
-                                            portsort.Add(deare, Convert.ToInt32(rowA["ItemId"]));
+                                            portsort.Add(rowIndex, Convert.ToInt32(rowA["ItemId"]));
                                         }
-                                        deare++;
+                                        rowIndex++;
                                     }
                                 }
                                 catch (Exception)
                                 { }
 
-                                int succ = 1;
+                                int nextRank = 1;
                                 try
                                 {
                                     double cbsum = 0, ccsum = 0;
@@ -674,20 +674,20 @@ namespace executeZALLEVEXPortfolio
                                         dataResults.Rows[kvp.Key]["CumCost"] = ccsum;
                                         if (Convert.ToDouble(dataResults.Rows[kvp.Key]["InPortfolioSort"]) == 1)
                                         {
-                                            dataResults.Rows[kvp.Key]["ActSort"] = succ;
-                                            succ++;
+                                            dataResults.Rows[kvp.Key]["ActSort"] = nextRank;
+                                            nextRank++;
                                         }
                                     }
                                     foreach (DataRow rowB in dataResults.Rows)
                                     {
                                         if (Convert.ToInt32(rowB["ActSort"]) < 0)
                                         {
-                                            rowB["ActSort"] = succ;
+                                            rowB["ActSort"] = nextRank;
                                             cbsum += Convert.ToDouble(rowB["Benefit"]);
                                             ccsum += Convert.ToDouble(rowB["Cost"]);
                                             rowB["CumBenefit"] = cbsum;
                                             rowB["CumCost"] = ccsum;
-                                            succ++;
+                                            nextRank++;
                                         }
                                     }
                                 }
@@ -774,8 +774,8 @@ namespace executeZALLEVEXPortfolio
         /// </summary>
         public static List<string> GetReport()
         {
-            string callBeliefReport = $"data_report(Total,Left,LeftA,LeftB,LeftC,Count,Efficacy), write( (Total,Left,LeftA,LeftB,LeftC,Count,Efficacy) ). ";
-            string result = vranalyzer.callOneGoal(callBeliefReport);
+            string reportGoal = $"data_report(Total,Left,LeftA,LeftB,LeftC,Count,Efficacy), write( (Total,Left,LeftA,LeftB,LeftC,Count,Efficacy) ). ";
+            string result = vranalyzer.callOneGoal(reportGoal);
             List<string> rowHolder = new List<string>();
             if (result[0] == 'T')
             {
@@ -783,7 +783,7 @@ namespace executeZALLEVEXPortfolio
                 // The seven values are expected in the order of the written term: Total, Left,
                 // LeftA, LeftB, LeftC, Count, Efficacy. A reply not starting with 'T' gives an
                 // empty list, and the report becomes an empty string.
-                string modRes = result.Substring(6 + 2);
+                string modRes = result.Substring(8);
                 string[] results = modRes.Split(',');
                 rowHolder.Add("Total: " + results[0]);
                 rowHolder.Add("Left: " + results[1]);
@@ -817,18 +817,18 @@ namespace executeZALLEVEXPortfolio
         public static DataTable FetchDataFromProlog(int count)
         {
             DataTable table = GetNewPortfolioTable();
-            var belief = "get_data_items(" + count.ToString() + "). ";
-            vranalyzer.vr.initGoal(belief);
+            var goal = "get_data_items(" + count.ToString() + "). ";
+            vranalyzer.vr.initGoal(goal);
             while (true)
             {
-                string toreturn = vranalyzer.vr.callGoal();
+                string reply = vranalyzer.vr.callGoal();
                 // 'E' indicates end of retrieved goal, 'F' indicates failure
-                if (toreturn[0] == 'E' || toreturn[0] == 'F')
+                if (reply[0] == 'E' || reply[0] == 'F')
                 {
                     break;
                 }
                 // 'N' indicates non-deterministic goal that can be retried.
-                var modRes = toreturn.Substring(8);
+                var modRes = reply.Substring(8);
                 string[] res = modRes.Split(';');
 
                 for (int i = 0; i < res.Length; i++)
