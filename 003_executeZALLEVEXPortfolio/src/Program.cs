@@ -232,13 +232,13 @@ namespace executeZALLEVEXPortfolio
                             // found next to the executable whatever folder the step was started
                             // from.
                             vranalyzer.vr.loadProlog("", 1000000);
-                            object result1 = vranalyzer.callOneGoal("chdir(D). ");
+                            vranalyzer.callOneGoal("chdir(D). ");
 
                             // Get the path to the DLL
                             string appPath = Path.GetDirectoryName(typeof(Program).Assembly.Location);
-                            object result = vranalyzer.callOneGoal($"chdir('{appPath}'). ");
+                            vranalyzer.callOneGoal($"chdir('{appPath}'). ");
 
-                            object result2 = vranalyzer.callOneGoal($"ensure_loaded(dataloader). ");
+                            vranalyzer.callOneGoal($"ensure_loaded(dataloader). ");
 
 
                             // One funding row is sent, and its budgetCode matches the BudgetItem
@@ -255,7 +255,7 @@ namespace executeZALLEVEXPortfolio
                             fundingRow[2] = 0;
                             fundingRow[3] = 0;
                             fundingtable.Rows.Add(fundingRow);
-                            bool status2 = ExportFundingTable(fundingtable);
+                            ExportFundingTable(fundingtable);
                             // Several of these flags may be true at once. Each branch exports the
                             // same datatable again and runs the rules with budget1 as budget A and
                             // zero for B and C. The sort order is "up" when IsPortfolioUp is set.
@@ -520,8 +520,6 @@ namespace executeZALLEVEXPortfolio
                     // In this mode args[1] is the parameter file. Fields 17 and 18 hold XML for
                     // the previous portfolio input and for the funding table, and the booleans end
                     // at index 16.
-                    string PreviousQuerString = File.ReadAllText(args[1]);
-
                     string[] delimiters = new string[] { ";;;;;" };
                     string[] parameterChunks = File.ReadAllText(args[1]).Split(delimiters, StringSplitOptions.None); // located at the 3rd number which is the task guid
                     if (parameterChunks.Length < 19)
@@ -599,16 +597,16 @@ namespace executeZALLEVEXPortfolio
                         data.Columns.Add(new DataColumn("InPortfolioSort", Type.GetType("System.Int32")));
 
                         vranalyzer.vr.loadProlog("", 100000);
-                        object result1 = vranalyzer.callOneGoal("chdir(D). ");
+                        vranalyzer.callOneGoal("chdir(D). ");
 
                         // Get the path to the DLL
                         string appPath = Path.GetDirectoryName(typeof(Program).Assembly.Location);
-                        object result = vranalyzer.callOneGoal($"chdir('{appPath}'). ");
+                        vranalyzer.callOneGoal($"chdir('{appPath}'). ");
 
-                        object result2 = vranalyzer.callOneGoal($"ensure_loaded(dataloader). ");
+                        vranalyzer.callOneGoal($"ensure_loaded(dataloader). ");
 
 
-                        bool status2 = ExportFundingTable(fundingtable);
+                        ExportFundingTable(fundingtable);
                         // The trimmed input table is sent as it stands, so its own column order
                         // decides the arguments of each data term.
                         ExportDataToProlog(data, 1000);
