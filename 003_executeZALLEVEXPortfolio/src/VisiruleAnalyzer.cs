@@ -191,9 +191,9 @@ public class VisiruleAnalyzer
         // table.
         callOneGoal("init_path");
 
-        foreach (string atrtibute in schema)
+        foreach (string attribute in schema)
         {
-            localschema.Add(prolog.Atom(atrtibute));
+            localschema.Add(prolog.Atom(attribute));
         }
         // Clone copies columns but no rows.
         DataTable output = input.Clone();
@@ -230,7 +230,7 @@ public class VisiruleAnalyzer
     public Image visiruleImage ()
     {
         // The arrow cap is set on the shared link pen before every draw.
-        VisiruleAnalyzer.vr_properties.link.CustomEndCap = (CustomLineCap)VisiruleAnalyzer.vr_properties.arrowcap;
+        VisiruleAnalyzer.vr_properties.link.CustomEndCap = VisiruleAnalyzer.vr_properties.arrowcap;
         string size = callOneGoal("get_size");
         // 'E' is an error reply and 'F' a failure; neither carries a size, so no image is drawn.
         if (size[0] == 'E' || size[0] == 'F')
@@ -351,12 +351,12 @@ public class VisiruleAnalyzer
         List<string> localschema = new List<string> ();
         List<string> localmapping = new List<string> ();
         List<string> localrow = new List<string> ();
-        foreach (string atrtibute in schema)
+        foreach (string attribute in schema)
         {
             // runAgainstTable passes schema names already wrapped by Atom, so wrapping again gives
             // ''name''. Collapsing doubled quotes brings that back to 'name', while
             // runAgainstRow's raw names get a single wrap.
-            localschema.Add(prolog.Atom(atrtibute).Replace("''","'"));
+            localschema.Add(prolog.Atom(attribute).Replace("''","'"));
         }
         foreach (string map in mapping)
         {
