@@ -675,7 +675,7 @@ public sealed class WorkflowDefinitionExecutor
             // exception. If that report itself throws, both errors travel together. Iteration
             // numbers in these messages are 1-based, so index 0 is shown as iteration 1.
             try { await _iterationObserver!.OnIterationFailedAsync(context, ex, CancellationToken.None).ConfigureAwait(false); }
-            catch (Exception marker) { throw new WorkflowIterationBoundaryException($"Iteration {iterationIndex + 1} failed and its checkpoint failure could not be recorded.", new AggregateException(ex, marker)); }
+            catch (Exception recordError) { throw new WorkflowIterationBoundaryException($"Iteration {iterationIndex + 1} failed and its checkpoint failure could not be recorded.", new AggregateException(ex, recordError)); }
             throw new WorkflowIterationBoundaryException($"Iteration {iterationIndex + 1} failed before its checkpoint committed: {ex.Message}", ex);
         }
     }
