@@ -351,13 +351,13 @@ namespace NetWeaverNodeDisplay
             bool ignored = false;
             try { ignored = node?.Ignore ?? false; } catch { }
 
-            double? iq = LookupDataDissatisfaction(name);
+            double? dataDissatisfaction = LookupDataDissatisfaction(name);
             // An ignored node shows the NoData text whatever its value.
             DetailValue.Text = ignored ? Properties.Resources.ResourceString("NoData")
                 : TruthValueScheme.DisplayValue(value);
-            DetailSwatch.Background = TruthValueScheme.BrushFor(value, ignored, iq);
-            DetailDissatisfaction.Text = iq.HasValue ? $"Data dissatisfaction: {iq.Value:0.###}" : string.Empty;
-            DetailDissatisfaction.Visibility = iq.HasValue ? Visibility.Visible : Visibility.Collapsed;
+            DetailSwatch.Background = TruthValueScheme.BrushFor(value, ignored, dataDissatisfaction);
+            DetailDissatisfaction.Text = dataDissatisfaction.HasValue ? $"Data dissatisfaction: {dataDissatisfaction.Value:0.###}" : string.Empty;
+            DetailDissatisfaction.Visibility = dataDissatisfaction.HasValue ? Visibility.Visible : Visibility.Collapsed;
 
             // The engine's runtime type name takes precedence over the tag's "Type".
             string typeName = node?.GetType().Name
