@@ -487,7 +487,7 @@ namespace NetWeaverNodeDisplay
             "DOrNode" => "OR",
             "DAndNode" => "AND",
             "DNotNode" => "Not",
-            "DSwitchNode" => child.GetName() + "\r\n----------\r\n" + GetSwitchNodeArgs((object)child as DSwitchNode),
+            "DSwitchNode" => child.GetName() + "\r\n----------\r\n" + GetSwitchNodeArgs(child as DSwitchNode),
             "DXorNode" => "XOR",
             "DCompareNode" => "AND",
             "DUnionNode" => "U",
@@ -503,7 +503,7 @@ namespace NetWeaverNodeDisplay
             "DDivNode" => "/",
             "DPINode" => "PI",
             "DIfNode" => "if",
-            "DFuncNode" => GetFuncNodeContent((object)child as DFuncNode),
+            "DFuncNode" => GetFuncNodeContent(child as DFuncNode),
             "DVarNode" => child.GetName(),           // use data name as content
             "DGoalHolderNode" => child.GetName(),
             "DSorNode" => "SOR",
@@ -593,8 +593,8 @@ namespace NetWeaverNodeDisplay
             {
                 // Nodes that are not proxies make the cast throw, and the empty catch turns that
                 // into "normal". Conditional takes priority when both ignore flags are set.
-                if (((DProxyNode)(object)child).ItsBoss().ConditionalIgnore) return "conditional";
-                if (((DProxyNode)(object)child).ItsBoss().PersistentIgnore) return "persistent";
+                if (((DProxyNode)child).ItsBoss().ConditionalIgnore) return "conditional";
+                if (((DProxyNode)child).ItsBoss().PersistentIgnore) return "persistent";
             }
             catch { }
             return "normal";
