@@ -514,11 +514,11 @@ namespace Emds.EmbeddedMap
                     }
                     var oid = ReadOid(f);
                     // A feature with no readable key is reported with key 0.
-                    var oidI = oid.HasValue ? (int)oid.Value : 0;
+                    var fid = oid.HasValue ? (int)oid.Value : 0;
                     var attrs = new Dictionary<string, object?>();
                     foreach (var name in f.Fields)
                         attrs[name] = f[name]!;
-                    FeatureClicked?.Invoke(this, (oidI, attrs));
+                    FeatureClicked?.Invoke(this, (fid, attrs));
                     break;
                 }
             }
