@@ -171,7 +171,7 @@ public sealed class CdpEngineAdapter : ICdpEngine
                 .ToList();
             // The loaded library is handed to the session and not released here, so the session
             // keeps it loaded for later analysis.
-            return (ICdpAnalysisSession)new CdpAnalysisSession(lib, levels, criteria);
+            return new CdpAnalysisSession(lib, levels, criteria);
         }, ct);
     }
 
