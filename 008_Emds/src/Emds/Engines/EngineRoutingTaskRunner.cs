@@ -228,11 +228,11 @@ public sealed class EngineRoutingTaskRunner : IWorkflowTaskRunner
         return Array.Empty<string>();
     }
 
-    private static DataTable DeserializeDataTable(string json)
+    private static DataTable DeserializeDataTable(string xml)
     {
         try
         {
-            using var reader = new StringReader(json);
+            using var reader = new StringReader(xml);
             var dt = new DataTable();
             // Despite the key's name, the content is parsed as DataTable XML, not JSON.
             dt.ReadXml(reader);
