@@ -448,12 +448,12 @@ public sealed class NetWeaverEngineAdapter : Emds.Engines.Contracts.INetWeaverEn
             outputColumnPrefix,
             inputTable.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
         var runParameters = new EMDS.API.EMDSParameters();
-        foreach (var name in topicFields)
+        foreach (var topicField in topicFields)
         {
             runParameters.Add(new EMDS.API.EMDSParameter
             {
-                modelTopicName = name.Topic,
-                ColumnName     = name.ScoreColumn,
+                modelTopicName = topicField.Topic,
+                ColumnName     = topicField.ScoreColumn,
                 IsInput        = false,
                 IsOutput       = true,
             });
@@ -480,10 +480,10 @@ public sealed class NetWeaverEngineAdapter : Emds.Engines.Contracts.INetWeaverEn
         // unavailable.
         outputTable.Columns.Add(fkColumn, inputTable.Columns[fkColumn]?.DataType ?? typeof(int));
 
-        foreach (var name in topicFields)
+        foreach (var topicField in topicFields)
         {
-            var col = name.ScoreColumn;
-            var ddCol = name.DissatisfactionColumn;
+            var col = topicField.ScoreColumn;
+            var ddCol = topicField.DissatisfactionColumn;
             outputTable.Columns.Add(col, typeof(double));
             // Score columns are added without a guard, so topicFields must give distinct score
             // columns or Add throws. A dissatisfaction column is added only once even if two
@@ -544,10 +544,10 @@ public sealed class NetWeaverEngineAdapter : Emds.Engines.Contracts.INetWeaverEn
 
         // Copy the cumulative per-scenario DD from nw_dd into the __dd
         // columns of nw_output, leaving nulls where NW reported no value.
-        foreach (var name in topicFields)
+        foreach (var topicField in topicFields)
         {
-            var col   = name.ScoreColumn;
-            var ddCol = name.DissatisfactionColumn;
+            var col   = topicField.ScoreColumn;
+            var ddCol = topicField.DissatisfactionColumn;
             if (!outputTable.Columns.Contains(ddCol)) continue;
             if (!ddTable.Columns.Contains(col)) continue;
             for (int recIdx = 0; recIdx < outputTable.Rows.Count && recIdx < ddTable.Rows.Count; recIdx++)
