@@ -120,8 +120,8 @@ public sealed class NetWeaverEngineAdapter : INetWeaverEngine
         antecedents.Remove(topic);
 
         var childNodes = new List<NetWeaverTopicNode>();
-        foreach (var ant in antecedents)
-            childNodes.Add(BuildTopicNode(ant, outputTopicNames, new HashSet<int>(visited)));
+        foreach (var antecedent in antecedents)
+            childNodes.Add(BuildTopicNode(antecedent, outputTopicNames, new HashSet<int>(visited)));
 
         // Group nodes are never flagged as outputs even when their name is in the output set.
         var isOutput = topic is not NetWeaver2.Engine.DGoalGroupNode
