@@ -127,10 +127,10 @@ public sealed class ZallevexPortfolioEngineAdapter(string engineDirectory, IProc
             // Only keys whose invariant integer text round-trips exactly keep their value, zero
             // and negatives included. For example "42" keeps 42, while "042", "+5" and " 5" get a
             // generated id instead.
-            if (int.TryParse(id, NumberStyles.Integer, CultureInfo.InvariantCulture, out var positive) && positive.ToString(CultureInfo.InvariantCulture) == id)
+            if (int.TryParse(id, NumberStyles.Integer, CultureInfo.InvariantCulture, out var integerId) && integerId.ToString(CultureInfo.InvariantCulture) == id)
             {
-                assigned[i] = positive;
-                used.Add(positive);
+                assigned[i] = integerId;
+                used.Add(integerId);
             }
         }
 
