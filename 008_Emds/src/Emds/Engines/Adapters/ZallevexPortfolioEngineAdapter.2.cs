@@ -212,9 +212,9 @@ public sealed class ZallevexPortfolioEngineAdapter : IPortfolioEngine
     {
         // Only rows with InPortfolioSort equal to 1 count as funded; any other value, including 0
         // from a missing column, is left out.
-        var inProcess = rows.Where(r => r.InPortfolioSort == 1).ToList();
-        var total = inProcess.Sum(r => r.Cost);
-        var benefit = inProcess.Sum(r => r.Benefit);
+        var funded = rows.Where(r => r.InPortfolioSort == 1).ToList();
+        var total = funded.Sum(r => r.Cost);
+        var benefit = funded.Sum(r => r.Benefit);
         return new PortfolioReport(
             TotalCost: total,
             Budget: p.OverallBudget,
@@ -222,7 +222,7 @@ public sealed class ZallevexPortfolioEngineAdapter : IPortfolioEngine
             PreinvestmentCost: 0,
             RemoveCost: 0,
             NoBudgetCost: 0,
-            ItemsFunded: inProcess.Count,
+            ItemsFunded: funded.Count,
             AvgCostBenefitRatio: total > 0 ? benefit / total : 0,
             TotalInputItems: rows.Count,
             ExecutionTimeMs: elapsedMs);
