@@ -136,7 +136,7 @@ public static class PortfolioTableProjection
         if (value is null or DBNull)
             return 0d;
         if (value is string text)
-            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed1) ? parsed1 : 0d;
+            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) ? parsed : 0d;
         if (value is IConvertible convertible)
         {
             try { return convertible.ToDouble(CultureInfo.InvariantCulture); }
