@@ -106,9 +106,9 @@ namespace Emds.Core.Insight
                 // sbom.cdx.json come along when present.
                 foreach (var extra in new[] { "manifest.json", "catalog.json", "LICENSE", "NOTICE", "README.txt", "sbom.cdx.json" })
                 {
-                    var source_path = Path.Combine(source, extra);
-                    if (File.Exists(source_path))
-                        File.Copy(source_path, Path.Combine(layout, extra), true);
+                    var sourcePath = Path.Combine(source, extra);
+                    if (File.Exists(sourcePath))
+                        File.Copy(sourcePath, Path.Combine(layout, extra), true);
                 }
                 notes.Add("copied " + (hasManifest ? "verified " : "") + "files to " + layout);
             }
@@ -312,10 +312,10 @@ namespace Emds.Core.Insight
             var full = Path.GetFullPath(Path.Combine(root, filename.Replace('/', Path.DirectorySeparatorChar)));
             // The trailing separator keeps a sibling folder such as "pack2" from passing as inside
             // "pack", and a filename that resolves to the root itself is refused.
-            var root_full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar;
+            var fullRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar;
             // Case is ignored only on Windows, matching that file system; elsewhere a differently
             // cased root counts as outside.
-            return full.StartsWith(root_full, OperatingSystem.IsWindows()
+            return full.StartsWith(fullRoot, OperatingSystem.IsWindows()
                 ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal) ? full : null;
         }
     }
