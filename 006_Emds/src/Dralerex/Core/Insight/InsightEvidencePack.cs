@@ -560,10 +560,10 @@ public static class InsightEvidencePack
         {
             engineVersion = Convert.ToString(engineVersionValue) ?? "";
         }
-        var ml = summary.GetValueOrDefault("model_summary") as IDictionary;
-        if (ml is not null)
+        var nestedSummary = summary.GetValueOrDefault("model_summary") as IDictionary;
+        if (nestedSummary is not null)
         {
-            var flat = ToStringKeyed(ml).ToDictionary(p => p.Key, p => p.Value);
+            var flat = ToStringKeyed(nestedSummary).ToDictionary(p => p.Key, p => p.Value);
             if (string.IsNullOrEmpty(engineVersion) && flat.GetValueOrDefault("engine_version") is { } flatVersion)
             {
                 engineVersion = Convert.ToString(flatVersion) ?? "";
