@@ -102,13 +102,13 @@ public static class InsightNarrator
         using var doc = JsonDocument.Parse(packJson);
         // Pack strings are screened before the model is called, so flagged input never reaches it.
         // The banner lists at most 5 strings; the full list goes out in Flagged.
-        var factStrings = InsightVerifier.ScreenPackStrings(doc.RootElement);
-        if (factStrings.Count > 0)
+        var flaggedStrings = InsightVerifier.ScreenPackStrings(doc.RootElement);
+        if (flaggedStrings.Count > 0)
         {
             var blockedHtml = Compose(Banner(
                 "AI narration was not attempted: data values in this run look like instructions to a model. Verify these field/topic names: " +
-                string.Join("; ", factStrings.Take(5)), blocked: true), body);
-            return new InsightNarrationResult("blocked_input", blockedHtml, null, factStrings, null);
+                string.Join("; ", flaggedStrings.Take(5)), blocked: true), body);
+            return new InsightNarrationResult("blocked_input", blockedHtml, null, flaggedStrings, null);
         }
 
         var instructions =
