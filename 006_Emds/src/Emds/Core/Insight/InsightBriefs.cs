@@ -392,8 +392,8 @@ public static class InsightBriefs
             {
                 // The heading falls back from title to key, then to "Note", so every
                 // knowledge-base item gets a heading.
-                var rowKey = item.GetValueOrDefault("title") ?? item.GetValueOrDefault("key") ?? "Note";
-                sb.Append("<h3>").Append(Esc(rowKey)).Append("</h3>");
+                var heading = item.GetValueOrDefault("title") ?? item.GetValueOrDefault("key") ?? "Note";
+                sb.Append("<h3>").Append(Esc(heading)).Append("</h3>");
                 sb.Append("<p>").Append(Esc(item.GetValueOrDefault("text"))).Append("</p>");
             }
         }
@@ -410,8 +410,8 @@ public static class InsightBriefs
                 {
                     // Unlike the knowledge-base items, a node item with neither title nor key gets
                     // no heading at all.
-                    if ((item.GetValueOrDefault("title") ?? item.GetValueOrDefault("key")) is { } rowKey)
-                        sb.Append("<p><b>").Append(Esc(rowKey)).Append("</b></p>");
+                    if ((item.GetValueOrDefault("title") ?? item.GetValueOrDefault("key")) is { } heading)
+                        sb.Append("<p><b>").Append(Esc(heading)).Append("</b></p>");
                     if (item.GetValueOrDefault("text") is { } text)
                         sb.Append("<p>").Append(Esc(text)).Append("</p>");
                 }
