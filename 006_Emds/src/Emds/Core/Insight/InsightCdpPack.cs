@@ -468,17 +468,17 @@ public static class InsightCdpPack
                 .Append("<p class='muted'>Each top-level criterion's contribution to the two decision scores.</p>")
                 .Append(InsightBriefs.Table(
                     new List<string> { "Criterion", "Leader", "Runner-up", "Difference" },
-                    lead.OfType<Dictionary<string, object?>>().Select(lead =>
+                    lead.OfType<Dictionary<string, object?>>().Select(entry =>
                     {
                         // Per-alternative values are looked up by the criterion name. A missing
                         // name renders as blank, not as another criterion.
-                        var name = lead.GetValueOrDefault("criterion") as string ?? "";
+                        var name = entry.GetValueOrDefault("criterion") as string ?? "";
                         return new List<string>
                         {
                             InsightBriefs.Esc(name),
                             InsightBriefs.Esc(InsightBriefs.Fmt(leaderValues?.GetValueOrDefault(name))),
                             InsightBriefs.Esc(InsightBriefs.Fmt(runnerValues?.GetValueOrDefault(name))),
-                            InsightBriefs.Esc(InsightBriefs.Fmt(lead.GetValueOrDefault("difference")))
+                            InsightBriefs.Esc(InsightBriefs.Fmt(entry.GetValueOrDefault("difference")))
                         };
                     }).ToList()));
         }
@@ -582,17 +582,17 @@ public static class InsightCdpPack
                 return null;
             // NaN and the infinities become null, so they can never become a score, a difference
             // or a criticality.
-            case double value2 when double.IsFinite(value2):
-                return value2;
+            case double number when double.IsFinite(number):
+                return number;
             case double:
                 return null;
-            case float value2 when float.IsFinite(value2):
-                return value2;
+            case float number when float.IsFinite(number):
+                return number;
             case float:
                 return null;
             // A decimal is always finite, but it may lose precision when converted to double.
-            case decimal value2:
-                return (double)value2;
+            case decimal number:
+                return (double)number;
             case int or long or short or byte:
                 return Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
             // Text parses with the invariant culture and no group separators. "0.25" gives 0.25,
@@ -618,7 +618,7 @@ public static class InsightCdpPack
         {
             null or DBNull => null,
             int or long or short or byte => Convert.ToInt64(value, System.Globalization.CultureInfo.InvariantCulture),
-            double value2 => InsightEvidencePack.Round6(value2),
+            double number => InsightEvidencePack.Round6(number),
             _ => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)
         };
     }
