@@ -261,15 +261,15 @@ public static class InsightVerifier
                     $"{where} carries a link, control token, or code fence"));
         }
 
-        var summary = doc.TryGetProperty("summary", out var s0) ? s0.GetString() ?? string.Empty : string.Empty;
+        var summary = doc.TryGetProperty("summary", out var summaryElement) ? summaryElement.GetString() ?? string.Empty : string.Empty;
         if (summary.Length > MaxSummaryChars)
             rejections.Add(new InsightRejection("length", $"summary is {summary.Length} chars (cap {MaxSummaryChars})"));
         if (doc.TryGetProperty("caveats", out var caveats))
             foreach (var c in caveats.EnumerateArray())
             {
-                var cs = c.GetString() ?? string.Empty;
-                if (cs.Length > MaxCaveatChars)
-                    rejections.Add(new InsightRejection("length", $"a caveat is {cs.Length} chars (cap {MaxCaveatChars})"));
+                var caveat = c.GetString() ?? string.Empty;
+                if (caveat.Length > MaxCaveatChars)
+                    rejections.Add(new InsightRejection("length", $"a caveat is {caveat.Length} chars (cap {MaxCaveatChars})"));
             }
         // This counts the UTF-16 chars of the summary, every caveat, and every section heading and
         // text; key_numbers names are not counted. With a 4000-char summary, four 600-char caveats
@@ -522,8 +522,8 @@ public static class InsightVerifier
         if (pack.TryGetProperty("leader", out var leader))
         {
             AddNames(leader, new[] { "name" }, names);
-            if (leader.ValueKind == JsonValueKind.Object && leader.TryGetProperty("runner_up", out var ru))
-                AddNames(ru, new[] { "name" }, names);
+            if (leader.ValueKind == JsonValueKind.Object && leader.TryGetProperty("runner_up", out var runnerUp))
+                AddNames(runnerUp, new[] { "name" }, names);
         }
 
         if (pack.TryGetProperty("contributions", out var contributions)
