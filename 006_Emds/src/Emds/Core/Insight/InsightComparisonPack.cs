@@ -60,7 +60,7 @@ public static class InsightComparisonPack
 
         // One setting per row, in comparison-line order; an absent value stays null so the pack and the briefing
         // tell "not recorded" apart from a recorded zero (contract §7 second bullet).
-        var pieces = new Dictionary<string, object?>
+        var pack = new Dictionary<string, object?>
         {
             ["schema_version"] = "insight-pack/1",
             ["kind"] = Kind,
@@ -80,10 +80,10 @@ public static class InsightComparisonPack
         if (key is null || original is null || changed is null)
         {
             warningList.Add("the comparison table is not a two-run comparison (OBJECTID, OriginalValue, ChangedValue)");
-            pieces["baseline"] = Run(baselineName, baselineField, mean: null);
-            pieces["scenario"] = Run(scenarioName, scenarioField, mean: null);
-            pieces["warnings"] = warningList;
-            return pieces;
+            pack["baseline"] = Run(baselineName, baselineField, mean: null);
+            pack["scenario"] = Run(scenarioName, scenarioField, mean: null);
+            pack["warnings"] = warningList;
+            return pack;
         }
 
         // key, baseline, scenario, difference (= scenario − baseline). No-data rows drop out of the aggregates,
@@ -117,9 +117,9 @@ public static class InsightComparisonPack
 
         // Both means use the matched rows only, so the two runs are averaged over the same
         // features.
-        pieces["baseline"] = Run(baselineName, baselineField, matched.Count > 0 ? matched.Average(f => f.Baseline) : null);
-        pieces["scenario"] = Run(scenarioName, scenarioField, matched.Count > 0 ? matched.Average(f => f.Scenario) : null);
-        pieces["rows"] = new Dictionary<string, object?>
+        pack["baseline"] = Run(baselineName, baselineField, matched.Count > 0 ? matched.Average(f => f.Baseline) : null);
+        pack["scenario"] = Run(scenarioName, scenarioField, matched.Count > 0 ? matched.Average(f => f.Scenario) : null);
+        pack["rows"] = new Dictionary<string, object?>
         {
             ["matched"] = (long)matched.Count,
             ["no_data"] = noData,
@@ -129,7 +129,7 @@ public static class InsightComparisonPack
         };
         // Difference is null when no feature matched. The briefing then formats null for each
         // measure.
-        pieces["difference"] = matched.Count == 0 ? null : new Dictionary<string, object?>
+        pack["difference"] = matched.Count == 0 ? null : new Dictionary<string, object?>
         {
             ["mean"] = InsightEvidencePack.Round6(matched.Average(f => f.Difference)),
             ["min"] = InsightEvidencePack.Round6(matched.Min(f => f.Difference)),
@@ -138,16 +138,16 @@ public static class InsightComparisonPack
         };
         // Equal differences are ordered by ascending key so that the lists are stable between
         // runs. topN caps each list.
-        pieces["largest_increases"] = matched.Where(f => f.Difference > Unchanged)
+        pack["largest_increases"] = matched.Where(f => f.Difference > Unchanged)
             .OrderByDescending(f => f.Difference).ThenBy(f => f.Key).Take(topN).Select(Feature).ToList();
-        pieces["largest_decreases"] = matched.Where(f => f.Difference < -Unchanged)
+        pack["largest_decreases"] = matched.Where(f => f.Difference < -Unchanged)
             .OrderBy(f => f.Difference).ThenBy(f => f.Key).Take(topN).Select(Feature).ToList();
         // class_changes exists only for truth values. The briefing keys its section on this entry
         // being present.
-        if (truthValues) { pieces["class_changes"] = ClassChanges(matched); }
+        if (truthValues) { pack["class_changes"] = ClassChanges(matched); }
 
-        pieces["warnings"] = warningList;
-        return pieces;
+        pack["warnings"] = warningList;
+        return pack;
     }
 
     private static Dictionary<string, object?> Run(string name, string field, double? mean) => new()
