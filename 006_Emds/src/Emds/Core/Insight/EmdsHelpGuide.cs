@@ -49,9 +49,9 @@ public static class EmdsHelpGuide
                 if (!entry.Keywords.TryGetValue(itemLanguage, out var keywords))
                     continue;
 
-                foreach (var id in keywords)
+                foreach (var keyword in keywords)
                 {
-                    var parts = Tokens(id);
+                    var parts = Tokens(keyword);
                     // A multi-word keyword contributes its words only when every one of them
                     // loosely matches some asked word; a single-word keyword always contributes.
                     if (parts.Count > 1 && !parts.All(part => asked.Any(word => Matches(word, part))))
