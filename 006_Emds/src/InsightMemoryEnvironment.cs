@@ -15,10 +15,10 @@ if(listDevices)
 {
 try
 {
-var help=ProbeServerAsync(serverPath,"--list-devices",token).ConfigureAwait(false);
+var listing=ProbeServerAsync(serverPath,"--list-devices",token).ConfigureAwait(false);
 // The probe is awaited here so that its failures reach the catch below; only the listed exception
 // types are swallowed.
-devices=InsightHardware.MergeVendorFree(InsightMemoryPolicy.ParseDevices(await help),vendor);
+devices=InsightHardware.MergeVendorFree(InsightMemoryPolicy.ParseDevices(await listing),vendor);
 }
 catch(Exception ex) when(ex is InvalidOperationException or IOException or System.ComponentModel.Win32Exception)
 {
@@ -35,7 +35,7 @@ return new(os,total,available,InsightHardware.PhysicalCores(),devices,vram);
 public long InspectModel(string path)=>InsightMemoryPolicy.InspectModel(path);
 public Task<string> ReadHelpAsync(string executable,CancellationToken token)=>ProbeServerAsync(executable,"--help",token);
 // Accounting-independent: an AI session in this host's other product counts.
-public IDisposable AcquireAiLock(){var l=new InsightAiRuntimeLock();l.Acquire();return l;}
+public IDisposable AcquireAiLock(){var runtimeLock=new InsightAiRuntimeLock();runtimeLock.Acquire();return runtimeLock;}
 private static Task<string> ProbeServerAsync(string executable,string argument,CancellationToken token)
 {
 // Empty, relative, missing and UNC paths (either slash form) are refused before any process
