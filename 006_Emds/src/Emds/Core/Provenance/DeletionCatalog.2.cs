@@ -68,7 +68,7 @@ public sealed record DeletionPlan(
         var key = Key(itemId);
         // This is non-empty only when a study is selected and its key matches; other kinds leave
         // it empty, so study-level clauses below match nothing.
-        var studies = catalog.Studies.Select(s => Key(s.Id)).Where(_ => kind == DeletableKind.Study && _ == key).ToHashSet(StringComparer.Ordinal);
+        var studies = catalog.Studies.Select(s => Key(s.Id)).Where(studyKey => kind == DeletableKind.Study && studyKey == key).ToHashSet(StringComparer.Ordinal);
         var analysisRows = new Dictionary<string, CatalogAnalysis>(StringComparer.Ordinal);
         // On duplicate ids the first row wins, and later duplicates are ignored everywhere that
         // reads analysisRows.
