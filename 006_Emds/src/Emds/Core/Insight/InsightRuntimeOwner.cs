@@ -50,7 +50,7 @@ public static class InsightRuntimeOwner
         }
 
         // Each handler runs on its own so one throwing handler still lets the rest see the change.
-        foreach (EventHandler handler in handlers.GetInvocationList().Cast<EventHandler>())
+        foreach (EventHandler handler in handlers.GetInvocationList())
         {
             try
             {
