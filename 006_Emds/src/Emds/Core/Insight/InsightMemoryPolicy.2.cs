@@ -261,7 +261,7 @@ public static class InsightMemoryPolicy
                 if (snapshot.AvailableRam - required < reserveBytes)
                 {
                     // Invariant culture keeps "." as the decimal separator in the refusal text.
-                    rejected.Add(string.Create(CultureInfo.InvariantCulture, $"{candidate.Profile} @ {context} tokens needs ~{required / 1_073_741_824.0:0.0} GiB RAM with {reserveBytes / 1_073_741_824.0:0.0} GiB kept for GIS; {snapshot.AvailableRam / 1_073_741_824.0:0.0} GiB available"));
+                    rejected.Add(string.Create(CultureInfo.InvariantCulture, $"{candidate.Profile} @ {context} tokens needs ~{required / (double)GiB:0.0} GiB RAM with {reserveBytes / (double)GiB:0.0} GiB kept for GIS; {snapshot.AvailableRam / (double)GiB:0.0} GiB available"));
                     continue;
                 }
                 // GpuFitTarget adds any amount by which runtime-reported free VRAM exceeds the
