@@ -39,11 +39,11 @@ public static class InsightDataSummary
                            !GeometryNames.Contains(item.column.Name)).ToList();
         var ordered = Order(usable, expectedFields);
         var includedList = ordered.Take(options.MaximumFields).ToList();
-        var omitted = ordered.Skip(options.MaximumFields).Select(item => (object?)item.Item1.Name).ToList();
+        var omitted = ordered.Skip(options.MaximumFields).Select(item => (object?)item.Column.Name).ToList();
         // A row shorter than the column list gives null for the missing cells, and those count as
         // nulls.
-        var fields = includedList.Select(item => Field(item.Item1,
-            rows.Select(row => item.Item2 < row.Count ? row[item.Item2] : null).ToList(), options)).Cast<object?>().ToList();
+        var fields = includedList.Select(item => Field(item.Column,
+            rows.Select(row => item.Index < row.Count ? row[item.Index] : null).ToList(), options)).Cast<object?>().ToList();
         var sampleRows = rows.Take(options.MaximumSampleRows).Select(row => RowObject(includedList, row, options)).Cast<object?>().ToList();
         // The selected row uses every usable field in order, not just the first MaximumFields, so
         // a capped field still shows here. An index that is null, negative or past the last row
@@ -78,7 +78,7 @@ public static class InsightDataSummary
         return "other";
     }
 
-    private static List<(DataSummaryColumn Item1, int Item2)> Order(List<(DataSummaryColumn Item1, int Item2)> usable, IReadOnlyList<string>? expected)
+    private static List<(DataSummaryColumn Column, int Index)> Order(List<(DataSummaryColumn Column, int Index)> usable, IReadOnlyList<string>? expected)
     {
         var ordered = new List<(DataSummaryColumn, int)>(); var taken = new HashSet<int>();
         foreach (var name in expected ?? Array.Empty<string>())
@@ -86,15 +86,15 @@ public static class InsightDataSummary
             // Names match case-insensitively, and a column already taken is skipped. Repeated
             // expected names therefore pick successive columns that share that name, and no column
             // appears twice.
-            var match = usable.FirstOrDefault(item => string.Equals(item.Item1.Name, name, StringComparison.OrdinalIgnoreCase) && !taken.Contains(item.Item2));
+            var match = usable.FirstOrDefault(item => string.Equals(item.Column.Name, name, StringComparison.OrdinalIgnoreCase) && !taken.Contains(item.Index));
             // With no match, FirstOrDefault returns the default tuple, whose column is null.
-            if (match.Item1 != null) { ordered.Add(match); taken.Add(match.Item2); }
+            if (match.Column != null) { ordered.Add(match); taken.Add(match.Index); }
         }
         // Sorting on the lower-cased name groups names regardless of case. The ordinal tiebreak
         // fixes the order between names that differ only in case, so output is deterministic.
-        var rest = usable.Where(item => !taken.Contains(item.Item2))
-            .OrderBy(item => item.Item1.Name.ToLowerInvariant(), StringComparer.Ordinal)
-            .ThenBy(item => item.Item1.Name, StringComparer.Ordinal);
+        var rest = usable.Where(item => !taken.Contains(item.Index))
+            .OrderBy(item => item.Column.Name.ToLowerInvariant(), StringComparer.Ordinal)
+            .ThenBy(item => item.Column.Name, StringComparer.Ordinal);
         return [.. ordered, .. rest];
     }
 
@@ -145,12 +145,12 @@ public static class InsightDataSummary
         field["distinct_capped"] = count > options.DistinctCap;
     }
 
-    private static Dictionary<string, object?> RowObject(IEnumerable<(DataSummaryColumn Item1, int Item2)> fields, IReadOnlyList<object?> row, DataSummaryOptions options)
+    private static Dictionary<string, object?> RowObject(IEnumerable<(DataSummaryColumn Column, int Index)> fields, IReadOnlyList<object?> row, DataSummaryOptions options)
     {
         var result = new Dictionary<string, object?>();
         foreach (var item in fields)
         {
-            var column = item.Item1; var index = item.Item2;
+            var column = item.Column; var index = item.Index;
             result[column.Name] = Scalar(column, index < row.Count ? row[index] : null, options);
         }
         return result;
