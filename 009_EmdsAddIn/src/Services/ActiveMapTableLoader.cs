@@ -48,10 +48,10 @@ public static class ActiveMapTableLoader
                 return new DataTable();
 
             var dt = new DataTable(layerName);
-            using var fc2 = layer.GetFeatureClass();
-            if (fc2 is null) return dt;
+            using var featureClass = layer.GetFeatureClass();
+            if (featureClass is null) return dt;
 
-            var fields = fc2.GetDefinition().GetFields();
+            var fields = featureClass.GetDefinition().GetFields();
             var colIndex = new List<int>();
             for (int i = 0; i < fields.Count; i++)
             {
@@ -64,7 +64,7 @@ public static class ActiveMapTableLoader
                 colIndex.Add(i);
             }
 
-            using var cursor = fc2.Search(null, false);
+            using var cursor = featureClass.Search(null, false);
             while (cursor.MoveNext())
             {
                 using var row = cursor.Current;

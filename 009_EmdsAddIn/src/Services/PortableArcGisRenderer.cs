@@ -103,10 +103,10 @@ internal static class PortableArcGisRenderer
         // The length check keeps the three two-digit slices inside the string.
         if (hex.Length != 7 || hex[0] != '#') throw new InvalidDataException("Portable symbols require #RRGGBB colors.");
         var color = ColorFactory.Instance.CreateRGBColor(int.Parse(hex.AsSpan(1, 2), NumberStyles.HexNumber), int.Parse(hex.AsSpan(3, 2), NumberStyles.HexNumber), int.Parse(hex.AsSpan(5, 2), NumberStyles.HexNumber));
-        using var clas = layer.GetFeatureClass();
+        using var featureClass = layer.GetFeatureClass();
         // The symbol type follows the layer's geometry, not the portable data. Polygons ignore
         // size and width. Missing values fall back to 3 pt for points and 0.5 pt for lines.
-        return clas.GetDefinition().GetShapeType() switch
+        return featureClass.GetDefinition().GetShapeType() switch
         {
             ArcGIS.Core.Geometry.GeometryType.Point or ArcGIS.Core.Geometry.GeometryType.Multipoint =>
                 SymbolFactory.Instance.ConstructPointSymbol(color, value.TryGetProperty("size", out var size) ? size.GetDouble() * 72 / 25.4 : 3).MakeSymbolReference(),

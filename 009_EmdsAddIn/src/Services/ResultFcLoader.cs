@@ -97,16 +97,16 @@ public static class ResultFcLoader
                 }
                 if (string.IsNullOrEmpty(wkt)) continue;
 
-                var row2 = table.NewRow();
-                row2["OBJECTID"] = objectId;
-                row2["WKT"] = wkt;
+                var newRow = table.NewRow();
+                newRow["OBJECTID"] = objectId;
+                newRow["WKT"] = wkt;
                 foreach (var f in attrFields)
                 {
                     // A value that cannot be read or converted leaves the cell as DBNull rather
                     // than dropping the row.
-                    try { row2[f] = row[f] is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : row[f] ?? DBNull.Value; } catch { /* leave null */ }
+                    try { newRow[f] = row[f] is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : row[f] ?? DBNull.Value; } catch { /* leave null */ }
                 }
-                table.Rows.Add(row2);
+                table.Rows.Add(newRow);
             }
 
             return table;

@@ -68,8 +68,8 @@ public static class TargetLayerWktLoader
                 return table;
             }
 
-            using var featuresClass = layer.GetFeatureClass();
-            var definition = featuresClass.GetDefinition();
+            using var featureClass = layer.GetFeatureClass();
+            var definition = featureClass.GetDefinition();
             var oidField = definition.GetObjectIDField();
 
             // Left null when the spatial reference fails or no transformation exists. Geometries
@@ -124,7 +124,7 @@ public static class TargetLayerWktLoader
                 fieldNames.Add(f.Name);
             }
 
-            using var cursor = featuresClass.Search();
+            using var cursor = featureClass.Search();
             while (cursor.MoveNext())
             {
                 using var row = cursor.Current;
