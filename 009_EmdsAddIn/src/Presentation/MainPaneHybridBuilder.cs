@@ -695,14 +695,14 @@ internal static class MainPaneHybridBuilder
         {
             return string.Empty;
         }
-        var base_ = item.Key.Kind == WorkspaceTreeNodeKind.Task && item.EngineText.Length > 0
+        var baseSubtitle = item.Key.Kind == WorkspaceTreeNodeKind.Task && item.EngineText.Length > 0
             ? string.Format(System.Globalization.CultureInfo.CurrentCulture, text("MainPaneSubtitleEngineTaskFormat"), item.EngineText)
             : item.KindText;
         // Subtitle names a parent only when the selected task sits directly under another task in
         // the path.
         var parent = item.Key.Kind == WorkspaceTreeNodeKind.Task && path.Count >= 2 ? path[^2] : null;
         return parent?.Kind == WorkspaceTreeNodeKind.Task
-            ? string.Format(System.Globalization.CultureInfo.CurrentCulture, text("MainPaneSubtitleChildOfFormat"), base_, MainPaneProjectionBuilder.FriendlyTitle(parent))
-            : base_;
+            ? string.Format(System.Globalization.CultureInfo.CurrentCulture, text("MainPaneSubtitleChildOfFormat"), baseSubtitle, MainPaneProjectionBuilder.FriendlyTitle(parent))
+            : baseSubtitle;
     }
 }

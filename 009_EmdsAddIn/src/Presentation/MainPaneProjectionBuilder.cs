@@ -106,7 +106,7 @@ internal static class MainPaneProjectionBuilder
 
         // Task and Run children carry the nearest task on the path as owner, so their keys record
         // the owning task. Other kinds get none.
-        var children_ = childNodes
+        var childItems = childNodes
             .Select(node => Item(
                 node,
                 0,
@@ -205,7 +205,7 @@ internal static class MainPaneProjectionBuilder
             ParentKey = breadcrumbs.Length > 1 ? breadcrumbs[^2].Key : null,
             AnalysisKey = analysis is null ? null : new MainPaneNodeKey(analysis.Kind, analysis.Id, null),
             Breadcrumbs = breadcrumbs,
-            Children = children_,
+            Children = childItems,
             ChildrenTitle = text(
                 selected is null || selected.Kind is WorkspaceTreeNodeKind.Workspace or WorkspaceTreeNodeKind.Study or WorkspaceTreeNodeKind.Analysis
                     ? deskTitleKey
@@ -227,7 +227,7 @@ internal static class MainPaneProjectionBuilder
                 MainPaneOverviewKind.Analyses => text("MainPaneDeskTaskCountColumn"),
                 _ => string.Empty,
             },
-            OverviewItems = overviewKind == MainPaneOverviewKind.AnalysisTasks ? analysisTasks : children_,
+            OverviewItems = overviewKind == MainPaneOverviewKind.AnalysisTasks ? analysisTasks : childItems,
             OverviewEmptyTitle = text(emptyKey + "Title"),
             OverviewEmptyDescription = text(emptyKey + "Description"),
             SelectedItem = selected is null

@@ -190,8 +190,8 @@ internal static class MainPaneTaskReadinessEvaluator
             issues.Add(Issue(PipelineValidationIssueCode.AssessmentInputRequired, taskStep.Id));
         var readiness = PipelineReadinessEvaluator.Evaluate(runPayload, int.MaxValue);
         issues.AddRange(readiness.Issues);
-        var base0 = Snapshot(document, PipelineReadinessEvaluator.EvaluateIssues(issues, 3), taskStep);
-        return base0 with
+        var baseSnapshot = Snapshot(document, PipelineReadinessEvaluator.EvaluateIssues(issues, 3), taskStep);
+        return baseSnapshot with
         {
             InputSource = effectiveInputSource,
             RunPayload = runPayload,

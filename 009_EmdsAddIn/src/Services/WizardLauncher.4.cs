@@ -175,12 +175,12 @@ namespace Emds.AddIn.Services
                 {
                     // Cover the whole overlay build with a progress window;
                     // the wizard dialog is closed by now.
-                    var vmAny = kind == LayerDataKind.Raster
+                    var progressTitle = kind == LayerDataKind.Raster
                         ? Emds.AddIn.Properties.Resources.ResourceString("CreateRasterStudyAreaProgressTitle")
                         : Emds.AddIn.Properties.Resources.ResourceString("CreateStudyAreaProgressTitle");
                     // `using var` disposes the progress window at the end of this if block, so it
                     // is closed before the GDAL prompt and the summary dialog appear.
-                    using var progress = ProgressWindow.Start(owner: null, title: vmAny);
+                    using var progress = ProgressWindow.Start(owner: null, title: progressTitle);
                     try
                     {
                         var request = vm.BuildRequest();

@@ -1011,7 +1011,7 @@ public sealed class ScenarioPathExecutionService
                 .ConfigureAwait(false);
         }
 
-        var workflow1ConfigByTask = new Dictionary<Guid, string>();
+        var definitionPayloadByTask = new Dictionary<Guid, string>();
         if (definitionIds.Length > 0)
         {
             var workflows = await ctx.WorkflowDefinitions
@@ -1033,7 +1033,7 @@ public sealed class ScenarioPathExecutionService
                     continue;
                 }
 
-                workflow1ConfigByTask[task.TaskId] = payload;
+                definitionPayloadByTask[task.TaskId] = payload;
             }
         }
 
@@ -1056,11 +1056,11 @@ public sealed class ScenarioPathExecutionService
 
             // The settings are in the config of the definition's first task step; only
             // allow-listed keys are kept.
-            if (config.Count == 0 && workflow1ConfigByTask.TryGetValue(task.TaskId, out var workflow1PayloadJson))
+            if (config.Count == 0 && definitionPayloadByTask.TryGetValue(task.TaskId, out var definitionPayloadJson))
             {
                 try
                 {
-                    if (FirstTaskStep(WorkflowDefinitionJson.Deserialize(workflow1PayloadJson).Steps) is { } taskStep)
+                    if (FirstTaskStep(WorkflowDefinitionJson.Deserialize(definitionPayloadJson).Steps) is { } taskStep)
                         CopyTaskSettings(taskStep.Config, config);
                 }
                 catch
