@@ -19,7 +19,7 @@ public class PipelineGraphView : UserControl
     private const double NodeHeight = 40;
     private const double RowGap = 14;
     private const double Indent = 32;
-    private const double Margin0 = 12;
+    private const double CanvasMargin = 12;
 
     private readonly Canvas _canvas = new();
     private readonly List<ObservableCollection<WorkflowDefinitionStep>> _watched = new();
@@ -67,12 +67,12 @@ public class PipelineGraphView : UserControl
         foreach (var list in _watched) list.CollectionChanged -= OnStepsChanged;
         _watched.Clear();
         _canvas.Children.Clear();
-        _nextY = Margin0;
+        _nextY = CanvasMargin;
         _maxX = 0;
         if (_steps is not null)
             DrawLevel(_steps, depth: 0, parentBottom: null, branch: null);
-        _canvas.Width = _maxX + Margin0;
-        _canvas.Height = _nextY + Margin0;
+        _canvas.Width = _maxX + CanvasMargin;
+        _canvas.Height = _nextY + CanvasMargin;
     }
 
     /// <summary>Draws one sibling list; each box is joined to the one before it, or to its parent for the first.</summary>
@@ -84,7 +84,7 @@ public class PipelineGraphView : UserControl
         var first = true;
         foreach (var step in steps)
         {
-            var x = Margin0 + depth * Indent;
+            var x = CanvasMargin + depth * Indent;
             var y = _nextY;
             if (previousBottom is { } from)
                 Connect(from, new Point(x + NodeWidth / 2, y), dashed: first && parentBottom is not null);
