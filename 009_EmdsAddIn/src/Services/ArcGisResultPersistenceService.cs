@@ -188,7 +188,7 @@ namespace Emds.AddIn.Services
                             string safeName = fgdbNameByColumn[col];
                             object? v = dataRow[col];
                             featureRow[safeName] = coerceNoData
-                                ? (object?)TruthValueScheme.NullIfNoData(v)
+                                ? TruthValueScheme.NullIfNoData(v)
                                 : (v is null or DBNull ? null : v);
                             changed = true;
                         }

@@ -106,7 +106,7 @@ public static class ResultPlacementResolver
         return await ResolveAsync(
                 ctx,
                 result.AnalysisId,
-                result.TaskId == Guid.Empty ? (Guid?)null : result.TaskId,
+                result.TaskId == Guid.Empty ? null : result.TaskId,
                 taskName,
                 scenarioRun,
                 ct)

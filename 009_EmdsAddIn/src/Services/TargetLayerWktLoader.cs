@@ -183,7 +183,7 @@ public static class TargetLayerWktLoader
                     {
                         // Null attributes become DBNull. A value the column type rejects throws,
                         // and that cell stays DBNull.
-                        newRow[name] = row[name] is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : row[name] ?? (object)DBNull.Value;
+                        newRow[name] = row[name] is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : row[name] ?? DBNull.Value;
                     }
                     catch
                     {

@@ -69,7 +69,7 @@ namespace Emds.AddIn.ViewModels
         public AskEmdsChatViewModel AskChat => _askChat ??= new AskEmdsChatViewModel(
             BuildAskFactsAsync,
             () => MainPaneLocalRuntimeHost.Instance.GetGroundedRuntime(),
-            (Func<string, string>)Resources.ResourceString,
+            Resources.ResourceString,
             question => EmdsHelpGuide.Find(question, LocalizationManager.Instance.LanguageCode, 3));
 
         private void RefreshAskChat()

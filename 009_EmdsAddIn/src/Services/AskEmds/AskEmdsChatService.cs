@@ -294,14 +294,13 @@ internal static class AskEmdsChatService
         var stated = source == "help" || source == "both";
         // If in_facts is true but the source is "none", null or unknown, the result becomes
         // "project". "help" or "both" also becomes "project" when no guide entries were sent.
-        var named = stated && !helpSent
+        return stated && !helpSent
             ? "project"
             : source == "help"
                 || source == "project"
                 || source == "both"
                 ? source
                 : "project";
-        return named;
     }
 
     /// <summary>
