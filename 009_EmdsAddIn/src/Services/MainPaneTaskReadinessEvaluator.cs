@@ -190,7 +190,7 @@ internal static class MainPaneTaskReadinessEvaluator
             issues.Add(Issue(PipelineValidationIssueCode.AssessmentInputRequired, taskStep.Id));
         var readiness = PipelineReadinessEvaluator.Evaluate(runPayload, int.MaxValue);
         issues.AddRange(readiness.Issues);
-        var baseSnapshot = Snapshot(document, PipelineReadinessEvaluator.EvaluateIssues(issues, 3), taskStep);
+        var baseSnapshot = Snapshot(document, PipelineReadinessEvaluator.EvaluateIssues(issues, PipelineReadinessEvaluator.DefaultMaximumReportedIssues), taskStep);
         return baseSnapshot with
         {
             InputSource = effectiveInputSource,
@@ -207,7 +207,7 @@ internal static class MainPaneTaskReadinessEvaluator
     private static PipelineReadinessEvaluation EvaluateAuthoredPayload(WorkflowDefinitionPayload payload)
         => PipelineReadinessEvaluator.EvaluateIssues(UnsupportedEngineIssues(payload)
             .Concat(PipelineReadinessEvaluator.Evaluate(payload, int.MaxValue).Issues)
-            .ToArray(), 3);
+            .ToArray(), PipelineReadinessEvaluator.DefaultMaximumReportedIssues);
 
     private static IEnumerable<PipelineValidationIssue> UnsupportedEngineIssues(WorkflowDefinitionPayload payload)
         => PipelineValidationService.Flatten(payload.Steps)

@@ -58,8 +58,8 @@ public partial class ScenarioSandboxWindow : RadWindow
     /// <summary>Show and enable the wizard buttons that apply to the active step.</summary>
     private void UpdateWizardChrome()
     {
-        BackButton.IsEnabled = Vm.WizardStep > 1;
-        NextButton.Visibility = Vm.WizardStep < 3 ? Visibility.Visible : Visibility.Collapsed;
+        BackButton.IsEnabled = Vm.WizardStep > ScenarioSandboxViewModel.ChangeStep;
+        NextButton.Visibility = Vm.WizardStep < ScenarioSandboxViewModel.ApplyStep ? Visibility.Visible : Visibility.Collapsed;
         EditSettingsButton.Visibility = Vm.IsChangeStepActive ? Visibility.Visible : Visibility.Collapsed;
         TestButton.Visibility = Vm.IsTestStepActive ? Visibility.Visible : Visibility.Collapsed;
         PreviewButton.Visibility = Vm.IsTestStepActive ? Visibility.Visible : Visibility.Collapsed;

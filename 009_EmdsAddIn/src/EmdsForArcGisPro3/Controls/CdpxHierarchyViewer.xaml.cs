@@ -96,14 +96,14 @@ namespace EmdsForArcGisPro3.Controls
             var levels = nodes.Select(n => n.Block.Cell.Level).Distinct().OrderBy(x => x).ToList();
             // This adds the node size (200 × 56) plus a 28 px margin, so a furthest node at X =
             // 608 gives a width of 836.
-            HierarchyCanvas.Width = nodes.Max(n => n.X) + 200 + 28;
-            HierarchyCanvas.Height = nodes.Max(n => n.Y) + 56 + 28;
+            HierarchyCanvas.Width = nodes.Max(n => n.X) + CdpDiagramLayout.Width + 28;
+            HierarchyCanvas.Height = nodes.Max(n => n.Y) + CdpDiagramLayout.Height + 28;
 
             for (int index = 0; index < levels.Count; index++)
             {
                 // Bands are 220 wide starting 10 px left of x, covering a 200 px node with 10 px
                 // each side.
-                double x = 28 + index * 290;
+                double x = CdpDiagramLayout.Left + index * CdpDiagramLayout.ColumnPitch;
                 var band = new Border
                 {
                     Width = 220,
@@ -143,7 +143,7 @@ namespace EmdsForArcGisPro3.Controls
                     // Edges run from the parent's right-middle to the child's left-middle. For
                     // example, from (228,100) to (518,200) both control points sit at x = 373, so
                     // each end leaves horizontally.
-                    var from = new Point(node.X + 200, node.Y + 28);
+                    var from = new Point(node.X + CdpDiagramLayout.Width, node.Y + 28);
                     var to = new Point(childNode.X, childNode.Y + 28);
                     double midpoint = (from.X + to.X) / 2;
                     var figure = new PathFigure { StartPoint = from, IsClosed = false };
@@ -205,8 +205,8 @@ namespace EmdsForArcGisPro3.Controls
                 var button = new Button
                 {
                     Content = overlay,
-                    Width = 200,
-                    Height = 56,
+                    Width = CdpDiagramLayout.Width,
+                    Height = CdpDiagramLayout.Height,
                     Padding = new Thickness(0),
                     HorizontalContentAlignment = HorizontalAlignment.Stretch,
                     VerticalContentAlignment = VerticalAlignment.Stretch,
