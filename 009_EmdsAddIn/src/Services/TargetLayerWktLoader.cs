@@ -68,8 +68,8 @@ public static class TargetLayerWktLoader
                 return table;
             }
 
-            using var featuresClass = layer.GetFeatureClass();
-            var definition = featuresClass.GetDefinition();
+            using var featureClass = layer.GetFeatureClass();
+            var definition = featureClass.GetDefinition();
             var oidField = definition.GetObjectIDField();
 
             // Left null when the spatial reference fails or no transformation exists. Geometries
@@ -124,7 +124,7 @@ public static class TargetLayerWktLoader
                 fieldNames.Add(f.Name);
             }
 
-            using var cursor = featuresClass.Search();
+            using var cursor = featureClass.Search();
             while (cursor.MoveNext())
             {
                 using var row = cursor.Current;
@@ -183,7 +183,7 @@ public static class TargetLayerWktLoader
                     {
                         // Null attributes become DBNull. A value the column type rejects throws,
                         // and that cell stays DBNull.
-                        newRow[name] = row[name] is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : row[name] ?? (object)DBNull.Value;
+                        newRow[name] = row[name] is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : row[name] ?? DBNull.Value;
                     }
                     catch
                     {
