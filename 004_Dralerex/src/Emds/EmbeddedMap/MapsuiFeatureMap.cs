@@ -1136,8 +1136,7 @@ namespace Emds.EmbeddedMap
                 // The range test comes before FromLonLat, which would otherwise fail on the
                 // vertex. For example, latitude 90 or longitude 400 rejects the whole ring.
                 var c = coords[i];
-                if (!double.IsFinite(c.X) || !double.IsFinite(c.Y)
-                    || Math.Abs(c.X) > MaxLonLatLongitude || Math.Abs(c.Y) > MaxLonLatLatitude)
+                if (!InLonLatRange(c))
                 {
                     return null;
                 }
