@@ -546,6 +546,7 @@ namespace executeZALLEVEXPortfolio
                     bool WithPortfolioBenefits = Convert.ToBoolean(parameterChunks[16]);
                     string PortfolioInputDataXml = parameterChunks[17];
                     string PortfolioResultsDataXml = parameterChunks[18];
+                    DatabaseInfo = PortfolioInputDataXml;
 
                     if (!string.IsNullOrEmpty(DatabaseInfo))
                     {

@@ -29,9 +29,8 @@ public class PortfolioProgramTests
         return string.Join(";;;;;", f) + ";;;;;";
     }
 
-    static (int Exit, string Error, string? Json) Run(string parameters, bool leadingObjectId = false)
+    static DataTable ItemsTable(bool leadingObjectId)
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
         var table = new DataTable("rSchema") { Columns = { "ItemId", { "Cost", typeof(double) }, { "Benefit", typeof(double) }, { "Prioritization", typeof(double) }, "BudgetCode" } };
         foreach (var i in Items) table.Rows.Add(i[0].ToString(), i[1], i[2], i[3], "A");
         if (leadingObjectId)
@@ -39,10 +38,24 @@ public class PortfolioProgramTests
             table.Columns.Add("OBJECTID", typeof(int)).SetOrdinal(0);
             foreach (DataRow row in table.Rows) row["OBJECTID"] = 100 + int.Parse((string)row["ItemId"]);
         }
-        table.WriteXml(Path.Combine(dir, "in.xml"), XmlWriteMode.WriteSchema);
+        return table;
+    }
+
+    static string Xml(DataTable table)
+    {
+        using var writer = new StringWriter();
+        table.WriteXml(writer, XmlWriteMode.WriteSchema);
+        return writer.ToString();
+    }
+
+    static (int Exit, string Error, string? Json) Run(string parameters, bool leadingObjectId = false, bool withPortfolio = false)
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        ItemsTable(leadingObjectId).WriteXml(Path.Combine(dir, "in.xml"), XmlWriteMode.WriteSchema);
         File.WriteAllText(Path.Combine(dir, "p.txt"), parameters);
+        string[] inputs = withPortfolio ? [Path.Combine(dir, "p.txt")] : [Path.Combine(dir, "in.xml"), Path.Combine(dir, "p.txt")];
         var start = new ProcessStartInfo(Path.Combine(EnginesRoot(), "Portfolio", "executeZALLEVEXPortfolio.exe"),
-            ["ProcessSimplePortfolio", Path.Combine(dir, "in.xml"), Path.Combine(dir, "p.txt"), "--out", Path.Combine(dir, "r.json")]) { RedirectStandardError = true };
+            [withPortfolio ? "ProcessPortfolioWithPortfolio" : "ProcessSimplePortfolio", .. inputs, "--out", Path.Combine(dir, "r.json")]) { RedirectStandardError = true };
         try
         {
             using var p = Process.Start(start)!;
@@ -98,6 +111,23 @@ public class PortfolioProgramTests
         var results = new DataTable();
         results.ReadXml(new StringReader(JsonSerializer.Deserialize<Dictionary<string, string>>(json!)!["Results"]));
         Assert.All(results.Rows.Cast<DataRow>(), r => Assert.Equal(Items.Single(i => i[0] == (int)r["ItemId"])[2], Convert.ToDouble(r["Benefit"])));
+    }
+
+    [Fact]
+    public void ProcessPortfolioWithPortfolioRanksTheItemsAndFundingOfItsParameterFile()
+    {
+        // Budgets A, B, C come from the funding table's first row; budget code 0 (an item's empty code) is paid from A.
+        var funding = new DataTable("funding") { Columns = { { "Code", typeof(double) }, { "A", typeof(double) }, { "B", typeof(double) }, { "C", typeof(double) } } };
+        funding.Rows.Add(50, 30, 20, 0);
+        funding.Rows.Add(0, 100, 0, 0);
+        var f = new List<string> { "ItemId", "Benefit", "BudgetCode", "Cost", "70", Guid1, Guid1, Guid1, Guid1, "Plan", "Plan", "", "", "True", "False", "False", "True", Xml(ItemsTable(false)), Xml(funding) };
+        var (exit, error, json) = Run(string.Join(";;;;;", f) + ";;;;;", withPortfolio: true);
+        Assert.True(exit == 0, error);
+        var envelope = JsonSerializer.Deserialize<Dictionary<string, string>>(json!)!;
+        Assert.Equal("Total: 30---Left: 70.0---LeftA: 20.0---LeftB: 30.0---LeftC: 20.0---Count: 2---Efficacy: " + 35 / 30.0, envelope["Report"]);
+        var results = new DataTable();
+        results.ReadXml(new StringReader(envelope["Results"]));
+        Assert.Equal("2:1,4:1,3:0,1:0,5:0", string.Join(",", results.Rows.Cast<DataRow>().Select(r => $"{r["ItemId"]}:{r["InPortfolioSort"]}")));
     }
 
     [Theory]
