@@ -61,6 +61,10 @@ public class ProvenanceAndPortabilityTests
         Assert.False(InputDataFacts.Compare("{}", Facts(5), true)!.Recorded);
         Assert.Null(InputDataFacts.Compare(Facts(5), Facts(5), hasPrevious: false));
         Assert.Null(InputDataFacts.Compare(Facts(5), "not json", true));
+
+        // A completion carrying the output's shape keeps the input's shape recorded when the step started.
+        var kept = System.Text.Json.Nodes.JsonNode.Parse(InputDataFacts.KeepInputKeys(Facts(10, ("Area", "real")), Facts(3, ("Score", "real")))!)!;
+        Assert.Equal(10L, kept["input_row_count"]!.GetValue<long>());
     }
 
     [Fact]

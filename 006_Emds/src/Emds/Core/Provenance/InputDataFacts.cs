@@ -194,13 +194,10 @@ public static class InputDataFacts
         var merged = ParseObject(completionJson) ?? [];
         foreach (var key in Keys)
         {
-            // Input keys the completion already carries take precedence.
-            if (!merged.ContainsKey(key))
-            {
-                // A JsonNode can have only one parent, so the node is cloned before it is attached
-                // here.
-                merged[key] = existing[key]!.DeepClone();
-            }
+            // The input keys recorded earlier replace any the completion carries, which describe
+            // the action's output. A JsonNode can have only one parent, so the node is cloned
+            // before it is attached here.
+            merged[key] = existing[key]!.DeepClone();
         }
         return merged.ToJsonString();
     }
