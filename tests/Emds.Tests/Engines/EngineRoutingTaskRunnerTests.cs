@@ -52,6 +52,17 @@ public sealed class EngineRoutingTaskRunnerTests
         Assert.Equal(new[] { 0.1, 0.8, 0.1 }, Rounded(smile, "Erosion__high"));
         Assert.True(result.Variables.ContainsKey("none"));
         Assert.Null(result.Variables["none"]);
+
+        // An input table written without its schema can't be read: the step fails instead of scoring no rows.
+        var unreadable = WorkflowDefinitionJson.Deserialize(JsonSerializer.Serialize(new
+        {
+            name = "unreadable",
+            steps = new[] { new { step_type = "task", name = "CDP", config = (object)new { engine_type = "CDP", model_path = Path.Combine(data.Folder, "stands.cdpx"),
+                input_table_json = "<Stands><Stand><OBJECTID>1</OBJECTID></Stand></Stands>", primary_key = "OBJECTID" } } },
+        }));
+        var failed = await new WorkflowDefinitionExecutor(EngineTestData.Router()).ExecuteAsync(unreadable);
+        Assert.False(failed.Success);
+        Assert.Contains("input_table_json", failed.ErrorMessage);
     }
 
     internal static double[] Rounded(DataTable table, string column)

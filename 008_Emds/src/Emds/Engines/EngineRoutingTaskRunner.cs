@@ -19,7 +19,7 @@ namespace Emds.Engines;
 ///   input_table_json — optional serialized DataTable (when step needs scored input)
 ///
 /// The runner reads the input DataTable from <c>input_table_json</c> (an empty table
-/// when absent or unreadable), dispatches to the engine adapter, and returns the
+/// when absent or blank, an error when unreadable), dispatches to the engine adapter, and returns the
 /// adapter's result, or null for an unknown engine type.
 /// </summary>
 public sealed class EngineRoutingTaskRunner : IWorkflowTaskRunner
@@ -55,9 +55,9 @@ public sealed class EngineRoutingTaskRunner : IWorkflowTaskRunner
         var modelPath = ConfigString(step, "model_path") ?? string.Empty;
 
         var inputTableJson = ConfigString(step, "input_table_json");
-        // A key that is present but unreadable yields an empty table, not an error, so a bad
-        // input_table_json reaches the engine as zero rows.
-        var inputTable = inputTableJson is null
+        // A blank key yields an empty table, like an absent one; an unreadable one throws, so a
+        // bad input_table_json never reaches the engine as zero rows.
+        var inputTable = string.IsNullOrWhiteSpace(inputTableJson)
             ? new DataTable()
             : DeserializeDataTable(inputTableJson);
 
@@ -238,11 +238,10 @@ public sealed class EngineRoutingTaskRunner : IWorkflowTaskRunner
             dt.ReadXml(reader);
             return dt;
         }
-        catch
+        catch (Exception ex)
         {
-            // Any parse failure is swallowed and yields an empty table, matching the absent-key
-            // case.
-            return new DataTable();
+            // A parse failure stops the step rather than running the engine on an empty table.
+            throw new InvalidOperationException("input_table_json could not be read as DataTable XML: " + ex.Message, ex);
         }
     }
 }
